@@ -1,0 +1,8 @@
+using HarmonyLib;
+using UnityEngine;
+
+namespace Vittles
+{
+    // Marks a baking sheet.
+    public class BakingSheetItem : MonoBehaviour { }
+}
