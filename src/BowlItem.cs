@@ -396,7 +396,7 @@ namespace Vittles
             float share = Mathf.Min(energy, units * bite) / energy;
             float cooked = pot.GetCurrentCookedPercentage();
             bool warm = ColdPot.Warm(pot);
-            float bonus = 1f + Dishes.Extra(pot, warm ? Dishes.Method.Fry : Dishes.Method.Cold, cooked);
+            float bonus = 1f + Dishes.Extra(pot, warm ? Dishes.Method.Pan : Dishes.Method.Cold, cooked);
             CookableFood cookable = pot.GetComponent<CookableFood>();
             float hot = warm && cookable != null ? Mathf.Clamp01(cookable.GetCurrentHeat()) : 0f;
             // Energy is worth 1.5 times as much in the bowl as in the pot, as with soup.
@@ -501,7 +501,7 @@ namespace Vittles
             int liq = Liquid;
             if (liq == 17)
             {
-                Dishes.Dish dish = Dishes.Recognise(this, cold ? Dishes.Method.Cold : pie != 0 ? Dishes.Method.Pie : Dishes.Method.Fry);
+                Dishes.Dish dish = Dishes.Recognise(this, cold ? Dishes.Method.Cold : pie != 0 ? Dishes.Method.Oven : Dishes.Method.Pan);
                 string name = dish != null ? dish.name.ToLowerInvariant() : cold ? "cold mix" : pie != 0 ? Pies.OwnWord(this) : "stir-fry";
                 float cure, raw;
                 string curing = cold && MindVittles.CureOf(this, out cure, out raw) ? Dishes.CuringWords(cure) : "";

@@ -121,7 +121,7 @@ namespace Vittles
             { pot.description = hit.desc; return; }
 
             bool heated = Warm(pot);
-            Dishes.Dish d = Dishes.Recognise(pot, heated ? Dishes.Method.Stew : Dishes.Method.Cold);
+            Dishes.Dish d = Dishes.Recognise(pot, heated ? Dishes.Method.Pot : Dishes.Method.Cold);
             string mix = d != null ? d.name.ToLowerInvariant() : (heated ? "warm mix" : "cold mix");
             // Curing words are added only while the mix is still cold.
             string n = (rot ? "rotten " + mix : mix) + (heated ? "" : Dishes.CuringWords(pot));

@@ -500,7 +500,7 @@ namespace Vittles
                 float cook = pot.GetCurrentCookedPercentage();
                 // A warmed mix counts as a stir-fry; a cold one keeps its own bite factor.
                 bool warm = ColdPot.Warm(pot);
-                Dishes.Method m = warm ? Dishes.Method.Stir : Dishes.Method.Cold;
+                Dishes.Method m = warm ? Dishes.Method.Pan : Dishes.Method.Cold;
                 float bf = 1f + Dishes.Extra(pot, m, cook);
                 bool fresh = Units(jar) <= 0f;
                 // A cold mix still curing carries its cure into the jar.
@@ -642,7 +642,7 @@ namespace Vittles
                 float units = Mathf.Min(target.health, Holds - Units(h));
                 if (units < 1f) { VittlesPlugin.Note("The jar is full."); return true; }
                 Dishes.Method m = kind == 18 ? Dishes.Method.Pot
-                    : (bowlH.cold ? Dishes.Method.Cold : Dishes.Method.Stir);
+                    : (bowlH.cold ? Dishes.Method.Cold : Dishes.Method.Pan);
                 bool fresh = Units(h) <= 0f;
                 float cure0; float cRaw0;
                 MindVittles.CureOf(bowlH, out cure0, out cRaw0);

@@ -75,7 +75,7 @@ namespace Vittles
                 try
                 {
                     // FindFood gives a negative number when no carrot is found.
-                    int carrot = VFoods.FindFood(__instance.directory, "carrot");
+                    int carrot = VFoods.FindFood(__instance.directory, "carrot", -1);
                     ShipItem ci = carrot >= 0 ? __instance.directory[carrot].GetComponent<ShipItem>() : null;
                     if (ci != null)
                     {

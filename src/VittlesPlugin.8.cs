@@ -15,14 +15,7 @@ using UnityEngine;
 
 namespace Vittles
 {
-    /// <summary>
-    /// Under BepInEx rules, the first dependency is optional, while the stove add-on must be
-    /// present at the given version or newer or this plugin is not loaded.
-    /// </summary>
-    [BepInPlugin("com.alsatra.sailwind.vittles", "Vittles", "1.0.64")]
-    [BepInDependency("com.raddude.hookshangmore", BepInDependency.DependencyFlags.SoftDependency)]
-    [BepInDependency("com.alsatra.sailwind.betterstoves", "1.0.20")]
-    public class VittlesPlugin : BaseUnityPlugin
+    public partial class VittlesPlugin : BaseUnityPlugin
     {
         private struct Mark
         {
@@ -31,47 +24,12 @@ namespace Vittles
             public Quaternion rot;
         }
 
-        /// <summary>
-        /// A shop rearrangement keyed by the shop string, with spot object names to take, spots to
-        /// move, and new items to put. Entries with nothing to take or move hold empty arrays, not
-        /// null, so code can loop over them without checks.
-        /// </summary>
-        private class Layout
-        {
-            public string shop, name;
-            public string[] take;
-            public FixedMove[] move;
-            public FixedPut[] put;
-        }
-
         private class KitItem
         {
             public string name;
             public GameObject t;
             public System.Action<ShipItem> after;
             public bool big;
-        }
-
-        /// <summary>
-        /// Holds only x and z with no height. table is set on every Fort Aestrin move and on no
-        /// other.
-        /// </summary>
-        private struct FixedMove
-        {
-            public string spot;
-            public float x, z;
-            public bool table;
-        }
-
-        /// <summary>
-        /// A full world position plus a heading for a new item, where like names an existing spot
-        /// in the same shop. One spot can serve many puts: shop item (37) is the like for all
-        /// fifteen meat and cask puts at Fort Aestrin.
-        /// </summary>
-        private struct FixedPut
-        {
-            public string what, like;
-            public float x, y, z, yaw;
         }
 
         /// <summary>
@@ -98,27 +56,6 @@ namespace Vittles
             public Func<GameObject> template;
             public bool floor;
         }
-
-        /// <summary>
-        /// Three consecutive indices, listed in BowlIndex in the same wood, metal, porcelain order.
-        /// </summary>
-        internal const int WoodBowlIndex = 32708;
-        internal const int MetalBowlIndex = 32709;
-        internal const int PorcelainBowlIndex = 32710;
-        /// <summary>
-        /// The sheet rule in MoreSales only adds a sheet next to spawners matching one of these
-        /// two.
-        /// </summary>
-        internal const int SmallPot = 156, BigPot = 157;
-        internal const int MugWood = 100, MugClay = 101, MugMetal = 102;
-        /// <summary>
-        /// Read through each FoodSale.on. SellGreens gates both cabbage and peas.
-        /// </summary>
-        internal static ConfigEntry<bool> SellGreens, SellLimes, SellBiscuits;
-
-        private const string SheetSpot = "baking sheet (shop spot)", BeefSpot = "beef (shop spot)";
-        private const string PorkCaskSpot = "cask of salt pork (shop spot)", BeefCaskSpot = "cask of salt beef (shop spot)";
-        private const string EmptyCaskSpot = "re-sealable cask (shop spot)";
 
         /// <summary>
         /// Coordinates are world-space and tied to each port's scenery. At Fort Aestrin and Dragon
@@ -219,20 +156,9 @@ namespace Vittles
             }
         };
 
-        /// <summary>
-        /// Starts with three null slots, one per bowl kind, the same length as the other bowl
-        /// arrays.
-        /// </summary>
-        internal static readonly GameObject[] BowlTemplates = new GameObject[3];
-        internal static readonly int[] BowlIndex = { WoodBowlIndex, MetalBowlIndex, PorcelainBowlIndex };
-        /// <summary>
-        /// All bowl arrays share one order, so position 2 pairs the porcelain bowl with MugClay.
-        /// </summary>
-        private static readonly int[] BowlDonor = { MugWood, MugMetal, MugClay }; // wood, metal, clay mugs
         private static readonly string[] BowlPiece = { "bowl_wood", "bowl_metal", "bowl_porcelain" };
         internal static readonly string[] BowlName = { "wooden bowl", "metal bowl", "porcelain bowl" };
 
-        private static readonly Dictionary<string, Material> _mats11 = new Dictionary<string, Material>();
         /// <summary>
         /// Each character maps to seven rows of five columns, top row first, where '#' marks a
         /// filled cell and '.' an empty one.
@@ -251,44 +177,31 @@ namespace Vittles
             { 'C', new[] { ".####", "#....", "#....", "#....", "#....", "#....", ".####" } },
             { 'E', new[] { "#####", "#....", "#....", "####.", "#....", "#....", "#####" } },
         };
-        private static readonly Dictionary<int, Texture2D> _dryTex = new Dictionary<int, Texture2D>();
-
-        private static readonly HashSet<int> _heldWarned = new HashSet<int>();
         private static int _potValue = 120;
         private static float _shopWindowUntil = -1f;
-        private static readonly List<GameObject> _models = new List<GameObject>();
-        private static readonly Dictionary<string, Texture2D> _textures = new Dictionary<string, Texture2D>();
-
-        internal static GameObject SheetTemplate;
-
         private static bool[] _inRange = new bool[0];
-        private static readonly Dictionary<Transform, PortRegion> _passRegion = new Dictionary<Transform, PortRegion>();
-        private static readonly Dictionary<Transform, Layout> _passLayout = new Dictionary<Transform, Layout>();
-        private static readonly Dictionary<int, string> _lowerNames = new Dictionary<int, string>();
-        private static readonly HashSet<string> _said = new HashSet<string>();
-
         /// <summary>
         /// Templates are wrapped in lambdas because SheetTemplate has no initializer and is still
         /// null when this table is built; reading it on call sees its later value. Beef follows the
-        /// port region: Lamp needs pork stock, Dry needs lamb, and any other region takes either,
-        /// so a Wet lamb spot gets four beef. The two filled casks appear only in Wet ports, while
-        /// the empty cask ignores region.
+        /// port region: Emerald needs pork stock, Al'Ankh needs lamb, and any other region takes
+        /// either, so an Aestrin lamb spot gets four beef. The two filled casks appear only in
+        /// Aestrin ports, while the empty cask ignores region.
         /// </summary>
         private static readonly MoreSale[] MoreSales =
         {
             new MoreSale { spot = SheetSpot, what = "sheet", count = 1,
-                beside = (s, r) => r != PortRegion.Lamp && (Ix(s, SmallPot) || Ix(s, BigPot)),
+                beside = (s, r) => r != PortRegion.emerald && (Ix(s, SmallPot) || Ix(s, BigPot)),
                 template = () => SheetTemplate },
             new MoreSale { spot = BeefSpot, what = "beef", count = 4,
-                beside = (s, r) => Food(s) && (r == PortRegion.Lamp ? StockName(s).Contains("pork")
-                    : r == PortRegion.Dry ? StockName(s).Contains("lamb")
+                beside = (s, r) => Food(s) && (r == PortRegion.emerald ? StockName(s).Contains("pork")
+                    : r == PortRegion.alankh ? StockName(s).Contains("lamb")
                     : StockName(s).Contains("pork") || StockName(s).Contains("lamb")),
                 template = () => VFoods.Template(6) },
             new MoreSale { spot = PorkCaskSpot, what = "porkcask", count = 1,
-                beside = (s, r) => r == PortRegion.Wet && Food(s) && StockName(s).Contains("pork"),
+                beside = (s, r) => r == PortRegion.medi && Food(s) && StockName(s).Contains("pork"),
                 template = () => SaltMeat.PorkCask, floor = true },
             new MoreSale { spot = BeefCaskSpot, what = "beefcask", count = 1,
-                beside = (s, r) => r == PortRegion.Wet && Food(s) && (StockName(s).Contains("pork") || StockName(s).Contains("lamb")),
+                beside = (s, r) => r == PortRegion.medi && Food(s) && (StockName(s).Contains("pork") || StockName(s).Contains("lamb")),
                 template = () => SaltMeat.BeefCask, floor = true },
             new MoreSale { spot = EmptyCaskSpot, what = "emptycask", count = 1,
                 beside = (s, r) => Ix(s, 800) || StockName(s).Contains("empty crate"),
@@ -307,11 +220,5 @@ namespace Vittles
             new FoodSale { kind = 2, spot = "lime (shop spot)", beside = "oranges", stock = n => n.Contains("orange"), on = () => SellLimes.Value },
             new FoodSale { kind = 3, spot = "sea biscuit (shop spot)", beside = "bread", stock = n => n.Contains("bread") || n.Contains("baguette") || n == "bun" || n.StartsWith("bun "), on = () => SellBiscuits.Value }
         };
-
-        /// <summary>
-        /// Number text parsed or formatted with this always uses '.' as the decimal mark, whatever
-        /// the player's locale.
-        /// </summary>
-        private static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
     }
 }

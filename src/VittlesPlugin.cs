@@ -41,6 +41,13 @@ namespace Vittles
         internal const int MugGold  = 103;
         internal const int LiquidStirFry = 17;
         internal const int LiquidSoup    = 18;
+        // The scan bound of the game's item list, as in the other scans.
+        internal const int MAX_ITEMS = 32000;
+        // The jar is made from the clay mug, or the wooden one when that is missing.
+        internal static class ID
+        {
+            internal const int Mug = MugClay, Mug2 = MugWood, Jar = JarIndex;
+        }
 
         internal static VittlesPlugin Instance;
         internal static ManualLogSource Log;
@@ -89,8 +96,6 @@ namespace Vittles
         /// </summary>
         internal static readonly int[]    BowlIndex = { WoodBowlIndex, MetalBowlIndex, PorcelainBowlIndex };
         private static readonly int[]    BowlDonor = { MugWood, MugMetal, MugClay };
-        private static readonly string[] BowlPiece = { "Wood bowl", "Metal bowl", "Porcelain bowl" };
-        internal static readonly string[] BowlName = { "Wood bowl", "Metal bowl", "Porcelain bowl" };
         private static bool _repopulating;
 
         private static bool _built;
@@ -118,118 +123,15 @@ namespace Vittles
         /// </summary>
         private sealed class FixedMove { public string spot; public float x, z; public bool table; }
 
-        /// <summary>
-        /// Order matters here, because LayoutFor takes the first entry whose shop text appears in
-        /// the shop name. The electric asylum move lands at x = -71.03, z = -984.02 in the root's
-        /// space.
-        /// </summary>
-        private static readonly Layout[] Layouts = {
-            new Layout { name = "Alone", shop = "alone", take = new[] { "helpful viking" },
-                put = new[] { new FixedPut { what = "pan",   like = "pan of cooked beef" },
-                              new FixedPut { what = "bowl",  like = "cooking bowl" }, new FixedPut { what = "sheet", like = "chocolate cake" },
-                              new FixedPut { what = "coop",  like = "stick of salt pork" }, new FixedPut { what = "jar", like = "serving bowl of chowder" },
-                              new FixedPut { what = "beef",  like = "stick of salt beef" }, new FixedPut { what = "lamb", like = "stick of salt pork" },
-                              new FixedPut { what = "porkcask", like = "serving bowl of chowder" }, new FixedPut { what = "beefcask", like = "pan of cooked beef" },
-                              new FixedPut { what = "emptycask", like = "serving bowl of chowder" } } },
-            new Layout { name = "Canteen", shop = "canteen", take = new[] { "olives" }, move = new[] { new FixedMove { spot = "banana", x = 4.98f, z = -5.1f, table = true } },
-                put = new[] { new FixedPut { what = "pan",   like = "cheese sandwich" },
-                              new FixedPut { what = "bowl",  like = "cooking bowl" }, new FixedPut { what = "sheet", like = "herbs" },
-                              new FixedPut { what = "coop",  like = "banana leaf" }, new FixedPut { what = "jar", like = "tortilla roll" },
-                              new FixedPut { what = "beef",  like = "cooking bowl" }, new FixedPut { what = "lamb", like = "staged bowl of food" },
-                              new FixedPut { what = "porkcask", like = "staged bowl of food" }, new FixedPut { what = "beefcask", like = "cooking bowl" },
-                              new FixedPut { what = "emptycask", like = "staged bowl of food" } } },
-            new Layout { shop = "spirit island", take = new[] { "ashtray" },
-                put = new[] { new FixedPut { what = "pan",   like = "cooked fish" },
-                              new FixedPut { what = "bowl",  like = "cooking bowl" }, new FixedPut { what = "sheet", like = "fish jerky" },
-                              new FixedPut { what = "coop",  like = "banana leaf" }, new FixedPut { what = "jar", like = "ceviche" },
-                              new FixedPut { what = "beef",  like = "cooking bowl" }, new FixedPut { what = "lamb", like = "cooking bowl" },
-                              new FixedPut { what = "porkcask", like = "used contraceptive device" }, new FixedPut { what = "beefcask", like = "fish soup" },
-                              new FixedPut { what = "emptycask", like = "fish soup" } } },
-            new Layout { shop = "temple", take = new[] { "used contraceptive device", "ashtray" },
-                put = new[] { new FixedPut { what = "pan",   like = "fish soup" },
-                              new FixedPut { what = "bowl",  like = "cooking bowl" }, new FixedPut { what = "sheet", like = "cheese sandwich" },
-                              new FixedPut { what = "coop",  like = "pineapple" }, new FixedPut { what = "jar", like = "pineapple" },
-                              new FixedPut { what = "beef",  like = "staged bowl of food" }, new FixedPut { what = "lamb", like = "cooking bowl" },
-                              new FixedPut { what = "porkcask", like = "used contraceptive device" }, new FixedPut { what = "beefcask", like = "cooking bowl" },
-                              new FixedPut { what = "emptycask", like = "pineapple" } } },
-            new Layout { shop = "cove café",
-                put = new[] { new FixedPut { what = "pan",   like = "serving bowl of chowder" },
-                              new FixedPut { what = "bowl",  like = "cooking bowl", x = -2.03f, y = 0.988f }, new FixedPut { what = "sheet", like = "serving bowl of chowder" },
-                              new FixedPut { what = "coop",  like = "banana leaf", x = 6.88f, y = 0.988f, z = 1.7f, yaw = 90f }, new FixedPut { what = "jar", like = "ceviche" },
-                              new FixedPut { what = "beef",  like = "cooking bowl", x = -1.91f, y = 0.988f }, new FixedPut { what = "lamb", like = "cooking bowl" },
-                              new FixedPut { what = "porkcask", like = "serving bowl of chowder" }, new FixedPut { what = "beefcask", like = "cooking bowl", x = -1.97f, y = 0.988f },
-                              new FixedPut { what = "emptycask", like = "serving bowl of chowder" } } },
-            new Layout { shop = "waterway",
-                put = new[] { new FixedPut { what = "pan",   like = "cooked fish" },
-                              new FixedPut { what = "bowl",  like = "cooking bowl", x = -4.18f, y = 0.089f }, new FixedPut { what = "sheet", like = "herbs" },
-                              new FixedPut { what = "coop",  like = "carrot", x = 1.68f, y = 0.08f, z = 1.13f, yaw = 22f },
-                              new FixedPut { what = "jar", like = "tortilla roll" },
-                              new FixedPut { what = "beef",  like = "staged bowl of food", x = -4.14f, y = 0.081f },
-                              new FixedPut { what = "lamb", like = "cooking bowl", x = -4.7f, y = 0.086f },
-                              new FixedPut { what = "porkcask", like = "used contraceptive device", x = -3.83f, y = 0.089f },
-                              new FixedPut { what = "beefcask", like = "cooking bowl", x = -4.42f, y = 0.089f },
-                              new FixedPut { what = "emptycask", like = "serving bowl of chowder" } } },
-            new Layout { shop = "medieval shop",
-                put = new[] { new FixedPut { what = "pan",   like = "cheese sandwich" },
-                              new FixedPut { what = "bowl",  like = "staged bowl of food", x = -10.55f, y = 1.344f },
-                              new FixedPut { what = "sheet", like = "chocolate cake" },
-                              new FixedPut { what = "coop",  like = "banana", x = 11.05f, y = 1.34f },
-                              new FixedPut { what = "jar", like = "tortilla roll", x = 8.11f, y = 1.34f },
-                              new FixedPut { what = "beef",  like = "staged bowl of food", x = -15.45f, y = 1.344f },
-                              new FixedPut { what = "lamb", like = "serving bowl of chowder" },
-                              new FixedPut { what = "porkcask", like = "serving bowl of chowder" }, new FixedPut { what = "beefcask", like = "staged bowl of food" },
-                              new FixedPut { what = "emptycask", like = "fish soup" } } },
-            new Layout { shop = "fish cleaning", take = new[] { "fish smoker basic redone" },
-                put = new[] { new FixedPut { what = "pan",   like = "pan of cooked beef" },
-                              new FixedPut { what = "bowl",  like = "cooking bowl", x = 2.68f, y = 0.98f }, new FixedPut { what = "sheet", like = "stick of salt beef" },
-                              new FixedPut { what = "coop",  like = "banana leaf", x = 9.17f, y = 0.991f, z = -4.54f, yaw = -90f }, new FixedPut { what = "jar", like = "tortilla roll" },
-                              new FixedPut { what = "beef",  like = "cooking bowl", x = 2.75f, y = 0.98f }, new FixedPut { what = "lamb", like = "stick of salt pork", x = 2.6f, y = 0.98f },
-                              new FixedPut { what = "porkcask", like = "used contraceptive device", x = 2.61f, y = 0.979f }, new FixedPut { what = "beefcask", like = "pan of cooked beef", x = 2.54f, y = 0.979f },
-                              new FixedPut { what = "emptycask", like = "banana leaf" } } },
-            new Layout { shop = "nether wart", take = new[] { "customer mug of medieval porridge (18.77, 211.10)", "customer mug of medieval stew (18.77, 210.71)", "customer mug of medieval stew (20.05, 210.71)" },
-                put = new[] { new FixedPut { what = "pan",   like = "cheese sandwich" },
-                              new FixedPut { what = "bowl",  like = "staged bowl of food" }, new FixedPut { what = "sheet", like = "herbs" },
-                              new FixedPut { what = "coop",  like = "pineapple" }, new FixedPut { what = "jar", like = "serving bowl of chowder" },
-                              new FixedPut { what = "beef",  like = "serving bowl of chowder" }, new FixedPut { what = "lamb", like = "staged bowl of food" },
-                              new FixedPut { what = "porkcask", like = "pan of cooked beef" }, new FixedPut { what = "beefcask", like = "banana" }, new FixedPut { what = "emptycask", like = "staged bowl of food" } } },
-            new Layout { shop = "bastion", take = new[] { "customer mug of medieval stew" },
-                put = new[] { new FixedPut { what = "pan",   like = "cheese sandwich" },
-                              new FixedPut { what = "bowl",  like = "staged bowl of food" }, new FixedPut { what = "sheet", like = "small salt pork round" },
-                              new FixedPut { what = "coop",  like = "pineapple" }, new FixedPut { what = "jar", like = "herbs" },
-                              new FixedPut { what = "beef",  like = "serving bowl of chowder" }, new FixedPut { what = "lamb", like = "staged bowl of food", x = 2.08f },
-                              new FixedPut { what = "porkcask", like = "jar of preserved herbs" }, new FixedPut { what = "beefcask", like = "pan of cooked beef" },
-                              new FixedPut { what = "emptycask", like = "banana" } } },
-            new Layout { shop = "electric asylum", take = new[] { "helpful viking" }, move = new[] { new FixedMove { spot = "chicken charger", x = -77.21f + 6.18f, z = -977.9f - 6.12f, table = true } },
-                put = new[] { new FixedPut { what = "pan", like = "pan of cooked beef" }, new FixedPut { what = "bowl", like = "cooking bowl" }, new FixedPut { what = "sheet", like = "herbs" },
-                    new FixedPut { what = "coop",  like = "cheese sandwich" }, new FixedPut { what = "jar", like = "tortilla roll" },
-                    new FixedPut { what = "beef", like = "cooking bowl" }, new FixedPut { what = "lamb", like = "staged bowl of food" },
-                    new FixedPut { what = "porkcask", like = "serving bowl of chowder" }, new FixedPut { what = "beefcask", like = "cooking bowl" }, new FixedPut { what = "emptycask", like = "serving bowl of chowder" }
-                } },
-        };
 
         private static Transform _holder;
 
         private const int NoteWidth = 56;
         private static readonly Dictionary<string, Material> _mats11 = new Dictionary<string, Material>();
-        private static readonly Dictionary<char, string[]> Glyphs = new Dictionary<char, string[]>
-        {
-            { ' ', new[] { "   ", "   ", "   ", "   ", "   " } },
-            { '1', new[] { "  #", " ##", "  #", "  #", "  #" } },
-            { '2', new[] { " # ", "#  ", " # ", "  #", "###" } },
-            { '3', new[] { "###", "  #", " # ", "  #", " # " } },
-            { '4', new[] { "  #", " ##", "#  ", "###", "  #" } },
-            { '5', new[] { " ##", "###", "  #", " ##", " # " } },
-            { '6', new[] { "  #", " # ", "#  ", "###", " # " } },
-            { '7', new[] { "###", "  #", " # ", " # ", "#  " } },
-            { '8', new[] { "##", "# ", "##", "# " } },
-            { '9', new[] { " #", "# ", "##", " #", " #" } },
-            { 'P', new[] { " ##", "# #", " ##", "#  ", "#  " } },
-        };
 
         private static readonly Dictionary<int, Texture2D> _dryTex = new Dictionary<int, Texture2D>();
         private static readonly HashSet<int> _heldWarned = new HashSet<int>();
 
-        private static int _potValue;
         private float _nextCheck;
         private float _nextShops;
         private bool _lateArmed;
@@ -239,11 +141,9 @@ namespace Vittles
 
         private const float ShopWindowSeconds = 30f;
         private const float ShopRetrySeconds  = 20f;
-        private static float _shopWindowUntil;
         private static float _shopRetryAt;
         internal static int IslandSerial;
         private static bool _shopsWaiting;
-        private static bool[] _inRange;
         private static ShopItemSpawner[] _spawners;
 
         private static readonly Dictionary<Transform, PortRegion> _passRegion = new Dictionary<Transform, PortRegion>();
@@ -253,10 +153,8 @@ namespace Vittles
         private static readonly Dictionary<Transform, Layout> _passLayout = new Dictionary<Transform, Layout>();
         private static readonly Dictionary<int, string> _lowerNames = new Dictionary<int, string>();
         private static readonly HashSet<string> _said = new HashSet<string>();
-        private static readonly MoreSale[] MoreSales;
         private static GameObject _lambChop;
         private static GameObject _porkChop;
-        private static readonly FoodSale[] FoodSales;
         private static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
         private const string FoodSpotPrefix = "marked shop spot ";
 
