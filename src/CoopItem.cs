@@ -621,7 +621,7 @@ namespace Vittles
             // For example, food of 2.3 days shows "for 3 days". Under a day, no time is shown.
             feed = fed == 0 ? "hens hungry"
                 : fed + " of " + f.fedUntil.Length + " hens fed"
-                    + (food >= 1 ? " for " + Mathf.CeilToInt(food) + (food >= 2 ? " days" : " day") : "");
+                    + (food >= 1 ? " for " + Mathf.CeilToInt(food) + (Mathf.CeilToInt(food) >= 2 ? " days" : " day") : "");
             me.description = "chicken coop\n" + feed + "\n"
                 + (eggs > 0 ? eggs + (eggs == 1 ? " egg" : " eggs") : "no eggs") + ", "
                 + Mathf.RoundToInt(f.portions) + " feed put by";

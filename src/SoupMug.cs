@@ -17,7 +17,6 @@ namespace Vittles
     {
         private const float Hydration = 8;
         private const float MaxVessel = 10f;
-        private const string BetterStovesGuid = "com.examplemodder.sailwind.betterstoves";
 
         internal static bool On;
         internal static void Arm(Harmony h)
@@ -26,7 +25,7 @@ namespace Vittles
             {
                 // While an older version of that add-on is loaded, nothing is patched and On stays
                 // false.
-                if (Chainloader.PluginInfos.TryGetValue(BetterStovesGuid, out BepInEx.PluginInfo bs) && bs?.Metadata != null
+                if (Chainloader.PluginInfos.TryGetValue(VittlesPlugin.BetterStovesGuid, out BepInEx.PluginInfo bs) && bs?.Metadata != null
                     && bs.Metadata.Version < new Version(1, 0, 1))
                 {
                     VittlesPlugin.Log.LogInfo("Vittles: Better Stoves " + bs.Metadata.Version + " is loaded and fills mugs with soup itself - Vittles leaves that to it (Better Stoves 1.0.1 hands it over).");
