@@ -21,6 +21,7 @@ namespace Vittles.Example
                 typeof(ISA_RainCollector.Plugin).Assembly,
                 typeof(VittlesPlugin).Assembly);
             World.Start();
+            Engine.LoadScene();
         }
 
         public static void Main(string[] args)

@@ -200,7 +200,9 @@ namespace Vittles
             if (own != null) return own;
             int shared = SailwindProvisions.Provisions.FoodKindOf(food.gameObject);
             if (shared >= 0 && shared < 8) return SharedWhole[shared % 4];
-            string n = (food.name ?? "").Replace("(Clone)", "").Trim().ToLowerInvariant();
+            // The object's own name: a food just put into a pot is already being destroyed, and
+            // its object keeps the name to the end of the frame.
+            string n = (food.gameObject.name ?? "").Replace("(Clone)", "").Trim().ToLowerInvariant();
             // A cured piece is still its meat or fish.
             if (n.StartsWith("salted ")) n = n.Substring(7);
             else if (n.StartsWith("salt ")) n = n.Substring(5);

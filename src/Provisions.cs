@@ -533,6 +533,8 @@ namespace SailwindProvisions
             if (!spillOut && drunk > 0f)
             {
                 PlayerNeeds.alcohol += QuarterRum() * drunk;
+                // The game counts a pot's sip as water; rum and water is a little less.
+                PlayerNeeds.water += (Liquids.GetLiquidHydration(Grog) - Liquids.GetLiquidHydration(1f)) * drunk;
                 if (__state.y - GrogMark >= Mathf.Max(1, Mathf.CeilToInt(__state.x / 10f - 0.001f)) - 0.01f)
                     PlayerNeeds.vitamins += 1f;
             }

@@ -94,10 +94,7 @@ public enum PortRegion
     alankh,
     emerald,
     medi,
-    none,
-    Lamp,
-    Dry,
-    Wet
+    none
 }
 
 public class Port : MonoBehaviour

@@ -65,7 +65,11 @@ public static class World
         IslandDistanceTracker tracker = game.AddComponent<IslandDistanceTracker>();
         new GameObject("sun").AddComponent<Sun>();
         GameObject rain = new GameObject("rain");
-        rain.AddComponent<Rain>().rains = new[] { Part(rain.transform, "rain drops", Vector3.up * 30f).AddComponent<ParticleSystem>() };
+        ParticleSystem drops = Part(rain.transform, "rain drops", Vector3.up * 30f).AddComponent<ParticleSystem>();
+        // The weather starts dry: a test makes it rain by turning the emission on.
+        ParticleSystem.EmissionModule emission = drops.emission;
+        emission.enabled = false;
+        rain.AddComponent<Rain>().rains = new[] { drops };
 
         directory.PopulateShipItems();
 

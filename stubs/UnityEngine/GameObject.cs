@@ -56,20 +56,18 @@ namespace UnityEngine
             }
         }
 
-        internal GameObject Root
+        // An asset itself, or under one.
+        internal override bool IsAsset()
         {
-            get
+            for (Transform t = _transform; t != null; t = t._parent)
             {
-                Transform t = _transform;
-                while (t._parent != null)
+                if (t._gameObject._isAsset)
                 {
-                    t = t._parent;
+                    return true;
                 }
-                return t._gameObject;
             }
+            return false;
         }
-
-        internal override bool IsAsset() => Root._isAsset;
 
         internal override bool InActiveScene() => !_destroyed && !IsAsset() && activeInHierarchy;
 
@@ -108,7 +106,14 @@ namespace UnityEngine
             {
                 if (c is MonoBehaviour mb && !mb._destroyed)
                 {
-                    mb.Wake();
+                    if (!mb._awoken)
+                    {
+                        mb.Wake();
+                    }
+                    else if (mb._enabled)
+                    {
+                        mb.Send("OnEnable");
+                    }
                 }
             }
             foreach (Transform child in _transform._children.ToArray())
@@ -352,20 +357,22 @@ namespace UnityEngine
 
         // ---- destruction: the components and children go with it ----
 
-        internal override void DestroyNow()
+        internal override void DestroyNow() => DestroyTree(true);
+
+        // OnDisable goes out once for the whole tree (Deactivating walks it), then OnDestroy, children first.
+        private void DestroyTree(bool sendDisable)
         {
             if (_destroyed)
             {
                 return;
             }
-            bool active = activeInHierarchy && !IsAsset();
-            if (active)
+            if (sendDisable && activeInHierarchy && !IsAsset())
             {
                 Deactivating();
             }
             foreach (Transform child in _transform._children.ToArray())
             {
-                child._gameObject.DestroyNow();
+                child._gameObject.DestroyTree(false);
             }
             foreach (Component c in _components.ToArray())
             {
@@ -383,7 +390,6 @@ namespace UnityEngine
             {
                 parent._children.Remove(_transform);
                 _transform._parent = null;
-                // Keep the parent link for reading after death would be wrong; Unity detaches too.
             }
             MarkDestroyed();
         }
@@ -511,7 +517,7 @@ namespace UnityEngine
             }
             if (_gameObject == null || !_gameObject.activeInHierarchy)
             {
-                Debug.LogError("Coroutine couldn't be started because the the game object '" + name + "' is inactive!");
+                Debug.LogError("Coroutine couldn't be started because the game object '" + name + "' is inactive!");
                 return null;
             }
             return Engine.StartCoroutine(this, routine);
@@ -522,7 +528,6 @@ namespace UnityEngine
     {
         internal readonly MonoBehaviour _owner;
         internal readonly Stack<IEnumerator> _stack = new Stack<IEnumerator>();
-        internal readonly IEnumerator _routine;
         internal bool _done;
         // What it waits for: 0 next frame after Update, 1 end of frame, 2 a time, 3 another coroutine.
         internal int _waitKind;
@@ -532,7 +537,6 @@ namespace UnityEngine
         internal Coroutine(MonoBehaviour owner, IEnumerator routine)
         {
             _owner = owner;
-            _routine = routine;
             _stack.Push(routine);
         }
     }

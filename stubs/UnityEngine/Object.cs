@@ -178,16 +178,14 @@ namespace UnityEngine
             return null;
         }
 
-        public static System.Diagnostics.Stopwatch SW = new System.Diagnostics.Stopwatch(); public static int Calls;
         public static T[] FindObjectsOfType<T>() where T : Object
         {
-            SW.Start(); Calls++; try {
             List<T> found = new List<T>();
             foreach (Object o in Live(typeof(T), true))
             {
                 found.Add((T)o);
             }
-            return found.ToArray(); } finally { SW.Stop(); }
+            return found.ToArray();
         }
 
         // ---- copying ----
