@@ -195,7 +195,7 @@ namespace Vittles
         // The whole food a piece counts as in a dish.
         internal static string FoodName(ShipItem food)
         {
-            if (food == null) return "";
+            if (ReferenceEquals(food, null)) return "";
             string own = VFoods.Ingredient(food.gameObject);
             if (own != null) return own;
             int shared = SailwindProvisions.Provisions.FoodKindOf(food.gameObject);
