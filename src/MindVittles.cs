@@ -203,6 +203,9 @@ namespace Vittles
             // The object's own name: a food just put into a pot is already being destroyed, and
             // its object keeps the name to the end of the frame.
             string n = (food.gameObject.name ?? "").Replace("(Clone)", "").Trim().ToLowerInvariant();
+            // The game's item names begin with their number: "64 potato slice".
+            int sp = n.IndexOf(' ');
+            if (sp > 0 && char.IsDigit(n[0])) n = n.Substring(sp + 1);
             // A cured piece is still its meat or fish.
             if (n.StartsWith("salted ")) n = n.Substring(7);
             else if (n.StartsWith("salt ")) n = n.Substring(5);

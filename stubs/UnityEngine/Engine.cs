@@ -43,6 +43,7 @@ namespace UnityEngine
                 }
             }
             ResumeCoroutines(false);
+            DestroyDue();
             foreach (MonoBehaviour mb in all)
             {
                 if (Runs(mb) && mb._started)
@@ -50,6 +51,7 @@ namespace UnityEngine
                     Send(mb, "LateUpdate");
                 }
             }
+            DestroyDue();
             try
             {
                 Application.RaiseBeforeRender();
@@ -59,6 +61,7 @@ namespace UnityEngine
                 Debug.LogException(e);
             }
             ResumeCoroutines(true);
+            DestroyDue();
             Input.EndFrame();
             _behaviours.RemoveAll(mb => mb._destroyed);
         }
@@ -253,7 +256,7 @@ namespace UnityEngine
                 if (Time.time >= at - 1e-5f)
                 {
                     _doomed.Remove((obj, at));
-                    Object.Destroy(obj);
+                    Object.Kill(obj);
                 }
             }
         }

@@ -84,17 +84,21 @@ namespace UnityEngine
             {
                 return;
             }
-            if (t > 0f)
-            {
-                Engine.DestroyLater(obj, t);
-                return;
-            }
-            obj.DestroyNow();
+            // As in Unity, the object stays until the current Update loop is over (or t seconds on).
+            Engine.DestroyLater(obj, t);
         }
 
-        public static void DestroyImmediate(Object obj) => Destroy(obj, 0f);
+        public static void DestroyImmediate(Object obj) => Kill(obj);
 
-        public static void DestroyImmediate(Object obj, bool allowDestroyingAssets) => Destroy(obj, 0f);
+        public static void DestroyImmediate(Object obj, bool allowDestroyingAssets) => Kill(obj);
+
+        internal static void Kill(Object obj)
+        {
+            if (!IsDead(obj))
+            {
+                obj.DestroyNow();
+            }
+        }
 
         public static void DontDestroyOnLoad(Object target)
         {
