@@ -1,0 +1,189 @@
+// The shared foods and grog (Provisions), driven through the game: the item list, the knife, the pot.
+using System.Collections.Generic;
+using System.Linq;
+using SailwindProvisions;
+using UnityEngine;
+using Xunit;
+
+namespace Vittles.Tests
+{
+    public class ProvisionsTests
+    {
+        const int SmallPot = 156, Wine = 110, WaterBottle = 111, Knife = 170, Rum = 2;
+
+        [Fact]
+        public void PutFoodsPutsTheFourFoodsAndTheirPiecesAtTheirSaveNumbers()
+        {
+            string log = Game.Log;
+            GameObject[] dir = PrefabsDirectory.instance.directory;
+            string[] names = { "cabbage", "sack of dried peas", "lime", "sea biscuit", "cabbage wedge", "pile of peas", "lime slice", "sea biscuit crumbles" };
+            for (int k = 0; k < names.Length; k++)
+            {
+                Assert.Equal(names[k], dir[32744 + k].name);
+                Assert.Equal(k, Provisions.FoodKindOf(dir[32744 + k]));
+            }
+            for (int k = 0; k < 4; k++)
+            {
+                Assert.Equal(32748 + k, dir[32744 + k].GetComponent<FoodState>().slicePrefabIndex);
+            }
+            Assert.Contains("the new foods are in the game's item list at 32744-32751", log);
+            Assert.Equal(-1, Provisions.FoodKindOf(dir[43]));
+            // Sea biscuit keeps for a very long time; the bread it is made from does not.
+            Assert.True(dir[32747].GetComponent<FoodState>().spoilDuration > 50f * dir[43].GetComponent<FoodState>().spoilDuration);
+
+            // A number another mod holds is left to it; an emptied one is filled again.
+            GameObject peas = dir[32745];
+            dir[32745] = dir[53];
+            Assert.False(Provisions.PutFoods(PrefabsDirectory.instance));
+            Assert.Same(dir[53], dir[32745]);
+            dir[32745] = null;
+            Assert.True(Provisions.PutFoods(PrefabsDirectory.instance));
+            Assert.Same(peas, PrefabsDirectory.instance.directory[32745]);
+        }
+
+        [Fact]
+        public void ACabbageCutWithTheKnifeGivesWedgesThatFoodKindOfKnows()
+        {
+            string unused = Game.Log;
+            ShipItem cabbage = Game.Buy<ShipItem>(32744);
+            ShipItem knife = Game.Buy<ShipItem>(Knife);
+            Game.Hold(knife);
+            Game.Use(cabbage);
+            Engine.Step();
+            List<ShipItemFood> wedges = Owned(Provisions.Wedge);
+            Assert.True(cabbage == null);
+            Assert.Equal(4, wedges.Count);
+            Assert.All(wedges, w => Assert.Equal("raw cabbage wedge", w.description));
+            foreach (ShipItemFood w in wedges) w.DestroyItem();
+            knife.DestroyItem();
+            Engine.Step();
+        }
+
+        [Fact]
+        public void RumThenLimeIntoAPotOfWaterMakeGrogThatTakesNoOtherDrink()
+        {
+            string unused = Game.Log;
+            ShipItemSoup pot = Game.Buy<ShipItemSoup>(SmallPot);
+            Pour(pot, 8f);
+            ShipItemBottle rum = Bottle(Rum);
+            Game.Hold(rum);
+            Assert.Contains("Watered rum. Now 1 slice of lime makes it grog.", Game.NotesOf(() => Game.Use(pot)));
+            Assert.Equal(10f, pot.currentWater, 3);
+
+            ShipItem lime = Game.Buy<ShipItem>(32746);
+            ShipItem knife = Game.Buy<ShipItem>(Knife);
+            Game.Hold(knife);
+            Game.Use(lime);
+            Engine.Step();
+            List<ShipItemFood> slices = Owned(Provisions.LimeSlice);
+            Game.Hold(slices[0]);
+            Assert.Contains("The pot is grog.", Game.NotesOf(() => Game.Use(pot)));
+
+            ShipItemBottle wine = Bottle(4);
+            Game.Hold(wine);
+            string notes = Game.NotesOf(() => Game.Use(pot)).Replace("\n", " ");
+            Assert.Contains("That pot holds grog: nothing else goes in.", notes);
+            Assert.Equal(10f, pot.currentWater, 3);
+            Assert.Equal(12f, wine.health, 3);
+
+            // A sip: a vitamin and some of the rum's drink.
+            float vitamins = PlayerNeeds.vitamins, alcohol = PlayerNeeds.alcohol;
+            Game.Hold(pot);
+            Game.Use(null);
+            Assert.True(PlayerNeeds.vitamins >= vitamins + 1f);
+            Assert.True(PlayerNeeds.alcohol > alcohol);
+            PlayerNeeds.vitamins = vitamins;
+            PlayerNeeds.alcohol = alcohol;
+            World.Player.DropItem();
+            foreach (ShipItem it in new ShipItem[] { pot, rum, wine, knife }.Concat(Owned(Provisions.LimeSlice))) it.DestroyItem();
+            Engine.Step();
+        }
+
+        [Fact]
+        public void GrogWantsThePotThreeQuartersFullAndTheLimeCut()
+        {
+            string unused = Game.Log;
+            ShipItemSoup pot = Game.Buy<ShipItemSoup>(SmallPot);
+            Pour(pot, 5f);
+            ShipItemBottle rum = Bottle(Rum);
+            Game.Hold(rum);
+            Assert.Contains("Fill the pot three-quarters with water first, then the rum.", Game.NotesOf(() => Game.Use(pot)).Replace("\n", " "));
+            Assert.Equal(5f, pot.currentWater, 3);
+            Assert.Equal(12f, rum.health, 3);
+
+            Pour(pot, 3f);
+            Game.Hold(rum);
+            Game.Use(pot);
+            ShipItem lime = Game.Buy<ShipItem>(32746);
+            Game.Hold(lime);
+            Assert.Contains("Cut the lime first: a pot takes it by the slice.", Game.NotesOf(() => Game.Use(pot)));
+            Assert.True(lime != null);
+            World.Player.DropItem();
+            foreach (ShipItem it in new ShipItem[] { pot, rum, lime }) it.DestroyItem();
+            Engine.Step();
+        }
+
+        [Fact]
+        public void LatheTurnsAProfileIntoAClosedMeshOfOneRingAPoint()
+        {
+            Vector2[] profile = { new Vector2(0f, 0f), new Vector2(0.1f, 0f), new Vector2(0.12f, 0.1f), new Vector2(0.1f, 0.2f), new Vector2(0f, 0.2f) };
+            Mesh mesh = Provisions.Lathe("cask", 12, profile, null, null);
+            Vector3[] v = mesh.vertices;
+            Assert.Equal(profile.Length * 13, v.Length);
+            for (int i = 0; i < v.Length; i++)
+            {
+                Vector2 at = profile[i / 13];
+                Assert.Equal(at.y, v[i].y, 4);
+                Assert.Equal(at.x, Mathf.Sqrt(v[i].x * v[i].x + v[i].z * v[i].z), 4);
+            }
+            // Closed: with the seam's and the poles' like points taken as one, every edge of a
+            // real triangle is shared by exactly two.
+            var edges = new Dictionary<(string, string), int>();
+            int[] t = mesh.triangles;
+            for (int i = 0; i < t.Length; i += 3)
+            {
+                string[] c = { Key(v[t[i]]), Key(v[t[i + 1]]), Key(v[t[i + 2]]) };
+                if (c[0] == c[1] || c[1] == c[2] || c[0] == c[2]) continue;
+                for (int e = 0; e < 3; e++)
+                {
+                    string a = c[e], b = c[(e + 1) % 3];
+                    var k = string.CompareOrdinal(a, b) < 0 ? (a, b) : (b, a);
+                    edges[k] = edges.TryGetValue(k, out int n) ? n + 1 : 1;
+                }
+            }
+            Assert.NotEmpty(edges);
+            Assert.All(edges.Values, n => Assert.Equal(2, n));
+        }
+
+        static string Key(Vector3 p)
+        {
+            return Mathf.RoundToInt(p.x * 1e4f) + "," + Mathf.RoundToInt(p.y * 1e4f) + "," + Mathf.RoundToInt(p.z * 1e4f);
+        }
+
+        // The player's own pieces of a kind lying about.
+        static List<ShipItemFood> Owned(int kind)
+        {
+            return Object.FindObjectsOfType<ShipItemFood>().Where(f => f.sold && Provisions.FoodKindOf(f.gameObject) == kind).ToList();
+        }
+
+        // A bought bottle of a liquid (the game's rum comes in the same bottle as its wine).
+        static ShipItemBottle Bottle(int liquid)
+        {
+            ShipItemBottle b = Game.Buy<ShipItemBottle>(Wine);
+            b.amount = liquid;
+            b.UpdateLookText();
+            return b;
+        }
+
+        // Water poured into the pot from a bottle holding just that much.
+        static void Pour(ShipItemSoup pot, float units)
+        {
+            ShipItemBottle water = Game.Buy<ShipItemBottle>(WaterBottle);
+            water.health = units;
+            Game.Hold(water);
+            Game.Use(pot);
+            World.Player.DropItem();
+            water.DestroyItem();
+        }
+    }
+}
