@@ -47,7 +47,8 @@ internal static class GamePrefabs
     internal const int SmallPot = 156, BigPot = 157;
     internal const int Knife = 170, Hammer = 171, Kettle = 172, LampHook = 173, SaltBarrel = 174, Firewood = 175, Scroll = 176,
         BriningJar = 177, StorageBox = 178, Stove = 300;
-    internal const int CrateGrain = 25, CrateSaffron = 234, CrateRice = 235, CrateOranges = 236, CratePork = 237, EmptyCrate = 800;
+    internal const int CrateGrain = 25, CrateSaffron = 234, CrateRice = 235, CrateOranges = 236, CratePork = 237, CrateCoconuts = 238,
+        EmptyCrate = 800;
 
     // Liquid numbers kept in a bottle's amount.
     internal const float LiquidWater = 1f, LiquidWine = 4f;
@@ -111,6 +112,7 @@ internal static class GamePrefabs
         Crate(d, CrateRice, "crate rice", true, null, 0);
         Crate(d, CrateOranges, "crate oranges", false, d[Orange], 12);
         Crate(d, CratePork, "crate pork", false, d[Pork], 8);
+        Crate(d, CrateCoconuts, "crate coconuts", true, null, 0);
         Crate(d, EmptyCrate, "empty crate", false, null, 0);
         return d;
     }
