@@ -84,8 +84,8 @@ namespace Vittles.Tests
             string notes = Said(() => Engine.Run(1.5f));
             World.Player.HoldAlt(false);
             Assert.Contains("You tip the dough out of the pot.", notes);
-            Assert.Equal(0f, pot.currentWater);
-            Assert.False(Dry.IsDoughPot(pot));
+            pot.UpdateLookText();
+            Assert.Equal("small pot", pot.description);
 
             World.Player.DropItem();
             foreach (ShipItem it in Foods("dough half").Concat(Foods("dough piece")).Concat(new ShipItem[] { knife, pot })) it.DestroyItem();
