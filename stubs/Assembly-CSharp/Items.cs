@@ -81,9 +81,13 @@ public class ShipItem : PickupableItem
     {
     }
 
+    // A plain item is named by its prefab, unless its own code has given it a description.
     public virtual void UpdateLookText()
     {
-        description = ItemName();
+        if (string.IsNullOrEmpty(description))
+        {
+            description = ItemName();
+        }
     }
 
     /// <summary>The prefab's name without "(Clone)" and a leading "&lt;number&gt; ".</summary>
@@ -890,6 +894,7 @@ public class ShipItemStove : ShipItem
 
 public class ShipItemHammer : ShipItem
 {
+    // The item the alt key set the hammer to; the nail goes in on the hammer's next frame.
     public ShipItem currentlyNailedItem;
 
     /// <summary>A hammer works on any item.</summary>
@@ -899,12 +904,23 @@ public class ShipItemHammer : ShipItem
         return lookedAtButton is ShipItem && lookedAtButton != this;
     }
 
-    /// <summary>The alt key with the hammer in hand nails (or frees) the item looked at.</summary>
+    /// <summary>The alt key with the hammer in hand sets it to nail (or free) the item looked at.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void OnAltActivate()
     {
         ShipItem item = held != null ? held.GetPointedAtItem() as ShipItem : null;
         if (item != null)
+        {
+            currentlyNailedItem = item;
+        }
+    }
+
+    // Held, the hammer nails the item it was set to.
+    private void Update()
+    {
+        ShipItem item = currentlyNailedItem;
+        currentlyNailedItem = null;
+        if (item != null && held != null)
         {
             NailItem(item);
         }
@@ -918,7 +934,6 @@ public class ShipItemHammer : ShipItem
             return;
         }
         item.nailed = !item.nailed;
-        currentlyNailedItem = item.nailed ? item : null;
         if (UISoundPlayer.instance != null)
         {
             UISoundPlayer.instance.PlayUISound(UISounds.nailItem, 1f, 1f);

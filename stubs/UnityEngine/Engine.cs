@@ -20,8 +20,23 @@ namespace UnityEngine
 
         // One frame: time moves on, pending Starts run, then Update on every active enabled MonoBehaviour, the coroutines
         // that wait for the next frame, LateUpdate, Application.onBeforeRender, the end-of-frame coroutines; then this
-        // frame's key-downs and typed text are cleared.
+        // frame's key-downs and typed text are cleared, and what was destroyed during it goes.
         public static void Step(float deltaTime = 0.05f)
+        {
+            try
+            {
+                InFrame = true;
+                Frame(deltaTime);
+            }
+            finally
+            {
+                InFrame = false;
+                DestroyEndOfFrame();
+            }
+            _behaviours.RemoveAll(mb => mb._destroyed);
+        }
+
+        private static void Frame(float deltaTime)
         {
             Time.Advance(deltaTime);
             Input.BeginFrame();
@@ -60,7 +75,6 @@ namespace UnityEngine
             }
             ResumeCoroutines(true);
             Input.EndFrame();
-            _behaviours.RemoveAll(mb => mb._destroyed);
         }
 
         public static void Run(float seconds, float deltaTime = 0.05f)
@@ -80,6 +94,7 @@ namespace UnityEngine
             _behaviours.Clear();
             _coroutines.Clear();
             _doomed.Clear();
+            _endOfFrame.Clear();
             Time.Reset();
             Input.Reset();
             Shader.Reset();
@@ -243,6 +258,29 @@ namespace UnityEngine
         }
 
         // ---- delayed Destroy ----
+
+        // Whether a frame is running: Destroy then waits for the frame's end.
+        internal static bool InFrame { get; private set; }
+
+        private static readonly List<Object> _endOfFrame = new List<Object>();
+
+        internal static void DestroyAtEndOfFrame(Object obj)
+        {
+            if (!_endOfFrame.Contains(obj))
+            {
+                _endOfFrame.Add(obj);
+            }
+        }
+
+        private static void DestroyEndOfFrame()
+        {
+            Object[] due = _endOfFrame.ToArray();
+            _endOfFrame.Clear();
+            foreach (Object obj in due)
+            {
+                Object.Destroy(obj);
+            }
+        }
 
         internal static void DestroyLater(Object obj, float delay) => _doomed.Add((obj, Time.time + delay));
 

@@ -1,5 +1,5 @@
 // Stand-in for the Unity engine, written for this plug-in's tests and example: UnityEngine.Object with the live-object
-// registry (FindObjectsOfType, Resources.FindObjectsOfTypeAll), Destroy (immediate) and Instantiate (copies a hierarchy).
+// registry (FindObjectsOfType, Resources.FindObjectsOfTypeAll), Destroy (at the end of the frame, as in Unity; at once between frames) and Instantiate (copies a hierarchy).
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -89,12 +89,25 @@ namespace UnityEngine
                 Engine.DestroyLater(obj, t);
                 return;
             }
+            // Destroyed during a frame, an object lasts to the frame's end, as in Unity: code that
+            // destroys an item can still read it in the same frame.
+            if (Engine.InFrame)
+            {
+                Engine.DestroyAtEndOfFrame(obj);
+                return;
+            }
             obj.DestroyNow();
         }
 
-        public static void DestroyImmediate(Object obj) => Destroy(obj, 0f);
+        public static void DestroyImmediate(Object obj)
+        {
+            if (!IsDead(obj))
+            {
+                obj.DestroyNow();
+            }
+        }
 
-        public static void DestroyImmediate(Object obj, bool allowDestroyingAssets) => Destroy(obj, 0f);
+        public static void DestroyImmediate(Object obj, bool allowDestroyingAssets) => DestroyImmediate(obj);
 
         public static void DontDestroyOnLoad(Object target)
         {
