@@ -341,7 +341,6 @@ namespace Vittles.Tests
             Assert.StartsWith("jar of soup (sealed)\n3 / 3", LookAt(jar));
 
             // The first sip only breaks the seal; the next is drunk.
-            World.Player.PointAt(null);
             Assert.Equal("You break the seal.", Said(() => Game.Use(null)));
             Assert.Equal(3f, jar.health);
             Engine.Run(1.5f);
@@ -381,7 +380,6 @@ namespace Vittles.Tests
             Game.Use(pan);
             Assert.StartsWith("jar of cold mix\n3 / 3", LookAt(jar));
 
-            World.Player.PointAt(null);
             Game.Use(null);
             Assert.Equal(2f, jar.health);
 
