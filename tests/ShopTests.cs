@@ -86,7 +86,7 @@ namespace Vittles.Tests
             World.Player.DropItem();
             Vector3 setDown = skillet.transform.position;
 
-            Assert.Contains("Shop spot marked for the skillet", Game.NotesOf(() => VittlesPlugin.MarkSpotNow.Value = true));
+            Assert.Contains("Shop spot marked for the cast-iron skillet", Game.NotesOf(() => VittlesPlugin.MarkSpotNow.Value = true));
             Assert.False(VittlesPlugin.MarkSpotNow.Value);
             Assert.StartsWith("island 33 M (marks) scenery|32707|", VittlesPlugin.MarkedSpots.Value);
             Engine.Step();

@@ -23,7 +23,7 @@ namespace Vittles.Tests
             Assert.True(dir.Length >= 32752);
             var expected = new (int, string)[]
             {
-                (32707, "skillet"), (32708, "bowl"), (32709, "bowl"), (32710, "bowl"), (32711, "wok"),
+                (32707, "skillet"), (32708, "wooden bowl"), (32709, "metal bowl"), (32710, "porcelain bowl"), (32711, "wok"),
                 (32712, "baking sheet"), (32713, "sack"), (32716, "spice"), (32719, "jar"), (32720, "pork"),
                 (32721, "beef"), (32722, "cask"), (32725, "coop"), (32730, "dough")
             };

@@ -40,6 +40,8 @@ public class PickupableItem : GoPointerButton
 
 public class ShipItem : PickupableItem
 {
+    // The item's own name as the player reads it; its object keeps the prefab's name, "(Clone)" and all.
+    public new string name;
     public bool sold;
     public int value;
     public float health;
@@ -90,10 +92,14 @@ public class ShipItem : PickupableItem
         }
     }
 
-    /// <summary>The prefab's name without "(Clone)" and a leading "&lt;number&gt; ".</summary>
+    /// <summary>The item's name, else the prefab's without "(Clone)" and a leading "&lt;number&gt; ".</summary>
     public string ItemName()
     {
-        string n = name.Replace("(Clone)", "").Trim();
+        if (!string.IsNullOrEmpty(name))
+        {
+            return name;
+        }
+        string n = gameObject.name.Replace("(Clone)", "").Trim();
         int space = n.IndexOf(' ');
         if (space > 0 && int.TryParse(n.Substring(0, space), out int _))
         {
