@@ -40,6 +40,9 @@ public class PickupableItem : GoPointerButton
 
 public class ShipItem : PickupableItem
 {
+    // The item's own name, the one its look text shows. It hides the object's name: an item
+    // renamed this way keeps its object's name (another mod finds the item by that one).
+    public new string name;
     public bool sold;
     public int value;
     public float health;
@@ -86,10 +89,15 @@ public class ShipItem : PickupableItem
         description = ItemName();
     }
 
-    /// <summary>The prefab's name without "(Clone)" and a leading "&lt;number&gt; ".</summary>
+    /// <summary>The item's own name; without one, the prefab's name without "(Clone)" and a leading
+    /// "&lt;number&gt; ".</summary>
     public string ItemName()
     {
-        string n = name.Replace("(Clone)", "").Trim();
+        if (!string.IsNullOrEmpty(name))
+        {
+            return name;
+        }
+        string n = gameObject.name.Replace("(Clone)", "").Trim();
         int space = n.IndexOf(' ');
         if (space > 0 && int.TryParse(n.Substring(0, space), out int _))
         {

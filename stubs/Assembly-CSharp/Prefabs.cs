@@ -129,6 +129,7 @@ internal static class GamePrefabs
         box.size = size;
         go.AddComponent<SaveablePrefab>().prefabIndex = index;
         T item = go.AddComponent<T>();
+        item.name = item.ItemName();
         item.value = value;
         item.mass = mass;
         item.itemRigidbodyC = go.AddComponent<ItemRigidbody>();

@@ -234,9 +234,10 @@ public class SaveLoadManager : MonoBehaviour
         GameState.currentlyLoading = true;
         try
         {
+            // The items in the world go before the saved ones are made.
             foreach (SaveablePrefab p in GetCurrentPrefabs().ToArray())
             {
-                Destroy(p.gameObject);
+                DestroyImmediate(p.gameObject);
             }
             _prefabs.Clear();
             Respawn(_saved);
@@ -378,7 +379,7 @@ public class BoatLocalItems : MonoBehaviour
             {
                 p.SetParentObject(0);
                 _cache.Add(p.PrepareSaveData());
-                Destroy(p.gameObject);
+                DestroyImmediate(p.gameObject);
             }
         }
     }

@@ -49,7 +49,7 @@ namespace HooksHangMore
 
         public static void AfterAllow(ShipItem __instance, GoPointerButton lookedAtButton, ref bool __result)
         {
-            if (!__result && lookedAtButton is ShipItemLampHook && _offsets.ContainsKey(__instance.name)) __result = true;
+            if (!__result && lookedAtButton is ShipItemLampHook && _offsets.ContainsKey(__instance.gameObject.name)) __result = true;
         }
 
         // After the hook's click: a registered item the game did not hang is hung. A click that

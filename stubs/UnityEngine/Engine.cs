@@ -19,8 +19,8 @@ namespace UnityEngine
         private static readonly Dictionary<(Type, string), MethodInfo> _messages = new Dictionary<(Type, string), MethodInfo>();
 
         // One frame: time moves on, pending Starts run, then Update on every active enabled MonoBehaviour, the coroutines
-        // that wait for the next frame, LateUpdate, Application.onBeforeRender, the end-of-frame coroutines; then this
-        // frame's key-downs and typed text are cleared.
+        // that wait for the next frame, LateUpdate, the objects destroyed this frame go, Application.onBeforeRender, the
+        // end-of-frame coroutines; then this frame's key-downs and typed text are cleared.
         public static void Step(float deltaTime = 0.05f)
         {
             Time.Advance(deltaTime);
@@ -50,6 +50,7 @@ namespace UnityEngine
                     Send(mb, "LateUpdate");
                 }
             }
+            DestroyDue();
             try
             {
                 Application.RaiseBeforeRender();
@@ -246,14 +247,21 @@ namespace UnityEngine
 
         internal static void DestroyLater(Object obj, float delay) => _doomed.Add((obj, Time.time + delay));
 
+        // What is due goes, and so does what its OnDestroy destroys in turn.
         private static void DestroyDue()
         {
-            foreach ((Object obj, float at) in _doomed.ToArray())
+            bool any = true;
+            while (any)
             {
-                if (Time.time >= at - 1e-5f)
+                any = false;
+                foreach ((Object obj, float at) in _doomed.ToArray())
                 {
-                    _doomed.Remove((obj, at));
-                    Object.Destroy(obj);
+                    if (Time.time >= at - 1e-5f)
+                    {
+                        _doomed.Remove((obj, at));
+                        Object.DestroyImmediate(obj);
+                        any = true;
+                    }
                 }
             }
         }

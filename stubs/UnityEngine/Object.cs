@@ -1,5 +1,5 @@
 // Stand-in for the Unity engine, written for this plug-in's tests and example: UnityEngine.Object with the live-object
-// registry (FindObjectsOfType, Resources.FindObjectsOfTypeAll), Destroy (immediate) and Instantiate (copies a hierarchy).
+// registry (FindObjectsOfType, Resources.FindObjectsOfTypeAll), Destroy (at the frame's end) and Instantiate (copies a hierarchy).
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -78,23 +78,26 @@ namespace UnityEngine
 
         public static void Destroy(Object obj) => Destroy(obj, 0f);
 
+        // As in Unity, the object goes at the end of the frame (or once t seconds have passed); until then it is still
+        // there, its components and its name with it.
         public static void Destroy(Object obj, float t)
         {
             if (IsDead(obj))
             {
                 return;
             }
-            if (t > 0f)
-            {
-                Engine.DestroyLater(obj, t);
-                return;
-            }
-            obj.DestroyNow();
+            Engine.DestroyLater(obj, t);
         }
 
-        public static void DestroyImmediate(Object obj) => Destroy(obj, 0f);
+        public static void DestroyImmediate(Object obj)
+        {
+            if (!IsDead(obj))
+            {
+                obj.DestroyNow();
+            }
+        }
 
-        public static void DestroyImmediate(Object obj, bool allowDestroyingAssets) => Destroy(obj, 0f);
+        public static void DestroyImmediate(Object obj, bool allowDestroyingAssets) => DestroyImmediate(obj);
 
         public static void DontDestroyOnLoad(Object target)
         {
