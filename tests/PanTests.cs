@@ -438,6 +438,7 @@ namespace Vittles.Tests
             Game.Hold(bowl);
             Game.Use(pan);
             Engine.Run(1f);
+            Assert.Equal("bowl of cold mix\n4 / 10", Look(bowl));
             Assert.Equal(0, heap.childCount);
             Transform food = bowl.transform.Find("bowl food");
             Assert.True(food.childCount > 0);

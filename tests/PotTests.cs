@@ -36,7 +36,7 @@ namespace Vittles.Tests
         }
 
         // A pot of water bought and filled from a fresh bottle of water.
-        static ShipItemSoup PotOfWater(int index = 156)
+        static ShipItemSoup PotOfWater(int index = Kitchen.SmallPot)
         {
             ShipItemSoup pot = Game.Buy<ShipItemSoup>(index);
             ShipItemBottle water = Game.Buy<ShipItemBottle>(Kitchen.Water);
@@ -132,10 +132,11 @@ namespace Vittles.Tests
             Assert.Equal("The pot is full.", Game.NotesOf(() => Game.Use(pot)));
             Sip(pot);
             Sip(pot);
-            Game.Hold(wine);
-            Game.Use(pot);
+            // The pot held to the bottle takes what fits.
+            Take(pot);
+            Assert.Equal("You pour 2 of wine into the pot (10 / 10).", Game.NotesOf(() => Game.Use(wine)));
             Assert.Equal("pot of water and wine\n10 / 10", Look(pot));
-            // A third of a unit of wine in every sip: a little spirit, and less thirst quenched than water.
+            // A fifth of every sip is wine: a little spirit, and less thirst quenched than water.
             float water = PlayerNeeds.water, spirit = PlayerNeeds.alcohol;
             Sip(pot);
             Assert.Equal(0.2f * Liquids.GetLiquidAlcohol(Kitchen.LiquidWine), PlayerNeeds.alcohol - spirit, 3);
@@ -216,10 +217,17 @@ namespace Vittles.Tests
             Game.Use(World.Stove);
             Engine.Run(30f, 0.25f);
             Assert.Equal("pot of warm mix\n60 / 60", Look(pot));
+            // A bowl takes it all, ten bites of 6, warm from the fire.
+            ShipItemBottle bowl = Game.Buy<ShipItemBottle>(VittlesPlugin.MetalBowlIndex);
+            Game.Hold(bowl);
+            Game.Use(pot);
+            Assert.Equal("bowl of stir-fry\n10 / 10", Look(bowl));
+            Assert.Equal("small pot", Look(pot));
             Take(pot);
             World.Player.DropItem();
             foreach (ShipItemFood slice in slices.Where(s => s != null)) slice.DestroyItem();
             pot.DestroyItem();
+            bowl.DestroyItem();
         }
 
         [Fact]
