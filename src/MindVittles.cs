@@ -275,15 +275,14 @@ namespace Vittles
             Try("the recipes", Recipes.Upgrade);
         }
 
-        // The Vittles key held and use pressed with an empty hand on a dish: the book opens at its
-        // page, and the press does nothing else.
+        // The Vittles key held and use pressed on a dish: the book opens at its page (with a full
+        // hand, OpenAt says to put it down), and the press does nothing else.
         public static void AfterMainButtonDown(GoPointer __instance, ref bool __result)
         {
             try
             {
                 if (!__result || __instance == null || VittlesPlugin.CheckVittles == null || !VittlesPlugin.CheckVittles.Value) return;
                 if (VittlesPlugin.VittlesKey == null || !Input.GetKey(VittlesPlugin.VittlesKey.Value)) return;
-                if (__instance.GetHeldItem() != null) return;
                 Component dish = DishAt(__instance.GetPointedAtItem());
                 if (dish == null) return;
                 VictuallingBook.OpenAt(dish);
