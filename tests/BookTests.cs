@@ -76,6 +76,7 @@ namespace Vittles.Tests
         [Fact]
         public void TheBookOpensByItsKeyAndItsTabAndClosesByTheKeyEscAndTab()
         {
+            string unused = Game.Log;
             KeyCode was = VittlesPlugin.BookKey.Value;
             VittlesPlugin.BookKey.Value = KeyCode.B;
             try
@@ -110,6 +111,7 @@ namespace Vittles.Tests
         [Fact]
         public void TheBooksPagesCountWhatIsAboardReadTheSettingsAndDeleteARecipeOnTheSecondClick()
         {
+            string unused = Game.Log;
             KeyCode was = VittlesPlugin.VittlesKey.Value;
             ShipItemBottle water = null;
             try
@@ -209,6 +211,7 @@ namespace Vittles.Tests
         [Fact]
         public void WhileANameIsTypedTheBooksKeysTypeAndEscGoesBackToTheDishsPage()
         {
+            string unused = Game.Log;
             KeyCode was = VittlesPlugin.BookKey.Value;
             VittlesPlugin.BookKey.Value = KeyCode.B;
             ShipItemSoup pot = SoupOnTheStove(Carrot);
