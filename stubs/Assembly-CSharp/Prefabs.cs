@@ -185,7 +185,7 @@ internal static class GamePrefabs
     // A mug: an empty bottle with the Mug's liquid surface and its pouring and spilling particles.
     private static void Mug(GameObject[] d, int index, string name, Color colour, int value)
     {
-        ShipItemBottle bottle = Bottle(d, index, name, new Vector3(0.09f, 0.11f, 0.09f), colour, 10f, 0f, value);
+        ShipItemBottle bottle = Bottle(d, index, name, new Vector3(0.09f, 0.11f, 0.09f), colour, 3f, 0f, value);
         Mug mug = bottle.gameObject.AddComponent<Mug>();
         GameObject surface = Child(bottle.transform, "liquid", new Vector3(0f, 0.04f, 0f));
         surface.AddComponent<MeshFilter>().sharedMesh = Box("mug_liquid", new Vector3(0.07f, 0.005f, 0.07f));
