@@ -362,8 +362,8 @@ namespace Vittles.Tests
             // A bowl scoops from the sack as much as it holds.
             Game.Hold(bowl);
             Game.Use(flour);
-            Assert.Equal("bowl of flour\n10 / 10", bowl.description);
-            Assert.Equal(32f, flour.health);
+            Assert.Equal("bowl of flour\n3 / 3", bowl.description);
+            Assert.Equal(39f, flour.health);
             World.Player.DropItem();
             foreach (ShipItem it in new ShipItem[] { flour, oatmeal, water, clean, porridge, skillet, bowl }) if (it != null) it.DestroyItem();
         }

@@ -23,10 +23,11 @@ namespace Vittles.Tests
             Sun.sun.timescale = was;
         }
 
-        // The coop's look text, once the plug-in's next pass has written it.
+        // The coop's look text, once the plug-in's passes have written it: a pass within a second
+        // of the last writing (a feeding just before) skips it, so the wait reaches a second pass.
         static string LookAt(ShipItem coop)
         {
-            Engine.Run(3.1f);
+            Engine.Run(4.1f);
             World.Player.PointAt(coop);
             Engine.Step();
             return coop.description;
@@ -58,8 +59,19 @@ namespace Vittles.Tests
             return found;
         }
 
-        // A crate of grain ground at the mill gives a sack of oatmeal; a bowl is filled from it.
+        // A bowl filled from a sack of oatmeal fresh from the mill.
         static ShipItemBottle BowlOfOatmeal()
+        {
+            ShipItem sack = SackOfOatmeal();
+            var bowl = Game.Buy<ShipItemBottle>(Bowl);
+            Game.Hold(bowl);
+            Game.Use(sack);
+            sack.DestroyItem();
+            return bowl;
+        }
+
+        // A crate of grain ground at the mill gives a sack of oatmeal.
+        static ShipItem SackOfOatmeal()
         {
             var mill = UnityEngine.Object.FindObjectsOfType<MillButton>()[0];
             var before = new List<SackItem>(UnityEngine.Object.FindObjectsOfType<SackItem>());
@@ -73,11 +85,7 @@ namespace Vittles.Tests
                     sack = s.GetComponent<ShipItem>();
                 }
             }
-            var bowl = Game.Buy<ShipItemBottle>(Bowl);
-            Game.Hold(bowl);
-            Game.Use(sack);
-            sack.DestroyItem();
-            return bowl;
+            return sack;
         }
 
         [Fact]
@@ -98,9 +106,9 @@ namespace Vittles.Tests
             Game.Hold(Game.Buy<ShipItemFood>(BiscuitCrumbles));
             Assert.Equal("The hens are fed (0 portions put by).", Said(() => Game.Use(coop)));
             ShipItemBottle bowl = BowlOfOatmeal();
-            Assert.Equal("The hens are fed (8 portions put by).", Said(() => Game.Use(coop)));
-            Assert.Equal(1f, bowl.health);
-            Assert.Equal("chicken coop\n3 of 3 hens fed for 3 days\n3 eggs, 8 feed put by", LookAt(coop));
+            Assert.Equal("The hens are fed (2 portions put by).", Said(() => Game.Use(coop)));
+            Assert.Equal(0f, bowl.health);
+            Assert.Equal("chicken coop\n3 of 3 hens fed for 3 days\n3 eggs, 2 feed put by", LookAt(coop));
 
             World.Player.DropItem();
             Game.Use(hatch);
@@ -113,7 +121,7 @@ namespace Vittles.Tests
 
             // A day and a half on, each fed hen has laid again, and a part day left reads as a whole one.
             PassHours(36f);
-            Assert.Equal("chicken coop\n3 of 3 hens fed for 2 days\n4 eggs, 8 feed put by", LookAt(coop));
+            Assert.Equal("chicken coop\n3 of 3 hens fed for 2 days\n4 eggs, 2 feed put by", LookAt(coop));
             Gone(coop, bowl);
             foreach (ShipItemFood egg in Owned(Egg))
             {
@@ -130,13 +138,24 @@ namespace Vittles.Tests
             Assert.Equal("Hens eat oatmeal (a bowl of it), a pile of peas or sea biscuit crumbles.", Said(() => Game.Use(coop)));
             Assert.Same(carrot, World.Player.GetHeldItem());
 
-            ShipItemBottle bowl = BowlOfOatmeal();
-            Assert.Equal("The hens are fed (9 portions put by).", Said(() => Game.Use(coop)));
+            // A pile of peas, then bowls of three from one sack: the third bowl gives only the two
+            // there is room for, and keeps the last.
+            Game.Hold(Game.Buy<ShipItemFood>(PileOfPeas));
+            Game.Use(coop);
+            ShipItem sack = SackOfOatmeal();
+            var bowl = Game.Buy<ShipItemBottle>(Bowl);
+            foreach (int fed in new[] { 4, 7, 9 })
+            {
+                Game.Hold(bowl);
+                Game.Use(sack);
+                Assert.Equal("The hens are fed (" + fed + " portions put by).", Said(() => Game.Use(coop)));
+            }
+            Assert.Equal(1f, bowl.health);
             var peas = Game.Buy<ShipItemFood>(PileOfPeas);
             Game.Hold(peas);
             Assert.Equal("The hens have food enough for now.", Said(() => Game.Use(coop)));
             Assert.Same(peas, World.Player.GetHeldItem());
-            Gone(coop, carrot, bowl, peas);
+            Gone(coop, carrot, bowl, peas, sack);
         }
 
         [Fact]

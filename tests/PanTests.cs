@@ -193,7 +193,7 @@ namespace Vittles.Tests
                 Game.Hold(bowl);
                 Game.Use(pan);
                 // 18 of food is three bites of 6, each fed at the full bonus of 1.3.
-                Assert.Equal("bowl of stir-fry\n3 / 10", Look(bowl));
+                Assert.Equal("bowl of stir-fry\n3 / 3", Look(bowl));
                 Assert.Equal("skillet", Words(pan));
                 Take(bowl);
                 float food = PlayerNeeds.food;
@@ -223,7 +223,7 @@ namespace Vittles.Tests
                 ShipItemBottle bowl = Game.Buy<ShipItemBottle>(VittlesPlugin.WoodBowlIndex);
                 Game.Hold(bowl);
                 Game.Use(pan);
-                Assert.Equal("bowl of stir-fry\n1 / 10", Look(bowl));
+                Assert.Equal("bowl of stir-fry\n1 / 3", Look(bowl));
                 World.Player.PointAt(null);
                 Engine.Step();
                 Assert.Equal("eat", UnityEngine.Object.FindObjectOfType<LookUI>().controlsText.text);
@@ -254,7 +254,7 @@ namespace Vittles.Tests
                 float food = PlayerNeeds.food;
                 Game.Use(null);
                 Assert.Equal(food, PlayerNeeds.food);
-                Assert.Equal("bowl of stir-fry\n1 / 10", Look(bowl));
+                Assert.Equal("bowl of stir-fry\n1 / 3", Look(bowl));
                 // Asleep the clock runs an hour a second: the bowl goes cold, then off within a day.
                 World.Player.DropItem();
                 Sun.sun.timescale = 1f;
@@ -266,7 +266,7 @@ namespace Vittles.Tests
                 {
                     Sun.sun.timescale = Sun.sun.initialTimescale;
                 }
-                Assert.Equal("bowl of rotten stir-fry\n1 / 10", Look(bowl));
+                Assert.Equal("bowl of rotten stir-fry\n1 / 3", Look(bowl));
                 Take(bowl);
                 Game.Use(null);
                 Assert.True(PlayerNeeds.food < food);
@@ -429,7 +429,9 @@ namespace Vittles.Tests
         public void TheFoodIsDrawnAsAHeapInThePanAndInTheBowl()
         {
             ShipItemSoup pan = Skillet();
-            Put(pan, Slices(Kitchen.Bread));
+            // Three slices of 5, so that a bowl of three bites takes them all.
+            List<ShipItemFood> slices = Slices(Kitchen.Bread);
+            Put(pan, slices.Take(3));
             Engine.Run(1f);
             Transform heap = pan.transform.Find("stir-fry");
             Assert.True(heap.childCount > 0);
@@ -438,12 +440,12 @@ namespace Vittles.Tests
             Game.Hold(bowl);
             Game.Use(pan);
             Engine.Run(1f);
-            Assert.Equal("bowl of cold mix\n4 / 10", Look(bowl));
+            Assert.Equal("bowl of cold mix\n3 / 3", Look(bowl));
             Assert.Equal(0, heap.childCount);
             Transform food = bowl.transform.Find("bowl food");
             Assert.True(food.childCount > 0);
             Assert.All(food.Cast<Transform>(), p => Assert.Equal("60 bread slice", p.GetComponent<MeshRenderer>().sharedMaterial.name));
-            Done(pan, bowl);
+            Done(pan, bowl, slices[3]);
         }
 
         [Fact]
@@ -475,7 +477,7 @@ namespace Vittles.Tests
                 Game.Hold(bowl);
                 Game.Use(pan);
                 Engine.Run(1f);
-                Assert.Equal("bowl of pie\n8 / 10", Look(bowl));
+                Assert.Equal("bowl of pie\n3 / 3", Look(bowl));
                 Assert.NotNull(bowl.transform.Find("pie"));
                 Assert.Equal(0, bowl.transform.Find("bowl food").childCount);
                 Done(pan, bowl, range);

@@ -160,17 +160,17 @@ namespace Vittles.Tests
             Game.Use(pot);
             Game.Hold(bowl);
             Game.Use(pot);
-            Assert.Equal("wooden mug of hot soup\n10 / 10", Look(mug));
-            Assert.Equal("bowl of hot soup\n10 / 10", Look(bowl));
-            Assert.Equal("pot of soup\n10 / 30", Look(pot));
+            Assert.Equal("wooden mug of hot soup\n3 / 3", Look(mug));
+            Assert.Equal("bowl of hot soup\n3 / 3", Look(bowl));
+            Assert.Equal("pot of soup\n24 / 30", Look(pot));
             float food = PlayerNeeds.food;
             Sip(mug);
             Assert.True(PlayerNeeds.food > food);
-            Assert.Equal("wooden mug of hot soup\n9 / 10", Look(mug));
+            Assert.Equal("wooden mug of hot soup\n2 / 3", Look(mug));
             World.Player.DropItem();
             Engine.Run(180f, 0.25f);
-            Assert.Equal("bowl of cold soup\n10 / 10", Look(bowl));
-            Assert.Equal("wooden mug of hot soup\n9 / 10", Look(mug));
+            Assert.Equal("bowl of cold soup\n3 / 3", Look(bowl));
+            Assert.Equal("wooden mug of hot soup\n2 / 3", Look(mug));
             foreach (ShipItem item in new ShipItem[] { pot, mug, bowl }) item.DestroyItem();
         }
 
@@ -217,17 +217,21 @@ namespace Vittles.Tests
             Game.Use(World.Stove);
             Engine.Run(30f, 0.25f);
             Assert.Equal("pot of warm mix\n60 / 60", Look(pot));
-            // A bowl takes it all, ten bites of 6, warm from the fire.
-            ShipItemBottle bowl = Game.Buy<ShipItemBottle>(VittlesPlugin.MetalBowlIndex);
-            Game.Hold(bowl);
-            Game.Use(pot);
-            Assert.Equal("bowl of stir-fry\n10 / 10", Look(bowl));
+            // Four bowls take it all, ten bites of 6 at three to a bowl, warm from the fire.
+            List<ShipItemBottle> bowls = new List<ShipItemBottle>();
+            for (int i = 0; i < 4; i++)
+            {
+                bowls.Add(Game.Buy<ShipItemBottle>(VittlesPlugin.MetalBowlIndex));
+                Game.Hold(bowls[i]);
+                Game.Use(pot);
+            }
+            Assert.Equal(new[] { "3 / 3", "3 / 3", "3 / 3", "1 / 3" }.Select(n => "bowl of stir-fry\n" + n), bowls.Select(b => Look(b)));
             Assert.Equal("small pot", Look(pot));
             Take(pot);
             World.Player.DropItem();
             foreach (ShipItemFood slice in slices.Where(s => s != null)) slice.DestroyItem();
             pot.DestroyItem();
-            bowl.DestroyItem();
+            bowls.ForEach(b => b.DestroyItem());
         }
 
         [Fact]

@@ -14,7 +14,9 @@ namespace Vittles.Tests
         [Fact]
         public void ASaveAndALoadKeepWhatIsInEachVesselTheBakeTheFlourTheHensAndTheRecipes()
         {
-            var pot = PotOfSoup(BigPot, Potato, Carrot);
+            // Shares off a half percent: a page's whole percents do not hang on the float dust of a
+            // share that the save writes to four places.
+            var pot = PotOfSoup(BigPot, Potato, Carrot, Carrot);
             var bowl = Game.Buy<ShipItemBottle>(Bowl);
             var mug = Game.Buy<ShipItemBottle>(MugWood);
             var jar = Game.Buy<ShipItemBottle>(Jar);
@@ -64,7 +66,7 @@ namespace Vittles.Tests
             var all = new ShipItem[] { pot, bowl, mug, jar, pan, bake, flour, coop, cask };
             var ids = all.Select(i => i.GetComponent<SaveablePrefab>().instanceId).ToArray();
             var before = all.Select(State).ToArray();
-            Assert.Equal("potato 0.625, carrot 0.375", Shares(pot));
+            Assert.Equal("carrot 0.545, potato 0.455", Shares(pot));
             Assert.Equal(Shares(pot), Shares(bowl));
             Assert.Equal(Shares(pot), Shares(mug));
             Assert.Equal(Shares(pot), Shares(jar));
@@ -118,10 +120,10 @@ namespace Vittles.Tests
             var soup = Game.Buy<ShipItemBottle>(Bowl);
             Game.Hold(soup);
             Game.Use(pot);
-            // Ten of the pot's thirty units went into the bowl, and a third of what went in with them.
+            // Three of the pot's thirty units went into the bowl, and a tenth of what went in with them.
             Assert.Equal(Shares(pot), Shares(soup));
-            Assert.Equal(16f / 3f, MindVittles.EnergyOf(soup), 3);
-            Assert.Equal(32f / 3f, MindVittles.EnergyOf(pot), 3);
+            Assert.Equal(1.6f, MindVittles.EnergyOf(soup), 3);
+            Assert.Equal(14.4f, MindVittles.EnergyOf(pot), 3);
 
             var pan = PanOf(PotatoSlice, CheeseSlice);
             Assert.Equal("cheese 0.667, potato 0.333", Shares(pan));
