@@ -34,5 +34,20 @@ namespace Vittles.Tests
                 Assert.Equal(index, dir[index].GetComponent<SaveablePrefab>().prefabIndex);
             }
         }
+
+        [Fact]
+        public void DatesInAPanAreDrawnAsTheEmbeddedSingleDates()
+        {
+            var pan = Game.Buy<ShipItemSoup>(32707);
+            string log = Game.LogOf(() =>
+            {
+                Game.Hold(Game.Buy<ShipItemFood>(52));
+                Game.Use(pan);
+                Engine.Run(1f);
+            });
+            Assert.Contains("1 single dates read", log);
+            World.Player.DropItem();
+            pan.DestroyItem();
+        }
     }
 }

@@ -81,7 +81,7 @@ internal static class GamePrefabs
         Food(d, Potato, "potato", "potato", new Vector3(0.07f, 0.05f, 0.09f), new Color(0.7f, 0.55f, 0.35f), 1, 2, 5f, 0.5f, 2f, 400f, 0.3f, PotatoSlice, 4);
         Food(d, Carrot, "carrot", "carrot", new Vector3(0.03f, 0.03f, 0.16f), new Color(0.95f, 0.5f, 0.1f), 1, 2, 3f, 0.2f, 6f, 300f);
         Food(d, Cucumber, "cucumber", "cucumber", new Vector3(0.04f, 0.04f, 0.18f), new Color(0.3f, 0.6f, 0.2f), 1, 2, 2f, 0.2f, 5f, 150f);
-        Food(d, Date, "date", "date", new Vector3(0.02f, 0.02f, 0.03f), new Color(0.45f, 0.25f, 0.1f), 1, 1, 4f, 0.2f, 3f, 600f);
+        Food(d, Date, "52 dates", "date", new Vector3(0.02f, 0.02f, 0.03f), new Color(0.45f, 0.25f, 0.1f), 1, 1, 4f, 0.2f, 3f, 600f);
         Food(d, Apple, "apple", "apple", new Vector3(0.07f, 0.07f, 0.07f), new Color(0.8f, 0.15f, 0.1f), 1, 3, 3f, 0.2f, 8f, 300f);
         Food(d, Banana, "banana", "banana", new Vector3(0.04f, 0.04f, 0.18f), new Color(0.95f, 0.85f, 0.2f), 1, 2, 4f, 0.3f, 6f, 120f);
         Food(d, Orange, "orange", "orange", new Vector3(0.08f, 0.08f, 0.08f), new Color(1f, 0.55f, 0.05f), 2, 3, 3f, 0.2f, 10f, 300f);
