@@ -11,21 +11,6 @@ namespace Vittles.Tests
         const int Bread = 43, WaterBottle = 111, SmallPot = 156, Knife = 170, Stove = 300;
         const int Skillet = 32707, BakingSheet = 32712, Sack = 32713;
 
-        // The notes shown while the action runs, each folded back onto one line.
-        static string Said(System.Action action)
-        {
-            return Game.NotesOf(action).Replace('\n', ' ');
-        }
-
-        static ShipItemBottle Filled(int prefab, int liquid, float units)
-        {
-            ShipItemBottle b = Game.Buy<ShipItemBottle>(prefab);
-            b.amount = liquid;
-            b.health = units;
-            b.UpdateLookText();
-            return b;
-        }
-
         // An empty hand on the item: what the hand holds afterwards.
         static ShipItemFood TakeOut(ShipItem from)
         {
@@ -44,8 +29,8 @@ namespace Vittles.Tests
         static ShipItemSoup DoughPot()
         {
             ShipItemSoup pot = Game.Buy<ShipItemSoup>(SmallPot);
-            ShipItemBottle flour = Filled(Sack, 20, 50f);
-            ShipItemBottle water = Filled(WaterBottle, 1, 30f);
+            ShipItemBottle flour = Game.Filled(Sack, 20, 50f);
+            ShipItemBottle water = Game.Filled(WaterBottle, 1, 30f);
             Game.Hold(flour);
             for (int i = 0; i < 3; i++) Game.Use(pot);
             Game.Hold(water);
@@ -76,12 +61,12 @@ namespace Vittles.Tests
             Assert.Equal(2, halves.Length);
             Game.Use(halves[0]);
             Assert.Equal(2, Foods("dough piece").Length);
-            Assert.Contains("That is as small as dough is cut.", Said(() => Game.Use(Foods("dough piece")[0])));
+            Assert.Contains("That is as small as dough is cut.", Game.Said(() => Game.Use(Foods("dough piece")[0])));
 
             // Held with the alt key down, the pot tips its dough out.
             Game.Hold(pot);
             World.Player.HoldAlt(true);
-            string notes = Said(() => Engine.Run(1.5f));
+            string notes = Game.Said(() => Engine.Run(1.5f));
             World.Player.HoldAlt(false);
             Assert.Contains("You tip the dough out of the pot.", notes);
             pot.UpdateLookText();
@@ -98,8 +83,8 @@ namespace Vittles.Tests
             float was = VittlesPlugin.RiceMinutes.Value;
             VittlesPlugin.RiceMinutes.Value = 1f;
             ShipItemSoup pot = Game.Buy<ShipItemSoup>(SmallPot);
-            ShipItemBottle rice = Filled(Sack, 21, 50f);
-            ShipItemBottle water = Filled(WaterBottle, 1, 30f);
+            ShipItemBottle rice = Game.Filled(Sack, 21, 50f);
+            ShipItemBottle water = Game.Filled(WaterBottle, 1, 30f);
             try
             {
                 Game.Hold(water);
@@ -107,7 +92,7 @@ namespace Vittles.Tests
                 Game.Hold(rice);
                 Game.Use(pot);
                 Assert.StartsWith("pot of rice and water\n25% cooked", pot.description);
-                Assert.Contains("The rice is not cooked yet", Said(() => TakeOut(pot)));
+                Assert.Contains("The rice is not cooked yet", Game.Said(() => TakeOut(pot)));
 
                 Game.Hold(pot);
                 Game.Use(World.Stove);
@@ -170,7 +155,7 @@ namespace Vittles.Tests
                 World.Player.PointAt(null);
                 Engine.Run(40f);
                 Assert.Matches("baking sheet: baking (4[0-9]|5[0-5])%", range.description);
-                string notes = Said(() => Engine.Run(35f));
+                string notes = Game.Said(() => Engine.Run(35f));
                 Assert.Contains("The bread is baked. Take it out before it burns.", notes);
                 Assert.EndsWith("baking sheet: baked", range.description);
 
@@ -222,14 +207,14 @@ namespace Vittles.Tests
 
                 // The baking sheet is refused on a stove without an oven.
                 Game.Hold(sheet);
-                Assert.Contains("The baking sheet goes in an oven", Said(() => Game.Use(World.Stove)));
+                Assert.Contains("The baking sheet goes in an oven", Game.Said(() => Game.Use(World.Stove)));
                 Assert.Null(sheet.GetComponent<CookableFood>().GetCurrentCookTrigger());
 
                 // On a stove's eye the dough does not bake, and the player is told.
                 Game.Hold(skillet);
                 Game.Use(World.Stove);
                 World.Player.PointAt(null);
-                string notes = Said(() => Engine.Run(30f));
+                string notes = Game.Said(() => Engine.Run(30f));
                 Assert.Contains("Dough bakes in an oven", notes);
                 Engine.Run(0.6f);
                 skillet.UpdateLookText();
@@ -244,10 +229,10 @@ namespace Vittles.Tests
 
                 // Hot from the eye, it bakes in a minute and, left in, burns half a minute later.
                 World.Player.PointAt(null);
-                notes = Said(() => Engine.Run(85f));
+                notes = Game.Said(() => Engine.Run(85f));
                 Assert.Contains("The bread is baked.", notes);
                 Assert.DoesNotContain("burning", notes);
-                notes = Said(() => Engine.Run(10f));
+                notes = Game.Said(() => Engine.Run(10f));
                 Assert.Contains("The bread is burning!", notes);
                 Assert.EndsWith("skillet: burning", range.description);
             }
@@ -255,7 +240,7 @@ namespace Vittles.Tests
             {
                 VittlesPlugin.BakeMinutes.Value = was;
                 World.Player.DropItem();
-                World.PlacePlayer(World.Boat.TransformPoint(new Vector3(0f, 1f, -4.5f)), World.Boat.TransformPoint(new Vector3(0f, 1f, 3f)));
+                Game.Aboard();
                 foreach (ShipItem it in new ShipItem[] { range, pot, skillet, sheet, knife }) if (it != null) it.DestroyItem();
             }
         }

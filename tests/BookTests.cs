@@ -265,17 +265,7 @@ namespace Vittles.Tests
         // A small pot with ten units of water and the foods in it, on the boat's stove, looked at.
         static ShipItemSoup SoupOnTheStove(params int[] foods)
         {
-            var pot = Game.Buy<ShipItemSoup>(SmallPot);
-            var water = Game.Buy<ShipItemBottle>(WaterBottle);
-            Game.Hold(water);
-            Game.Use(pot);
-            World.Player.DropItem();
-            Object.Destroy(water.gameObject);
-            foreach (int f in foods)
-            {
-                Game.Hold(Game.Buy<ShipItemFood>(f));
-                Game.Use(pot);
-            }
+            ShipItemSoup pot = Game.PotOf(SmallPot, foods);
             Game.Hold(pot);
             Game.Use(World.Stove);
             World.Player.PointAt(pot);

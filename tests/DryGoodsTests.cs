@@ -13,12 +13,6 @@ namespace Vittles.Tests
         const int Bread = 43, CrateGrain = 25, CrateSaffron = 234, CrateRice = 235, CrateCoconuts = 238, WaterBottle = 111, SmallPot = 156;
         const int Sack = 32713, SpiceBag = 32716, WoodBowl = 32708, Skillet = 32707;
 
-        // The notes shown while the action runs, each folded back onto one line.
-        static string Said(System.Action action)
-        {
-            return Game.NotesOf(action).Replace('\n', ' ');
-        }
-
         static MillButton FortMill()
         {
             string started = Game.Log;
@@ -40,7 +34,7 @@ namespace Vittles.Tests
         {
             World.Player.DropItem();
             World.Player.PointAt(null);
-            World.PlacePlayer(World.Boat.TransformPoint(new Vector3(0f, 1f, -4.5f)), World.Boat.TransformPoint(new Vector3(0f, 1f, 3f)));
+            Game.Aboard();
         }
 
         // The sacks and bags that the action brings into the world.
@@ -49,15 +43,6 @@ namespace Vittles.Tests
             var before = new HashSet<SackItem>(Object.FindObjectsOfType<SackItem>());
             action();
             return Object.FindObjectsOfType<SackItem>().Where(s => !before.Contains(s)).ToList();
-        }
-
-        static ShipItemBottle Filled(int prefab, int liquid, float units)
-        {
-            ShipItemBottle b = Game.Buy<ShipItemBottle>(prefab);
-            b.amount = liquid;
-            b.health = units;
-            b.UpdateLookText();
-            return b;
         }
 
         [Fact]
@@ -92,7 +77,7 @@ namespace Vittles.Tests
             {
                 // Marked where the player stands: the fort's mill moves 2.5 m ahead of her.
                 World.PlacePlayer(new Vector3(9f, 3.0f, 64f), new Vector3(9f, 4.6f, 70f));
-                string notes = Said(() => { Mill.MarkNow.Value = true; Engine.Run(3.5f); });
+                string notes = Game.Said(() => { Mill.MarkNow.Value = true; Engine.Run(3.5f); });
                 Assert.Contains("Mill marked here.", notes);
                 Assert.False(Mill.MarkNow.Value);
                 Assert.StartsWith("island 15 M (Fort) scenery|", Mill.Spots.Value);
@@ -102,14 +87,14 @@ namespace Vittles.Tests
                 Assert.Single(World.Fort.GetComponentsInChildren<MillButton>());
 
                 // Removed beside it: gone, and kept gone as a removed built-in spot.
-                notes = Said(() => { Mill.RemoveNow.Value = true; Engine.Run(7f); });
+                notes = Game.Said(() => { Mill.RemoveNow.Value = true; Engine.Run(7f); });
                 Assert.Contains("Mill removed.", notes);
                 Assert.Equal("island 15 M (Fort) scenery|removed", Mill.Spots.Value);
                 Assert.Null(FortMill());
 
                 // With no mill near, it says so and keeps the spots.
                 BackAboard();
-                notes = Said(() => { Mill.RemoveNow.Value = true; Engine.Step(); });
+                notes = Game.Said(() => { Mill.RemoveNow.Value = true; Engine.Step(); });
                 Assert.Contains("No mill within 6 m.", notes);
                 Assert.Equal("island 15 M (Fort) scenery|removed", Mill.Spots.Value);
             }
@@ -131,7 +116,7 @@ namespace Vittles.Tests
                 ShipItemCrate grain = Game.Buy<ShipItemCrate>(CrateGrain);
                 Game.Hold(grain);
                 string notes = null;
-                List<SackItem> made = NewSacks(() => notes = Said(() => Game.Use(mill)));
+                List<SackItem> made = NewSacks(() => notes = Game.Said(() => Game.Use(mill)));
                 Assert.Contains("A sack of oatmeal.", notes);
                 Assert.True(grain == null);
                 SackItem sack = Assert.Single(made);
@@ -141,14 +126,14 @@ namespace Vittles.Tests
 
                 // The same sack ground again, once the stone has stopped turning, is flour.
                 Game.Hold(bottle);
-                Assert.Contains("The mill is turning.", Said(() => Game.Use(mill)));
+                Assert.Contains("The mill is turning.", Game.Said(() => Game.Use(mill)));
                 Engine.Run(4.1f);
-                Assert.Contains("The oatmeal is ground into flour.", Said(() => Game.Use(mill)));
+                Assert.Contains("The oatmeal is ground into flour.", Game.Said(() => Game.Use(mill)));
                 Assert.Equal("sack of flour\n50 / 50", bottle.description);
                 Engine.Run(4.1f);
 
                 // Flour grinds no finer.
-                Assert.Contains("That is flour already.", Said(() => Game.Use(mill)));
+                Assert.Contains("That is flour already.", Game.Said(() => Game.Use(mill)));
                 bottle.DestroyItem();
             }
             finally
@@ -164,13 +149,13 @@ namespace Vittles.Tests
             try
             {
                 // An empty hand is told what the mill does.
-                Assert.Contains("Hold a crate of grain and press use on the mill", Said(() => Game.Use(mill)));
+                Assert.Contains("Hold a crate of grain and press use on the mill", Game.Said(() => Game.Use(mill)));
 
                 // An unbought crate stays whole.
                 ShipItemCrate rice = Game.Buy<ShipItemCrate>(CrateRice);
                 rice.sold = false;
                 Game.Hold(rice);
-                Assert.Contains("Buy it first.", Said(() => Game.Use(mill)));
+                Assert.Contains("Buy it first.", Game.Said(() => Game.Use(mill)));
                 Assert.False(rice == null);
                 rice.sold = true;
 
@@ -188,7 +173,7 @@ namespace Vittles.Tests
 
                 Game.Hold(Game.Buy<ShipItemCrate>(CrateCoconuts));
                 var before = new HashSet<ShipItemCrate>(Object.FindObjectsOfType<ShipItemCrate>());
-                Assert.Contains("A crate of coconuts to eat.", Said(() => Game.Use(mill)));
+                Assert.Contains("A crate of coconuts to eat.", Game.Said(() => Game.Use(mill)));
                 ShipItemCrate coconuts = Object.FindObjectsOfType<ShipItemCrate>().Single(c => !before.Contains(c));
                 Assert.Equal("crate of coconuts", coconuts.name);
                 Assert.Equal(12f, coconuts.amount);
@@ -213,7 +198,7 @@ namespace Vittles.Tests
                 // An empty sack held up is told to be set down by the mill; set down there, it is the one filled.
                 ShipItemBottle empty = Game.Buy<ShipItemBottle>(Sack);
                 Game.Hold(empty);
-                Assert.Contains("Set the empty sack down by the mill", Said(() => Game.Use(mill)));
+                Assert.Contains("Set the empty sack down by the mill", Game.Said(() => Game.Use(mill)));
                 empty.transform.position = mill.transform.position + mill.transform.right * 1.1f;
                 World.Player.DropItem();
                 Game.Hold(Game.Buy<ShipItemCrate>(CrateGrain));
@@ -226,23 +211,23 @@ namespace Vittles.Tests
                 ShipItem loaf = Game.Buy<ShipItem>(Bread);
                 opened.gameObject.AddComponent<CrateInventory>().containedItems.Add(loaf);
                 Game.Hold(opened);
-                Assert.Contains("That crate has been opened - the mill takes a whole crate.", Said(() => Game.Use(mill)));
+                Assert.Contains("That crate has been opened - the mill takes a whole crate.", Game.Said(() => Game.Use(mill)));
                 ShipItemCrate coconuts = Game.Buy<ShipItemCrate>(CrateCoconuts);
                 Game.Hold(coconuts);
                 Game.Use(mill);
                 ShipItemCrate toEat = Object.FindObjectsOfType<ShipItemCrate>().Single(c => c.name == "crate of coconuts");
                 Engine.Run(4.1f);
                 Game.Hold(toEat);
-                Assert.Contains("Those are ready to eat.", Said(() => Game.Use(mill)));
+                Assert.Contains("Those are ready to eat.", Game.Said(() => Game.Use(mill)));
                 ShipItemCrate cargo = Game.Buy<ShipItemCrate>(CrateRice);
                 cargo.GetComponent<Good>().missionIndex = 3;
                 Game.Hold(cargo);
-                Assert.Contains("That is cargo for a delivery.", Said(() => Game.Use(mill)));
+                Assert.Contains("That is cargo for a delivery.", Game.Said(() => Game.Use(mill)));
                 Game.Hold(loaf);
-                Assert.Contains("by the crate", Said(() => Game.Use(mill)));
-                ShipItemBottle spices = Filled(SpiceBag, 22, 10f);
+                Assert.Contains("by the crate", Game.Said(() => Game.Use(mill)));
+                ShipItemBottle spices = Game.Filled(SpiceBag, 22, 10f);
                 Game.Hold(spices);
-                Assert.Contains("That does not grind finer.", Said(() => Game.Use(mill)));
+                Assert.Contains("That does not grind finer.", Game.Said(() => Game.Use(mill)));
                 Assert.Equal(22f, spices.amount);
                 World.Player.DropItem();
                 foreach (ShipItem it in new ShipItem[] { empty, opened, toEat, cargo, loaf, spices }) it.DestroyItem();
@@ -258,8 +243,8 @@ namespace Vittles.Tests
         {
             ShipItemBottle empty = Game.Buy<ShipItemBottle>(Sack);
             Assert.Equal("empty sack", empty.description);
-            ShipItemBottle full = Filled(Sack, 20, 50f);
-            ShipItemBottle low = Filled(Sack, 20, 22f);
+            ShipItemBottle full = Game.Filled(Sack, 20, 50f);
+            ShipItemBottle low = Game.Filled(Sack, 20, 22f);
             ShipItemSoup pot = Game.Buy<ShipItemSoup>(SmallPot);
             Engine.Run(0.5f);
             Assert.Same(SackItem.Shapes[0], full.GetComponent<MeshFilter>().sharedMesh);
@@ -283,10 +268,10 @@ namespace Vittles.Tests
         {
             ShipItemBottle sack = Game.Buy<ShipItemBottle>(Sack);
             ShipItemBottle bag = Game.Buy<ShipItemBottle>(SpiceBag);
-            ShipItemBottle water = Filled(WaterBottle, 1, 30f);
+            ShipItemBottle water = Game.Filled(WaterBottle, 1, 30f);
             ShipItemBottle mug = Game.Buy<ShipItemBottle>(100);
-            ShipItemBottle flour = Filled(Sack, 20, 50f);
-            ShipItemBottle spices = Filled(SpiceBag, 22, 10f);
+            ShipItemBottle flour = Game.Filled(Sack, 20, 50f);
+            ShipItemBottle spices = Game.Filled(SpiceBag, 22, 10f);
 
             Game.Hold(water);
             Game.Use(sack);
@@ -311,12 +296,12 @@ namespace Vittles.Tests
             PlayerNeeds.instance.eatCooldown = 0f;
             Game.Hold(sack);
             float thirst = PlayerNeeds.water;
-            Assert.Contains("Cook it first: pour it into a pot of water.", Said(() => Game.Use(null)));
+            Assert.Contains("Cook it first: pour it into a pot of water.", Game.Said(() => Game.Use(null)));
             Assert.Equal(50f, sack.health);
             Assert.Equal(thirst, PlayerNeeds.water);
             Engine.Run(1.1f);
             Game.Hold(bag);
-            Assert.Contains("Spices go into a dish.", Said(() => Game.Use(null)));
+            Assert.Contains("Spices go into a dish.", Game.Said(() => Game.Use(null)));
             World.Player.DropItem();
             foreach (ShipItem it in new ShipItem[] { sack, bag, water, mug, flour, spices }) if (it != null) it.DestroyItem();
         }
@@ -324,9 +309,9 @@ namespace Vittles.Tests
         [Fact]
         public void E4_FlourAndOatmealPourIntoPotsAndPansAndAreScoopedIntoBowls()
         {
-            ShipItemBottle flour = Filled(Sack, 20, 50f);
-            ShipItemBottle oatmeal = Filled(Sack, 19, 50f);
-            ShipItemBottle water = Filled(WaterBottle, 1, 30f);
+            ShipItemBottle flour = Game.Filled(Sack, 20, 50f);
+            ShipItemBottle oatmeal = Game.Filled(Sack, 19, 50f);
+            ShipItemBottle water = Game.Filled(WaterBottle, 1, 30f);
             ShipItemSoup clean = Game.Buy<ShipItemSoup>(SmallPot);
             ShipItemSoup porridge = Game.Buy<ShipItemSoup>(SmallPot);
             ShipItemSoup skillet = Game.Buy<ShipItemSoup>(Skillet);
@@ -340,7 +325,7 @@ namespace Vittles.Tests
 
             // Oatmeal needs water first; poured into water it cooks on the stove into porridge.
             Game.Hold(oatmeal);
-            Assert.Contains("Water first, then the oatmeal.", Said(() => Game.Use(porridge)));
+            Assert.Contains("Water first, then the oatmeal.", Game.Said(() => Game.Use(porridge)));
             Game.Hold(water);
             Game.Use(porridge);
             Game.Hold(oatmeal);

@@ -12,17 +12,6 @@ namespace Vittles.Tests
             DoughHalf = 32731, DoughPiece = 32732, Coconut = 32734, CoconutFlesh = 32735, Beef = 32736, BeefSlice = 32737,
             Egg = 32738, PileOfPeas = 32749, BiscuitCrumbles = 32751;
 
-        static string Said(Action action) => Game.NotesOf(action).Replace("\n", " ");
-
-        // So many game hours pass in three seconds of play: one pass of the plug-in's three-second clocks.
-        static void PassHours(float hours)
-        {
-            float was = Sun.sun.timescale;
-            Sun.sun.timescale = hours / 3f;
-            Engine.Run(3f);
-            Sun.sun.timescale = was;
-        }
-
         // The coop's look text, once the plug-in's passes have written it: a pass within a second
         // of the last writing (a feeding just before) skips it, so the wait reaches a second pass.
         static string LookAt(ShipItem coop)
@@ -31,32 +20,6 @@ namespace Vittles.Tests
             World.Player.PointAt(coop);
             Engine.Step();
             return coop.description;
-        }
-
-        static void Gone(params ShipItem[] items)
-        {
-            World.Player.DropItem();
-            foreach (ShipItem item in items)
-            {
-                if (item != null)
-                {
-                    item.DestroyItem();
-                }
-            }
-            Engine.Step();
-        }
-
-        static List<ShipItemFood> Owned(int prefabIndex)
-        {
-            var found = new List<ShipItemFood>();
-            foreach (ShipItemFood f in UnityEngine.Object.FindObjectsOfType<ShipItemFood>())
-            {
-                if (f.sold && f.GetComponent<SaveablePrefab>().prefabIndex == prefabIndex)
-                {
-                    found.Add(f);
-                }
-            }
-            return found;
         }
 
         // A bowl filled from a sack of oatmeal fresh from the mill.
@@ -94,19 +57,19 @@ namespace Vittles.Tests
             var coop = Game.Buy<ShipItem>(Coop);
             CoopHatch hatch = coop.GetComponentInChildren<CoopHatch>();
             World.Player.DropItem();
-            Assert.Equal("No eggs yet.", Said(() => Game.Use(hatch)));
+            Assert.Equal("No eggs yet.", Game.Said(() => Game.Use(hatch)));
 
             // The hens come fed for a day: they lay, and then they are hungry.
-            PassHours(24f);
+            Game.PassHours(24f);
             Assert.Equal("chicken coop\nhens hungry\n3 eggs, 0 feed put by", LookAt(coop));
 
             Game.Hold(Game.Buy<ShipItemFood>(PileOfPeas));
-            Assert.Equal("The hens are fed (0 portions put by).", Said(() => Game.Use(coop)));
+            Assert.Equal("The hens are fed (0 portions put by).", Game.Said(() => Game.Use(coop)));
             Assert.Equal("chicken coop\n1 of 3 hens fed for 3 days\n3 eggs, 0 feed put by", LookAt(coop));
             Game.Hold(Game.Buy<ShipItemFood>(BiscuitCrumbles));
-            Assert.Equal("The hens are fed (0 portions put by).", Said(() => Game.Use(coop)));
+            Assert.Equal("The hens are fed (0 portions put by).", Game.Said(() => Game.Use(coop)));
             ShipItemBottle bowl = BowlOfOatmeal();
-            Assert.Equal("The hens are fed (2 portions put by).", Said(() => Game.Use(coop)));
+            Assert.Equal("The hens are fed (2 portions put by).", Game.Said(() => Game.Use(coop)));
             Assert.Equal(0f, bowl.health);
             Assert.Equal("chicken coop\n3 of 3 hens fed for 3 days\n3 eggs, 2 feed put by", LookAt(coop));
 
@@ -120,10 +83,10 @@ namespace Vittles.Tests
             Assert.Equal(Egg, World.Player.GetHeldItem().GetComponent<SaveablePrefab>().prefabIndex);
 
             // A day and a half on, each fed hen has laid again, and a part day left reads as a whole one.
-            PassHours(36f);
+            Game.PassHours(36f);
             Assert.Equal("chicken coop\n3 of 3 hens fed for 2 days\n4 eggs, 2 feed put by", LookAt(coop));
-            Gone(coop, bowl);
-            foreach (ShipItemFood egg in Owned(Egg))
+            Game.Gone(coop, bowl);
+            foreach (ShipItemFood egg in Game.Owned(Egg))
             {
                 egg.DestroyItem();
             }
@@ -135,7 +98,7 @@ namespace Vittles.Tests
             var coop = Game.Buy<ShipItem>(Coop);
             var carrot = Game.Buy<ShipItemFood>(Carrot);
             Game.Hold(carrot);
-            Assert.Equal("Hens eat oatmeal (a bowl of it), a pile of peas or sea biscuit crumbles.", Said(() => Game.Use(coop)));
+            Assert.Equal("Hens eat oatmeal (a bowl of it), a pile of peas or sea biscuit crumbles.", Game.Said(() => Game.Use(coop)));
             Assert.Same(carrot, World.Player.GetHeldItem());
 
             // A pile of peas, then bowls of three from one sack: the third bowl gives only the two
@@ -148,14 +111,14 @@ namespace Vittles.Tests
             {
                 Game.Hold(bowl);
                 Game.Use(sack);
-                Assert.Equal("The hens are fed (" + fed + " portions put by).", Said(() => Game.Use(coop)));
+                Assert.Equal("The hens are fed (" + fed + " portions put by).", Game.Said(() => Game.Use(coop)));
             }
             Assert.Equal(1f, bowl.health);
             var peas = Game.Buy<ShipItemFood>(PileOfPeas);
             Game.Hold(peas);
-            Assert.Equal("The hens have food enough for now.", Said(() => Game.Use(coop)));
+            Assert.Equal("The hens have food enough for now.", Game.Said(() => Game.Use(coop)));
             Assert.Same(peas, World.Player.GetHeldItem());
-            Gone(coop, carrot, bowl, peas, sack);
+            Game.Gone(coop, carrot, bowl, peas, sack);
         }
 
         [Fact]
@@ -177,7 +140,7 @@ namespace Vittles.Tests
             {
                 Sun.sun.globalTime = was;
             }
-            Gone(coop);
+            Game.Gone(coop);
         }
 
         // How high each hen stands in the coop, once a second while so many seconds run.
@@ -208,13 +171,13 @@ namespace Vittles.Tests
             var made = new List<ShipItemFood>();
             foreach (var (whole, piece, count) in new[] { (DoughBall, DoughHalf, 2), (Coconut, CoconutFlesh, 4), (Beef, BeefSlice, 4) })
             {
-                List<ShipItemFood> before = Owned(piece);
+                List<ShipItemFood> before = Game.Owned(piece);
                 var food = Game.Buy<ShipItemFood>(whole);
                 Game.Hold(knife);
                 Game.Use(food);
                 Engine.Step();
                 Assert.True(food == null);
-                List<ShipItemFood> pieces = Owned(piece);
+                List<ShipItemFood> pieces = Game.Owned(piece);
                 pieces.RemoveAll(before.Contains);
                 Assert.Equal(count, pieces.Count);
                 // Each piece is the player's, saved with the game.
@@ -224,17 +187,17 @@ namespace Vittles.Tests
 
             // A dough half cuts into two pieces, and a piece is as small as dough is cut.
             var halves = made.FindAll(p => p.GetComponent<SaveablePrefab>().prefabIndex == DoughHalf);
-            List<ShipItemFood> smallBefore = Owned(DoughPiece);
+            List<ShipItemFood> smallBefore = Game.Owned(DoughPiece);
             Game.Hold(knife);
             Game.Use(halves[0]);
-            List<ShipItemFood> small = Owned(DoughPiece);
+            List<ShipItemFood> small = Game.Owned(DoughPiece);
             small.RemoveAll(smallBefore.Contains);
             Assert.Equal(2, small.Count);
-            Assert.Equal("That is as small as dough is cut.", Said(() => Game.Use(small[0])));
+            Assert.Equal("That is as small as dough is cut.", Game.Said(() => Game.Use(small[0])));
             Assert.True(small[0] != null);
             made.AddRange(small);
-            Gone(made.ToArray());
-            Gone(knife);
+            Game.Gone(made.ToArray());
+            Game.Gone(knife);
         }
 
         [Fact]
@@ -246,16 +209,16 @@ namespace Vittles.Tests
             for (int sip = 1; sip <= 4; sip++)
             {
                 float water = PlayerNeeds.water;
-                string said = Said(() => Game.Use(null));
+                string said = Game.Said(() => Game.Use(null));
                 Assert.Equal(water + 10f, PlayerNeeds.water);
                 Assert.Equal(sip == 4 ? "The coconut's water is drunk. Cut it with a knife for its flesh." : "", said);
                 Engine.Run(0.6f);
             }
             float last = PlayerNeeds.water;
-            Assert.Equal("Its water is drunk. Cut the coconut with a knife for its flesh.", Said(() => Game.Use(null)));
+            Assert.Equal("Its water is drunk. Cut the coconut with a knife for its flesh.", Game.Said(() => Game.Use(null)));
             Assert.Equal(last, PlayerNeeds.water);
             Assert.Same(coconut, World.Player.GetHeldItem());
-            Gone(coconut);
+            Game.Gone(coconut);
         }
     }
 }

@@ -19,12 +19,10 @@ namespace Vittles.Tests
             PotTests.FreeTheStove();
         }
 
-        static string Look(ShipItem item) => PotTests.Look(item);
-
         // The first line of the look text and its second up to the readout.
         static string Words(ShipItem item)
         {
-            string look = Look(item);
+            string look = Game.Look(item);
             int readout = look.IndexOf('<');
             return readout >= 0 ? look.Substring(0, readout) : look;
         }
@@ -47,24 +45,10 @@ namespace Vittles.Tests
             return all;
         }
 
-        // The player picks the item up looking at nothing, so a pan comes up whole.
-        static void Take(ShipItem item)
-        {
-            World.Player.PointAt(null);
-            Game.Hold(item);
-        }
-
         static void OnTheStove(ShipItemSoup pan)
         {
-            Take(pan);
+            Game.Take(pan);
             Game.Use(World.Stove);
-        }
-
-        static void Done(params ShipItem[] items)
-        {
-            World.Player.DropItem();
-            foreach (ShipItem item in items) if (item != null) item.DestroyItem();
-            Engine.Step();
         }
 
         // Settings changed for one test and put back after it.
@@ -91,11 +75,6 @@ namespace Vittles.Tests
             Engine.Step();
         }
 
-        static void BackToTheStart()
-        {
-            World.PlacePlayer(World.Boat.TransformPoint(new Vector3(0f, 1f, -4.5f)), World.Boat.TransformPoint(new Vector3(0f, 1f, 3f)));
-        }
-
         // Potato slices, three to a pan of 9, cooked through on the boat's stove and taken off it.
         static ShipItemSoup CookedStirFry(int potatoes = 1)
         {
@@ -103,7 +82,7 @@ namespace Vittles.Tests
             Put(pan, Slices(Kitchen.Potato, potatoes).Take(3 * potatoes));
             OnTheStove(pan);
             Engine.Run(120f, 0.25f);
-            Take(pan);
+            Game.Take(pan);
             World.Player.DropItem();
             return pan;
         }
@@ -137,7 +116,7 @@ namespace Vittles.Tests
                 ParticleSystem.MainModule smoke = pan.GetComponent<ParticleSystem>().main;
                 Assert.Equal(24f, pan.GetComponent<ParticleSystem>().emission.rateOverTime.constant);
                 Assert.Equal(new Color(0.22f, 0.21f, 0.2f, 0.75f), smoke.startColor.color);
-                Done(pan, slices[3]);
+                Game.Gone(pan, slices[3]);
             }, (VittlesPlugin.Holds, 10f), (VittlesPlugin.CookSpeed, 10f));
         }
 
@@ -151,7 +130,7 @@ namespace Vittles.Tests
                 OnTheStove(pan);
                 Assert.Equal("", Game.NotesOf(() => Engine.Run(600f, 0.5f)));
                 Assert.Equal("skillet of stir-fry\n12 / 50", Words(pan));
-                Done(pan);
+                Game.Gone(pan);
             }, (VittlesPlugin.Burns, false), (VittlesPlugin.CookSpeed, 10f));
         }
 
@@ -175,10 +154,10 @@ namespace Vittles.Tests
                 World.Player.PointAt(pan);
                 Game.Hold(pan);
                 Assert.Same(pork, World.Player.GetHeldItem());
-                Assert.Equal("cooked pork", Look(pork));
+                Assert.Equal("cooked pork", Game.Look(pork));
                 Engine.Run(1f);
                 Assert.Equal("skillet", Words(pan));
-                Done(pan, pork, slice);
+                Game.Gone(pan, pork, slice);
             }, (VittlesPlugin.GrillSpeed, 4f));
         }
 
@@ -193,13 +172,13 @@ namespace Vittles.Tests
                 Game.Hold(bowl);
                 Game.Use(pan);
                 // 18 of food is three bites of 6, each fed at the full bonus of 1.3.
-                Assert.Equal("bowl of stir-fry\n3 / 3", Look(bowl));
+                Assert.Equal("bowl of stir-fry\n3 / 3", Game.Look(bowl));
                 Assert.Equal("skillet", Words(pan));
-                Take(bowl);
+                Game.Take(bowl);
                 float food = PlayerNeeds.food;
                 Game.Use(null);
                 Assert.Equal(6f * 1.5f * 1.3f, PlayerNeeds.food - food, 3);
-                Done(pan, bowl);
+                Game.Gone(pan, bowl);
             }, (VittlesPlugin.Burns, false), (VittlesPlugin.CookSpeed, 10f));
         }
 
@@ -218,12 +197,12 @@ namespace Vittles.Tests
                 }
                 OnTheStove(pan);
                 Engine.Run(120f, 0.25f);
-                Take(pan);
+                Game.Take(pan);
                 World.Player.DropItem();
                 ShipItemBottle bowl = Game.Buy<ShipItemBottle>(VittlesPlugin.WoodBowlIndex);
                 Game.Hold(bowl);
                 Game.Use(pan);
-                Assert.Equal("bowl of stir-fry\n1 / 3", Look(bowl));
+                Assert.Equal("bowl of stir-fry\n1 / 3", Game.Look(bowl));
                 World.Player.PointAt(null);
                 Engine.Step();
                 Assert.Equal("eat", UnityEngine.Object.FindObjectOfType<LookUI>().controlsText.text);
@@ -235,8 +214,8 @@ namespace Vittles.Tests
                 Assert.Equal(2f * 0.2f * 1.3f, PlayerNeeds.protein - protein, 3);
                 Assert.Equal(2f * 1f * 1.3f, PlayerNeeds.vitamins - vitamins, 3);
                 Assert.Equal(-6f, PlayerNeeds.water - water, 3);
-                Assert.Equal("bowl", Look(bowl));
-                Done(pan, bowl, salt);
+                Assert.Equal("bowl", Game.Look(bowl));
+                Game.Gone(pan, bowl, salt);
             }, (VittlesPlugin.Burns, false), (VittlesPlugin.CookSpeed, 10f));
         }
 
@@ -249,12 +228,12 @@ namespace Vittles.Tests
                 ShipItemBottle bowl = Game.Buy<ShipItemBottle>(VittlesPlugin.PorcelainBowlIndex);
                 Game.Hold(bowl);
                 Game.Use(pan);
-                Take(bowl);
+                Game.Take(bowl);
                 Game.Use(null);
                 float food = PlayerNeeds.food;
                 Game.Use(null);
                 Assert.Equal(food, PlayerNeeds.food);
-                Assert.Equal("bowl of stir-fry\n1 / 3", Look(bowl));
+                Assert.Equal("bowl of stir-fry\n1 / 3", Game.Look(bowl));
                 // Asleep the clock runs an hour a second: the bowl goes cold, then off within a day.
                 World.Player.DropItem();
                 Sun.sun.timescale = 1f;
@@ -266,12 +245,12 @@ namespace Vittles.Tests
                 {
                     Sun.sun.timescale = Sun.sun.initialTimescale;
                 }
-                Assert.Equal("bowl of rotten stir-fry\n1 / 3", Look(bowl));
-                Take(bowl);
+                Assert.Equal("bowl of rotten stir-fry\n1 / 3", Game.Look(bowl));
+                Game.Take(bowl);
                 Game.Use(null);
                 Assert.True(PlayerNeeds.food < food);
-                Assert.Equal("bowl", Look(bowl));
-                Done(pan, bowl);
+                Assert.Equal("bowl", Game.Look(bowl));
+                Game.Gone(pan, bowl);
             }, (VittlesPlugin.Burns, false), (VittlesPlugin.CookSpeed, 10f));
         }
 
@@ -280,7 +259,7 @@ namespace Vittles.Tests
         {
             ShipItemSoup pan = Skillet();
             Put(pan, Slices(Kitchen.Bread));
-            Take(pan);
+            Game.Take(pan);
             World.Player.HoldAlt(true);
             Assert.Equal("Tip out the cold mix and start over? It is lost for good\n- hold the use key again to tip it out.",
                 Game.NotesOf(() => Engine.Run(2f)));
@@ -293,7 +272,7 @@ namespace Vittles.Tests
             World.Player.HoldAlt(false);
             Assert.Equal("skillet", Words(pan));
             Assert.Equal(0, pan.transform.Find("stir-fry").childCount);
-            Done(pan);
+            Game.Gone(pan);
         }
 
         [Fact]
@@ -306,12 +285,12 @@ namespace Vittles.Tests
             Put(pan, Slices(Kitchen.Bread));
             Game.Hold(wine);
             Assert.Equal("A splash of wine sizzles into the stir-fry.", Game.NotesOf(() => Game.Use(pan)));
-            Assert.StartsWith("wine of wine\n9 / 12", Look(wine));
+            Assert.StartsWith("wine of wine\n9 / 12", Game.Look(wine));
             Game.Hold(wine);
             Assert.Equal("The stir-fry has had its splash - any more and it would\nbe soup.", Game.NotesOf(() => Game.Use(pan)));
-            Assert.StartsWith("wine of wine\n9 / 12", Look(wine));
+            Assert.StartsWith("wine of wine\n9 / 12", Game.Look(wine));
             Assert.Equal("skillet of cold mix\n20 / 50", Words(pan));
-            Done(pan, wine);
+            Game.Gone(pan, wine);
         }
 
         // Another mod's handling of the click that leaves water in a pan.
@@ -340,14 +319,14 @@ namespace Vittles.Tests
             Assert.Equal(0f, pan.currentWater);
             Engine.Run(1f);
             Assert.Equal("skillet of cold mix\n10 / 50", Words(pan));
-            Done(pan, slices[3]);
+            Game.Gone(pan, slices[3]);
         }
 
         [Fact]
         public void APanSetDownByAStoveEyeTakesThatPlaceWithItsHandleToThePlayer()
         {
             ShipItemSoup pan = Skillet();
-            Take(pan);
+            Game.Take(pan);
             StoveCookTrigger eye = World.Stove.slots[1];
             Reach(eye.transform.position + new Vector3(0.06f, 0.03f, 0f));
             World.Player.DropItem();
@@ -358,10 +337,10 @@ namespace Vittles.Tests
             Vector3 toPlayer = World.Camera.transform.position - eye.transform.position;
             toPlayer.y = 0f;
             Assert.True(Vector3.Angle(-pan.transform.right, toPlayer) < 1f);
-            BackToTheStart();
+            Game.Aboard();
             Engine.Run(1f);
             Assert.True(Vector3.Angle(-pan.transform.right, toPlayer) < 1f);
-            Done(pan);
+            Game.Gone(pan);
         }
 
         [Fact]
@@ -369,14 +348,14 @@ namespace Vittles.Tests
         {
             ShipItemStove range = Range();
             ShipItemSoup pan = Skillet();
-            Take(pan);
+            Game.Take(pan);
             string log = Game.LogOf(() => Game.Use(range));
             StoveCookTrigger eye = range.slots[0];
             Assert.Same(eye, pan.GetComponent<CookableFood>().GetCurrentCookTrigger());
             Assert.Contains("a skillet on 'cooking stove' (no. 300), place 'cook place eye 1', seated as BrodieEye: moved 0.0 cm up, 0.0 cm across, 3.0 cm back.", log);
             Assert.True((pan.transform.position - (eye.transform.position + range.transform.forward * 0.03f)).magnitude < 0.001f);
             Assert.True(Vector3.Angle(-pan.transform.right, -range.transform.right) < 1f);
-            Done(pan, range);
+            Game.Gone(pan, range);
         }
 
         [Fact]
@@ -386,7 +365,7 @@ namespace Vittles.Tests
             ShipItem hook = Game.Buy<ShipItem>(Kitchen.LampHook);
             ShipItemFood slice = Slices(Kitchen.Bread)[0];
             Put(pan, new[] { slice });
-            Take(pan);
+            Game.Take(pan);
             Assert.Equal("Empty the skillet before you hang it up.", Game.NotesOf(() => Game.Use(hook)));
             Assert.Same(pan, World.Player.GetHeldItem());
             pan.GetComponent<SkilletItem>().Clear();
@@ -398,7 +377,7 @@ namespace Vittles.Tests
             Assert.True(Mathf.Abs(pan.transform.up.y) < 0.01f);
             Game.Hold(Game.Buy<ShipItemFood>(Kitchen.Bread));
             Assert.Equal("Take the skillet down first.", Game.NotesOf(() => Game.Use(pan)));
-            Done(pan, hook, (ShipItem)World.Player.GetHeldItem());
+            Game.Gone(pan, hook, (ShipItem)World.Player.GetHeldItem());
         }
 
         [Fact]
@@ -417,11 +396,11 @@ namespace Vittles.Tests
                 ShipItemBottle bowl = Game.Buy<ShipItemBottle>(VittlesPlugin.MetalBowlIndex);
                 Game.Hold(bowl);
                 Game.Use(pan);
-                Take(bowl);
+                Game.Take(bowl);
                 float food = PlayerNeeds.food;
                 Game.Use(null);
                 Assert.Equal(6f * 1.5f * (1.3f + Dishes.NamedBonus), PlayerNeeds.food - food, 3);
-                Done(pan, bowl);
+                Game.Gone(pan, bowl);
             }, (VittlesPlugin.Burns, false), (VittlesPlugin.CookSpeed, 10f));
         }
 
@@ -440,12 +419,12 @@ namespace Vittles.Tests
             Game.Hold(bowl);
             Game.Use(pan);
             Engine.Run(1f);
-            Assert.Equal("bowl of cold mix\n3 / 3", Look(bowl));
+            Assert.Equal("bowl of cold mix\n3 / 3", Game.Look(bowl));
             Assert.Equal(0, heap.childCount);
             Transform food = bowl.transform.Find("bowl food");
             Assert.True(food.childCount > 0);
             Assert.All(food.Cast<Transform>(), p => Assert.Equal("60 bread slice", p.GetComponent<MeshRenderer>().sharedMaterial.name));
-            Done(pan, bowl, slices[3]);
+            Game.Gone(pan, bowl, slices[3]);
         }
 
         [Fact]
@@ -457,7 +436,7 @@ namespace Vittles.Tests
                 ShipItemSoup pan = Skillet();
                 Put(pan, new[] { Game.Buy<ShipItemFood>(VFoods.Number(0)) });
                 Assert.Equal("The dough is the base now: the skillet holds a mix to\nbake - a pie.", Game.NotesOf(() => Put(pan, Slices(SailwindProvisions.Provisions.FoodBase + SailwindProvisions.Provisions.Cabbage))));
-                Take(pan);
+                Game.Take(pan);
                 // Aimed low, at the oven and not the eyes.
                 Reach(range.slots[2].transform.position);
                 Game.Use(range);
@@ -472,15 +451,15 @@ namespace Vittles.Tests
                 Engine.Run(200f, 0.25f);
                 Assert.Equal("skillet of pie\n44 / 50", Words(pan));
                 Assert.Equal(new Color(0.85f, 0.63f, 0.34f), pie.GetComponent<MeshRenderer>().sharedMaterials[0].color);
-                BackToTheStart();
+                Game.Aboard();
                 ShipItemBottle bowl = Game.Buy<ShipItemBottle>(VittlesPlugin.MetalBowlIndex);
                 Game.Hold(bowl);
                 Game.Use(pan);
                 Engine.Run(1f);
-                Assert.Equal("bowl of pie\n3 / 3", Look(bowl));
+                Assert.Equal("bowl of pie\n3 / 3", Game.Look(bowl));
                 Assert.NotNull(bowl.transform.Find("pie"));
                 Assert.Equal(0, bowl.transform.Find("bowl food").childCount);
-                Done(pan, bowl, range);
+                Game.Gone(pan, bowl, range);
             }, (VittlesPlugin.Burns, false), (VittlesPlugin.CookSpeed, 10f));
         }
 
@@ -499,7 +478,7 @@ namespace Vittles.Tests
             Assert.Equal(0.3f, raw.GetFloat("_Glossiness"));
             Assert.NotNull(raw.mainTexture);
             Assert.Same(raw, other.transform.Find("stir-fry/cabbage").GetComponent<MeshRenderer>().sharedMaterial);
-            Done(pan, other);
+            Game.Gone(pan, other);
         }
     }
 }

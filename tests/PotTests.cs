@@ -27,35 +27,9 @@ namespace Vittles.Tests
             }
         }
 
-        // What the player reads on the item while looking at it.
-        internal static string Look(ShipItem item)
-        {
-            World.Player.PointAt(item);
-            Engine.Step();
-            return item.description;
-        }
-
-        // A pot of water bought and filled from a fresh bottle of water.
-        static ShipItemSoup PotOfWater(int index = Kitchen.SmallPot)
-        {
-            ShipItemSoup pot = Game.Buy<ShipItemSoup>(index);
-            ShipItemBottle water = Game.Buy<ShipItemBottle>(Kitchen.Water);
-            Game.Hold(water);
-            Game.Use(pot);
-            water.DestroyItem();
-            return pot;
-        }
-
-        // The player picks up what is on the stove or the deck, looking at nothing in particular.
-        static void Take(ShipItem item)
-        {
-            World.Player.PointAt(null);
-            Game.Hold(item);
-        }
-
         static void Sip(ShipItem held)
         {
-            Take(held);
+            Game.Take(held);
             Game.Use(null);
         }
 
@@ -64,8 +38,8 @@ namespace Vittles.Tests
         [Fact]
         public void APotsLabelNamesItsDishWaterAndHowCookedItIs()
         {
-            ShipItemSoup pot = PotOfWater();
-            Assert.Equal("pot of water\n10 / 10", Look(pot));
+            ShipItemSoup pot = Game.PotOf(Kitchen.SmallPot);
+            Assert.Equal("pot of water\n10 / 10", Game.Look(pot));
             Game.Hold(Game.Buy<ShipItemFood>(Kitchen.Pork));
             Game.Use(pot);
             foreach (ShipItemFood pile in Kitchen.Cut(Game.Buy<ShipItemFood>(SailwindProvisions.Provisions.FoodBase + SailwindProvisions.Provisions.Peas)).Take(2))
@@ -73,12 +47,12 @@ namespace Vittles.Tests
                 Game.Hold(pile);
                 Game.Use(pot);
             }
-            string raw = Look(pot);
+            string raw = Game.Look(pot);
             Assert.StartsWith("pot of pease soup\n10 / 10, ", raw);
-            Take(pot);
+            Game.Take(pot);
             Game.Use(World.Stove);
             Engine.Run(120f, 0.25f);
-            string cooking = Look(pot);
+            string cooking = Game.Look(pot);
             Assert.Matches(@"^pot of pease soup\n10 / 10, \d+% cooked$", cooking);
             Assert.NotEqual(raw, cooking);
             pot.DestroyItem();
@@ -89,13 +63,13 @@ namespace Vittles.Tests
         {
             float was = Cooling.Minutes.Value;
             Cooling.Minutes.Value = 2f;
-            ShipItemSoup pot = PotOfWater();
-            Take(pot);
+            ShipItemSoup pot = Game.PotOf(Kitchen.SmallPot);
+            Game.Take(pot);
             Game.Use(World.Stove);
             Engine.Run(100f, 0.25f);
             Assert.Equal(2f, Heat(pot));
             ParticleSystem steam = pot.GetComponent<ParticleSystem>();
-            Take(pot);
+            Game.Take(pot);
             World.Player.DropItem();
             Engine.Run(105f, 0.25f);
             Assert.True(steam.emission.enabled);
@@ -112,13 +86,13 @@ namespace Vittles.Tests
             ShipItemBottle wine = Game.Buy<ShipItemBottle>(Kitchen.Wine);
             Game.Hold(wine);
             Assert.Equal("You pour 10 of wine into the pot (10 / 10).", Game.NotesOf(() => Game.Use(pot)));
-            Assert.StartsWith("wine of wine\n2 / 12", Look(wine));
-            Assert.Equal("pot of wine\n10 / 10", Look(pot));
+            Assert.StartsWith("wine of wine\n2 / 12", Game.Look(wine));
+            Assert.Equal("pot of wine\n10 / 10", Game.Look(pot));
             float water = PlayerNeeds.water, spirit = PlayerNeeds.alcohol;
             Sip(pot);
             Assert.Equal(Liquids.GetLiquidHydration(Kitchen.LiquidWine), PlayerNeeds.water - water, 3);
             Assert.Equal(Liquids.GetLiquidAlcohol(Kitchen.LiquidWine), PlayerNeeds.alcohol - spirit, 3);
-            Assert.Equal("pot of wine\n9 / 10", Look(pot));
+            Assert.Equal("pot of wine\n9 / 10", Game.Look(pot));
             pot.DestroyItem();
             wine.DestroyItem();
         }
@@ -126,16 +100,16 @@ namespace Vittles.Tests
         [Fact]
         public void WineJoinsTheWaterOfAPotOnlyWhereThereIsRoom()
         {
-            ShipItemSoup pot = PotOfWater();
+            ShipItemSoup pot = Game.PotOf(Kitchen.SmallPot);
             ShipItemBottle wine = Game.Buy<ShipItemBottle>(Kitchen.Wine);
             Game.Hold(wine);
             Assert.Equal("The pot is full.", Game.NotesOf(() => Game.Use(pot)));
             Sip(pot);
             Sip(pot);
             // The pot held to the bottle takes what fits.
-            Take(pot);
+            Game.Take(pot);
             Assert.Equal("You pour 2 of wine into the pot (10 / 10).", Game.NotesOf(() => Game.Use(wine)));
-            Assert.Equal("pot of water and wine\n10 / 10", Look(pot));
+            Assert.Equal("pot of water and wine\n10 / 10", Game.Look(pot));
             // A fifth of every sip is wine: a little spirit, and less thirst quenched than water.
             float water = PlayerNeeds.water, spirit = PlayerNeeds.alcohol;
             Sip(pot);
@@ -148,10 +122,10 @@ namespace Vittles.Tests
         [Fact]
         public void AMugOfSoupIsSippedAndKeepsHotLongerThanABowl()
         {
-            ShipItemSoup pot = PotOfWater(Kitchen.BigPot);
+            ShipItemSoup pot = Game.PotOf(Kitchen.BigPot);
             Game.Hold(Game.Buy<ShipItemFood>(Kitchen.Carrot));
             Game.Use(pot);
-            Take(pot);
+            Game.Take(pot);
             Game.Use(World.Stove);
             Engine.Run(60f, 0.25f);
             ShipItemBottle mug = Game.Buy<ShipItemBottle>(Kitchen.MugWood);
@@ -160,17 +134,17 @@ namespace Vittles.Tests
             Game.Use(pot);
             Game.Hold(bowl);
             Game.Use(pot);
-            Assert.Equal("wooden mug of hot soup\n3 / 3", Look(mug));
-            Assert.Equal("bowl of hot soup\n3 / 3", Look(bowl));
-            Assert.Equal("pot of soup\n24 / 30", Look(pot));
+            Assert.Equal("wooden mug of hot soup\n3 / 3", Game.Look(mug));
+            Assert.Equal("bowl of hot soup\n3 / 3", Game.Look(bowl));
+            Assert.Equal("pot of soup\n24 / 30", Game.Look(pot));
             float food = PlayerNeeds.food;
             Sip(mug);
             Assert.True(PlayerNeeds.food > food);
-            Assert.Equal("wooden mug of hot soup\n2 / 3", Look(mug));
+            Assert.Equal("wooden mug of hot soup\n2 / 3", Game.Look(mug));
             World.Player.DropItem();
             Engine.Run(180f, 0.25f);
-            Assert.Equal("bowl of cold soup\n3 / 3", Look(bowl));
-            Assert.Equal("wooden mug of hot soup\n2 / 3", Look(mug));
+            Assert.Equal("bowl of cold soup\n3 / 3", Game.Look(bowl));
+            Assert.Equal("wooden mug of hot soup\n2 / 3", Game.Look(mug));
             foreach (ShipItem item in new ShipItem[] { pot, mug, bowl }) item.DestroyItem();
         }
 
@@ -184,14 +158,14 @@ namespace Vittles.Tests
                 Game.Use(pot);
             }
             Engine.Run(1f);
-            Assert.Equal("pot of cold mix\n20 / 60", Look(pot));
+            Assert.Equal("pot of cold mix\n20 / 60", Game.Look(pot));
             Assert.True(pot.transform.Find("cold mix").childCount > 0);
-            Take(pot);
+            Game.Take(pot);
             World.Player.HoldAlt(true);
             Assert.Equal("You tip the cold mix out of the pot.", Game.NotesOf(() => Engine.Run(1.5f)));
             World.Player.HoldAlt(false);
             Engine.Step();
-            Assert.Equal("small pot", Look(pot));
+            Assert.Equal("small pot", Game.Look(pot));
             Assert.Null(pot.transform.Find("cold mix"));
             pot.DestroyItem();
         }
@@ -212,11 +186,11 @@ namespace Vittles.Tests
                 }
             });
             Assert.Equal("The pot is full.\nThe pot is full.\nThe pot is full.\nThe pot is full.", notes);
-            Assert.Equal("pot of cold mix\n60 / 60", Look(pot));
-            Take(pot);
+            Assert.Equal("pot of cold mix\n60 / 60", Game.Look(pot));
+            Game.Take(pot);
             Game.Use(World.Stove);
             Engine.Run(30f, 0.25f);
-            Assert.Equal("pot of warm mix\n60 / 60", Look(pot));
+            Assert.Equal("pot of warm mix\n60 / 60", Game.Look(pot));
             // Four bowls take it all, ten bites of 6 at three to a bowl, warm from the fire.
             List<ShipItemBottle> bowls = new List<ShipItemBottle>();
             for (int i = 0; i < 4; i++)
@@ -225,9 +199,9 @@ namespace Vittles.Tests
                 Game.Hold(bowls[i]);
                 Game.Use(pot);
             }
-            Assert.Equal(new[] { "3 / 3", "3 / 3", "3 / 3", "1 / 3" }.Select(n => "bowl of stir-fry\n" + n), bowls.Select(b => Look(b)));
-            Assert.Equal("small pot", Look(pot));
-            Take(pot);
+            Assert.Equal(new[] { "3 / 3", "3 / 3", "3 / 3", "1 / 3" }.Select(n => "bowl of stir-fry\n" + n), bowls.Select(b => Game.Look(b)));
+            Assert.Equal("small pot", Game.Look(pot));
+            Game.Take(pot);
             World.Player.DropItem();
             foreach (ShipItemFood slice in slices.Where(s => s != null)) slice.DestroyItem();
             pot.DestroyItem();
@@ -244,26 +218,26 @@ namespace Vittles.Tests
                 Game.Use(pan);
             }
             // Off the fire only the freshness bar shows.
-            string cold = Look(pan);
+            string cold = Game.Look(pan);
             Assert.StartsWith("skillet of cold mix\n12 / 50<color=#2861FC>\n<size=3%>█", cold);
             Assert.DoesNotContain("%</b>", cold);
-            Take(pan);
+            Game.Take(pan);
             Game.Use(World.Stove);
             Engine.Run(20f, 0.25f);
-            Assert.Matches(@"^skillet of cold mix\n12 / 50<color=#CC7F00>\n<b>\d+%</b>\n<size=3%>█+░+</size></color><color=#2861FC>\n<size=3%>█+░*</size></color>$", Look(pan));
+            Assert.Matches(@"^skillet of cold mix\n12 / 50<color=#CC7F00>\n<b>\d+%</b>\n<size=3%>█+░+</size></color><color=#2861FC>\n<size=3%>█+░*</size></color>$", Game.Look(pan));
             ConfigFile config = VittlesPlugin.Instance.Config;
             ConfigEntryBase percent = config[new ConfigDefinition("Cooking readout", "Show the cooking percentage")];
             ConfigEntryBase colour = config[new ConfigDefinition("Cooking readout", "Colour the readout")];
             percent.BoxedValue = false;
             colour.BoxedValue = false;
             Engine.Run(1f);
-            string plain = Look(pan);
+            string plain = Game.Look(pan);
             Assert.DoesNotContain("%</b>", plain);
             Assert.DoesNotContain("<color", plain);
             Assert.Contains("<size=3%>", plain);
             percent.BoxedValue = true;
             colour.BoxedValue = true;
-            Take(pan);
+            Game.Take(pan);
             World.Player.DropItem();
             pan.DestroyItem();
         }
@@ -273,7 +247,7 @@ namespace Vittles.Tests
     internal static class Kitchen
     {
         // The game's items by their save numbers, and the liquids by theirs.
-        internal const int Pork = 41, Bread = 43, Potato = 49, Carrot = 50, MugWood = 100, Wine = 110, Water = 111, SmallPot = 156,
+        internal const int Pork = 41, Bread = 43, Potato = 49, Carrot = 50, MugWood = 100, Wine = 110, SmallPot = 156,
             BigPot = 157, Knife = 170, LampHook = 173, SaltBarrel = 174, Stove = 300;
         internal const float LiquidWater = 1f, LiquidWine = 4f;
 

@@ -9,13 +9,10 @@ namespace Vittles.Tests
 {
     public class PreservingTests
     {
-        const int Hammer = 171, Knife = 170, SaltBarrel = 174, SmallPot = 156, WaterBottle = 111, MugWood = 100,
+        const int Hammer = 171, Knife = 170, SaltBarrel = 174, SmallPot = 156, MugWood = 100,
             Bread = 43, Apple = 53, Carrot = 50, Orange = 147, CrateOranges = 236, EmptyCrate = 800,
             Skillet = 32707, Bowl = 32708, Jar = 32719, PorkCask = 32720, BeefCask = 32721, Cabbage = 32744,
             CabbageWedge = 32748;
-
-        // The notes shown while the action runs, their folded lines joined again.
-        static string Said(Action action) => Game.NotesOf(action).Replace("\n", " ");
 
         // R pressed while looking at the target; the hammer, if held, drives its nail on the next frame.
         static void Alt(GoPointerButton target)
@@ -26,78 +23,16 @@ namespace Vittles.Tests
             Engine.Step();
         }
 
-        // So many game hours pass in three seconds of play: one pass of the plug-in's three-second clocks.
-        static void PassHours(float hours)
-        {
-            float was = Sun.sun.timescale;
-            Sun.sun.timescale = hours / 3f;
-            Engine.Run(3f);
-            Sun.sun.timescale = was;
-        }
-
-        // What the look text shows while the player, holding what she holds, looks at the item.
-        static string LookAt(ShipItem item)
-        {
-            World.Player.PointAt(item);
-            Engine.Step();
-            return item.description;
-        }
-
-        // Items made by a test go, with what their crates hold.
-        static void Gone(params ShipItem[] items)
-        {
-            World.Player.DropItem();
-            foreach (ShipItem item in items)
-            {
-                CrateInventory inside = item != null ? item.GetComponent<CrateInventory>() : null;
-                if (inside != null)
-                {
-                    foreach (ShipItem held in inside.containedItems.ToArray())
-                    {
-                        held.DestroyItem();
-                    }
-                }
-                if (item != null)
-                {
-                    item.DestroyItem();
-                }
-            }
-            Engine.Step();
-        }
-
-        static List<ShipItemFood> Owned(int prefabIndex)
-        {
-            var found = new List<ShipItemFood>();
-            foreach (ShipItemFood f in UnityEngine.Object.FindObjectsOfType<ShipItemFood>())
-            {
-                if (f.sold && f.GetComponent<SaveablePrefab>().prefabIndex == prefabIndex)
-                {
-                    found.Add(f);
-                }
-            }
-            return found;
-        }
-
         // The food cut with the knife; the pieces it gives.
         static List<ShipItemFood> Cut(ShipItemKnife knife, int food, int piece)
         {
-            List<ShipItemFood> before = Owned(piece);
+            List<ShipItemFood> before = Game.Owned(piece);
             Game.Hold(knife);
             Game.Use(Game.Buy<ShipItemFood>(food));
             Engine.Step();
-            List<ShipItemFood> made = Owned(piece);
+            List<ShipItemFood> made = Game.Owned(piece);
             made.RemoveAll(before.Contains);
             return made;
-        }
-
-        static ShipItemSoup PotOfWater()
-        {
-            var pot = Game.Buy<ShipItemSoup>(SmallPot);
-            var water = Game.Buy<ShipItemBottle>(WaterBottle);
-            Game.Hold(water);
-            Game.Use(pot);
-            Gone(water);
-            return pot;
         }
 
         // A cask bought and its head pried off with the hammer's R.
@@ -121,7 +56,7 @@ namespace Vittles.Tests
         // A small pot of water set on the boat's lit stove.
         static ShipItemSoup PotOnTheStove()
         {
-            ShipItemSoup pot = PotOfWater();
+            ShipItemSoup pot = Game.PotOf(SmallPot);
             Game.Hold(pot);
             Game.Use(World.Stove);
             Assert.Null(World.Player.GetHeldItem());
@@ -134,33 +69,33 @@ namespace Vittles.Tests
             var cask = Game.Buy<ShipItemCrate>(PorkCask);
             var hammer = Game.Buy<ShipItemHammer>(Hammer);
             Game.Hold(hammer);
-            Assert.Equal("\n\n\n\nhold R: pry the head off", LookAt(cask));
-            Assert.Equal("You pry the head off the cask.", Said(() => Alt(cask)));
+            Assert.Equal("\n\n\n\nhold R: pry the head off", Game.Look(cask));
+            Assert.Equal("You pry the head off the cask.", Game.Said(() => Alt(cask)));
             Engine.Step();
             Assert.Equal("cask of salt pork\n(24, open)", cask.lookText);
             List<ShipItem> pieces = cask.GetComponent<CrateInventory>().containedItems;
             Assert.Equal(24, pieces.Count);
             Assert.All(pieces, p => Assert.Equal((1f, 1f), (p.GetComponent<FoodState>().salted, p.GetComponent<FoodState>().dried)));
 
-            Assert.Equal("\n\n\n\nhold R: nail the head back on", LookAt(cask));
-            Assert.Equal("You nail the head back on. Sealed, its meat keeps eighteen months.", Said(() => Alt(cask)));
+            Assert.Equal("\n\n\n\nhold R: nail the head back on", Game.Look(cask));
+            Assert.Equal("You nail the head back on. Sealed, its meat keeps eighteen months.", Game.Said(() => Alt(cask)));
             Assert.Equal("cask of salt pork\n(24, sealed)", cask.lookText);
 
             // Eighteen months and more on, the packing clock has run out: a piece taken out has gone off.
             GameState.day += 541;
             try
             {
-                Assert.Equal("You pry the head off the cask.", Said(() => Alt(cask)));
+                Assert.Equal("You pry the head off the cask.", Game.Said(() => Alt(cask)));
                 ShipItemFood piece = null;
-                Assert.Equal("That cask has gone off - it was packed over eighteen months ago.", Said(() => piece = TakeOut(cask)));
+                Assert.Equal("That cask has gone off - it was packed over eighteen months ago.", Game.Said(() => piece = TakeOut(cask)));
                 Assert.Equal(1f, piece.GetComponent<FoodState>().spoiled);
-                Gone(piece);
+                Game.Gone(piece);
             }
             finally
             {
                 GameState.day -= 541;
             }
-            Gone(cask, hammer);
+            Game.Gone(cask, hammer);
         }
 
         [Fact]
@@ -170,16 +105,16 @@ namespace Vittles.Tests
             var cask = OpenedCask(PorkCask, hammer);
             ShipItemFood fresh = TakeOut(cask);
             Assert.Equal(0f, fresh.GetComponent<FoodState>().spoiled, 2);
-            Gone(fresh);
+            Game.Gone(fresh);
 
-            PassHours(31 * 24f);
+            Game.PassHours(31 * 24f);
             Assert.Equal("cask of salt pork\n(23, open - gone off)", cask.lookText);
             ShipItemFood piece = null;
-            Assert.Equal("That cask stood open over a month - its meat has gone off.", Said(() => piece = TakeOut(cask)));
+            Assert.Equal("That cask stood open over a month - its meat has gone off.", Game.Said(() => piece = TakeOut(cask)));
             Assert.Equal(1f, piece.GetComponent<FoodState>().spoiled);
             Game.Hold(hammer);
-            Assert.Equal("You nail the head back on - but it stood open too long: its meat has gone off.", Said(() => Alt(cask)));
-            Gone(piece, cask, hammer);
+            Assert.Equal("You nail the head back on - but it stood open too long: its meat has gone off.", Game.Said(() => Alt(cask)));
+            Game.Gone(piece, cask, hammer);
         }
 
         [Fact]
@@ -188,16 +123,16 @@ namespace Vittles.Tests
             var hammer = Game.Buy<ShipItemHammer>(Hammer);
             var cask = Game.Buy<ShipItemCrate>(32722);
             Game.Hold(hammer);
-            Assert.Equal("pack meat in it first", LookAt(cask));
-            Assert.Equal("Pack meat into the cask first, then nail its head back on.", Said(() => Game.Use(cask)));
+            Assert.Equal("pack meat in it first", Game.Look(cask));
+            Assert.Equal("Pack meat into the cask first, then nail its head back on.", Game.Said(() => Game.Use(cask)));
 
             Game.Hold(Game.Buy<ShipItemFood>(41));
             Game.Use(cask);
             Game.Hold(hammer);
-            Assert.Equal("You nail the head back on. Sealed, its meat keeps eighteen months.", Said(() => Game.Use(cask)));
+            Assert.Equal("You nail the head back on. Sealed, its meat keeps eighteen months.", Game.Said(() => Game.Use(cask)));
             Assert.Equal("cask of salt pork\n(1, sealed)", cask.lookText);
-            Assert.Equal("That cask is sealed. Open it as before to take its pieces out.", Said(() => Game.Use(cask)));
-            Gone(cask, hammer);
+            Assert.Equal("That cask is sealed. Open it as before to take its pieces out.", Game.Said(() => Game.Use(cask)));
+            Game.Gone(cask, hammer);
         }
 
         [Fact]
@@ -208,8 +143,8 @@ namespace Vittles.Tests
             Game.Hold(hammer);
             Game.Use(crate);
             Engine.Step();
-            Assert.Equal("R: nail the crate shut", LookAt(crate));
-            Assert.Equal("You nail the crate shut: 12 oranges. Sealed, they keep twenty times as long.", Said(() => Alt(crate)));
+            Assert.Equal("R: nail the crate shut", Game.Look(crate));
+            Assert.Equal("You nail the crate shut: 12 oranges. Sealed, they keep twenty times as long.", Game.Said(() => Alt(crate)));
             crate.UpdateLookText();
             Assert.Equal("crate of oranges\n12 inside, sealed", crate.description);
             Assert.Empty(crate.GetComponent<CrateInventory>().containedItems);
@@ -217,14 +152,14 @@ namespace Vittles.Tests
             Assert.Equal(19, UnityEngine.Object.FindObjectOfType<Shopkeeper>().GetPrice(crate));
 
             // Opened again, the oranges come back as they went in, spoiled a twentieth as fast.
-            PassHours(60f);
+            Game.PassHours(60f);
             Game.Use(crate);
             Engine.Step();
             Engine.Step();
             List<ShipItem> back = crate.GetComponent<CrateInventory>().containedItems;
             Assert.Equal(12, back.Count);
             Assert.All(back, o => Assert.InRange(o.GetComponent<FoodState>().spoiled, 0.005f, 0.02f));
-            Gone(crate, hammer);
+            Game.Gone(crate, hammer);
         }
 
         [Fact]
@@ -242,14 +177,14 @@ namespace Vittles.Tests
             Game.Hold(orange);
             Game.Use(crate);
             Game.Hold(hammer);
-            Assert.Equal("A crate is nailed shut with one food in it, not a mix.", Said(() => Alt(crate)));
-            Assert.Equal("A crate is nailed shut with one food in it, not a mix.", LookAt(crate));
+            Assert.Equal("A crate is nailed shut with one food in it, not a mix.", Game.Said(() => Alt(crate)));
+            Assert.Equal("A crate is nailed shut with one food in it, not a mix.", Game.Look(crate));
 
-            Gone(TakeOut(crate));
+            Game.Gone(TakeOut(crate));
             Game.Hold(hammer);
-            Assert.Equal("Cooked food is for eating, not nailing up.", Said(() => Game.Use(crate)));
+            Assert.Equal("Cooked food is for eating, not nailing up.", Game.Said(() => Game.Use(crate)));
             Assert.Equal(0f, crate.amount);
-            Gone(crate, hammer);
+            Game.Gone(crate, hammer);
         }
 
         [Fact]
@@ -258,12 +193,12 @@ namespace Vittles.Tests
             var hammer = Game.Buy<ShipItemHammer>(Hammer);
             var cask = OpenedCask(PorkCask, hammer);
             ShipItemFood pork = TakeOut(cask);
-            ShipItemSoup pot = PotOfWater();
+            ShipItemSoup pot = Game.PotOf(SmallPot);
             Game.Hold(pork);
-            Assert.EndsWith("is soaking. A day off the fire and it is fresh again.", Said(() => Game.Use(pot)));
+            Assert.EndsWith("is soaking. A day off the fire and it is fresh again.", Game.Said(() => Game.Use(pot)));
             Assert.Equal("pot of salt meat soaking\n1 piece", pot.description);
 
-            Assert.EndsWith("has soaked: it is fresh again. The water is brine.", Said(() => PassHours(25f)));
+            Assert.EndsWith("has soaked: it is fresh again. The water is brine.", Game.Said(() => Game.PassHours(25f)));
             FoodState state = pork.GetComponent<FoodState>();
             Assert.Equal((0f, 0f), (state.salted, state.dried));
 
@@ -272,11 +207,11 @@ namespace Vittles.Tests
             Game.Use(pot);
             Engine.Step();
             Assert.Same(pork, World.Player.GetHeldItem());
-            Assert.Equal("pot of brine\n10 / 10", LookAt(pot));
+            Assert.Equal("pot of brine\n10 / 10", Game.Look(pot));
             Game.Hold(pot);
-            Assert.Equal("That is brine from soaking salt meat. Tip it out.", Said(() => Game.Use(null)));
+            Assert.Equal("That is brine from soaking salt meat. Tip it out.", Game.Said(() => Game.Use(null)));
             Assert.Equal(10f, pot.currentWater);
-            Gone(pork, pot, cask, hammer);
+            Game.Gone(pork, pot, cask, hammer);
         }
 
         [Fact]
@@ -287,18 +222,18 @@ namespace Vittles.Tests
             ShipItemFood beef = TakeOut(cask);
             float food = PlayerNeeds.food;
             Engine.Run(1.1f);
-            Assert.Equal("Salt beef is hard as wood. Soak it first, or cook it.", Said(() => Game.Use(null)));
+            Assert.Equal("Salt beef is hard as wood. Soak it first, or cook it.", Game.Said(() => Game.Use(null)));
             Assert.Same(beef, World.Player.GetHeldItem());
             Assert.Equal(food, PlayerNeeds.food);
 
-            ShipItemSoup pot = PotOfWater();
+            ShipItemSoup pot = Game.PotOf(SmallPot);
             Game.Hold(beef);
-            Assert.EndsWith("is soaking. Two days off the fire and it is fresh again.", Said(() => Game.Use(pot)));
-            Assert.Equal("", Said(() => PassHours(30f)));
+            Assert.EndsWith("is soaking. Two days off the fire and it is fresh again.", Game.Said(() => Game.Use(pot)));
+            Assert.Equal("", Game.Said(() => Game.PassHours(30f)));
             Assert.Equal(1f, beef.GetComponent<FoodState>().salted);
-            Assert.EndsWith("has soaked: it is fresh again. The water is brine.", Said(() => PassHours(20f)));
+            Assert.EndsWith("has soaked: it is fresh again. The water is brine.", Game.Said(() => Game.PassHours(20f)));
             Assert.Equal(0f, beef.GetComponent<FoodState>().salted);
-            Gone(beef, pot, cask, hammer);
+            Game.Gone(beef, pot, cask, hammer);
         }
 
         [Fact]
@@ -309,39 +244,34 @@ namespace Vittles.Tests
             ShipItemFood pork = TakeOut(cask);
             ShipItemSoup pot = PotOnTheStove();
             Game.Hold(pork);
-            Assert.EndsWith("is soaking. A day off the fire and it is fresh again.", Said(() => Game.Use(pot)));
+            Assert.EndsWith("is soaking. A day off the fire and it is fresh again.", Game.Said(() => Game.Use(pot)));
 
             // The pot comes to the heat within half a minute; the next pass puts the piece in as food.
             Engine.Run(30f);
             Assert.True(pork == null);
             Assert.True(pot.currentUncookedEnergy + pot.currentEnergy > 5f);
-            Gone(pot, cask, hammer);
+            Game.Gone(pot, cask, hammer);
         }
 
         [Fact]
         public void AJarIsFilledFromAPotSealedInBoilingWaterOpenedAndServed()
         {
-            ShipItemSoup soup = PotOfWater();
-            foreach (int food in new[] { Carrot, Apple })
-            {
-                Game.Hold(Game.Buy<ShipItemFood>(food));
-                Game.Use(soup);
-            }
+            ShipItemSoup soup = Game.PotOf(SmallPot, Carrot, Apple);
             var jar = Game.Buy<ShipItemBottle>(Jar);
             Game.Hold(jar);
             Game.Use(soup);
-            Assert.StartsWith("jar of soup\n3 / 3", LookAt(jar));
+            Assert.StartsWith("jar of soup\n3 / 3", Game.Look(jar));
             Assert.Equal(7f, soup.currentWater);
 
             ShipItemSoup bath = PotOnTheStove();
             Game.Hold(jar);
-            Assert.Equal("The water must be boiling to seal the jar - set the pot on a lit stove and let it boil.", Said(() => Game.Use(bath)));
+            Assert.Equal("The water must be boiling to seal the jar - set the pot on a lit stove and let it boil.", Game.Said(() => Game.Use(bath)));
             Engine.Run(50f);
-            Assert.Equal("The jar is sealed. It keeps twenty times as long.", Said(() => Game.Use(bath)));
-            Assert.StartsWith("jar of soup (sealed)\n3 / 3", LookAt(jar));
+            Assert.Equal("The jar is sealed. It keeps twenty times as long.", Game.Said(() => Game.Use(bath)));
+            Assert.StartsWith("jar of soup (sealed)\n3 / 3", Game.Look(jar));
 
             // The first sip only breaks the seal; the next is drunk.
-            Assert.Equal("You break the seal.", Said(() => Game.Use(null)));
+            Assert.Equal("You break the seal.", Game.Said(() => Game.Use(null)));
             Assert.Equal(3f, jar.health);
             Engine.Run(1.5f);
             float food0 = PlayerNeeds.food;
@@ -353,7 +283,7 @@ namespace Vittles.Tests
             Game.Hold(bowl);
             Game.Use(jar);
             Assert.Equal((18f, 2f), (bowl.amount, bowl.health));
-            Assert.Equal("preserving jar", LookAt(jar));
+            Assert.Equal("preserving jar", Game.Look(jar));
 
             Game.Hold(jar);
             Game.Use(soup);
@@ -362,7 +292,7 @@ namespace Vittles.Tests
             Game.Use(jar);
             Assert.Equal(3f, mug.health);
             Assert.Equal(0f, jar.health);
-            Gone(soup, bath, jar, bowl, mug);
+            Game.Gone(soup, bath, jar, bowl, mug);
         }
 
         [Fact]
@@ -378,26 +308,24 @@ namespace Vittles.Tests
             var jar = Game.Buy<ShipItemBottle>(Jar);
             Game.Hold(jar);
             Game.Use(pan);
-            Assert.StartsWith("jar of cold mix\n3 / 3", LookAt(jar));
+            Assert.StartsWith("jar of cold mix\n3 / 3", Game.Look(jar));
 
             Game.Use(null);
             Assert.Equal(2f, jar.health);
 
             // A bowl of soup does not go into a jar holding another dish, but fills a jar of its own.
-            ShipItemSoup soup = PotOfWater();
-            Game.Hold(Game.Buy<ShipItemFood>(Carrot));
-            Game.Use(soup);
+            ShipItemSoup soup = Game.PotOf(SmallPot, Carrot);
             var bowl = Game.Buy<ShipItemBottle>(Bowl);
             Game.Hold(bowl);
             Game.Use(soup);
             Game.Hold(jar);
             Assert.Equal("That jar holds another dish - one dish to a jar. To seal it, hold it and click a pot of plain boiling water.",
-                Said(() => Game.Use(bowl)));
+                Game.Said(() => Game.Use(bowl)));
             var second = Game.Buy<ShipItemBottle>(Jar);
             Game.Hold(second);
             Game.Use(bowl);
-            Assert.StartsWith("jar of soup\n3 / 3", LookAt(second));
-            Gone(knife, pan, jar, soup, bowl, second);
+            Assert.StartsWith("jar of soup\n3 / 3", Game.Look(second));
+            Game.Gone(knife, pan, jar, soup, bowl, second);
         }
 
         [Fact]
@@ -420,11 +348,11 @@ namespace Vittles.Tests
             Game.Hold(jar);
             Game.Use(bath);
             World.Player.DropItem();
-            PassHours(60f);
-            Assert.StartsWith("jar of cold mix (sealed)\n2 / 3", LookAt(jar));
-            PassHours(14f);
-            Assert.StartsWith("jar of sauerkraut (sealed)\n2 / 3", LookAt(jar));
-            Gone(knife, salt, pot, jar, bath);
+            Game.PassHours(60f);
+            Assert.StartsWith("jar of cold mix (sealed)\n2 / 3", Game.Look(jar));
+            Game.PassHours(14f);
+            Assert.StartsWith("jar of sauerkraut (sealed)\n2 / 3", Game.Look(jar));
+            Game.Gone(knife, salt, pot, jar, bath);
         }
 
         [Fact]
@@ -439,11 +367,11 @@ namespace Vittles.Tests
             World.Player.DropItem();
             Engine.Run(2.5f);
 
-            PassHours(60f);
+            Game.PassHours(60f);
             float spoiledOut = outside.GetComponent<FoodState>().spoiled;
             Assert.InRange(spoiledOut, 0.15f, 0.25f);
             Assert.InRange(inCrate.GetComponent<FoodState>().spoiled, spoiledOut / 5.5f, spoiledOut / 4.5f);
-            Gone(outside, crate, hammer);
+            Game.Gone(outside, crate, hammer);
         }
 
         [Fact]
@@ -472,7 +400,7 @@ namespace Vittles.Tests
             Assert.Single(inside);
             Assert.Equal(Orange, inside[0].GetComponent<SaveablePrefab>().prefabIndex);
             Assert.True(orange == null);
-            Gone(again);
+            Game.Gone(again);
         }
     }
 }

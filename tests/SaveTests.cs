@@ -8,7 +8,7 @@ namespace Vittles.Tests
     // Job I4 and the records Mind Vittles keeps: what went into each vessel, through a save and a load.
     public class SaveTests
     {
-        const int SmallPot = 156, BigPot = 157, WaterBottle = 111, Potato = 49, Carrot = 50, CheeseSlice = 63, PotatoSlice = 64;
+        const int SmallPot = 156, BigPot = 157, Potato = 49, Carrot = 50, CheeseSlice = 63, PotatoSlice = 64;
         const int MugWood = 100, Skillet = 32707, Bowl = 32708, Jar = 32719, Sack = 32713, SaltPork = 32720, Hammer = 171, Coop = 32725, Dough = 32730;
 
         [Fact]
@@ -16,7 +16,7 @@ namespace Vittles.Tests
         {
             // Shares off a half percent: a page's whole percents do not hang on the float dust of a
             // share that the save writes to four places.
-            var pot = PotOfSoup(BigPot, Potato, Carrot, Carrot);
+            var pot = Game.PotOf(BigPot, Potato, Carrot, Carrot);
             var bowl = Game.Buy<ShipItemBottle>(Bowl);
             var mug = Game.Buy<ShipItemBottle>(MugWood);
             var jar = Game.Buy<ShipItemBottle>(Jar);
@@ -58,7 +58,7 @@ namespace Vittles.Tests
             Object.Destroy(World.Player.GetHeldItem().gameObject);
             Assert.True(MindVittles.KeepFrom(pot, "Saved stew"));
             // A pot no longer in the world leaves its record out of the save.
-            var gone = PotOfSoup(SmallPot, Potato);
+            var gone = Game.PotOf(SmallPot, Potato);
             int goneId = gone.GetComponent<SaveablePrefab>().instanceId;
             Object.Destroy(gone.gameObject);
             Engine.Step();
@@ -114,7 +114,7 @@ namespace Vittles.Tests
         [Fact]
         public void ADishsRecordFollowsItsFoodFromAPotAndAPanIntoBowls()
         {
-            var pot = PotOfSoup(BigPot, Potato, Carrot);
+            var pot = Game.PotOf(BigPot, Potato, Carrot);
             Assert.Equal("potato 0.625, carrot 0.375", Shares(pot));
             Assert.Equal(16f, MindVittles.EnergyOf(pot), 3);
             var soup = Game.Buy<ShipItemBottle>(Bowl);
@@ -158,23 +158,6 @@ namespace Vittles.Tests
         static string Shares(Component v)
         {
             return string.Join(", ", MindVittles.SharesOf(v).Select(kv => kv.Key + " " + kv.Value.ToString("0.###")));
-        }
-
-        // A pot filled from a bottle of water (30 units), with the foods in it, set down on the deck.
-        static ShipItemSoup PotOfSoup(int kind, params int[] foods)
-        {
-            var pot = Game.Buy<ShipItemSoup>(kind);
-            var water = Game.Buy<ShipItemBottle>(WaterBottle);
-            Game.Hold(water);
-            Game.Use(pot);
-            World.Player.DropItem();
-            Object.Destroy(water.gameObject);
-            foreach (int f in foods)
-            {
-                Game.Hold(Game.Buy<ShipItemFood>(f));
-                Game.Use(pot);
-            }
-            return pot;
         }
 
         // A skillet with the foods put into it, cold.

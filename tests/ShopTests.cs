@@ -106,7 +106,7 @@ namespace Vittles.Tests
                 Game.NotesOf(() => VittlesPlugin.MarkSpotNow.Value = true).Replace("\n", " "));
             Assert.Equal("", VittlesPlugin.MarkedSpots.Value);
             Sink(shop);
-            World.PlacePlayer(World.Boat.TransformPoint(new Vector3(0f, 1f, -4.5f)), World.Boat.TransformPoint(new Vector3(0f, 1f, 3f)));
+            Game.Aboard();
         }
 
         [Fact]
