@@ -17,9 +17,7 @@ namespace Vittles.Tests
             int recipes = Recipes.All.Count;
             try
             {
-                Input.Hold(KeyCode.LeftAlt, true);
-                Game.Use(pot);
-                Input.Hold(KeyCode.LeftAlt, false);
+                AltUse(pot);
                 Assert.True(VictuallingBook.Open);
                 Assert.Null(World.Player.GetHeldItem());
                 string page = Text("island names");
@@ -34,7 +32,7 @@ namespace Vittles.Tests
                 Input.Type("\b\b\b\b\n");
                 Assert.Equal("Give it a name first.", Game.NotesOf(() => Engine.Step()));
                 Input.Type("Sailor's broth\n");
-                Assert.Equal("Written into your Victualling Book: Sailor's broth", Game.NotesOf(() => Engine.Step()).Replace("\n", " "));
+                Assert.Equal("Written into your Victualling Book: Sailor's broth", Game.Said(() => Engine.Step()));
                 Assert.Equal(recipes + 1, Recipes.All.Count);
                 Assert.Equal("Sailor's broth", Text("good name"));
                 Assert.Contains("What went in:", Text("island names"));
@@ -46,9 +44,7 @@ namespace Vittles.Tests
             }
             // With something in hand the press only says to put it down.
             Game.Hold(Game.Buy<ShipItemFood>(Potato));
-            Input.Hold(KeyCode.LeftAlt, true);
-            string notes = Game.NotesOf(() => Game.Use(pot));
-            Input.Hold(KeyCode.LeftAlt, false);
+            string notes = Game.NotesOf(() => AltUse(pot));
             Assert.StartsWith("Put down what you are holding first", notes);
             Assert.False(VictuallingBook.Open);
             Assert.NotNull(World.Player.GetHeldItem());
@@ -59,9 +55,7 @@ namespace Vittles.Tests
             VittlesPlugin.CheckVittles.Value = false;
             try
             {
-                Input.Hold(KeyCode.LeftAlt, true);
-                Game.Use(pot);
-                Input.Hold(KeyCode.LeftAlt, false);
+                AltUse(pot);
                 Assert.False(VictuallingBook.Open);
                 Assert.Same(pot, World.Player.GetHeldItem());
             }
@@ -145,8 +139,7 @@ namespace Vittles.Tests
                 Assert.Equal("", Game.NotesOf(() => Click("buy")));
                 Assert.Equal("Click again to delete", Text("buy", "text"));
                 Assert.Equal(count, Recipes.All.Count);
-                string notes = Game.NotesOf(() => Click("buy"));
-                Assert.Equal("Deleted from your Victualling Book: " + name, notes.Replace("\n", " "));
+                Assert.Equal("Deleted from your Victualling Book: " + name, Game.Said(() => Click("buy")));
                 Assert.Equal(count - 1, Recipes.All.Count);
                 Assert.DoesNotContain(Recipes.All, r => r.name == name);
             }
@@ -217,9 +210,7 @@ namespace Vittles.Tests
             ShipItemSoup pot = SoupOnTheStove(Carrot);
             try
             {
-                Input.Hold(KeyCode.LeftAlt, true);
-                Game.Use(pot);
-                Input.Hold(KeyCode.LeftAlt, false);
+                AltUse(pot);
                 Click("buy");
                 Assert.True(VictuallingBook.Naming);
                 Press(KeyCode.B);
@@ -241,6 +232,14 @@ namespace Vittles.Tests
                 Object.Destroy(pot.gameObject);
                 Engine.Step();
             }
+        }
+
+        // The player presses use on the target with the alt key held.
+        static void AltUse(GoPointerButton target)
+        {
+            Input.Hold(KeyCode.LeftAlt, true);
+            Game.Use(target);
+            Input.Hold(KeyCode.LeftAlt, false);
         }
 
         static void Press(KeyCode key)

@@ -81,7 +81,7 @@ namespace Vittles.Tests
 
             ShipItemBottle wine = Bottle(4);
             Game.Hold(wine);
-            string notes = Game.NotesOf(() => Game.Use(pot)).Replace("\n", " ");
+            string notes = Game.Said(() => Game.Use(pot));
             Assert.Contains("That pot holds grog: nothing else goes in.", notes);
             Assert.Equal(10f, pot.currentWater, 3);
             Assert.Equal(12f, wine.health, 3);
@@ -107,7 +107,7 @@ namespace Vittles.Tests
             Pour(pot, 5f);
             ShipItemBottle rum = Bottle(Rum);
             Game.Hold(rum);
-            Assert.Contains("Fill the pot three-quarters with water first, then the rum.", Game.NotesOf(() => Game.Use(pot)).Replace("\n", " "));
+            Assert.Contains("Fill the pot three-quarters with water first, then the rum.", Game.Said(() => Game.Use(pot)));
             Assert.Equal(5f, pot.currentWater, 3);
             Assert.Equal(12f, rum.health, 3);
 

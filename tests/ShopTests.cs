@@ -103,7 +103,7 @@ namespace Vittles.Tests
             Assert.Null(shop.Find("cast-iron skillet (shop spot)"));
 
             Assert.Contains("Set a skillet, wok, bowl or food of yours down within 3 m first",
-                Game.NotesOf(() => VittlesPlugin.MarkSpotNow.Value = true).Replace("\n", " "));
+                Game.Said(() => VittlesPlugin.MarkSpotNow.Value = true));
             Assert.Equal("", VittlesPlugin.MarkedSpots.Value);
             Sink(shop);
             Game.Aboard();
