@@ -193,12 +193,6 @@ public class CrateInventoryUI : MonoBehaviour
         instance = this;
     }
 
-    public void ShowInventory(CrateInventory crate)
-    {
-        currentCrate = crate;
-        showingUI = crate != null;
-    }
-
     public void HideInventory(bool playSound)
     {
         showingUI = false;
@@ -259,6 +253,5 @@ namespace cakeslice
         public Renderer meshRenderer;
         public MeshFilter meshFilter;
         public int color;
-        public bool eraseRenderer;
     }
 }

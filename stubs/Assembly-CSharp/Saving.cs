@@ -184,11 +184,6 @@ public class SaveLoadManager : MonoBehaviour
     private List<SavePrefabData> _saved;
     private Dictionary<string, string> _savedModData;
 
-    public bool HasSave
-    {
-        get { return _saved != null; }
-    }
-
     private void Awake()
     {
         instance = this;

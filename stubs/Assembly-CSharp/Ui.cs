@@ -112,13 +112,6 @@ public class EconomyUI : MonoBehaviour
         instance = this;
     }
 
-    public void OpenUI()
-    {
-        uiActive = true;
-        ui.SetActive(true);
-        MouseLook.ToggleMouseLookAndCursor(false);
-    }
-
     public void CloseUI()
     {
         uiActive = false;

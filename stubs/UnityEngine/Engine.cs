@@ -297,17 +297,14 @@ namespace UnityEngine
     {
         private static readonly HashSet<KeyCode> _held = new HashSet<KeyCode>();
         private static readonly HashSet<KeyCode> _down = new HashSet<KeyCode>();
-        private static readonly HashSet<KeyCode> _up = new HashSet<KeyCode>();
         private static readonly HashSet<KeyCode> _pressed = new HashSet<KeyCode>();
         private static readonly HashSet<KeyCode> _pendingDown = new HashSet<KeyCode>();
         private static readonly HashSet<KeyCode> _pendingPress = new HashSet<KeyCode>();
-        private static readonly HashSet<KeyCode> _pendingUp = new HashSet<KeyCode>();
         private static string _pendingText = "";
 
         public static string inputString { get; private set; } = "";
         public static bool GetKey(KeyCode key) => _held.Contains(key) || _pressed.Contains(key);
         public static bool GetKeyDown(KeyCode key) => _down.Contains(key);
-        public static bool GetKeyUp(KeyCode key) => _up.Contains(key);
         // Host: the key goes down in the next frame and is held during that frame only.
         public static void Press(KeyCode key)
         {
@@ -325,9 +322,9 @@ namespace UnityEngine
                     _pendingDown.Add(key);
                 }
             }
-            else if (_held.Remove(key))
+            else
             {
-                _pendingUp.Add(key);
+                _held.Remove(key);
             }
         }
 
@@ -341,26 +338,15 @@ namespace UnityEngine
             _pendingDown.Clear();
             _pressed.UnionWith(_pendingPress);
             _pendingPress.Clear();
-            _up.Clear();
-            _up.UnionWith(_pendingUp);
-            _pendingUp.Clear();
             inputString = _pendingText;
             _pendingText = "";
         }
 
         internal static void EndFrame()
         {
-            // A pressed key (not held) comes up in the next frame.
-            foreach (KeyCode k in _down)
-            {
-                if (_pressed.Contains(k) && !_held.Contains(k))
-                {
-                    _pendingUp.Add(k);
-                }
-            }
+            // A pressed key (not held) is let go after its frame.
             _pressed.ExceptWith(_down);
             _down.Clear();
-            _up.Clear();
             inputString = "";
         }
 
@@ -368,11 +354,9 @@ namespace UnityEngine
         {
             _held.Clear();
             _down.Clear();
-            _up.Clear();
             _pressed.Clear();
             _pendingDown.Clear();
             _pendingPress.Clear();
-            _pendingUp.Clear();
             _pendingText = "";
             inputString = "";
         }

@@ -128,13 +128,6 @@ namespace UnityEngine
             }
         }
 
-        public Color GetPixel(int x, int y)
-        {
-            x = Math.Min(_width - 1, Math.Max(0, x));
-            y = Math.Min(_height - 1, Math.Max(0, y));
-            return _pixels[y * _width + x];
-        }
-
         public void SetPixel(int x, int y, Color color)
         {
             if (x >= 0 && y >= 0 && x < _width && y < _height)
