@@ -109,7 +109,7 @@ namespace Vittles
         }
 
         // Near-white on everything, so the paint colours ride at full strength.
-        private static Texture2D Mottle()
+        internal static Texture2D Mottle()
         {
             if (_mottle != null)
             {

@@ -26,7 +26,6 @@ namespace Vittles
         private static readonly Color Rotten = new Color(0.45f, 0.43f, 0.3f);
         private static readonly Color Char = new Color(0.2f, 0.14f, 0.09f);
         private static readonly Dictionary<string, Material> _paints = new Dictionary<string, Material>();
-        private static Texture2D _speckle;
 
         // What a food looks like in a dish, by the names the mix records. Anything else is
         // matched by kind in FoodColour.
@@ -249,27 +248,7 @@ namespace Vittles
 
         private static Material Paint(string what, Color c, float gloss)
         {
-            return FoodPaint(what + " " + Steps(c) + "," + Mathf.RoundToInt(gloss * 10), Speckle(), c, gloss);
-        }
-
-        // Near-white with darker flecks, so the paint's colour rides at full strength.
-        private static Texture2D Speckle()
-        {
-            if (_speckle != null) return _speckle;
-            System.Random rnd = new System.Random(517);
-            Color32[] px = new Color32[32 * 32];
-            for (int i = 0; i < px.Length; i++)
-            {
-                // Grey levels from 215 to 255, and one pixel in twelve a fleck at 170 to 200.
-                byte g = (byte)(rnd.Next(12) == 0 ? 170 + rnd.Next(31) : 215 + rnd.Next(41));
-                px[i] = new Color32(g, g, g, 255);
-            }
-            _speckle = new Texture2D(32, 32, TextureFormat.RGB24, true) { name = "vittles pie speckle" };
-            _speckle.SetPixels32(px);
-            _speckle.wrapMode = TextureWrapMode.Repeat;
-            _speckle.filterMode = FilterMode.Bilinear;
-            _speckle.Apply(true, false);
-            return _speckle;
+            return FoodPaint(what + " " + Steps(c) + "," + Mathf.RoundToInt(gloss * 10), JarBits.Mottle(), c, gloss);
         }
 
         // A food's paint, made once per key and kept, as VittlesPlugin.Paint makes the plug-in's
