@@ -8,7 +8,7 @@ namespace Vittles.Tests
     public class BakingTests
     {
         // The game's items and the plug-in's, by save number.
-        const int Bread = 43, WaterBottle = 111, SmallPot = 156, Knife = 170, Stove = 300;
+        const int Bread = 43, WaterBottle = 111, SmallPot = 156, Knife = 170;
         const int Skillet = 32707, BakingSheet = 32712, Sack = 32713;
 
         // An empty hand on the item: what the hand holds afterwards.
@@ -120,22 +120,13 @@ namespace Vittles.Tests
             }
         }
 
-        // A range of the stove mod, lit, on the deck: two eyes on top and an oven in its box.
-        static ShipItemStove Range()
-        {
-            ShipItemStove range = Game.Buy<ShipItemStove>(Stove);
-            range.gameObject.AddComponent<BetterStoves.GRRange>();
-            range.Light();
-            return range;
-        }
-
         [Fact]
         public void E7_DoughOnTheBakingSheetBakesInTheOvenIntoBread()
         {
             string started = Game.Log;
             float was = VittlesPlugin.BakeMinutes.Value;
             VittlesPlugin.BakeMinutes.Value = 1f;
-            ShipItemStove range = Range();
+            ShipItemStove range = PanTests.Range();
             ShipItemSoup pot = DoughPot();
             ShipItemSoup sheet = Game.Buy<ShipItemSoup>(BakingSheet);
             try
@@ -174,7 +165,7 @@ namespace Vittles.Tests
             {
                 VittlesPlugin.BakeMinutes.Value = was;
                 World.Player.DropItem();
-                foreach (ShipItem it in new ShipItem[] { range, pot, sheet }) if (it != null) it.DestroyItem();
+                foreach (ShipItem it in new ShipItem[] { pot, sheet }) if (it != null) it.DestroyItem();
             }
         }
 
@@ -184,7 +175,7 @@ namespace Vittles.Tests
             string started = Game.Log;
             float was = VittlesPlugin.BakeMinutes.Value;
             VittlesPlugin.BakeMinutes.Value = 1f;
-            ShipItemStove range = Range();
+            ShipItemStove range = PanTests.Range();
             ShipItemSoup pot = DoughPot();
             ShipItemSoup skillet = Game.Buy<ShipItemSoup>(Skillet);
             ShipItemSoup sheet = Game.Buy<ShipItemSoup>(BakingSheet);
@@ -241,7 +232,7 @@ namespace Vittles.Tests
                 VittlesPlugin.BakeMinutes.Value = was;
                 World.Player.DropItem();
                 Game.Aboard();
-                foreach (ShipItem it in new ShipItem[] { range, pot, skillet, sheet, knife }) if (it != null) it.DestroyItem();
+                foreach (ShipItem it in new ShipItem[] { pot, skillet, sheet, knife }) if (it != null) it.DestroyItem();
             }
         }
 
@@ -249,7 +240,7 @@ namespace Vittles.Tests
         public void DoughInAPotAndABakeAreKeptOverASaveAndALoad()
         {
             string started = Game.Log;
-            ShipItemStove range = Range();
+            ShipItemStove range = PanTests.Range();
             ShipItemSoup pot = DoughPot();
             ShipItemSoup sheet = Game.Buy<ShipItemSoup>(BakingSheet);
             Game.Hold(TakeOut(pot));
@@ -260,7 +251,6 @@ namespace Vittles.Tests
             Engine.Run(30f);
             Game.Hold(sheet);
             World.Player.DropItem();
-            range.DestroyItem();
             Engine.Step();
             int potId = pot.GetComponent<SaveablePrefab>().instanceId, sheetId = sheet.GetComponent<SaveablePrefab>().instanceId;
 

@@ -235,6 +235,43 @@ namespace Vittles.Tests
         }
 
         // The player presses use on the target with the alt key held.
+        [Fact]
+        public void ALadleFromTheBoilerCarriesWhatWentIntoTheSoupOnIntoABowl()
+        {
+            ShipItemSoup boiler = Object.FindObjectsOfType<BetterStoves.GRBoiler>().Single().GetComponent<ShipItemSoup>();
+            ShipItemSoup pot = Game.Buy<ShipItemSoup>(SmallPot);
+            ShipItemBottle bowl = Game.Buy<ShipItemBottle>(VittlesPlugin.MetalBowlIndex);
+            ShipItemBottle water = Game.Filled(WaterBottle, 1, 30f);
+            try
+            {
+                Game.Hold(water);
+                Game.Use(boiler);
+                foreach (int food in new[] { Potato, Carrot })
+                {
+                    Game.Hold(Game.Buy<ShipItemFood>(food));
+                    Game.Use(boiler);
+                }
+                // A pot held to the boiler takes a ladleful, a tenth of the soup.
+                Game.Take(pot);
+                Game.Use(boiler);
+                Assert.StartsWith("pot of soup\n3 / 10", Game.Look(pot));
+                Assert.StartsWith("copper boiler\nwater 27 / 30", Game.Look(boiler));
+                World.Player.DropItem();
+                Game.Hold(bowl);
+                Game.Use(pot);
+                World.Player.DropItem();
+                AltUse(bowl);
+                Assert.Contains("What went in: potato 62%, carrot 38%.", Text("island names"));
+            }
+            finally
+            {
+                VictuallingBook.Close();
+                boiler.currentWater = boiler.currentEnergy = boiler.currentUncookedEnergy = boiler.currentProtein = boiler.currentVitamins = boiler.currentSpoiled = 0f;
+                MindVittles.Clear(boiler);
+                Game.Gone(pot, bowl, water);
+            }
+        }
+
         static void AltUse(GoPointerButton target)
         {
             Input.Hold(KeyCode.LeftAlt, true);

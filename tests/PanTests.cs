@@ -87,14 +87,8 @@ namespace Vittles.Tests
             return pan;
         }
 
-        // A range of the stove mod: two eyes and an oven, lit, on the boat's deck beside her stove.
-        static ShipItemStove Range()
-        {
-            ShipItemStove range = (ShipItemStove)World.Spawn(Kitchen.Stove, World.Boat.TransformPoint(new Vector3(1.2f, 1.25f, 3f)));
-            range.gameObject.AddComponent<GRRange>();
-            range.Light(86400f);
-            return range;
-        }
+        // The stove mod's range aboard, lit beside the boat's stove: two eyes, an oven and a gridiron.
+        internal static ShipItemStove Range() => UnityEngine.Object.FindObjectsOfType<GRRange>().Single().GetComponent<ShipItemStove>();
 
         [Fact]
         public void SlicesFillASkilletUpToItsHoldsAndCookOnTheStoveUntilTheyBurn()
@@ -344,7 +338,7 @@ namespace Vittles.Tests
         }
 
         [Fact]
-        public void OnARangesEyeAPanSitsBackWithItsHandleOutward()
+        public void OnARangesEyeAPanSitsBackWithItsHandleOutwardAndOnAHearthItsHandleKeepsToTheFront()
         {
             ShipItemStove range = Range();
             ShipItemSoup pan = Skillet();
@@ -352,10 +346,21 @@ namespace Vittles.Tests
             string log = Game.LogOf(() => Game.Use(range));
             StoveCookTrigger eye = range.slots[0];
             Assert.Same(eye, pan.GetComponent<CookableFood>().GetCurrentCookTrigger());
-            Assert.Contains("a skillet on 'cooking stove' (no. 300), place 'cook place eye 1', seated as BrodieEye: moved 0.0 cm up, 0.0 cm across, 3.0 cm back.", log);
+            Assert.Contains("a skillet on 'range' (no. 300), place 'cook place eye 1', seated as BrodieEye: moved 0.0 cm up, 0.0 cm across, 3.0 cm back.", log);
             Assert.True((pan.transform.position - (eye.transform.position + range.transform.forward * 0.03f)).magnitude < 0.001f);
             Assert.True(Vector3.Angle(-pan.transform.right, -range.transform.right) < 1f);
-            Game.Gone(pan, range);
+
+            // On the open hearth, beside the boiler, the handle turns to a player at its side only so far.
+            ShipItemStove hearth = UnityEngine.Object.FindObjectsOfType<HearthItem>().Single().GetComponent<ShipItemStove>();
+            Game.Take(pan);
+            World.PlacePlayer(hearth.transform.TransformPoint(new Vector3(-1f, -0.25f, 0f)), hearth.transform.position);
+            log = Game.LogOf(() => Game.Use(hearth));
+            Engine.Run(1f);
+            Assert.Contains("a skillet on 'open hearth' (no. 300), place 'cook place", log);
+            Assert.Contains("seated as Hearth", log);
+            Assert.Equal(45f, Vector3.Angle(-pan.transform.right, -hearth.transform.forward), 1);
+            Game.Aboard();
+            Game.Gone(pan);
         }
 
         [Fact]
@@ -459,7 +464,31 @@ namespace Vittles.Tests
                 Assert.Equal("bowl of pie\n3 / 3", Game.Look(bowl));
                 Assert.NotNull(bowl.transform.Find("pie"));
                 Assert.Equal(0, bowl.transform.Find("bowl food").childCount);
-                Game.Gone(pan, bowl, range);
+                Game.Gone(pan, bowl);
+            }, (VittlesPlugin.Burns, false), (VittlesPlugin.CookSpeed, 10f));
+        }
+
+        [Fact]
+        public void OnTheGridironASkilletBakesItsPieAndAWokOnlyFries()
+        {
+            With(() =>
+            {
+                Transform gridiron = Range().transform.Find("cook place gridiron");
+                foreach (var (kind, reads) in new[] { (VittlesPlugin.SkilletIndex, "skillet of pie\n44 / 50"), (VittlesPlugin.WokIndex, "wok of stir-fry\n12 / 50") })
+                {
+                    ShipItemSoup pan = Game.Buy<ShipItemSoup>(kind);
+                    Put(pan, new[] { Game.Buy<ShipItemFood>(VFoods.Number(0)) });
+                    Put(pan, Slices(SailwindProvisions.Provisions.FoodBase + SailwindProvisions.Provisions.Cabbage));
+                    Game.Take(pan);
+                    Reach(gridiron.position);
+                    Game.Use(Range());
+                    Assert.Same(gridiron.GetComponent<StoveCookTrigger>(), pan.GetComponent<CookableFood>().GetCurrentCookTrigger());
+                    World.Player.PointAt(null);
+                    Engine.Run(200f, 0.25f);
+                    Assert.Equal(reads, Words(pan));
+                    Game.Aboard();
+                    Game.Gone(pan);
+                }
             }, (VittlesPlugin.Burns, false), (VittlesPlugin.CookSpeed, 10f));
         }
 
