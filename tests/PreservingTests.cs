@@ -102,13 +102,19 @@ namespace Vittles.Tests
         public void APieceTakenFromACaskOpenOverAMonthHasGoneOff()
         {
             var hammer = Game.Buy<ShipItemHammer>(Hammer);
-            var cask = OpenedCask(PorkCask, hammer);
+            var cask = OpenedCask(BeefCask, hammer);
             ShipItemFood fresh = TakeOut(cask);
             Assert.Equal(0f, fresh.GetComponent<FoodState>().spoiled, 2);
+            // Out of its cask a piece keeps ten days: good on the ninth, rotten after the tenth.
+            World.Player.DropItem();
+            Game.PassHours(9 * 24f);
+            Assert.Equal("salted raw beef", Game.Look(fresh));
+            Game.PassHours(30f);
+            Assert.Equal("rotten raw beef", Game.Look(fresh));
             Game.Gone(fresh);
 
             Game.PassHours(31 * 24f);
-            Assert.Equal("cask of salt pork\n(23, open - gone off)", cask.lookText);
+            Assert.Equal("cask of salt beef\n(23, open - gone off)", cask.lookText);
             ShipItemFood piece = null;
             Assert.Equal("That cask stood open over a month - its meat has gone off.", Game.Said(() => piece = TakeOut(cask)));
             Assert.Equal(1f, piece.GetComponent<FoodState>().spoiled);

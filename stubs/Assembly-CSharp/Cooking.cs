@@ -283,7 +283,7 @@ public class StoveFuelTrigger : MonoBehaviour
 }
 
 /// <summary>How a food has kept: spoiled rises with game hours over spoilDuration, slower when
-/// salted, smoked or dried. A sold food only.</summary>
+/// salted (four times), slowest when smoked or dried (ten times). A sold food only.</summary>
 public class FoodState : MonoBehaviour
 {
     public float spoiled;
@@ -302,7 +302,7 @@ public class FoodState : MonoBehaviour
         {
             return;
         }
-        float keeps = 1f + 3f * Mathf.Max(salted, Mathf.Max(smoked, dried));
+        float keeps = Mathf.Max(1f + 3f * salted, 1f + 9f * Mathf.Max(smoked, dried));
         bool wasRotten = spoiled > 0.9f;
         spoiled = Mathf.Min(1f, spoiled + GameClock.Hours() / Mathf.Max(0.01f, spoilDuration) / keeps);
         if (wasRotten != spoiled > 0.9f)
