@@ -211,7 +211,9 @@ namespace Vittles
             else if (n.StartsWith("salt ")) n = n.Substring(5);
             if (n.EndsWith(" slices")) n = n.Substring(0, n.Length - 7);
             else if (n.EndsWith(" slice")) n = n.Substring(0, n.Length - 6);
-            return n.Trim();
+            n = n.Trim();
+            // The game's lamb chop, and a slice of it, is the lamb every dish asks for.
+            return n == "lamb chop" ? "lamb" : n;
         }
 
         internal static string PotDishName(ShipItemSoup pot)

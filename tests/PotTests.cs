@@ -56,6 +56,11 @@ namespace Vittles.Tests
             Assert.Matches(@"^pot of pease soup\n10 / 10, \d+% cooked$", cooking);
             Assert.NotEqual(raw, cooking);
             pot.DestroyItem();
+            // A lamb chop is the lamb of a lobscouse, as pork is.
+            int crumbs = SailwindProvisions.Provisions.FoodBase + SailwindProvisions.Provisions.Crumbs;
+            ShipItemSoup lamb = Game.PotOf(Kitchen.BigPot, Kitchen.LambChop, crumbs, crumbs, crumbs, Kitchen.Potato, Kitchen.Carrot);
+            Assert.StartsWith("pot of lobscouse\n", Game.Look(lamb));
+            lamb.DestroyItem();
         }
 
         [Fact]
@@ -247,7 +252,7 @@ namespace Vittles.Tests
     internal static class Kitchen
     {
         // The game's items by their save numbers, and the liquids by theirs.
-        internal const int Pork = 41, Bread = 43, Potato = 49, Carrot = 50, MugWood = 100, Wine = 110, SmallPot = 156,
+        internal const int LambChop = 40, Pork = 41, Bread = 43, Potato = 49, Carrot = 50, MugWood = 100, Wine = 110, SmallPot = 156,
             BigPot = 157, Knife = 170, LampHook = 173, SaltBarrel = 174, Stove = 300;
         internal const float LiquidWater = 1f, LiquidWine = 4f;
 
