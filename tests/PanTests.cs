@@ -396,6 +396,7 @@ namespace Vittles.Tests
                 ShipItemBottle bowl = Game.Buy<ShipItemBottle>(VittlesPlugin.MetalBowlIndex);
                 Game.Hold(bowl);
                 Game.Use(pan);
+                Assert.Equal("bowl of scrambled eggs\n3 / 3", Game.Look(bowl));
                 Game.Take(bowl);
                 float food = PlayerNeeds.food;
                 Game.Use(null);
