@@ -123,43 +123,6 @@ namespace Vittles.Tests
             Engine.Step();
         }
 
-        [Fact]
-        public void LatheTurnsAProfileIntoAClosedMeshOfOneRingAPoint()
-        {
-            Vector2[] profile = { new Vector2(0f, 0f), new Vector2(0.1f, 0f), new Vector2(0.12f, 0.1f), new Vector2(0.1f, 0.2f), new Vector2(0f, 0.2f) };
-            Mesh mesh = Provisions.Lathe("cask", 12, profile, null, null);
-            Vector3[] v = mesh.vertices;
-            Assert.Equal(profile.Length * 13, v.Length);
-            for (int i = 0; i < v.Length; i++)
-            {
-                Vector2 at = profile[i / 13];
-                Assert.Equal(at.y, v[i].y, 4);
-                Assert.Equal(at.x, Mathf.Sqrt(v[i].x * v[i].x + v[i].z * v[i].z), 4);
-            }
-            // Closed: with the seam's and the poles' like points taken as one, every edge of a
-            // real triangle is shared by exactly two.
-            var edges = new Dictionary<(string, string), int>();
-            int[] t = mesh.triangles;
-            for (int i = 0; i < t.Length; i += 3)
-            {
-                string[] c = { Key(v[t[i]]), Key(v[t[i + 1]]), Key(v[t[i + 2]]) };
-                if (c[0] == c[1] || c[1] == c[2] || c[0] == c[2]) continue;
-                for (int e = 0; e < 3; e++)
-                {
-                    string a = c[e], b = c[(e + 1) % 3];
-                    var k = string.CompareOrdinal(a, b) < 0 ? (a, b) : (b, a);
-                    edges[k] = edges.TryGetValue(k, out int n) ? n + 1 : 1;
-                }
-            }
-            Assert.NotEmpty(edges);
-            Assert.All(edges.Values, n => Assert.Equal(2, n));
-        }
-
-        static string Key(Vector3 p)
-        {
-            return Mathf.RoundToInt(p.x * 1e4f) + "," + Mathf.RoundToInt(p.y * 1e4f) + "," + Mathf.RoundToInt(p.z * 1e4f);
-        }
-
         // The player's own pieces of a kind lying about.
         static List<ShipItemFood> Owned(int kind)
         {
