@@ -1,3 +1,4 @@
+using System.Linq;
 using UnityEngine;
 using Xunit;
 
@@ -39,15 +40,13 @@ namespace Vittles.Tests
         public void DatesInAPanAreDrawnAsTheEmbeddedSingleDates()
         {
             var pan = Game.Buy<ShipItemSoup>(32707);
-            string log = Game.LogOf(() =>
-            {
-                Game.Hold(Game.Buy<ShipItemFood>(52));
-                Game.Use(pan);
-                Engine.Run(1f);
-            });
-            Assert.Contains("1 single dates read", log);
-            World.Player.DropItem();
-            pan.DestroyItem();
+            Game.Hold(Game.Buy<ShipItemFood>(52));
+            Game.Use(pan);
+            Engine.Run(1f);
+            Transform heap = pan.transform.Find("stir-fry");
+            Assert.True(heap.childCount > 0);
+            Assert.All(heap.Cast<Transform>(), p => Assert.Equal("Vittles single date 0", p.GetComponent<MeshFilter>().sharedMesh.name));
+            Game.Gone(pan);
         }
     }
 }
