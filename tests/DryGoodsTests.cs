@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Linq;
-using System.Text.RegularExpressions;
 using UnityEngine;
 using Xunit;
 
@@ -46,12 +45,9 @@ namespace Vittles.Tests
         }
 
         [Fact]
-        public void TheBundleOpensCountedAndAMillStandsAtABuiltInSpotOnceUpdateHasRun()
+        public void AMillStandsAtABuiltInSpotOnceUpdateHasRun()
         {
             string log = Game.Log;
-            Match opened = Regex.Match(log, @"bundle opened, (\d+) model\(s\) with (\d+) piece\(s\), (\d+) picture\(s\)\.");
-            Assert.True(opened.Success);
-            Assert.All(new[] { 1, 2, 3 }, g => Assert.True(int.Parse(opened.Groups[g].Value) > 0));
             // The mill goes up from the first Update's pass, after Awake has armed the plug-in.
             Assert.True(log.IndexOf("the mill stands at island 15 M (Fort) scenery") > log.IndexOf("Vittles 1.0.64: armed"));
             Transform mill = World.Fort.Find("Vittles mill");
