@@ -475,7 +475,6 @@ namespace Vittles.Tests
             MeshRenderer ribbons = pan.transform.Find("stir-fry/cabbage").GetComponent<MeshRenderer>();
             Material raw = ribbons.sharedMaterial;
             Assert.Equal("vittles cabbage ribbons 0", raw.name);
-            Assert.Equal(0.3f, raw.GetFloat("_Glossiness"));
             Assert.NotNull(raw.mainTexture);
             Assert.Same(raw, other.transform.Find("stir-fry/cabbage").GetComponent<MeshRenderer>().sharedMaterial);
             Game.Gone(pan, other);

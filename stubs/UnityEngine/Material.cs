@@ -125,7 +125,6 @@ namespace UnityEngine
         }
 
         public void SetFloat(string property, float value) => _floats[property] = value;
-        public float GetFloat(string property) => _floats.TryGetValue(property, out float f) ? f : 0f;
         public void SetInt(string property, int value) => _floats[property] = value;
         public void SetColor(string property, Color value) => _colors[property] = value;
         public Color GetColor(string property) => _colors.TryGetValue(property, out Color c) ? c : property == "_Color" ? Color.white : Color.clear;
