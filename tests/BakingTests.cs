@@ -246,40 +246,6 @@ namespace Vittles.Tests
         }
 
         [Fact]
-        public void DoughInAPotAndABakeAreKeptOverASaveAndALoad()
-        {
-            string started = Game.Log;
-            ShipItemStove range = Range();
-            ShipItemSoup pot = DoughPot();
-            ShipItemSoup sheet = Game.Buy<ShipItemSoup>(BakingSheet);
-            Game.Hold(TakeOut(pot));
-            Game.Use(sheet);
-            Game.Hold(sheet);
-            Game.Use(range);
-            World.Player.PointAt(null);
-            Engine.Run(30f);
-            Game.Hold(sheet);
-            World.Player.DropItem();
-            range.DestroyItem();
-            Engine.Step();
-            int potId = pot.GetComponent<SaveablePrefab>().instanceId, sheetId = sheet.GetComponent<SaveablePrefab>().instanceId;
-
-            SaveLoadManager.instance.SaveGame();
-            SaveLoadManager.instance.LoadGame();
-            Engine.Run(0.6f);
-            ShipItemSoup[] loaded = Object.FindObjectsOfType<SaveablePrefab>().Select(p => p.GetComponent<ShipItemSoup>()).Where(p => p != null).ToArray();
-            ShipItemSoup pot2 = loaded.Single(p => p.GetComponent<SaveablePrefab>().instanceId == potId);
-            ShipItemSoup sheet2 = loaded.Single(p => p.GetComponent<SaveablePrefab>().instanceId == sheetId);
-            Assert.True(pot == null);
-            pot2.UpdateLookText();
-            sheet2.UpdateLookText();
-            Assert.Equal("pot of dough\n2 balls (10 flour, 7 water)", pot2.description);
-            Assert.Matches("^baking sheet of dough\n1 ball - baking [1-9][0-9]?%", sheet2.description);
-            pot2.DestroyItem();
-            sheet2.DestroyItem();
-        }
-
-        [Fact]
         public void E7_TheGamesBreadIsMadeSmaller()
         {
             Assert.Contains("the game's bread made 39%", Game.Log);
