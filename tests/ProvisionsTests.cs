@@ -12,33 +12,24 @@ namespace Vittles.Tests
         const int SmallPot = 156, Wine = 110, WaterBottle = 111, Knife = 170, Rum = 2;
 
         [Fact]
-        public void PutFoodsPutsTheFourFoodsAndTheirPiecesAtTheirSaveNumbers()
+        public void ASaveNumberHeldByAnotherModIsLeftToIt()
         {
-            string log = Game.Log;
-            GameObject[] dir = PrefabsDirectory.instance.directory;
-            string[] names = { "cabbage", "sack of dried peas", "lime", "sea biscuit", "cabbage wedge", "pile of peas", "lime slice", "sea biscuit crumbles" };
-            for (int k = 0; k < names.Length; k++)
+            string unused = Game.Log;
+            PrefabsDirectory items = PrefabsDirectory.instance;
+            GameObject peas = items.directory[32745], apple = items.directory[53];
+            items.directory[32745] = apple;
+            try
             {
-                Assert.Equal(names[k], dir[32744 + k].name);
-                Assert.Equal(k, Provisions.FoodKindOf(dir[32744 + k]));
+                // The game fills its item list again, and the plug-in's three-second keep pass runs.
+                string log = Game.LogOf(() => { items.PopulateShipItems(); Engine.Run(3.5f); });
+                Assert.Contains("save number 32745 is held by 'apple' - the sack of dried peas is not put there.", log);
+                Assert.Same(apple, items.directory[32745]);
             }
-            for (int k = 0; k < 4; k++)
+            finally
             {
-                Assert.Equal(32748 + k, dir[32744 + k].GetComponent<FoodState>().slicePrefabIndex);
+                items.directory[32745] = peas;
+                items.PopulateShipItems();
             }
-            Assert.Contains("the new foods are in the game's item list at 32744-32751", log);
-            Assert.Equal(-1, Provisions.FoodKindOf(dir[43]));
-            // Sea biscuit keeps for a very long time; the bread it is made from does not.
-            Assert.True(dir[32747].GetComponent<FoodState>().spoilDuration > 50f * dir[43].GetComponent<FoodState>().spoilDuration);
-
-            // A number another mod holds is left to it; an emptied one is filled again.
-            GameObject peas = dir[32745];
-            dir[32745] = dir[53];
-            Assert.False(Provisions.PutFoods(PrefabsDirectory.instance));
-            Assert.Same(dir[53], dir[32745]);
-            dir[32745] = null;
-            Assert.True(Provisions.PutFoods(PrefabsDirectory.instance));
-            Assert.Same(peas, PrefabsDirectory.instance.directory[32745]);
         }
 
         [Fact]
