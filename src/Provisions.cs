@@ -29,7 +29,7 @@ namespace SailwindProvisions
         public const int FoodBase = 32744;
         public const int FoodLast = FoodBase + 7;
         // Kinds 0-3 are whole foods, and kind k + 4 is what kind k is cut into.
-        public const int Cabbage = 0, Peas = 1, Lime = 2, Biscuit = 3, Wedge = 4, Pile = 5, LimeSlice = 6, Crumbs = 7;
+        public const int Lime = 2, LimeSlice = 6;
         private const int Pieces = 4;
 
         // A pot holds grog (or watered rum on its way to it) when its salted value is at least

@@ -29,6 +29,9 @@ namespace Vittles.Tests
 
         static ShipItemSoup Skillet() => Game.Buy<ShipItemSoup>(VittlesPlugin.SkilletIndex);
 
+        // The shared foods' cabbage, by its save number.
+        const int Cabbage = 32744;
+
         static void Put(ShipItemSoup pan, IEnumerable<ShipItemFood> foods)
         {
             foreach (ShipItemFood food in foods)
@@ -435,7 +438,7 @@ namespace Vittles.Tests
                 ShipItemStove range = Range();
                 ShipItemSoup pan = Skillet();
                 Put(pan, new[] { Game.Buy<ShipItemFood>(VFoods.Number(0)) });
-                Assert.Equal("The dough is the base now: the skillet holds a mix to\nbake - a pie.", Game.NotesOf(() => Put(pan, Slices(SailwindProvisions.Provisions.FoodBase + SailwindProvisions.Provisions.Cabbage))));
+                Assert.Equal("The dough is the base now: the skillet holds a mix to\nbake - a pie.", Game.NotesOf(() => Put(pan, Slices(Cabbage))));
                 Game.Take(pan);
                 // Aimed low, at the oven and not the eyes.
                 Reach(range.slots[2].transform.position);
@@ -468,7 +471,7 @@ namespace Vittles.Tests
         {
             ShipItemSoup pan = Skillet();
             ShipItemSoup other = Skillet();
-            List<ShipItemFood> wedges = Slices(SailwindProvisions.Provisions.FoodBase + SailwindProvisions.Provisions.Cabbage);
+            List<ShipItemFood> wedges = Slices(Cabbage);
             Put(pan, wedges.Take(2));
             Put(other, wedges.Skip(2));
             Engine.Run(1f);

@@ -35,6 +35,9 @@ namespace Vittles.Tests
 
         static float Heat(ShipItemSoup pot) => pot.GetComponent<CookableFood>().GetCurrentHeat();
 
+        // The shared foods' sack of dried peas, by its save number.
+        const int Peas = 32745;
+
         [Fact]
         public void APotsLabelNamesItsDishWaterAndHowCookedItIs()
         {
@@ -42,7 +45,7 @@ namespace Vittles.Tests
             Assert.Equal("pot of water\n10 / 10", Game.Look(pot));
             Game.Hold(Game.Buy<ShipItemFood>(Kitchen.Pork));
             Game.Use(pot);
-            foreach (ShipItemFood pile in Kitchen.Cut(Game.Buy<ShipItemFood>(SailwindProvisions.Provisions.FoodBase + SailwindProvisions.Provisions.Peas)).Take(2))
+            foreach (ShipItemFood pile in Kitchen.Cut(Game.Buy<ShipItemFood>(Peas)).Take(2))
             {
                 Game.Hold(pile);
                 Game.Use(pot);

@@ -10,6 +10,8 @@ namespace Vittles.Tests
     public class ProvisionsTests
     {
         const int SmallPot = 156, Wine = 110, WaterBottle = 111, Knife = 170, Rum = 2;
+        // The kind a cabbage is cut into.
+        const int Wedge = 4;
 
         [Fact]
         public void ASaveNumberHeldByAnotherModIsLeftToIt()
@@ -41,7 +43,7 @@ namespace Vittles.Tests
             Game.Hold(knife);
             Game.Use(cabbage);
             Engine.Step();
-            List<ShipItemFood> wedges = Owned(Provisions.Wedge);
+            List<ShipItemFood> wedges = Owned(Wedge);
             Assert.True(cabbage == null);
             Assert.Equal(4, wedges.Count);
             Assert.All(wedges, w => Assert.Equal("raw cabbage wedge", w.description));
