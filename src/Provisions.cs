@@ -77,7 +77,7 @@ namespace SailwindProvisions
         private static int _rum = -2;
 
         // A note for the player, shown once the game can show notes.
-        public static string PendingNote { get; set; }
+        public static string PendingNote;
 
         // ------------------------------------------------------------------ start
 
