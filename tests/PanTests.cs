@@ -258,6 +258,30 @@ namespace Vittles.Tests
         }
 
         [Fact]
+        public void RainFillsAMugButLeavesABowlBesideItDry()
+        {
+            ShipItemBottle bowl = Game.Buy<ShipItemBottle>(VittlesPlugin.WoodBowlIndex);
+            ShipItemBottle mug = Game.Buy<ShipItemBottle>(Kitchen.MugWood);
+            ParticleSystem.EmissionModule rain = UnityEngine.Object.FindObjectOfType<Rain>().rains[0].emission;
+            rain.enabled = true;
+            string log;
+            try
+            {
+                log = Game.LogOf(() => Engine.Run(20f));
+            }
+            finally
+            {
+                rain.enabled = false;
+            }
+            // The rain collector does not take the bowl up at all, so its log never names it.
+            Assert.Contains("Collecting rain in wooden mug.", log);
+            Assert.DoesNotContain("Collecting rain in bowl.", log);
+            Assert.Equal("bowl", Game.Look(bowl));
+            Assert.Equal("wooden mug of water\n1 / 3", Game.Look(mug));
+            Game.Gone(bowl, mug);
+        }
+
+        [Fact]
         public void APanIsTippedOutByHoldingUseTwice()
         {
             ShipItemSoup pan = Skillet();
