@@ -42,7 +42,7 @@ internal static class GamePrefabs
 
     internal const int LambChop = 40, Pork = 41, Sausage = 42, Bread = 43, Baguette = 44, Bun = 45, RiceCake = 46, Tuna = 47,
         Cheese = 48, Potato = 49, Carrot = 50, Cucumber = 51, Date = 52, Apple = 53, Banana = 54, Orange = 147;
-    internal const int BreadSlice = 60, BaguetteSlice = 61, BunSlice = 62, CheeseSlice = 63, PotatoSlice = 64;
+    internal const int BreadSlice = 60, BaguetteSlice = 61, BunSlice = 62, CheeseSlice = 63, PotatoSlice = 64, TunaSlice = 65;
     internal const int MugWood = 100, MugClay = 101, MugMetal = 102, MugGold = 103, Wine = 110, WaterBottle = 111;
     internal const int SmallPot = 156, BigPot = 157;
     internal const int Knife = 170, Hammer = 171, Kettle = 172, LampHook = 173, SaltBarrel = 174, Firewood = 175, Scroll = 176,
@@ -68,6 +68,7 @@ internal static class GamePrefabs
         Food(d, BunSlice, BunSlice + " bun slice", "bun_slice", new Vector3(0.08f, 0.03f, 0.08f), new Color(0.85f, 0.7f, 0.45f), 2, 1, 6f, 0.5f, 0f, 96f);
         Food(d, CheeseSlice, CheeseSlice + " cheese slice", "cheese_slice", new Vector3(0.08f, 0.02f, 0.08f), new Color(0.95f, 0.85f, 0.4f), 4, 1, 6f, 3f, 0f, 400f);
         Food(d, PotatoSlice, PotatoSlice + " potato slice", "potato_slice", new Vector3(0.05f, 0.01f, 0.05f), new Color(0.9f, 0.85f, 0.6f), 1, 1, 3f, 0.2f, 1f, 200f, 0.3f);
+        Food(d, TunaSlice, TunaSlice + " tuna slice", "tuna_slice", new Vector3(0.08f, 0.02f, 0.06f), new Color(0.6f, 0.25f, 0.3f), 3, 1, 8f, 1.5f, 0.2f, 36f, 0.3f);
 
         Food(d, LambChop, "lamb chop", "lamb_chop", new Vector3(0.12f, 0.03f, 0.08f), new Color(0.75f, 0.3f, 0.3f), 8, 3, 10f, 6f, 0f, 48f, 0.3f);
         Food(d, Pork, "pork", "pork", new Vector3(0.14f, 0.04f, 0.1f), new Color(0.85f, 0.5f, 0.5f), 8, 3, 10f, 6f, 0f, 48f, 0.3f);
@@ -76,7 +77,7 @@ internal static class GamePrefabs
         Food(d, Baguette, "baguette", "baguette", new Vector3(0.06f, 0.06f, 0.4f), new Color(0.8f, 0.6f, 0.3f), 4, 4, 7f, 1f, 0f, 72f, 1f, BaguetteSlice, 6);
         Food(d, Bun, "bun", "bun", new Vector3(0.09f, 0.06f, 0.09f), new Color(0.85f, 0.65f, 0.35f), 2, 2, 7f, 1f, 0f, 72f, 1f, BunSlice, 2);
         Food(d, RiceCake, "rice cake", "rice_cake", new Vector3(0.08f, 0.03f, 0.08f), new Color(0.95f, 0.95f, 0.9f), 2, 2, 6f, 0.5f, 0f, 200f);
-        Food(d, Tuna, "tuna", "tuna", new Vector3(0.12f, 0.05f, 0.3f), new Color(0.55f, 0.2f, 0.25f), 9, 4, 9f, 7f, 1f, 36f, 0.3f);
+        Food(d, Tuna, "tuna", "tuna", new Vector3(0.12f, 0.05f, 0.3f), new Color(0.55f, 0.2f, 0.25f), 9, 4, 9f, 7f, 1f, 36f, 0.3f, TunaSlice, 4);
         Food(d, Cheese, "cheese", "cheese", new Vector3(0.16f, 0.08f, 0.16f), new Color(0.95f, 0.8f, 0.3f), 10, 4, 8f, 4f, 0f, 600f, 1f, CheeseSlice, 4);
         Food(d, Potato, "potato", "potato", new Vector3(0.07f, 0.05f, 0.09f), new Color(0.7f, 0.55f, 0.35f), 1, 2, 5f, 0.5f, 2f, 400f, 0.3f, PotatoSlice, 4);
         Food(d, Carrot, "carrot", "carrot", new Vector3(0.03f, 0.03f, 0.16f), new Color(0.95f, 0.5f, 0.1f), 1, 2, 3f, 0.2f, 6f, 300f);
