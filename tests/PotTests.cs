@@ -35,8 +35,8 @@ namespace Vittles.Tests
 
         static float Heat(ShipItemSoup pot) => pot.GetComponent<CookableFood>().GetCurrentHeat();
 
-        // The shared foods' sack of dried peas, by its save number.
-        const int Peas = 32745;
+        // The game's tuna, and the shared foods' sack of dried peas and lime, by their save numbers.
+        const int Tuna = 47, Peas = 32745, Lime = 32746;
 
         [Fact]
         public void APotsLabelNamesItsDishWaterAndHowCookedItIs()
@@ -209,6 +209,29 @@ namespace Vittles.Tests
             foreach (ShipItemFood slice in slices.Where(s => s != null)) slice.DestroyItem();
             pot.DestroyItem();
             bowls.ForEach(b => b.DestroyItem());
+        }
+
+        [Fact]
+        public void FishAndLimeInADryPotMakeCevicheThatGoesOnCuringInABowl()
+        {
+            ShipItemSoup pot = Game.Buy<ShipItemSoup>(Kitchen.SmallPot);
+            List<ShipItemFood> tuna = Kitchen.Cut(Game.Buy<ShipItemFood>(Tuna));
+            foreach (ShipItemFood slice in tuna.Take(1).Concat(Kitchen.Cut(Game.Buy<ShipItemFood>(Lime))))
+            {
+                Game.Hold(slice);
+                Game.Use(pot);
+            }
+            ShipItemBottle bowl = Game.Buy<ShipItemBottle>(VittlesPlugin.MetalBowlIndex);
+            Game.Hold(bowl);
+            Game.Use(pot);
+            World.Player.DropItem();
+            // The lime cures the raw fish in an hour, in the bowl as in the pot.
+            Assert.Equal("bowl of ceviche (curing 67%)\n3 / 3", Game.Look(bowl));
+            Game.PassHours(0.15f);
+            Assert.Equal("bowl of ceviche (curing 82%)\n3 / 3", Game.Look(bowl));
+            Game.PassHours(1f);
+            Assert.Equal("bowl of ceviche\n3 / 3", Game.Look(bowl));
+            Game.Gone(tuna.Concat(new ShipItem[] { pot, bowl }).ToArray());
         }
 
         [Fact]
