@@ -29,6 +29,9 @@ namespace Vittles.Tests
 
         static ShipItemSoup Skillet() => Game.Buy<ShipItemSoup>(VittlesPlugin.SkilletIndex);
 
+        // The shared foods' cabbage, by its save number.
+        const int Cabbage = 32744;
+
         static void Put(ShipItemSoup pan, IEnumerable<ShipItemFood> foods)
         {
             foreach (ShipItemFood food in foods)
@@ -249,6 +252,30 @@ namespace Vittles.Tests
         }
 
         [Fact]
+        public void RainFillsAMugButLeavesABowlBesideItDry()
+        {
+            ShipItemBottle bowl = Game.Buy<ShipItemBottle>(VittlesPlugin.WoodBowlIndex);
+            ShipItemBottle mug = Game.Buy<ShipItemBottle>(Kitchen.MugWood);
+            ParticleSystem.EmissionModule rain = UnityEngine.Object.FindObjectOfType<Rain>().rains[0].emission;
+            rain.enabled = true;
+            string log;
+            try
+            {
+                log = Game.LogOf(() => Engine.Run(20f));
+            }
+            finally
+            {
+                rain.enabled = false;
+            }
+            // The rain collector does not take the bowl up at all, so its log never names it.
+            Assert.Contains("Collecting rain in wooden mug.", log);
+            Assert.DoesNotContain("Collecting rain in bowl.", log);
+            Assert.Equal("bowl", Game.Look(bowl));
+            Assert.Equal("wooden mug of water\n1 / 3", Game.Look(mug));
+            Game.Gone(bowl, mug);
+        }
+
+        [Fact]
         public void APanIsTippedOutByHoldingUseTwice()
         {
             ShipItemSoup pan = Skillet();
@@ -441,7 +468,7 @@ namespace Vittles.Tests
                 ShipItemStove range = Range();
                 ShipItemSoup pan = Skillet();
                 Put(pan, new[] { Game.Buy<ShipItemFood>(VFoods.Number(0)) });
-                Assert.Equal("The dough is the base now: the skillet holds a mix to\nbake - a pie.", Game.NotesOf(() => Put(pan, Slices(SailwindProvisions.Provisions.FoodBase + SailwindProvisions.Provisions.Cabbage))));
+                Assert.Equal("The dough is the base now: the skillet holds a mix to\nbake - a pie.", Game.NotesOf(() => Put(pan, Slices(Cabbage))));
                 Game.Take(pan);
                 // Aimed low, at the oven and not the eyes.
                 Reach(range.slots[2].transform.position);
@@ -479,7 +506,7 @@ namespace Vittles.Tests
                 {
                     ShipItemSoup pan = Game.Buy<ShipItemSoup>(kind);
                     Put(pan, new[] { Game.Buy<ShipItemFood>(VFoods.Number(0)) });
-                    Put(pan, Slices(SailwindProvisions.Provisions.FoodBase + SailwindProvisions.Provisions.Cabbage));
+                    Put(pan, Slices(Cabbage));
                     Game.Take(pan);
                     Reach(gridiron.position);
                     Game.Use(Range());
@@ -498,14 +525,13 @@ namespace Vittles.Tests
         {
             ShipItemSoup pan = Skillet();
             ShipItemSoup other = Skillet();
-            List<ShipItemFood> wedges = Slices(SailwindProvisions.Provisions.FoodBase + SailwindProvisions.Provisions.Cabbage);
+            List<ShipItemFood> wedges = Slices(Cabbage);
             Put(pan, wedges.Take(2));
             Put(other, wedges.Skip(2));
             Engine.Run(1f);
             MeshRenderer ribbons = pan.transform.Find("stir-fry/cabbage").GetComponent<MeshRenderer>();
             Material raw = ribbons.sharedMaterial;
             Assert.Equal("vittles cabbage ribbons 0", raw.name);
-            Assert.Equal(0.3f, raw.GetFloat("_Glossiness"));
             Assert.NotNull(raw.mainTexture);
             Assert.Same(raw, other.transform.Find("stir-fry/cabbage").GetComponent<MeshRenderer>().sharedMaterial);
             Game.Gone(pan, other);

@@ -35,6 +35,9 @@ namespace Vittles.Tests
 
         static float Heat(ShipItemSoup pot) => pot.GetComponent<CookableFood>().GetCurrentHeat();
 
+        // The game's tuna, and the shared foods' sack of dried peas and lime, by their save numbers.
+        const int Tuna = 47, Peas = 32745, Lime = 32746, Crumbs = 32751;
+
         [Fact]
         public void APotsLabelNamesItsDishWaterAndHowCookedItIs()
         {
@@ -42,7 +45,7 @@ namespace Vittles.Tests
             Assert.Equal("pot of water\n10 / 10", Game.Look(pot));
             Game.Hold(Game.Buy<ShipItemFood>(Kitchen.Pork));
             Game.Use(pot);
-            foreach (ShipItemFood pile in Kitchen.Cut(Game.Buy<ShipItemFood>(SailwindProvisions.Provisions.FoodBase + SailwindProvisions.Provisions.Peas)).Take(2))
+            foreach (ShipItemFood pile in Kitchen.Cut(Game.Buy<ShipItemFood>(Peas)).Take(2))
             {
                 Game.Hold(pile);
                 Game.Use(pot);
@@ -57,8 +60,7 @@ namespace Vittles.Tests
             Assert.NotEqual(raw, cooking);
             pot.DestroyItem();
             // A lamb chop is the lamb of a lobscouse, as pork is.
-            int crumbs = SailwindProvisions.Provisions.FoodBase + SailwindProvisions.Provisions.Crumbs;
-            ShipItemSoup lamb = Game.PotOf(Kitchen.BigPot, Kitchen.LambChop, crumbs, crumbs, crumbs, Kitchen.Potato, Kitchen.Carrot);
+            ShipItemSoup lamb = Game.PotOf(Kitchen.BigPot, Kitchen.LambChop, Crumbs, Crumbs, Crumbs, Kitchen.Potato, Kitchen.Carrot);
             Assert.StartsWith("pot of lobscouse\n", Game.Look(lamb));
             lamb.DestroyItem();
         }
@@ -211,6 +213,29 @@ namespace Vittles.Tests
             foreach (ShipItemFood slice in slices.Where(s => s != null)) slice.DestroyItem();
             pot.DestroyItem();
             bowls.ForEach(b => b.DestroyItem());
+        }
+
+        [Fact]
+        public void FishAndLimeInADryPotMakeCevicheThatGoesOnCuringInABowl()
+        {
+            ShipItemSoup pot = Game.Buy<ShipItemSoup>(Kitchen.SmallPot);
+            List<ShipItemFood> tuna = Kitchen.Cut(Game.Buy<ShipItemFood>(Tuna));
+            foreach (ShipItemFood slice in tuna.Take(1).Concat(Kitchen.Cut(Game.Buy<ShipItemFood>(Lime))))
+            {
+                Game.Hold(slice);
+                Game.Use(pot);
+            }
+            ShipItemBottle bowl = Game.Buy<ShipItemBottle>(VittlesPlugin.MetalBowlIndex);
+            Game.Hold(bowl);
+            Game.Use(pot);
+            World.Player.DropItem();
+            // The lime cures the raw fish in an hour, in the bowl as in the pot.
+            Assert.Equal("bowl of ceviche (curing 67%)\n3 / 3", Game.Look(bowl));
+            Game.PassHours(0.15f);
+            Assert.Equal("bowl of ceviche (curing 82%)\n3 / 3", Game.Look(bowl));
+            Game.PassHours(1f);
+            Assert.Equal("bowl of ceviche\n3 / 3", Game.Look(bowl));
+            Game.Gone(tuna.Concat(new ShipItem[] { pot, bowl }).ToArray());
         }
 
         [Fact]

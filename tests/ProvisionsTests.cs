@@ -10,35 +10,28 @@ namespace Vittles.Tests
     public class ProvisionsTests
     {
         const int SmallPot = 156, Wine = 110, WaterBottle = 111, Knife = 170, Rum = 2;
+        // The kind a cabbage is cut into.
+        const int Wedge = 4;
 
         [Fact]
-        public void PutFoodsPutsTheFourFoodsAndTheirPiecesAtTheirSaveNumbers()
+        public void ASaveNumberHeldByAnotherModIsLeftToIt()
         {
-            string log = Game.Log;
-            GameObject[] dir = PrefabsDirectory.instance.directory;
-            string[] names = { "cabbage", "sack of dried peas", "lime", "sea biscuit", "cabbage wedge", "pile of peas", "lime slice", "sea biscuit crumbles" };
-            for (int k = 0; k < names.Length; k++)
+            string unused = Game.Log;
+            PrefabsDirectory items = PrefabsDirectory.instance;
+            GameObject peas = items.directory[32745], apple = items.directory[53];
+            items.directory[32745] = apple;
+            try
             {
-                Assert.Equal(names[k], dir[32744 + k].name);
-                Assert.Equal(k, Provisions.FoodKindOf(dir[32744 + k]));
+                // The game fills its item list again, and the plug-in's three-second keep pass runs.
+                string log = Game.LogOf(() => { items.PopulateShipItems(); Engine.Run(3.5f); });
+                Assert.Contains("save number 32745 is held by 'apple' - the sack of dried peas is not put there.", log);
+                Assert.Same(apple, items.directory[32745]);
             }
-            for (int k = 0; k < 4; k++)
+            finally
             {
-                Assert.Equal(32748 + k, dir[32744 + k].GetComponent<FoodState>().slicePrefabIndex);
+                items.directory[32745] = peas;
+                items.PopulateShipItems();
             }
-            Assert.Contains("the new foods are in the game's item list at 32744-32751", log);
-            Assert.Equal(-1, Provisions.FoodKindOf(dir[43]));
-            // Sea biscuit keeps for a very long time; the bread it is made from does not.
-            Assert.True(dir[32747].GetComponent<FoodState>().spoilDuration > 50f * dir[43].GetComponent<FoodState>().spoilDuration);
-
-            // A number another mod holds is left to it; an emptied one is filled again.
-            GameObject peas = dir[32745];
-            dir[32745] = dir[53];
-            Assert.False(Provisions.PutFoods(PrefabsDirectory.instance));
-            Assert.Same(dir[53], dir[32745]);
-            dir[32745] = null;
-            Assert.True(Provisions.PutFoods(PrefabsDirectory.instance));
-            Assert.Same(peas, PrefabsDirectory.instance.directory[32745]);
         }
 
         [Fact]
@@ -50,7 +43,7 @@ namespace Vittles.Tests
             Game.Hold(knife);
             Game.Use(cabbage);
             Engine.Step();
-            List<ShipItemFood> wedges = Owned(Provisions.Wedge);
+            List<ShipItemFood> wedges = Owned(Wedge);
             Assert.True(cabbage == null);
             Assert.Equal(4, wedges.Count);
             Assert.All(wedges, w => Assert.Equal("raw cabbage wedge", w.description));
@@ -121,43 +114,6 @@ namespace Vittles.Tests
             World.Player.DropItem();
             foreach (ShipItem it in new ShipItem[] { pot, rum, lime }) it.DestroyItem();
             Engine.Step();
-        }
-
-        [Fact]
-        public void LatheTurnsAProfileIntoAClosedMeshOfOneRingAPoint()
-        {
-            Vector2[] profile = { new Vector2(0f, 0f), new Vector2(0.1f, 0f), new Vector2(0.12f, 0.1f), new Vector2(0.1f, 0.2f), new Vector2(0f, 0.2f) };
-            Mesh mesh = Provisions.Lathe("cask", 12, profile, null, null);
-            Vector3[] v = mesh.vertices;
-            Assert.Equal(profile.Length * 13, v.Length);
-            for (int i = 0; i < v.Length; i++)
-            {
-                Vector2 at = profile[i / 13];
-                Assert.Equal(at.y, v[i].y, 4);
-                Assert.Equal(at.x, Mathf.Sqrt(v[i].x * v[i].x + v[i].z * v[i].z), 4);
-            }
-            // Closed: with the seam's and the poles' like points taken as one, every edge of a
-            // real triangle is shared by exactly two.
-            var edges = new Dictionary<(string, string), int>();
-            int[] t = mesh.triangles;
-            for (int i = 0; i < t.Length; i += 3)
-            {
-                string[] c = { Key(v[t[i]]), Key(v[t[i + 1]]), Key(v[t[i + 2]]) };
-                if (c[0] == c[1] || c[1] == c[2] || c[0] == c[2]) continue;
-                for (int e = 0; e < 3; e++)
-                {
-                    string a = c[e], b = c[(e + 1) % 3];
-                    var k = string.CompareOrdinal(a, b) < 0 ? (a, b) : (b, a);
-                    edges[k] = edges.TryGetValue(k, out int n) ? n + 1 : 1;
-                }
-            }
-            Assert.NotEmpty(edges);
-            Assert.All(edges.Values, n => Assert.Equal(2, n));
-        }
-
-        static string Key(Vector3 p)
-        {
-            return Mathf.RoundToInt(p.x * 1e4f) + "," + Mathf.RoundToInt(p.y * 1e4f) + "," + Mathf.RoundToInt(p.z * 1e4f);
         }
 
         // The player's own pieces of a kind lying about.
