@@ -81,11 +81,14 @@ namespace Vittles.Tests
         }
 
         // So many game hours pass in three seconds of play: one pass of the plug-in's three-second clocks.
+        // Those clocks come round a frame late at times, so play runs on until they have run once.
         internal static void PassHours(float hours)
         {
+            float due = HarmonyLib.Traverse.Create(UnityEngine.Object.FindObjectOfType<VittlesPlugin>()).Field("_nextCheck").GetValue<float>();
             float was = Sun.sun.timescale;
             Sun.sun.timescale = hours / 3f;
             Engine.Run(3f);
+            while (Time.time < due) Engine.Step();
             Sun.sun.timescale = was;
         }
 

@@ -114,6 +114,7 @@ namespace Vittles.Tests
             Game.Gone(fresh);
 
             Game.PassHours(31 * 24f);
+            Game.Look(cask);
             Assert.Equal("cask of salt beef\n(23, open - gone off)", cask.lookText);
             ShipItemFood piece = null;
             Assert.Equal("That cask stood open over a month - its meat has gone off.", Game.Said(() => piece = TakeOut(cask)));
