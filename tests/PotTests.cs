@@ -278,7 +278,7 @@ namespace Vittles.Tests
     {
         // The game's items by their save numbers, and the liquids by theirs.
         internal const int LambChop = 40, Pork = 41, Bread = 43, Potato = 49, Carrot = 50, MugWood = 100, Wine = 110, SmallPot = 156,
-            BigPot = 157, Knife = 170, LampHook = 173, SaltBarrel = 174, Stove = 300;
+            BigPot = 157, Knife = 170, LampHook = 173, SaltBarrel = 174;
         internal const float LiquidWater = 1f, LiquidWine = 4f;
 
         static ShipItemKnife _knife;

@@ -65,25 +65,26 @@ namespace BetterStoves
             Transform boat = GameState.currentBoat;
             if (boat == null || PrefabsDirectory.instance == null || boat.GetComponentInChildren<GRRange>() != null) return;
             GameObject[] prefabs = PrefabsDirectory.instance.directory;
-            ShipItemStove range = (ShipItemStove)Aboard(prefabs[GameStove], boat, new Vector3(1.2f, 1f, 3f), "range");
+            ShipItemStove range = (ShipItemStove)Aboard(prefabs[GameStove], boat, new Vector3(1.2f, 1f, 3f));
+            range.name = "range";
             range.gameObject.AddComponent<GRRange>();
             range.Light(86400f);
-            ShipItemStove hearth = (ShipItemStove)Aboard(prefabs[GameStove], boat, new Vector3(-1.2f, 1f, 3f), "open hearth");
+            ShipItemStove hearth = (ShipItemStove)Aboard(prefabs[GameStove], boat, new Vector3(-1.2f, 1f, 3f));
+            hearth.name = "open hearth";
             hearth.gameObject.AddComponent<HearthItem>();
             hearth.Light(86400f);
-            ShipItem boiler = Aboard(prefabs[BoilerIndex], boat, new Vector3(-1.2f, 2f, 3f), "copper boiler");
+            ShipItem boiler = Aboard(prefabs[BoilerIndex], boat, new Vector3(-1.2f, 2f, 3f));
             boiler.GetComponent<SaveablePrefab>().RegisterToSave();
             boiler.GetComponent<CookableFood>().InsertIntoCookTrigger(hearth.slots[0]);
         }
 
         // A copy of the prefab standing on the boat's deck at `at`, the player's.
-        private static ShipItem Aboard(GameObject prefab, Transform boat, Vector3 at, string name)
+        private static ShipItem Aboard(GameObject prefab, Transform boat, Vector3 at)
         {
             float half = prefab.GetComponent<MeshFilter>().sharedMesh.bounds.extents.y;
             GameObject go = Instantiate(prefab, boat.TransformPoint(at + Vector3.up * half), boat.rotation);
             go.transform.SetParent(boat, true);
             ShipItem item = go.GetComponent<ShipItem>();
-            item.name = name;
             item.sold = true;
             item.currentActualBoat = boat;
             return item;
@@ -100,21 +101,15 @@ namespace BetterStoves
             if (pot == null || into == null || into == pot || pot.GetComponent<GRBoiler>() == null || pot.currentWater <= 0.001f) return 0f;
             float share = Mathf.Min(Portion, (into.capacity - into.currentWater) / pot.currentWater);
             if (share <= 0f) return 0f;
-            into.currentWater += pot.currentWater * share;
-            into.currentEnergy += pot.currentEnergy * share;
-            into.currentUncookedEnergy += pot.currentUncookedEnergy * share;
-            into.currentProtein += pot.currentProtein * share;
-            into.currentVitamins += pot.currentVitamins * share;
-            into.currentSalted += pot.currentSalted * share;
-            into.currentSpoiled += pot.currentSpoiled * share;
-            float keep = 1f - share;
-            pot.currentWater *= keep;
-            pot.currentEnergy *= keep;
-            pot.currentUncookedEnergy *= keep;
-            pot.currentProtein *= keep;
-            pot.currentVitamins *= keep;
-            pot.currentSalted *= keep;
-            pot.currentSpoiled *= keep;
+            // The share of one of the boiler's measures, taken out of it.
+            float Take(ref float v) { float t = v * share; v -= t; return t; }
+            into.currentWater += Take(ref pot.currentWater);
+            into.currentEnergy += Take(ref pot.currentEnergy);
+            into.currentUncookedEnergy += Take(ref pot.currentUncookedEnergy);
+            into.currentProtein += Take(ref pot.currentProtein);
+            into.currentVitamins += Take(ref pot.currentVitamins);
+            into.currentSalted += Take(ref pot.currentSalted);
+            into.currentSpoiled += Take(ref pot.currentSpoiled);
             pot.UpdateLookText();
             into.UpdateLookText();
             return share;
