@@ -161,9 +161,9 @@ namespace Vittles
                 if (dish.salted && Preserver(vessel) == null) continue; // a preserved food needs a way to keep
                 // For example, an own share of 0.6 of 30 food is 18, which is enough against
                 // EggsWorth(2) at 18. A least of 0 or below skips the test.
-                // A bowl holds bites served from a pot or pan, never the bulk: the pot or pan that
-                // cooked it is held to that test, not the bowl.
-                if (dish.least != null && vessel.GetComponent<BowlItem>() == null) { float leastB = dish.least(); if (leastB > 0f && ShareOf(sh, dish.own) * Total(vessel) < leastB) continue; } // needs bulk: at least some of it in the pot
+                // A bowl or jar holds bites served from a pot or pan, never the bulk: the pot or pan
+                // that cooked it is held to that test, not the bowl or jar.
+                if (dish.least != null && vessel.GetComponent<ShipItemSoup>() != null) { float leastB = dish.least(); if (leastB > 0f && ShareOf(sh, dish.own) * Total(vessel) < leastB) continue; } // needs bulk: at least some of it in the pot
                 bool ok = true;
                 foreach (var need in dish.needs)
                 {

@@ -234,7 +234,6 @@ namespace Vittles.Tests
             }
         }
 
-        // The player presses use on the target with the alt key held.
         [Fact]
         public void ALadleFromTheBoilerCarriesWhatWentIntoTheSoupOnIntoABowl()
         {
@@ -272,6 +271,7 @@ namespace Vittles.Tests
             }
         }
 
+        // The player presses use on the target with the alt key held.
         static void AltUse(GoPointerButton target)
         {
             Input.Hold(KeyCode.LeftAlt, true);

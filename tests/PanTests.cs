@@ -429,11 +429,15 @@ namespace Vittles.Tests
                 Game.Hold(bowl);
                 Game.Use(pan);
                 Assert.Equal("bowl of scrambled eggs\n3 / 3", Game.Look(bowl));
+                ShipItemBottle jar = Game.Buy<ShipItemBottle>(VittlesPlugin.ID.Jar);
+                Game.Hold(jar);
+                Game.Use(pan);
+                Assert.StartsWith("jar of scrambled eggs\n3 / 3", Game.Look(jar));
                 Game.Take(bowl);
                 float food = PlayerNeeds.food;
                 Game.Use(null);
                 Assert.Equal(6f * 1.5f * (1.3f + Dishes.NamedBonus), PlayerNeeds.food - food, 3);
-                Game.Gone(pan, bowl);
+                Game.Gone(pan, bowl, jar);
             }, (VittlesPlugin.Burns, false), (VittlesPlugin.CookSpeed, 10f));
         }
 
