@@ -372,6 +372,9 @@ namespace Vittles
                     // Hens already down get at least 25 s more on the floor.
                     h.timer = Mathf.Max(h.timer, 25f);
                     if (h.st == St.Floor && h.scratch <= 0) { StartPecks(h, 3); h.wait = 0f; }
+                    // A hen still hopping down gets the mark instead: on landing she pecks and stays
+                    // the 20 to 30 s of a hen called down by the feed.
+                    if (h.st == St.Down) h.scratch = -1f;
                 }
         }
 

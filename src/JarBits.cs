@@ -321,7 +321,7 @@ namespace Vittles
             if (liquid)
             {
                 Part surface = new Part { mat = soup ? VittlesPlugin.SoupSurface : BrinePaint() };
-                Cylinder(surface, radius - 0.0006f, levelY - 0.007f, levelY, 20, false);
+                Cylinder(surface, radius - 0.0006f, levelY - 0.007f, levelY, 20, true);
                 // Without a material, the surface part is left out.
                 if (surface.mat != null)
                 {

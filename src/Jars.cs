@@ -915,11 +915,11 @@ namespace Vittles
             if (c.sealedJar) { c.hours += hours; }
             // Cabbage sealed for three days is now sauerkraut, once.
             if (c.sealedJar && c.hours >= KrautHours && c.hours - hours < KrautHours
-                && Dishes.Recognise(b, Dishes.Method.Jar) != null)
+                && c.method != (int)Dishes.Method.Jar && Dishes.Recognise(b, Dishes.Method.Jar) != null)
             {
-                // The check runs only on the step that crosses 72 hours, so the change happens
-                // once. The jar becomes method Jar, vitamins rise to at least 2, and spoil under
-                // 0.5 drops to at most 0.1.
+                // The check runs only on the step that crosses 72 hours, and not for a jar that is
+                // sauerkraut already and sealed again, so the change happens once. The jar becomes
+                // method Jar, vitamins rise to at least 2, and spoil under 0.5 drops to at most 0.1.
                 c.vit = Mathf.Max(c.vit, 2f);
                 c.method = (int)Dishes.Method.Jar;
                 if (c.spoil < 0.5f) { c.spoil = Mathf.Min(c.spoil, 0.1f); }

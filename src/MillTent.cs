@@ -44,7 +44,7 @@ namespace Vittles
             float reach = 0.65f;
             foreach (MeshFilter f in root.GetComponentsInChildren<MeshFilter>(true))
             {
-                if (f.sharedMesh == null) continue;
+                if (f.sharedMesh == null || (old != null && f.transform.IsChildOf(old))) continue;
                 Bounds b = f.sharedMesh.bounds;
                 // The three low bits of i pick min or max on each axis, covering the eight corners
                 // of the bounding box in root space.
@@ -225,7 +225,7 @@ namespace Vittles
             try
             {
                 // 0.5 m of hysteresis, so two mills at nearly the same distance don't keep handing over.
-                if (_owner != null && _owner != mill && _ownerDist < dist - 0.5f
+                if (_owner != null && _owner != mill && _ownerDist < dist + 0.5f
                     && _owner.gameObject.activeInHierarchy)
                     return;
                 _owner = mill;

@@ -1471,7 +1471,7 @@ namespace Vittles
                 state.dried = 0f;
                 _done.Add(key);
             }
-            if (state.dried < 0.99f)
+            else if (state.dried < 0.99f)
             {
                 state.dried = 1f;
             }

@@ -102,7 +102,7 @@ namespace Vittles
             d.Normalize();
             if (ct.stove != null && ct.stove.GetComponent("HearthItem") != null)
             {
-                return WithinArc(d, -frame.forward, up, HearthArc);
+                return WithinArc(d, frame.forward, up, HearthArc);
             }
             return d;
         }

@@ -395,7 +395,7 @@ namespace Vittles
             bookMaterial.SetTexture(property, drawn);
             // When the picture came from another property, the main texture is also replaced, so
             // shaders that read it show the book too.
-            if (property != "_MainTex" && bookMaterial.HasProperty("_MainTex") && bookMaterial.mainTexture != null)
+            if (property != "_MainTex" && bookMaterial.HasProperty("_MainTex"))
                 bookMaterial.mainTexture = drawn;
             how = "its picture drawn as a book (" + w + "x" + h + ", " + (clearGround ? "on a clear ground" : "on its coloured ground") + ")";
             return bookMaterial;

@@ -385,7 +385,7 @@ namespace Vittles.Tests
             Engine.Run(1f);
             Assert.Contains("a skillet on 'open hearth' (no. 300), place 'cook place", log);
             Assert.Contains("seated as Hearth", log);
-            Assert.Equal(45f, Vector3.Angle(-pan.transform.right, -hearth.transform.forward), 1);
+            Assert.Equal(45f, Vector3.Angle(-pan.transform.right, hearth.transform.forward), 1);
             Game.Aboard();
             Game.Gone(pan);
         }

@@ -2,6 +2,7 @@
 // crates that keep their food.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using UnityEngine;
 using Xunit;
 
@@ -359,6 +360,9 @@ namespace Vittles.Tests
             Assert.StartsWith("jar of cold mix (sealed)\n2 / 3", Game.Look(jar));
             Game.PassHours(14f);
             Assert.StartsWith("jar of sauerkraut (sealed)\n2 / 3", Game.Look(jar));
+            // Its brine is drawn as a surface across the jar, over the cabbage.
+            Vector3[] bits = jar.transform.Find("jar bits").GetComponent<MeshFilter>().sharedMesh.vertices;
+            Assert.Contains(bits, v => v.x == 0f && v.z == 0f && v.y == bits.Max(u => u.y));
             Game.Gone(knife, salt, pot, jar, bath);
         }
 
