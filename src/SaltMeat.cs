@@ -151,7 +151,7 @@ namespace Vittles
         internal static void Build(PrefabsDirectory dir, Transform holder)
         {
             GameObject donor = null;
-            for (int i = 0; i < dir.directory.Length && i < 32000; i++)
+            for (int i = 0; i < dir.directory.Length && i < VittlesPlugin.MAX_ITEMS; i++)
             {
                 GameObject prefab = dir.directory[i];
                 ShipItemCrate crate = prefab != null ? prefab.GetComponent<ShipItemCrate>() : null;
@@ -171,12 +171,12 @@ namespace Vittles
                 VittlesPlugin.Log.LogError("Vittles: no crate of pork in the game's items - no casks.");
                 return;
             }
-            PorkCask = Cask(donor, holder, 0, null, 32720, PorkCaskMult, -1);
+            PorkCask = Cask(donor, holder, 0, null, VittlesPlugin.PorkCaskIndex, PorkCaskMult, -1);
             // The beef cask's price is the pork cask's value × 0.9, rounded. Example: a pork cask
             // worth 320 makes the beef cask 288. -1 lets the beef cask price itself.
             int beefPrice = PorkCask != null ? Mathf.RoundToInt(PorkCask.GetComponent<ShipItem>().value * BeefCaskOfPork) : -1;
-            BeefCask = Cask(donor, holder, 1, VFoods.Template(6), 32721, 1f, beefPrice);
-            EmptyCask = Cask(donor, holder, 2, null, 32722, 1f, -1);
+            BeefCask = Cask(donor, holder, 1, VFoods.Template(VFoods.Beef), VittlesPlugin.BeefCaskIndex, 1f, beefPrice);
+            EmptyCask = Cask(donor, holder, 2, null, VittlesPlugin.EmptyCaskIndex, 1f, -1);
         }
 
         private static GameObject Cask(GameObject donor, Transform holder, int kind, GameObject contents, int index, float mult, int price)
@@ -1486,7 +1486,7 @@ namespace Vittles
                 return 5;
             }
             SaveablePrefab saveable = pot.GetComponent<SaveablePrefab>();
-            return saveable != null && saveable.prefabIndex == 157 ? 3 : 1;
+            return saveable != null && saveable.prefabIndex == VittlesPlugin.BigPot ? 3 : 1;
         }
 
         private static List<StoveCookTrigger> SoakPlaces(ShipItemSoup pot, bool make)

@@ -45,7 +45,7 @@ namespace Vittles
             int k = Mathf.RoundToInt(b.amount);
             // Amounts rounding to 17 or 18 count as soup. A bowl may hold only soup or dry goods.
             // Any other bottle may never hold soup, and may hold dry goods only if it is a sack.
-            bool soup = k == 17 || k == 18;
+            bool soup = k == VittlesPlugin.LiquidStirFry || k == VittlesPlugin.LiquidSoup;
             if (b.GetComponent<BowlItem>() != null)
                 return !soup && !Dry.IsDry(k);
             return soup || (Dry.IsDry(k) && !Dry.IsSack(b));
