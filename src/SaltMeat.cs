@@ -54,12 +54,12 @@ namespace Vittles
             MethodBase itemClick = AccessTools.Method(typeof(ShipItem), "OnItemClick");
             if (itemClick != null)
             {
-                Hook(h, itemClick, new HarmonyMethod(typeof(SaltMeat), "BeforeItemClick") { priority = 800 }, null);
+                Hook(h, itemClick, new HarmonyMethod(typeof(SaltMeat), "BeforeItemClick") { priority = Priority.First }, null);
             }
             MethodBase crateAlt = AccessTools.Method(typeof(ShipItemCrate), "OnAltActivate", new Type[] { typeof(GoPointer) });
             if (crateAlt != null)
             {
-                Hook(h, crateAlt, new HarmonyMethod(typeof(SaltMeat), "BeforeOpen") { priority = 600 }, null);
+                Hook(h, crateAlt, new HarmonyMethod(typeof(SaltMeat), "BeforeOpen") { priority = Priority.High }, null);
             }
             else
             {
@@ -75,7 +75,7 @@ namespace Vittles
             MethodBase hammerAlt = AccessTools.Method(typeof(ShipItemHammer), "OnAltActivate", Type.EmptyTypes);
             if (hammerAlt != null)
             {
-                Hook(h, hammerAlt, new HarmonyMethod(typeof(SaltMeat), "BeforeHammerAlt") { priority = 800 }, null);
+                Hook(h, hammerAlt, new HarmonyMethod(typeof(SaltMeat), "BeforeHammerAlt") { priority = Priority.First }, null);
             }
             else
             {
@@ -93,7 +93,7 @@ namespace Vittles
             MethodBase foodLoad = AccessTools.Method(typeof(ShipItemFood), "OnLoad");
             if (foodLoad != null)
             {
-                Hook(h, foodLoad, new HarmonyMethod(typeof(SaltMeat), "BeforeFoodLoad") { priority = 800 }, null);
+                Hook(h, foodLoad, new HarmonyMethod(typeof(SaltMeat), "BeforeFoodLoad") { priority = Priority.First }, null);
             }
             else
             {
@@ -102,7 +102,7 @@ namespace Vittles
             MethodBase nailItem = AccessTools.Method(typeof(ShipItemHammer), "NailItem");
             if (nailItem != null)
             {
-                Hook(h, nailItem, new HarmonyMethod(typeof(SaltMeat), "BeforeNailItem") { priority = 800 }, null);
+                Hook(h, nailItem, new HarmonyMethod(typeof(SaltMeat), "BeforeNailItem") { priority = Priority.First }, null);
                 // The return skips the warning below.
                 return;
             }
@@ -123,7 +123,7 @@ namespace Vittles
             {
                 // Prefixes from here run at priority 600. The prefixes hooked at 800 run before
                 // them, as Harmony orders higher priority first.
-                prefix = new HarmonyMethod(typeof(SaltMeat), pre) { priority = 600 };
+                prefix = new HarmonyMethod(typeof(SaltMeat), pre) { priority = Priority.High };
             }
             Hook(h, original, prefix, post != null ? new HarmonyMethod(typeof(SaltMeat), post) : null);
         }
