@@ -31,7 +31,7 @@ namespace Vittles
                 {
                     // Casks are never nailed down: a sold cask that came nailed is freed.
                     crate.nailed = false;
-                    Vittles.VittlesPlugin.Log.LogInfo("Vittles: a " + crate.name
+                    VittlesPlugin.Log.LogInfo("Vittles: a " + crate.name
                         + " nailed down came loose - casks are never nailed down (r744).");
                 }
             }

@@ -211,7 +211,6 @@ namespace Vittles
             // Worked number: a piece worth 10 gives 10 × 24 × 1.25 = 300, plus 20, for 320. The
             // empty cask has amount 0 and is worth 20.
             crate.value = price >= 0 ? price : Mathf.RoundToInt((piece != null ? piece.value : 0f) * crate.amount * mult) + 20;
-            int value = crate.value;
             Mesh mesh = VittlesPlugin.MeshOf("cask");
             if (mesh != null)
             {
@@ -242,7 +241,7 @@ namespace Vittles
             CaskItem item = cask.AddComponent<CaskItem>();
             item.kind = kind;
             // The price is kept on CaskItem so AfterCrateLoad can put it back.
-            item.price = value;
+            item.price = crate.value;
             cask.GetComponent<SaveablePrefab>().prefabIndex = index;
             VittlesPlugin.Log.LogInfo("Vittles: the " + CaskName[kind] + " is built from '" + donor.name + "' (" + (mesh != null ? "our cask" : "THE CRATE'S OWN LOOK") + "), " + crate.amount.ToString() + " pieces, worth " + crate.value.ToString() + ".");
             return cask;
