@@ -189,9 +189,9 @@ namespace SailwindProvisions
             t.Field("rawEnergyMult").SetValue(f.rawMult);
             t.Field("protein").SetValue(protein);
             t.Field("vitamins").SetValue(vitamins);
-            ((ShipItem)food).name = NameOf(kind);
-            ((ShipItem)food).value = Mathf.Max(1, Mathf.RoundToInt(value));
-            ((ShipItem)food).mass = mass;
+            food.name = NameOf(kind);
+            food.value = Mathf.Max(1, Mathf.RoundToInt(value));
+            food.mass = mass;
             SaveablePrefab sp = go.GetComponent<SaveablePrefab>() ?? go.AddComponent<SaveablePrefab>();
             sp.prefabIndex = FoodBase + kind;
             FoodState state = go.GetComponent<FoodState>();

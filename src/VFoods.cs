@@ -283,7 +283,7 @@ namespace Vittles
                 ShipItemFood f = go.GetComponent<ShipItemFood>();
                 // The log reads the nutrition back from the dressed copy, so it shows the values
                 // Dress wrote, including a piece's share.
-                VittlesPlugin.Log.LogInfo("Vittles: the " + Kinds[kind].name + " made from the game's '" + PrefabsDirectory.instance.directory[donorIndex].name + "' (item " + donorIndex + ") - energy a bite " + f.GetEnergyPerBite().ToString("0.##") + ", protein " + f.GetProtein().ToString("0.##") + ", vitamins " + f.GetVitamins().ToString("0.##") + ", worth " + ((ShipItem)f).value + ".");
+                VittlesPlugin.Log.LogInfo("Vittles: the " + Kinds[kind].name + " made from the game's '" + PrefabsDirectory.instance.directory[donorIndex].name + "' (item " + donorIndex + ") - energy a bite " + f.GetEnergyPerBite().ToString("0.##") + ", protein " + f.GetProtein().ToString("0.##") + ", vitamins " + f.GetVitamins().ToString("0.##") + ", worth " + f.value + ".");
                 return go;
             }
             catch (Exception e) { VittlesPlugin.Log.LogWarning("Vittles: making the " + Kinds[kind].name + " - " + e.Message + "\n" + e.StackTrace); return null; }
@@ -377,8 +377,8 @@ namespace Vittles
             FoodState donorState = donor.GetComponent<FoodState>();
             // A donor without a FoodState gives 100 as the spoil time.
             float spoil = (donorState != null) ? donorState.spoilDuration : 100f;
-            float value = ((ShipItem)donorFood).value;
-            float mass = ((ShipItem)donorFood).mass;
+            float value = donorFood.value;
+            float mass = donorFood.mass;
             // Kinds not named here (dough half, dough piece, coconut flesh, beef slice) keep the
             // donor's numbers until the piece step below replaces them. For the dough ball the
             // donor's value drops to 60 percent, so a donor worth 14 gives 8.4, rounded to 8
@@ -447,8 +447,8 @@ namespace Vittles
                 // Coconut flesh spoils in 24 whatever its whole's spoil time, while the whole
                 // coconut keeps 1440.
                 if (kind == Hunk) spoil = 24f;
-                value = ((ShipItem)wholeFood).value / count;
-                mass = ((ShipItem)wholeFood).mass / count;
+                value = wholeFood.value / count;
+                mass = wholeFood.mass / count;
             }
             self.Field("energyPerBite").SetValue(energy);
             self.Field("rawEnergyMult").SetValue(rawMult);
@@ -462,16 +462,16 @@ namespace Vittles
             // After this the name, mass and value are set: a piece's value is floored and may
             // reach 0, while a whole's value is rounded and is at least 1.
             self.Field("eatenMeshes").SetValue(ours);
-            ((ShipItem)food).name = Kinds[kind].name;
-            ((ShipItem)food).mass = mass;
-            ((ShipItem)food).value = (of >= 0) ? Mathf.Max(0, Mathf.FloorToInt(value)) : Mathf.Max(1, Mathf.RoundToInt(value));
+            food.name = Kinds[kind].name;
+            food.mass = mass;
+            food.value = (of >= 0) ? Mathf.Max(0, Mathf.FloorToInt(value)) : Mathf.Max(1, Mathf.RoundToInt(value));
 
             // held at the donor's size in the inventory
             Mesh donorMesh = donor.GetComponent<MeshFilter>().sharedMesh;
             float donorSide = (donorMesh != null) ? Provisions.MaxSide(donorMesh.bounds.size) : 0f;
             float ourSide = Provisions.MaxSide(mesh.bounds.size);
             if (donorSide > 0.001f && ourSide > 0.001f && !Same(kind))
-                ((ShipItem)food).inventoryScale = ((ShipItem)donorFood).inventoryScale * donorSide / ourSide;
+                food.inventoryScale = donorFood.inventoryScale * donorSide / ourSide;
             // Dough kinds, the rice ball included, are then rescaled by the cube root of the
             // volume ratio, which replaces the side-based scale just set: a donor box eight times
             // this box in volume gives twice the donor's scale.
@@ -482,7 +482,7 @@ namespace Vittles
                 float donorVolume = ds.x * ds.y * ds.z;
                 float ourVolume = os.x * os.y * os.z;
                 if (donorVolume > 1e-09f && ourVolume > 1e-09f)
-                    ((ShipItem)food).inventoryScale = ((ShipItem)donorFood).inventoryScale * Mathf.Pow(donorVolume / ourVolume, 0.33333334f);
+                    food.inventoryScale = donorFood.inventoryScale * Mathf.Pow(donorVolume / ourVolume, 0.33333334f);
             }
 
             FoodState state = go.GetComponent<FoodState>();
@@ -601,7 +601,7 @@ namespace Vittles
             {
                 int d = Donor(Ball);
                 ShipItemFood f = (d >= 0) ? PrefabsDirectory.instance.directory[d].GetComponent<ShipItemFood>() : null;
-                return (f != null) ? ((ShipItem)f).value : 14f;
+                return (f != null) ? f.value : 14f;
             }
             catch (Exception) { return 14f; }
         }
@@ -907,8 +907,8 @@ namespace Vittles
                         // of it; its smoked, salted, dried and spoiled state are copied too.
                         if (pf != null)
                         {
-                            ((ShipItem)pf).sold = true;
-                            ((ShipItem)pf).amount = ((ShipItem)item).amount;
+                            pf.sold = true;
+                            pf.amount = item.amount;
                         }
                         if (ps != null)
                         {
@@ -943,7 +943,7 @@ namespace Vittles
                     }
                     throw;
                 }
-                ((ShipItem)item).DestroyItem();
+                item.DestroyItem();
                 // The whole is destroyed only after every piece was made, and false keeps the
                 // game's own cutting from running.
                 return false;
@@ -1004,7 +1004,7 @@ namespace Vittles
                 if (KindOf(__instance.gameObject) != Egg) return;
                 ShipItemFood food = __instance.GetComponent<ShipItemFood>();
                 if (food == null) return;
-                Mesh want = (((ShipItem)food).amount >= 0.75f) ? _fried : _shell;
+                Mesh want = (food.amount >= 0.75f) ? _fried : _shell;
                 if (mf.sharedMesh != want && want != null) mf.sharedMesh = want;
             }
             catch (Exception) { }
