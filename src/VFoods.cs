@@ -178,10 +178,10 @@ namespace Vittles
                 FoodState fs = dir[d].GetComponent<FoodState>();
                 // A missing FoodState counts as slice index 0, which the next line treats as no
                 // slice.
-                int po = (fs != null) ? fs.slicePrefabIndex : 0;
+                int slice = (fs != null) ? fs.slicePrefabIndex : 0;
                 // The slice index must be positive, inside the directory and pass FoodDonorOk;
                 // otherwise the whole's donor is used as it is.
-                i = (po > 0 && po < dir.Length && global::SailwindProvisions.Provisions.FoodDonorOk(dir[po])) ? po : d;
+                i = (slice > 0 && slice < dir.Length && Provisions.FoodDonorOk(dir[slice])) ? slice : d;
             }
             else i = FindFood(dir, k.donor, k.hint);
             // no rice cake in the game: made from the bun's donor
@@ -711,8 +711,8 @@ namespace Vittles
             // number.
             if (kind < 0 || kind >= Kinds.Length || _refused[kind]) return false;
             int index = Number(kind);
-            var dir0 = (PrefabsDirectory.instance != null) ? PrefabsDirectory.instance.directory : null;
-            GameObject held = (dir0 != null && index < dir0.Length) ? dir0[index] : null;
+            var dir = (PrefabsDirectory.instance != null) ? PrefabsDirectory.instance.directory : null;
+            GameObject held = (dir != null && index < dir.Length) ? dir[index] : null;
             return held != null && (held == _templates[kind] || KindOf(held) == kind);
         }
 
@@ -1522,9 +1522,9 @@ namespace Vittles
             switch (kind)
             {
                 case RiceSmall:
-                    // The rice uses VittlesPlugin.DryTexture(21) when that returns a texture, else
-                    // the generated RiceTex.
-                    tex = VittlesPlugin.DryTexture(21) ?? RiceTex();
+                    // The rice uses VittlesPlugin.DryTexture(Dry.Rice) when that returns a texture,
+                    // else the generated RiceTex.
+                    tex = VittlesPlugin.DryTexture(Dry.Rice) ?? RiceTex();
                     gloss = 0.22f;
                     cookedTint = Color.white;
                     driedTint = new Color(0.96f, 0.94f, 0.9f);
@@ -1625,8 +1625,8 @@ namespace Vittles
             {
                 for (int x = 0; x < s; x++)
                 {
-                    float gx = (float)(x * cells) / (float)s;
-                    float gy = (float)(y * cells) / (float)s;
+                    float gx = (float)(x * cells) / s;
+                    float gy = (float)(y * cells) / s;
                     int x0 = (int)gx;
                     int y0 = (int)gy;
                     float fx = gx - x0;
