@@ -547,7 +547,7 @@ namespace Vittles
             {
                 VittlesPlugin.Log.LogWarning("Vittles: the mill's tent - " + ex.Message);
             }
-            root.AddComponent<MillKeeper>().scen = sc;
+            root.AddComponent<MillKeeper>().scenery = sc;
 
             VittlesPlugin.Log.LogInfo("Vittles: the mill stands at " + sc.name + " (" + root.transform.localPosition.ToString("F2") + " in its frame"
                 + (Mathf.Abs(scale.x - 1f) > 0.01f ? ", the scenery kept at " + scale.x.ToString("0.##") + " size, the mill made full size in it" : "")

@@ -96,7 +96,7 @@ namespace Vittles
             _crate = -1;
             GameObject[] dir = PrefabsDirectory.instance != null ? PrefabsDirectory.instance.directory : null;
             if (dir == null) return -1;
-            int niceOne = -1;
+            int goodCrate = -1;
             for (int i = 0; i < dir.Length && i < 32000; i++)
             {
                 ShipItemCrate c = dir[i] != null ? dir[i].GetComponent<ShipItemCrate>() : null;
@@ -107,9 +107,9 @@ namespace Vittles
                 // The first crate without a Good wins at once. Otherwise the first Good crate seen
                 // stays as the fallback.
                 if (dir[i].GetComponent<Good>() == null) { _crate = i; break; }  // a crate that isn't a good is preferred
-                if (niceOne < 0) niceOne = i;
+                if (goodCrate < 0) goodCrate = i;
             }
-            if (_crate < 0) _crate = niceOne;
+            if (_crate < 0) _crate = goodCrate;
             if (_crate < 0)
             {
                 VittlesPlugin.Log.LogWarning("Vittles: no crate of food in the game's items - no crate of coconuts can be made.");
@@ -223,7 +223,7 @@ namespace Vittles
                 FoodState f = it != null ? it.GetComponent<FoodState>() : null;
                 if (f == null) continue;
                 f.dried = 0f;
-                try { CookableFood F = it.GetComponent<CookableFood>(); if (F != null) F.UpdateMaterial(); } catch (Exception) { }
+                try { CookableFood cook = it.GetComponent<CookableFood>(); if (cook != null) cook.UpdateMaterial(); } catch (Exception) { }
             }
         }
     }
@@ -232,7 +232,7 @@ namespace Vittles
     // oatmeal around it once, keeps them on the ground, and asks the tent keeper to keep the rain out.
     internal class MillKeeper : MonoBehaviour
     {
-        internal Transform scen;   // the scene root
+        internal Transform scenery;   // the scene root
 
         private float _born, _next;
         private bool _made, _saidErr;
@@ -243,7 +243,7 @@ namespace Vittles
         /// Kind and Liq are read per sack index 0..2, so both need three entries.
         /// </summary>
         private static readonly int[] Kind = { 0, 0, 1 };      // sack shape: 1 = open
-        private static readonly int[] Liq = { 20, 19, 20 };    // 20 = flour, else oatmeal
+        private static readonly int[] Liq = { Dry.Flour, Dry.Oatmeal, Dry.Flour };
         /// <summary>
         /// Tried in this order: straight ahead, then alternating sides, with the back last.
         /// </summary>
@@ -290,7 +290,7 @@ namespace Vittles
 
         private string Where
         {
-            get { return scen != null ? scen.name : "?"; }
+            get { return scenery != null ? scenery.name : "?"; }
         }
 
         private void Settle(Transform player)
@@ -320,7 +320,7 @@ namespace Vittles
                 // An empty shape slot falls back to the first shape.
                 Mesh m = shapes[Kind[i]] ?? shapes[0];
                 if (m == null) continue;
-                GameObject go = new GameObject("vittles mill sack (" + (Liq[i] == 20 ? "flour" : "oatmeal") + (Kind[i] == 1 ? ", open)" : ")"));
+                GameObject go = new GameObject("vittles mill sack (" + (Liq[i] == Dry.Flour ? "flour" : "oatmeal") + (Kind[i] == 1 ? ", open)" : ")"));
                 go.transform.SetParent(transform, false);
                 go.AddComponent<MeshFilter>().sharedMesh = m;
                 Renderer mrend = go.AddComponent<MeshRenderer>();
