@@ -55,9 +55,9 @@ namespace Vittles
             var fried = sk.Grilling;
             if (fried != null)
             {
-                var ryn = fried.GetComponent<ShipItemFood>();
+                var food = fried.GetComponent<ShipItemFood>();
                 // The amount is raised to at least 1.2, never lowered.
-                if (ryn != null && ryn.amount < 1.2f) ryn.amount = 1.2f;
+                if (food != null && food.amount < 1.2f) food.amount = 1.2f;
                 fried.UpdateMaterial();
                 return "The piece in the " + sk.Pan + " is grilled.";
             }
