@@ -288,16 +288,16 @@ namespace Vittles
         // lifting a little on the way.
         static void Rake(float u, out float ang, out float up)
         {
-            // Up to u = RoostX (0.4) the foot swings out, and the remaining 0.6 drags it back, so
+            // Up to u = 0.4 the foot swings out, and the remaining 0.6 drags it back, so
             // the two parts fill u from 0 to 1.
-            if (u < RoostX)
+            if (u < 0.4f)
             {
-                float d = Mathf.SmoothStep(0f, 1f, u / RoostX);
+                float d = Mathf.SmoothStep(0f, 1f, u / 0.4f);
                 ang = RakeBack * d;
                 up = 0.003f * d;
                 return;
             }
-            float p = Mathf.SmoothStep(0f, 1f, (u - RoostX) / 0.6f);
+            float p = Mathf.SmoothStep(0f, 1f, (u - 0.4f) / 0.6f);
             ang = RakeBack * (1f - p);
             up = 0.015f * Mathf.Sin(p * Mathf.PI);  // she lifts slightly, pulling back
         }
@@ -507,7 +507,7 @@ namespace Vittles
                                 else { swingA = ang; liftA = up; }
                                 // While the foot swings out she rocks back and
                                 // shifts forward a little.
-                                float open = p < RoostX ? ang / RakeBack : 0f;
+                                float open = p < 0.4f ? ang / RakeBack : 0f;
                                 tilt = -5f * open;
                                 fwd = 0.01f * open;
                                 // After a scratch there is a 60% chance of two or three pecks.
