@@ -102,15 +102,15 @@ namespace Vittles
             Transform inside = transform.Find("coop inside") ?? transform;
 
             // Her head is a separate part, placed on her body at its own offset.
-            Vector3 head_gap = VittlesPlugin.OffsetOf("hen_head") - VittlesPlugin.OffsetOf("hen");
+            Vector3 headGap = VittlesPlugin.OffsetOf("hen_head") - VittlesPlugin.OffsetOf("hen");
 
             // With the skinned mesh her legs are bones she walks on; without
             // it she is a plain mesh.
-            Mesh shin = _chicken ? Skin(hen) : null;
+            Mesh skinned = _chicken ? Skin(hen) : null;
             for (int i = 0; i < 3; i++)
             {
                 var h = new Hen { slot = i };
-                if (shin != null)
+                if (skinned != null)
                 {
                     GameObject gob = new GameObject("hen " + (i + 1));
                     gob.layer = inside.gameObject.layer;
@@ -123,7 +123,7 @@ namespace Vittles
                     h.legB.SetParent(gob.transform, false);
                     h.legB.localPosition = _hipB;
                     SkinnedMeshRenderer smr = gob.AddComponent<SkinnedMeshRenderer>();
-                    smr.sharedMesh = shin;
+                    smr.sharedMesh = skinned;
                     // The order here is the bone index that Skin writes into the weights and bind
                     // poses: 0 is the body, 1 is leg a for points with z >= 0, and 2 is leg b for
                     // the rest. Reordering this array swaps the legs or tears them off.
@@ -131,7 +131,7 @@ namespace Vittles
                     smr.rootBone = gob.transform;
                     smr.sharedMaterial = VittlesPlugin.ChickenPaint();
                     // the skin moves points the bind-pose bounds never knew about
-                    smr.localBounds = new Bounds(shin.bounds.center, shin.bounds.size + Vector3.one * 0.06f);
+                    smr.localBounds = new Bounds(skinned.bounds.center, skinned.bounds.size + Vector3.one * 0.06f);
                     h.body = gob.transform;
                 }
                 else
@@ -146,7 +146,7 @@ namespace Vittles
                     mr.sharedMaterials = new Material[] { VittlesPlugin.FeatherPaint(i), VittlesPlugin.BeakPaint() };
                 if (head != null)
                 {
-                    h.head = Hens.Child(h.body, "head", head, VittlesPlugin.FeatherPaint(i), head_gap).transform;
+                    h.head = Hens.Child(h.body, "head", head, VittlesPlugin.FeatherPaint(i), headGap).transform;
                     MeshRenderer hm = h.head.GetComponent<MeshRenderer>();
                     if (hm != null && head.subMeshCount >= 3)
                         hm.sharedMaterials = new Material[] { VittlesPlugin.FeatherPaint(i), VittlesPlugin.CombPaint(), VittlesPlugin.BeakPaint() };
@@ -200,7 +200,7 @@ namespace Vittles
                 _hipA = new Vector3(ca.x / na, HipY, ca.z / na);
                 _hipB = new Vector3(cb.x / nb, HipY, cb.z / nb);
                 BoneWeight[] bw = new BoneWeight[v.Length];
-                int shin_points = 0;
+                int shinPoints = 0;
                 for (int i = 0; i < v.Length; i++)
                 {
                     Vector3 p = v[i];
@@ -214,7 +214,7 @@ namespace Vittles
                     // Above the feet, points close to the middle stay on the body.
                     float forward = p.y < Sit ? 1f : Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(0.008f, 0.016f, Mathf.Abs(p.z)));
                     float w = Mathf.Clamp01(above * across * forward);
-                    if (w > 0.5f) shin_points++;
+                    if (w > 0.5f) shinPoints++;
                     // The two weights always add up to 1, so every point stays fully bound. A w
                     // above 0.5 is what the log counts as a leg point.
                     bw[i] = new BoneWeight { boneIndex0 = 0, weight0 = 1f - w, boneIndex1 = p.z >= 0f ? 1 : 2, weight1 = w };
@@ -229,7 +229,7 @@ namespace Vittles
                 skin.bindposes = new Matrix4x4[] { Matrix4x4.identity, Matrix4x4.Translate(-_hipA), Matrix4x4.Translate(-_hipB) };
                 _skin = skin;
                 VittlesPlugin.Log.LogInfo("Vittles (hens): leg bones at " + _hipA.ToString("F3") + " and " + _hipB.ToString("F3")
-                    + ", " + shin_points + " of " + v.Length + " points on the legs.");
+                    + ", " + shinPoints + " of " + v.Length + " points on the legs.");
             }
             catch (Exception ex) { VittlesPlugin.Log.LogWarning("Vittles (hens): no leg bones - " + ex.Message); _skin = null; }
             return _skin;
@@ -325,7 +325,6 @@ namespace Vittles
         Vector3 Shuffle(Hen me)
         {
             Vector3 here = me.pos;
-            Vector3 best = here;
             // Ten tries. If every one lands within 0.22 of another hen off the perch, or of where
             // she is heading, this hen stays put.
             for (int i = 0; i < 10; i++)
@@ -342,7 +341,7 @@ namespace Vittles
                         if ((h.pos - p).sqrMagnitude < 0.22f * 0.22f || (h.target - p).sqrMagnitude < 0.22f * 0.22f) clear = false;
                 if (clear) return p;
             }
-            return best;
+            return here;
         }
 
         static Quaternion Facing(Vector3 dir)
