@@ -90,7 +90,7 @@ namespace Vittles
 			int most = -1;
 			// Only exact ShipItem pieces qualify, not subclasses, and they must be big and carry
 			// no Good.
-			for (int index = 0; index < dir.directory.Length && index < 32000; index++)
+			for (int index = 0; index < dir.directory.Length && index < VittlesPlugin.MAX_ITEMS; index++)
 			{
 				var candidate = dir.directory[index];
 				var item = candidate != null ? candidate.GetComponent<ShipItem>() : null;
@@ -173,16 +173,16 @@ namespace Vittles
 			hatch.AddComponent<MeshFilter>();
 			var painted = hatch.AddComponent<MeshRenderer>();
 			painted.enabled = false;
-			var seen = VittlesPlugin.UnseenPaint();
-			if (seen != null)
+			var unseen = VittlesPlugin.UnseenPaint();
+			if (unseen != null)
 			{
-				painted.sharedMaterial = seen;
+				painted.sharedMaterial = unseen;
 			}
 			var panel = hatch.AddComponent<BoxCollider>();
 			panel.isTrigger = true;
 			panel.size = new Vector3(bounds.size.x * 0.7f, 0.02f, bounds.size.z * 0.7f);
 			hatch.AddComponent<CoopHatch>().description = "chicken coop - eggs";
-			go.GetComponent<SaveablePrefab>().prefabIndex = 32725;
+			go.GetComponent<SaveablePrefab>().prefabIndex = VittlesPlugin.CoopIndex;
 			VittlesPlugin.Log.LogInfo($"Vittles: the chicken coop is built from the game's '{body.name}' "
 				+ $"({(mesh != null ? "our coop" : "ITS OWN LOOK")}); {stripped} inherited collider(s) taken off.");
 			return go;
@@ -348,7 +348,7 @@ namespace Vittles
 				}
 				var bottle = heldItem.GetComponent<ShipItemBottle>();
 				if (bottle != null && bottle.GetComponent<BowlItem>() != null && bottle.health > 0.001f
-					&& Mathf.RoundToInt(bottle.amount) == 19) // oatmeal
+					&& Mathf.RoundToInt(bottle.amount) == Dry.Oatmeal)
 				{
 					// Portions may be fractional. With 2.5 room and 4 in the bowl, 2.5 are taken
 					// and 1.5 are left.
@@ -373,9 +373,9 @@ namespace Vittles
 					return false;
 				}
 				var food = heldItem.GetComponent<ShipItemFood>();
-				int eaten = food != null ? SailwindProvisions.Provisions.FoodKindOf(food.gameObject) : -1;
+				int kind = food != null ? SailwindProvisions.Provisions.FoodKindOf(food.gameObject) : -1;
 				// a pile of peas or sea biscuit (one portion each)
-				if (eaten == PeasKind || eaten == SeaBiscuitKind)
+				if (kind == PeasKind || kind == SeaBiscuitKind)
 				{
 					flock.portions += 1f;
 					food.DestroyItem();
