@@ -32,7 +32,7 @@ namespace Vittles
             _count.Clear();
             _ids.Clear();
             GameObject[] all = dir.directory;
-            for (int i = 0; i < all.Length && i < 32000; i++)
+            for (int i = 0; i < all.Length && i < VittlesPlugin.MAX_ITEMS; i++)
             {
                 GameObject prefab = all[i];
                 if (prefab == null) continue;
@@ -93,7 +93,7 @@ namespace Vittles
             if (IsV(key))
             {
                 int own = key - VKey;
-                return VFoods.IsDough(own) || own == 5 || own == 7 || own == 8;
+                return VFoods.IsDough(own) || own == VFoods.Hunk || own == VFoods.BeefSlice || own == VFoods.Egg;
             }
             return _set.Contains(key);
         }
@@ -160,13 +160,13 @@ namespace Vittles
                         ShipItem item = template != null ? template.GetComponent<ShipItem>() : null;
                         if (item != null) _byName[MindVittles.FoodName(item)] = FarmKey + farm;
                     }
-                    _byName["dough"] = VKey + 2;
-                    _byName["rice dough"] = VKey + 3;
+                    _byName["dough"] = VKey + VFoods.Small;
+                    _byName["rice dough"] = VKey + VFoods.RiceSmall;
                     // Cooked rice reads back as the same key as rice dough.
-                    _byName["cooked rice"] = VKey + 3;
-                    _byName["coconut"] = VKey + 5;
-                    _byName["beef"] = VKey + 7;
-                    _byName["egg"] = VKey + 8;
+                    _byName["cooked rice"] = VKey + VFoods.RiceSmall;
+                    _byName["coconut"] = VKey + VFoods.Hunk;
+                    _byName["beef"] = VKey + VFoods.BeefSlice;
+                    _byName["egg"] = VKey + VFoods.Egg;
                 }
                 catch (Exception) { }
             }
