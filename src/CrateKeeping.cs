@@ -58,9 +58,9 @@ namespace Vittles
             GameObject g = c.GetContainedPrefab();
             if (g == null || g.GetComponent<FoodState>() == null) return false;
             // Fish keeps only in its own closed cask, never in a plain crate.
-            var fis = g.GetComponent<ShipItemFood>();
+            var food = g.GetComponent<ShipItemFood>();
             // A prefab with no ShipItemFood counts as plain.
-            return fis == null || !Dishes.IsFish(MindVittles.FoodName(fis));
+            return food == null || !Dishes.IsFish(MindVittles.FoodName(food));
         }
 
         // The crate's pieces are freshened a couple of frames after it is opened, once they are all there.

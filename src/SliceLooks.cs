@@ -54,11 +54,11 @@ namespace Vittles
               // return of 0 stops it rather than spinning on a short stream.
               bytes = new byte[s.Length]; int o = 0; while (o < bytes.Length) { int k = s.Read(bytes, o, bytes.Length - o); if (k <= 0) break; o += k; } }
             // The 2x2 size is only a start; LoadImage resizes the texture to the PNG's own size.
-            var depicted = new Texture2D(2, 2, TextureFormat.RGBA32, false); if (!ImageConversion.LoadImage(depicted, bytes)) return "the overlay could not be read - left as the game has it";
+            var overlay = new Texture2D(2, 2, TextureFormat.RGBA32, false); if (!ImageConversion.LoadImage(overlay, bytes)) return "the overlay could not be read - left as the game has it";
             int w = sheet.width, h = sheet.height;
             // The loop below pairs px[i] with sl[i], so the overlay must match the sheet's size
             // exactly or the pixels would land in the wrong places.
-            if (depicted.width != w || depicted.height != h) return "the overlay is " + depicted.width + "x" + depicted.height + ", the sheet " + w + "x" + h + " - left as the game has it";
+            if (overlay.width != w || overlay.height != h) return "the overlay is " + overlay.width + "x" + overlay.height + ", the sheet " + w + "x" + h + " - left as the game has it";
 
             // the copy of the sheet - the game's own sheet cannot be drawn into, so it is read back through a temporary render texture
             var rt = RenderTexture.GetTemporary(w, h, 0, RenderTextureFormat.ARGB32, RenderTextureReadWrite.sRGB);
@@ -70,7 +70,7 @@ namespace Vittles
             finally { RenderTexture.active = active; RenderTexture.ReleaseTemporary(rt); }
 
             // the wedges painted INTO the copy - the slices are the one partner to a whole a room also takes a paint from, and a kind's pictures live all over its sheet (the potato's scattered in its corners), so a picture kept apart showed wherever that paint was not, in a different shade, light to its colour; painted in and it shades with the rest
-            var px = copy.GetPixels32(); var sl = depicted.GetPixels32();
+            var px = copy.GetPixels32(); var sl = overlay.GetPixels32();
             int painted = 0;
             for (int i = 0; i < px.Length; i++) { byte a = sl[i].a; if (a == 0) continue; // where the sheet shows through - nothing is taken off it
                 // Fully opaque overlay pixels replace the colour outright, but the sheet's own
@@ -83,7 +83,7 @@ namespace Vittles
             // The copy takes the sheet's wrap, filter and aniso so it samples like the sheet;
             // Apply(true, false) rebuilds the mipmaps and keeps the pixels readable.
             copy.SetPixels32(px); copy.wrapMode = sheet.wrapMode; copy.filterMode = sheet.filterMode; copy.anisoLevel = sheet.anisoLevel; copy.Apply(true, false);
-            UnityEngine.Object.Destroy(depicted);
+            UnityEngine.Object.Destroy(overlay);
 
             // drawn - every material that draws from the game's sheet takes the copy; the slices here do always, the potato and the rest only where a room has turned their sheet
             int n = 0; var names = new List<string>();
