@@ -299,13 +299,13 @@ namespace Vittles
                 SkilletItem pan = __instance.GetComponent<SkilletItem>();
                 BowlItem bowl = heldItem.GetComponent<BowlItem>();
                 ShipItemSoup heldSoup = heldItem.GetComponent<ShipItemSoup>();
-                bool pickUpAPan = heldSoup != null && heldSoup.GetComponent<SkilletItem>() != null;
+                bool heldPan = heldSoup != null && heldSoup.GetComponent<SkilletItem>() != null;
 
                 // raw sea biscuit has to be crumbled before it goes in
                 ShipItemFood cracker = heldItem.GetComponent<ShipItemFood>();
                 // This check comes first, so a held biscuit is refused before any container branch
                 // can take it. The note treats food kind 3 as sea biscuit.
-                if (cracker != null && cracker.sold && __instance.sold && __instance.currentSalted < 7700f)
+                if (cracker != null && cracker.sold && __instance.sold && __instance.currentSalted < SailwindProvisions.Provisions.GrogMark)
                 {
                     int k = -1; try { k = SailwindProvisions.Provisions.FoodKindOf(cracker.gameObject); } catch (Exception) { }
                     if (k == 3) { __result = false; Note("Crumble the sea biscuit first: hold the knife and click it on a table."); return false; }
@@ -314,7 +314,7 @@ namespace Vittles
                 // This branch covers a plain pot clicked with anything other than a bowl or a pan.
                 // Each helper below returns true once it has handled the click, so earlier helpers
                 // take priority over later ones.
-                if (pan == null && bowl == null && !pickUpAPan)
+                if (pan == null && bowl == null && !heldPan)
                 {
                     if (Dry.PourIntoPot(__instance, heldItem.GetComponent<ShipItemBottle>())) { __result = false; return false; }
                     if (Dry.IsDoughPot(__instance))
@@ -326,8 +326,8 @@ namespace Vittles
                     }
                     if (Jars.PotClick(__instance, heldItem, ref __result)) return false;
                     if (SaltMeat.PotClick(__instance, heldItem, ref __result)) return false;
-                    ShipItemBottle beer = SoupMug.On ? heldItem.GetComponent<ShipItemBottle>() : null;
-                    if (beer != null && __instance.sold && SoupMug.TakesSoup(beer) && SoupMug.HasSoup(__instance)) { __result = false; SoupMug.Fill(__instance, beer); return false; }
+                    ShipItemBottle mug = SoupMug.On ? heldItem.GetComponent<ShipItemBottle>() : null;
+                    if (mug != null && __instance.sold && SoupMug.TakesSoup(mug) && SoupMug.HasSoup(__instance)) { __result = false; SoupMug.Fill(__instance, mug); return false; }
 
                     ShipItemBottle spirit = heldItem.GetComponent<ShipItemBottle>();
                     if (__instance.sold && Drinks.Pours(spirit)) { __result = false; Drinks.PourIntoPot(__instance, spirit); return false; }
@@ -362,7 +362,7 @@ namespace Vittles
                     if (pan != null) pan.Serve(bowl); else bowl.FillSoup(__instance);
                     return false;
                 }
-                if (pickUpAPan) { __result = false; Note(pan != null ? "One pan does not go in another." : "A " + PanOf(heldItem) + " is not filled from a pot - serve soup with a bowl or a mug."); return false; }
+                if (heldPan) { __result = false; Note(pan != null ? "One pan does not go in another." : "A " + PanOf(heldItem) + " is not filled from a pot - serve soup with a bowl or a mug."); return false; }
                 ShipItemFood addition = heldItem.GetComponent<ShipItemFood>();
                 // Past the earlier returns, pan cannot be null here: without a pan, the click is
                 // either a bowl or a held pan and has already returned.
@@ -570,7 +570,7 @@ namespace Vittles
             // Liquids 17, 18 and 23 are named stir-fry, soup and preserves by BeforeLiquidName. A
             // bowl, a jar or any container Dry refuses also gets the whole offered amount back
             // instead of a fill.
-            if ((__instance != null && __instance.GetComponent<BowlItem>() != null) || l == 17 || l == 18 || l == 23 || (__instance != null && __instance.GetComponent<JarItem>() != null) || (__instance != null && !Dry.FillAllowed(__instance, liquidIndex))) { __result = unitsOfLiquid; return false; }
+            if ((__instance != null && __instance.GetComponent<BowlItem>() != null) || l == VittlesPlugin.LiquidStirFry || l == VittlesPlugin.LiquidSoup || l == Jars.Liquid || (__instance != null && __instance.GetComponent<JarItem>() != null) || (__instance != null && !Dry.FillAllowed(__instance, liquidIndex))) { __result = unitsOfLiquid; return false; }
             return true;
         }
 
@@ -607,10 +607,10 @@ namespace Vittles
                 BowlItem bowl = __instance.GetComponent<BowlItem>();
                 if (bowl == null) return;
                 int was = Mathf.RoundToInt(__state.x);
-                if (was != 17 && was != 18) return;
+                if (was != VittlesPlugin.LiquidStirFry && was != VittlesPlugin.LiquidSoup) return;
                 if (__instance.health >= __state.y - 0.01f) return;
                 // Only stir-fry starts the bite gap. A bowl of soup is drunk without a wait.
-                if (was == 17) _nextBite = Time.time + BiteSeconds;
+                if (was == VittlesPlugin.LiquidStirFry) _nextBite = Time.time + BiteSeconds;
                 bowl.Eaten(was);
             }
             catch (Exception e) { VittlesPlugin.Log.LogWarning("Vittles (eat): " + e.Message); }
@@ -638,27 +638,27 @@ namespace Vittles
         public static bool BeforeLiquidName(float liquidIndexAsAmount, ref string __result)
         {
             int i = Mathf.RoundToInt(liquidIndexAsAmount);
-            if (i == 17) { __result = "stir-fry"; return false; }
-            if (i == 18) { __result = "soup"; return false; }
+            if (i == VittlesPlugin.LiquidStirFry) { __result = "stir-fry"; return false; }
+            if (i == VittlesPlugin.LiquidSoup) { __result = "soup"; return false; }
             if (Dry.IsDry(i)) { __result = Dry.Name(i); return false; }
-            if (i == 23) { __result = "preserves"; return false; }
+            if (i == Jars.Liquid) { __result = "preserves"; return false; }
             return true;
         }
 
         public static bool BeforeLiquidHydration(float liquidIndexAsAmount, ref int __result)
         {
             int i = Mathf.RoundToInt(liquidIndexAsAmount);
-            if (i == 17 || Dry.IsDry(i)) { __result = 0; return false; }
+            if (i == VittlesPlugin.LiquidStirFry || Dry.IsDry(i)) { __result = 0; return false; }
             // Soup is the only one of the mod's liquids that gives any hydration.
-            if (i == 18) { __result = 8; return false; }
-            if (i == 23) { __result = 0; return false; }          // a jar is a food, not something to drink
+            if (i == VittlesPlugin.LiquidSoup) { __result = 8; return false; }
+            if (i == Jars.Liquid) { __result = 0; return false; }          // a jar is a food, not something to drink
             return true;
         }
 
         public static bool BeforeLiquidAlcohol(float liquidIndexAsAmount, ref int __result)
         {
             int i = Mathf.RoundToInt(liquidIndexAsAmount);
-            if (i == 17 || i == 18 || Dry.IsDry(i) || i == 23) { __result = 0; return false; }
+            if (i == VittlesPlugin.LiquidStirFry || i == VittlesPlugin.LiquidSoup || Dry.IsDry(i) || i == Jars.Liquid) { __result = 0; return false; }
             return true;
         }
 
@@ -673,20 +673,20 @@ namespace Vittles
             {
                 // Returning false skips the spill for a jar in every case.
                 if (__instance != null && __instance.GetComponent<JarItem>() != null) return false;   // a jar is never poured
-                BowlItem be = __instance != null ? __instance.GetComponent<BowlItem>() : null;
-                if (be == null) return true;
-                int f = be.Liquid;
+                BowlItem bowl = __instance != null ? __instance.GetComponent<BowlItem>() : null;
+                if (bowl == null) return true;
+                int f = bowl.Liquid;
                 // up.y below 0.25 means the bowl is tipped roughly 75 degrees or more from
                 // upright.
-                if (f == 18) return __instance.transform.up.y < 0.25f;
-                if (f == 17)
+                if (f == VittlesPlugin.LiquidSoup) return __instance.transform.up.y < 0.25f;
+                if (f == VittlesPlugin.LiquidStirFry)
                 {
-                    ShipItemBottle he = be.Bottle;
-                    if (he != null && (he.held != null || he.GetCurrentInventorySlot() >= 0)) return false;   // held or stowed
+                    ShipItemBottle bottle = bowl.Bottle;
+                    if (bottle != null && (bottle.held != null || bottle.GetCurrentInventorySlot() >= 0)) return false;   // held or stowed
                     if (__instance.transform.up.y >= 0.25f) return false;
                     // This flag is used only once: AfterMugUpdate clears it on the next update and
                     // silences that spill.
-                    be.SpiltFood = true;
+                    bowl.SpiltFood = true;
                     return true;
                 }
                 return __instance.transform.up.y < 0.25f;
@@ -702,7 +702,7 @@ namespace Vittles
             {
                 BowlItem b = __instance != null ? __instance.GetComponent<BowlItem>() : null;
                 // The flag is cleared right away, so the silencing happens once per spill.
-                if (b == null || (b.Liquid != 17 && !b.SpiltFood)) return;
+                if (b == null || (b.Liquid != VittlesPlugin.LiquidStirFry && !b.SpiltFood)) return;
                 bool spilled = b.SpiltFood;
                 b.SpiltFood = false;
 
@@ -727,7 +727,7 @@ namespace Vittles
                 // alone.
                 if (item == null || ___controlsText == null || ___controlsText.text != "drink") return;
                 BowlItem b = item.GetComponent<BowlItem>();
-                if (b != null ? b.Liquid == 17 : (item.GetComponent<JarItem>() != null && Jars.HoldsBites(item)))
+                if (b != null ? b.Liquid == VittlesPlugin.LiquidStirFry : (item.GetComponent<JarItem>() != null && Jars.HoldsBites(item)))
                     ___controlsText.text = "eat";
             }
             catch (Exception) { }
@@ -741,7 +741,7 @@ namespace Vittles
             {
                 if (__instance == null) return true;
                 BowlItem b = __instance.GetComponent<BowlItem>();
-                if (!(b != null ? b.Liquid == 17 : (__instance.GetComponent<JarItem>() != null && Jars.HoldsBites(__instance)))) return true;
+                if (!(b != null ? b.Liquid == VittlesPlugin.LiquidStirFry : (__instance.GetComponent<JarItem>() != null && Jars.HoldsBites(__instance)))) return true;
                 // While the same jar keeps being seen within 1.2 s of the last time, the drink
                 // stays refused and the time is refreshed. A longer pause clears the wait.
                 if (Jars.WaitRelease != null && Jars.WaitRelease == __instance)
