@@ -100,7 +100,7 @@ namespace Vittles
 
         internal static bool IsJuice(int key)
         {
-            return key == FarmKey + 6;
+            return key == FarmKey + SailwindProvisions.Provisions.LimeSlice;
         }
 
         internal static int IdOf(int prefab)
