@@ -60,7 +60,7 @@ namespace Vittles
             if (pic == null) return Paint("stencil " + word, UnityEngine.Color.white, 0f, 0.04f, () => StencilTex(word));
             Material sm;
             // Unity's null test also catches a destroyed material, which is then built again.
-            if (_mats11.TryGetValue("stencil pic " + word, out sm) && sm != null) return sm;
+            if (_materials.TryGetValue("stencil pic " + word, out sm) && sm != null) return sm;
             sm = new Material(Shader.Find("Standard")) { name = "vittles stencil " + word,
                 color = new UnityEngine.Color(0.9f, 0.88f, 0.86f, 1f), mainTexture = pic };
             // Setting _Mode alone does not switch the Standard shader. The alpha-test keywords,
@@ -70,7 +70,7 @@ namespace Vittles
             sm.EnableKeyword("_ALPHATEST_ON"); sm.DisableKeyword("_ALPHABLEND_ON"); sm.DisableKeyword("_ALPHAPREMULTIPLY_ON");
             sm.SetInt("_ZWrite", 1); sm.renderQueue = 2450;
             sm.SetFloat("_Glossiness", 0.02f); sm.SetFloat("_Metallic", 0f);
-            _mats11["stencil pic " + word] = sm;
+            _materials["stencil pic " + word] = sm;
             return sm;
         }
 
@@ -231,13 +231,13 @@ namespace Vittles
 
         internal static Material UnseenPaint()
         {
-            if (_mats11.TryGetValue("unseen", out var m) && m != null) return m;
+            if (_materials.TryGetValue("unseen", out var m) && m != null) return m;
             // A sprite shader blends by alpha, so alpha 0 draws nothing while the renderer stays.
             // With neither shader found, null comes back uncached and the lookup repeats.
             var sh = Shader.Find("Sprites/Default") ?? Shader.Find("UI/Default");
             if (sh == null) return null;
             m = new Material(sh) { name = "vittles unseen", color = new Color(1f, 1f, 1f, 0f) };
-            _mats11["unseen"] = m;
+            _materials["unseen"] = m;
             return m;
         }
 

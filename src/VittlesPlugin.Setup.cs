@@ -330,7 +330,7 @@ namespace Vittles
             // material and their colour, metal, gloss and picture are ignored. A destroyed
             // material compares equal to null in Unity, so it is built again rather than handed
             // out.
-            if (_mats11.TryGetValue(key, out m) && m != null) return m;
+            if (_materials.TryGetValue(key, out m) && m != null) return m;
             m = new Material(Shader.Find("Standard")) {
                 name = "vittles " + key, color = c };
             m.SetFloat("_Metallic", metal);
@@ -338,7 +338,7 @@ namespace Vittles
             // The picture is made only when the material is first built.
             var t = tex != null ? tex() : null;
             if (t != null) m.mainTexture = t;
-            _mats11[key] = m;
+            _materials[key] = m;
             return AlsatraShared.TextureLook.SigMat(m, "Paint|" + key);
         }
 

@@ -127,7 +127,7 @@ namespace Vittles
         private static Transform _holder;
 
         private const int NoteWidth = 56;
-        private static readonly Dictionary<string, Material> _mats11 = new Dictionary<string, Material>();
+        private static readonly Dictionary<string, Material> _materials = new Dictionary<string, Material>();
 
         private static readonly Dictionary<int, Texture2D> _dryTex = new Dictionary<int, Texture2D>();
         private static readonly HashSet<int> _heldWarned = new HashSet<int>();
