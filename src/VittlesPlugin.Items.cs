@@ -66,7 +66,7 @@ namespace Vittles
                     try { AccessTools.Method(typeof(PrefabsDirectory), "PopulateShipItems").Invoke(__instance, null); }
                     finally { _repopulating = false; }
                     Log.LogInfo("Vittles: the skillet, the bowls and the wok are in the game's prefab list at " + SkilletIndex + "-" + WokIndex +
-                        "; the baking sheet, sack, spice bag, jar, casks and coop at " + SheetIndex + "-" + CoopIndex + "; the foods at " + 32730 + "-" + SailwindProvisions.Provisions.FoodLast + ".");
+                        "; the baking sheet, sack, spice bag, jar, casks and coop at " + SheetIndex + "-" + CoopIndex + "; the foods at " + VFoods.NumberBase + "-" + SailwindProvisions.Provisions.FoodLast + ".");
                 }
                 Slices.Build(__instance);
                 try { SliceLooks.Fix(__instance); }
@@ -112,7 +112,7 @@ namespace Vittles
         {
             System.Text.StringBuilder sb = new System.Text.StringBuilder("Vittles: THE GAME'S ITEMS (F1 'Write the game's items to the log')\n");
             // Only indices below 32000 are listed, whatever the list's length.
-            for (int i = 0; i < dir.directory.Length && i < 32000; i++)
+            for (int i = 0; i < dir.directory.Length && i < MAX_ITEMS; i++)
             {
                 GameObject go = dir.directory[i];
                 if (go == null) continue;

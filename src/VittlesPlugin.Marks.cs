@@ -331,15 +331,15 @@ namespace Vittles
             add("peas", 3, FarmTemplate(1), false, null);
             add("lime", 3, FarmTemplate(2), false, null);
             add("sea biscuit", 3, FarmTemplate(3), false, null);
-            add("beef", 1, VFoods.Template(6), false, null);
-            add("egg", 2, VFoods.Template(8), false, null);
-            add("coconut", 2, VFoods.Template(4), false, null);
-            add("bag of spices", 2, Mill.BagTemplate, false, liquidSet(22, 10f));
+            add("beef", 1, VFoods.Template(VFoods.Beef), false, null);
+            add("egg", 2, VFoods.Template(VFoods.Egg), false, null);
+            add("coconut", 2, VFoods.Template(VFoods.Coconut), false, null);
+            add("bag of spices", 2, Mill.BagTemplate, false, liquidSet(Dry.Spices, 10f));
             add("bottle of wine", 1, Named(dir, "wine"), false, null);
             add("bottle of cider", 2, Named(dir, "water bottle"), false, topUp);
-            add("sack of oatmeal", 1, Mill.SackTemplate, true, liquidSet(19, 50f));
-            add("sack of flour", 1, Mill.SackTemplate, true, liquidSet(20, 50f));
-            add("sack of rice", 1, Mill.SackTemplate, true, liquidSet(21, 50f));
+            add("sack of oatmeal", 1, Mill.SackTemplate, true, liquidSet(Dry.Oatmeal, 50f));
+            add("sack of flour", 1, Mill.SackTemplate, true, liquidSet(Dry.Flour, 50f));
+            add("sack of rice", 1, Mill.SackTemplate, true, liquidSet(Dry.Rice, 50f));
             add("pot", 1, Item(PrefabsDirectory.instance, SmallPot), true, null);
             add("big pot", 1, Item(PrefabsDirectory.instance, BigPot), true, null);
             add("salt barrel", 1, Named(dir, "salt barrel"), true, null);
@@ -409,7 +409,7 @@ namespace Vittles
         static GameObject Named(GameObject[] dir, string name)
         {
             // At most 32000 directory entries are searched.
-            for (int i = 0; i < dir.Length && i < 32000; i++)
+            for (int i = 0; i < dir.Length && i < MAX_ITEMS; i++)
             {
                 GameObject g = dir[i];
                 if (g == null || g.GetComponent<ShipItem>() == null) continue;

@@ -52,7 +52,7 @@ namespace Vittles
 
         internal static Material StencilMat(int liq)
         {
-            string word = liq == 19 ? "OATS" : liq == 20 ? "FLOUR" : liq == 21 ? "RICE" : null;
+            string word = liq == Dry.Oatmeal ? "OATS" : liq == Dry.Flour ? "FLOUR" : liq == Dry.Rice ? "RICE" : null;
             // Only oats, flour and rice carry a word. Every other liquid gets plain canvas.
             if (word == null) return Canvas();
             var pic = TextureOf("stencil_" + word.ToLower());
@@ -109,14 +109,14 @@ namespace Vittles
 
         internal static Material DryMat(int liq)
         {
-            var ground = liq == 19 ? new UnityEngine.Color(0.76f, 0.66f, 0.48f)   // OATS
-                       : liq == 20 ? new UnityEngine.Color(0.92f, 0.90f, 0.85f)   // FLOUR
-                       : liq == 21 ? new UnityEngine.Color(0.93f, 0.92f, 0.88f)   // RICE
+            var ground = liq == Dry.Oatmeal ? new UnityEngine.Color(0.76f, 0.66f, 0.48f)   // OATS
+                       : liq == Dry.Flour ? new UnityEngine.Color(0.92f, 0.90f, 0.85f)   // FLOUR
+                       : liq == Dry.Rice ? new UnityEngine.Color(0.93f, 0.92f, 0.88f)   // RICE
                        : new UnityEngine.Color(0.6f, 0.36f, 0.17f);
-            bool pic = liq == 19 || liq == 20 || liq == 21;
+            bool pic = liq == Dry.Oatmeal || liq == Dry.Flour || liq == Dry.Rice;
             // Grains are tinted white so their picture shows its own colour, while other liquids
             // keep a flat ground. Rice is a little glossier.
-            return Paint($"dry {liq}", pic ? Color.white : ground, 0f, liq == 21 ? 0.14f : 0.04f, pic ? () => DryTex(liq) : null);
+            return Paint($"dry {liq}", pic ? Color.white : ground, 0f, liq == Dry.Rice ? 0.14f : 0.04f, pic ? () => DryTex(liq) : null);
         }
 
         internal static Texture2D DryTexture(int liq)
@@ -150,14 +150,14 @@ namespace Vittles
                 };
                 // These colours stay on a 0–255 scale inside Color floats, and B clamps and rounds
                 // them only when writing.
-                var white = liq == 20 ? new UnityEngine.Color(236f, 231f, 218f) : liq == 21 ? new UnityEngine.Color(205f, 198f, 182f) : new UnityEngine.Color(176f, 142f, 92f);
+                var white = liq == Dry.Flour ? new UnityEngine.Color(236f, 231f, 218f) : liq == Dry.Rice ? new UnityEngine.Color(205f, 198f, 182f) : new UnityEngine.Color(176f, 142f, 92f);
                 for (int i = 0; i < px.Length; i++)
                 {
                     // Flour gets the gentlest grain at ±5, the others ±8.
-                    float w = ((float)r.NextDouble() - 0.5f) * (liq == 20 ? 10f : 16f);
+                    float w = ((float)r.NextDouble() - 0.5f) * (liq == Dry.Flour ? 10f : 16f);
                     px[i] = new UnityEngine.Color32(B(white.r + w), B(white.g + w), B(white.b + w * 0.8f), 255);
                 }
-                if (liq == 21)                                            // a grain of rice
+                if (liq == Dry.Rice)                                      // a grain of rice
                 {
                     for (int i = 0; i < 520; i++)
                     {
@@ -179,7 +179,7 @@ namespace Vittles
                         }
                     }
                 }
-                else if (liq == 19)                                       // an oat
+                else if (liq == Dry.Oatmeal)                             // an oat
                 {
                     for (int i = 0; i < 300; i++)
                     {

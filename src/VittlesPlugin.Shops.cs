@@ -19,7 +19,7 @@ namespace Vittles
             // score 2.
             float best = bag ? float.MaxValue : 0f;
             // The scan stops at 32000 entries, whatever the directory's length.
-            for (int i = 0; i < dir.directory.Length && i < 32000; i++) {
+            for (int i = 0; i < dir.directory.Length && i < MAX_ITEMS; i++) {
                 var p = dir.directory[i];
                 var item = p != null ? p.GetComponent<ShipItemBottle>() : null;
                 if (item == null) continue;

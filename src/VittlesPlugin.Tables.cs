@@ -196,7 +196,7 @@ namespace Vittles
                 beside = (s, r) => Food(s) && (r == PortRegion.emerald ? StockName(s).Contains("pork")
                     : r == PortRegion.alankh ? StockName(s).Contains("lamb")
                     : StockName(s).Contains("pork") || StockName(s).Contains("lamb")),
-                template = () => VFoods.Template(6) },
+                template = () => VFoods.Template(VFoods.Beef) },
             new MoreSale { spot = PorkCaskSpot, what = "porkcask", count = 1,
                 beside = (s, r) => r == PortRegion.medi && Food(s) && StockName(s).Contains("pork"),
                 template = () => SaltMeat.PorkCask, floor = true },

@@ -222,7 +222,7 @@ namespace Vittles
                 case "jar":
                     return Jars.Template;
                 case "beef":
-                    return VFoods.Template(6);
+                    return VFoods.Template(VFoods.Beef);
                 case "lamb":
                     return prefabs == null ? null : GameMeat(true);
                 case "pork":
