@@ -355,7 +355,7 @@ namespace Vittles
             fwd.Normalize();
             Vector3 right = Vector3.Cross(Vector3.up, fwd);
             Vector3 line = at + fwd * 0.9f;
-            int n2 = 0, ns = 0, nb = 0;
+            int placed = 0, ns = 0, nb = 0;
             var missing = new List<string>();
             // Rows of small items, rounded up: the kit lists 56 small items, so (56 + 5) / 6 = 10
             // rows. Items with no pattern still count here, so the big row lies past every small
@@ -384,9 +384,9 @@ namespace Vittles
                 try
                 {
                     // Turned to face the player.
-                    var eye = UnityEngine.Object.Instantiate(k.t, p, Quaternion.LookRotation(-fwd, Vector3.up));
-                    ShipItem sh = eye.GetComponent<ShipItem>();
-                    if (sh == null) { UnityEngine.Object.Destroy(eye); if (!missing.Contains(k.name)) missing.Add(k.name); continue; }
+                    var copy = UnityEngine.Object.Instantiate(k.t, p, Quaternion.LookRotation(-fwd, Vector3.up));
+                    ShipItem sh = copy.GetComponent<ShipItem>();
+                    if (sh == null) { UnityEngine.Object.Destroy(copy); if (!missing.Contains(k.name)) missing.Add(k.name); continue; }
                     var gd = sh.GetComponent<Good>();
                     if (gd != null) { try { gd.RegisterAsMissionless(); } catch (Exception) { } }
                     // Marks the item as the player's, which the mark search also looks for.
@@ -397,13 +397,13 @@ namespace Vittles
                     if (sp != null) { try { sp.RegisterToSave(); } catch (Exception e) { Logger.LogWarning("Vittles (kit): the " + k.name + " is not registered to save - " + e.Message); } }
                     try { sh.UpdateLookText(); } catch (Exception) { }
                     if (k.after != null) { try { k.after(sh); } catch (Exception) { } }
-                    n2++;
+                    placed++;
                 }
                 catch (Exception e) { Logger.LogWarning("Vittles (kit): the " + k.name + " - " + e); if (!missing.Contains(k.name)) missing.Add(k.name); }
             }
-            Note("Builder kit: " + n2.ToString() + " items set down in front of you"
+            Note("Builder kit: " + placed.ToString() + " items set down in front of you"
                 + (missing.Count > 0 ? " (" + missing.Count.ToString() + " kinds could not be made)" : ""));
-            Logger.LogInfo("Vittles: builder kit - " + n2.ToString() + " item(s) set down in front of you, yours"
+            Logger.LogInfo("Vittles: builder kit - " + placed.ToString() + " item(s) set down in front of you, yours"
                 + (missing.Count > 0 ? "; not made: " + string.Join(", ", missing.ToArray()) + " (the farm's foods need Sailwind Farming)" : "") + ".");
         }
         static GameObject Named(GameObject[] dir, string name)

@@ -33,11 +33,11 @@ namespace Vittles
                 // on (u+v) picks which thread lies on top, and the odd-odd pixel is the gap at
                 // 0.66.
                 int u = x / 2, v = y / 2;
-                bool a = x % 2 == 0, down = y % 2 == 0, row = (u + v) % 2 == 0;
+                bool warp = x % 2 == 0, weft = y % 2 == 0, warpOnTop = (u + v) % 2 == 0;
                 float pick;
-                if (a && down) pick = row ? 1.00f * w[u] : 0.96f * d[v];
-                else if (a) pick = 0.90f * w[u];
-                else if (down) pick = 0.88f * d[v];
+                if (warp && weft) pick = warpOnTop ? 1.00f * w[u] : 0.96f * d[v];
+                else if (warp) pick = 0.90f * w[u];
+                else if (weft) pick = 0.88f * d[v];
                 else pick = 0.66f;
                 // Fine noise at ±7 plus a coarse sample per 8x8 block at ±9 keeps fibre within
                 // ±16. With pick 1 and fibre 0, a pixel is 186,172,146.
@@ -76,10 +76,10 @@ namespace Vittles
 
         private static UnityEngine.Texture2D StencilTex(string word)
         {
-            var base_ = BurlapPixels(128, 3);                     // the burlap at 128, then twice over
+            var burlap = BurlapPixels(128, 3);                    // the burlap at 128, then twice over
             var px = new UnityEngine.Color32[256 * 128];
             for (int y = 0; y < 128; y++)
-                for (int x = 0; x < 256; x++) px[y * 256 + x] = base_[(y % 128) * 128 + (x % 128)];
+                for (int x = 0; x < 256; x++) px[y * 256 + x] = burlap[(y % 128) * 128 + (x % 128)];
             // Each letter takes 5 cells plus a 1-cell gap, and 232 leaves a margin on the 256
             // width. For FLOUR, 232/30 = 7, giving wpx = 203, hpx = 49, l = 26 and b = 39. OATS
             // and RICE get 9, and 14 caps short words.
@@ -150,12 +150,12 @@ namespace Vittles
                 };
                 // These colours stay on a 0–255 scale inside Color floats, and B clamps and rounds
                 // them only when writing.
-                var white = liq == Dry.Flour ? new UnityEngine.Color(236f, 231f, 218f) : liq == Dry.Rice ? new UnityEngine.Color(205f, 198f, 182f) : new UnityEngine.Color(176f, 142f, 92f);
+                var ground = liq == Dry.Flour ? new UnityEngine.Color(236f, 231f, 218f) : liq == Dry.Rice ? new UnityEngine.Color(205f, 198f, 182f) : new UnityEngine.Color(176f, 142f, 92f);
                 for (int i = 0; i < px.Length; i++)
                 {
                     // Flour gets the gentlest grain at ±5, the others ±8.
                     float w = ((float)r.NextDouble() - 0.5f) * (liq == Dry.Flour ? 10f : 16f);
-                    px[i] = new UnityEngine.Color32(B(white.r + w), B(white.g + w), B(white.b + w * 0.8f), 255);
+                    px[i] = new UnityEngine.Color32(B(ground.r + w), B(ground.g + w), B(ground.b + w * 0.8f), 255);
                 }
                 if (liq == Dry.Rice)                                      // a grain of rice
                 {
@@ -203,7 +203,7 @@ namespace Vittles
                 else
                 {
                     // Plain speckle at ±13 around the base colour.
-                    for (int i = 0; i < 900; i++) { int cx = r.Next(96), cy = r.Next(96); float w = ((float)r.NextDouble() - 0.5f) * 26f; D(cx, cy, new UnityEngine.Color(white.r + w, white.g + w, white.b + w)); }
+                    for (int i = 0; i < 900; i++) { int cx = r.Next(96), cy = r.Next(96); float w = ((float)r.NextDouble() - 0.5f) * 26f; D(cx, cy, new UnityEngine.Color(ground.r + w, ground.g + w, ground.b + w)); }
                 }
                 return SailwindProvisions.Provisions.FoodTex($"dry {liq}", 96, 96, px, false);
             }
@@ -384,8 +384,8 @@ namespace Vittles
         {
             var t = new Texture2D(n, n, TextureFormat.RGBA32, true) { wrapMode = TextureWrapMode.Repeat, filterMode = FilterMode.Trilinear };
             var px = new Color[n * n];
-            var dark = new Color(0.25f, 0.14f, 0.065f);
-            var light = new Color(0.13f, 0.068f, 0.03f);
+            var light = new Color(0.25f, 0.14f, 0.065f);
+            var dark = new Color(0.13f, 0.068f, 0.03f);
             for (int y = 0; y < n; y++)
                 for (int x = 0; x < n; x++)
                 {
@@ -396,7 +396,7 @@ namespace Vittles
                     float band = Mathf.Pow(Mathf.Sin((gx + warp) * 70f) * 0.5f + 0.5f, 3f);
                     float knots = Mathf.PerlinNoise(gx * 2f + 9.9f, gy * 2f + 4.4f);
                     // The blend runs from 0.3 to 0.95 between the two colours.
-                    var c = Color.Lerp(dark, light, 0.3f + 0.4f * band + 0.25f * knots);
+                    var c = Color.Lerp(light, dark, 0.3f + 0.4f * band + 0.25f * knots);
                     c.a = 1f;
                     px[y * n + x] = c;
                 }

@@ -60,13 +60,13 @@ namespace Vittles
             Traverse.Create(bottle).Field("capacity").SetValue(bag ? 10f : 50f);
 
             // Our own model, lifted to sit where the donor's mesh sat.
-            Mesh bagMesh = !bag ? (MeshOf("sack_full") ?? MeshOf("sack")) : MeshOf("sack_bag");
-            string barrelColliders = "the " + (bag ? "bottle" : "barrel") + "'s own";
-            if (bagMesh != null)
+            Mesh mesh = !bag ? (MeshOf("sack_full") ?? MeshOf("sack")) : MeshOf("sack_bag");
+            string colliders = "the " + (bag ? "bottle" : "barrel") + "'s own";
+            if (mesh != null)
             {
                 float donorMeshMin = go.GetComponent<MeshFilter>().sharedMesh != null
                     ? go.GetComponent<MeshFilter>().sharedMesh.bounds.min.y : 0f;
-                var v = Lifted(bagMesh, donorMeshMin, bag ? "sack_bag" : "sack") ?? bagMesh;
+                var v = Lifted(mesh, donorMeshMin, bag ? "sack_bag" : "sack") ?? mesh;
                 go.GetComponent<MeshFilter>().sharedMesh = v;
 
                 // The sack's shapes: full, open and low, with the heaps in the
@@ -91,7 +91,7 @@ namespace Vittles
                         if (lowHeap != null) SackItem.Heaps[2] = Lifted(lowHeap, lowHeap.bounds.min.y + (donorMeshMin - low.bounds.min.y), "sack_low_heap") ?? lowHeap;
                     }
                     // The labels, lifted by the same split as their shapes.
-                    var src = new[] { bagMesh, open, low };
+                    var src = new[] { mesh, open, low };
                     var nm = new[] { "sack_full_label", "sack_open_label", "sack_low_label" };
                     for (int q = 0; q < 3; q++)
                     {
@@ -108,7 +108,7 @@ namespace Vittles
                     if (cr != null && cr.gameObject != go) cr.enabled = false;
                 // One box for the new shape; other triggers go. Say what
                 // remains, so a wrong size is found quickly.
-                barrelColliders = OneBox(go, v);
+                colliders = OneBox(go, v);
                 // Box colliders stay, whether triggers or not. Any other trigger is removed, and a
                 // failure to remove one is ignored.
                 foreach (var oldTrigger in go.GetComponents<Collider>())
@@ -117,14 +117,14 @@ namespace Vittles
                 var left = new List<string>();
                 foreach (var cc in go.GetComponents<Collider>()) if (cc != null) left.Add(cc.GetType().Name + (cc.isTrigger ? " (trigger)" : ""));
                 // Replaces OneBox's answer with the colliders actually left.
-                barrelColliders = string.Join(", ", left.ToArray());
+                colliders = string.Join(", ", left.ToArray());
             }
 
             go.AddComponent<SackItem>().bag = bag;
             // The donor's SaveablePrefab gets our index, so saves record a sack or bag rather than
             // the donor.
             go.GetComponent<SaveablePrefab>().prefabIndex = bag ? BagIndex : SackIndex;
-            Log.LogInfo("Vittles: the " + (bag ? "spice bag" : "sack") + " is built from '" + donor.name + "' (capacity " + (bag ? 10 : 50) + ", " + (bagMesh != null ? "our model" : "THE DONOR'S OWN MODEL") + "); colliders: " + barrelColliders + ".");
+            Log.LogInfo("Vittles: the " + (bag ? "spice bag" : "sack") + " is built from '" + donor.name + "' (capacity " + (bag ? 10 : 50) + ", " + (mesh != null ? "our model" : "THE DONOR'S OWN MODEL") + "); colliders: " + colliders + ".");
             return go;
         }
 
@@ -372,8 +372,8 @@ namespace Vittles
                     // A sale may want several copies; a spot already there is
                     // kept, and the pass moves on.
                     int want = Math.Max(1, m.count);
-                    bool tryMore = false;
-                    for (int take = 0; take < want && !tryMore; take++)
+                    bool putOff = false;
+                    for (int take = 0; take < want && !putOff; take++)
                     {
                         // The first copy keeps the spot name and later ones are numbered, so the
                         // third copy of "x (shop spot)" is "x 3 (shop spot)".
@@ -387,14 +387,14 @@ namespace Vittles
                             // the retry clock.
                             string fkey = sp + "|" + kv.Key.GetInstanceID();
                             float nextTry;
-                            if (_floorRetry.TryGetValue(fkey, out nextTry) && Time.time < nextTry) { tryMore = true; break; }
+                            if (_floorRetry.TryGetValue(fkey, out nextTry) && Time.time < nextTry) { putOff = true; break; }
                             var camera = Camera.main;
                             bool examining = camera != null && kv.Value.Count > 0
                                 && (camera.transform.position - kv.Value[0].transform.position).sqrMagnitude < 250.0f * 250.0f;
                             if (TrySpot(kv.Key, kv.Value, template, sp, true, !examining)) continue;
                             // Away from the shop, a failed floor search puts the shop off until
                             // the retry time and never falls back to a table.
-                            if (!examining) { _floorRetry[fkey] = Time.time + ShopRetrySeconds; tryMore = true; break; }
+                            if (!examining) { _floorRetry[fkey] = Time.time + ShopRetrySeconds; putOff = true; break; }
                             // Else a table.
                             if (TrySpot(kv.Key, kv.Value, template, sp, false, false)) continue;
                             SayOnce("Vittles: no clear place at " + ShopName(kv.Key) + " for the " + NameOf(template) + ", on the floor or a table."); break;
@@ -404,7 +404,7 @@ namespace Vittles
                         if (!TrySpot(kv.Key, kv.Value, template, sp, false, false)) { SayOnce("Vittles: no clear place at " + ShopName(kv.Key) + " for " + (take == 0 ? "the " : "a " + (take + 1) + (take == 2 ? "rd " : take == 1 ? "nd " : "th ")) + NameOf(template) + "."); break; }
                     }
                     // A put-off shop stays out of the done list and starts the shop retry clock.
-                    if (tryMore) _shopsWaiting = true; else done.Add(kv.Key);
+                    if (putOff) _shopsWaiting = true; else done.Add(kv.Key);
                 }
             }
         }
@@ -431,8 +431,8 @@ namespace Vittles
         void RegionMeats()
         {
             var lambChop = GameMeat(true);
-            var chop = GameMeat(false);
-            if (lambChop == null || chop == null) return;
+            var porkChop = GameMeat(false);
+            if (lambChop == null || porkChop == null) return;
             // Shops left the scene for good.
             _meatsDone.RemoveWhere(s => s == null);
             var fixedIn = new Dictionary<Transform, int>();
@@ -450,7 +450,7 @@ namespace Vittles
                 PortRegion region = RegionCached(spawner.transform.parent);
 
                 GameObject want = pork && region == PortRegion.alankh ? lambChop
-                                : lamb && region == PortRegion.emerald ? chop : null;
+                                : lamb && region == PortRegion.emerald ? porkChop : null;
                 if (want == null) continue;
                 _meatsDone.Add(spawner);
                 spawner.itemPrefab = want;

@@ -136,7 +136,7 @@ namespace Vittles
 			}
 
 			int[] why = new int[7]; // 0 no surface, 1 off the counter, 2 over an edge, 3 blocked, 4 outside the shop, 5 too near the product already there, 6 behind a wall
-			System.Func<Vector3, Quaternion, float, float?, Transform, bool> win = (c, rot, y, sy, from) =>
+			System.Func<Vector3, Quaternion, float, float?, Transform, bool> fits = (c, rot, y, sy, from) =>
 			{
 				// sy is the anchor's shelf height. On the shelf pass the spot must be within 3 cm
 				// of it.
@@ -146,10 +146,10 @@ namespace Vittles
 				if (!InsideShop(c)) { why[4]++; return false; }
 				// This is the pivot height the spot would get. Stock whose pivot is more than 30
 				// cm higher or lower is on another shelf and is ignored.
-				float myBottom = y - b.min.y;
+				float pivotY = y - b.min.y;
 				foreach (KeyValuePair<Vector3, float> other in others)
 				{
-					if (Mathf.Abs(other.Key.y - myBottom) > 0.3f) { continue; }
+					if (Mathf.Abs(other.Key.y - pivotY) > 0.3f) { continue; }
 					Vector3 d = other.Key - c; d.y = 0f;
 					// For example, half-widths of 0.15 and 0.10 need centres at least 0.27 m
 					// apart.
@@ -227,7 +227,7 @@ namespace Vittles
 						if (Overhead(c, ft.Value + b.size.y + 0.02f, 0.6f)) { why[3]++; continue; }
 						foreach (Quaternion rot in floorRots)
 						{
-							if (win(c, rot, ft.Value, null, anchor))
+							if (fits(c, rot, ft.Value, null, anchor))
 							{
 								setSpot(c, rot, ft.Value, near[n], ((c - anchor.position).magnitude).ToString("0.0") + " m from '"
 									+ near[n].itemPrefab.name + "', on the floor beside it");
@@ -252,7 +252,7 @@ namespace Vittles
 				float? top = Surface(anchor.position);
 				if (!top.HasValue) { why[0]++; continue; }
 				// This is the half footprint of the anchor's own item, not of the template.
-				float ourHalf = HalfOf(near[n].itemPrefab);
+				float anchorHalf = HalfOf(near[n].itemPrefab);
 				Quaternion[] shelfRots = { anchor.rotation, anchor.rotation * Quaternion.Euler(0f, 90f, 0f) };
 				Vector3[] offsets = { anchor.right, -anchor.right, anchor.forward, -anchor.forward,
 					(anchor.right + anchor.forward).normalized, (anchor.right - anchor.forward).normalized,
@@ -263,13 +263,13 @@ namespace Vittles
 				foreach (Quaternion rot in shelfRots)
 				{
 					// For example, 0.15 + 0.12 + 0.03 gives 0.30 m from the anchor's centre.
-					float reach = ours + ourHalf + extra;
+					float reach = ours + anchorHalf + extra;
 					// The anchor's height is kept because Surface only counts hits up to 2 cm
 					// above the point, which rules out a shelf overhead.
 					Vector3 c = anchor.position + away * reach; c.y = anchor.position.y;
 					float? top2 = Surface(c);
 					if (!top2.HasValue) { why[0]++; continue; }
-					if (win(c, rot, top2.Value, top, anchor))
+					if (fits(c, rot, top2.Value, top, anchor))
 					{
 						setSpot(c, rot, top2.Value, near[n], reach.ToString("0.00") + " m from '" + near[n].itemPrefab.name + "' on its shelf");
 						return true;
@@ -304,7 +304,7 @@ namespace Vittles
 					foreach (Quaternion rot in flats)
 					{
 						// With no anchor passed there is no shelf-level check and no wall check.
-						if (win(c, rot, groundHit.Value, null, null))
+						if (fits(c, rot, groundHit.Value, null, null))
 						{
 							setSpot(c, rot, groundHit.Value, anchor0, ((c - anchor.position).magnitude).ToString("0.0") + " m from '"
 								+ anchor0.itemPrefab.name + "', on a clear top nearby");
