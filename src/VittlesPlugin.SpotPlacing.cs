@@ -210,7 +210,7 @@ namespace Vittles
 						candidates.Add(anchor.position + anchor.right * f + anchor.forward * g);
 					}
 					// nearest the stock first
-					candidates.Sort((p, q) => { Vector3 pa = p - anchor.position; float pb = pa.sqrMagnitude; return pb.CompareTo((q - anchor.position).sqrMagnitude); });
+					candidates.Sort((p, q) => (p - anchor.position).sqrMagnitude.CompareTo((q - anchor.position).sqrMagnitude));
 					Quaternion[] floorRots = { anchor.rotation, anchor.rotation * Quaternion.Euler(0f, 90f, 0f) };
 					foreach (Vector3 fc in candidates)
 					{
@@ -293,7 +293,7 @@ namespace Vittles
 					if (f * f + g * g > 4.84f) { continue; }
 					candidates.Add(anchor.position + anchor.right * f + anchor.forward * g);
 				}
-				candidates.Sort((p, q) => { Vector3 pd = p - anchor.position; float pe = pd.sqrMagnitude; return pe.CompareTo((q - anchor.position).sqrMagnitude); });
+				candidates.Sort((p, q) => (p - anchor.position).sqrMagnitude.CompareTo((q - anchor.position).sqrMagnitude));
 				Quaternion[] flats = { anchor.rotation, anchor.rotation * Quaternion.Euler(0f, 90f, 0f) };
 				foreach (Vector3 raw in candidates)
 				{

@@ -298,7 +298,7 @@ namespace Vittles
             List<Transform> take = new List<Transform>();
             // A pick is skipped when any live laid-out shop already has the same name, so a second
             // copy of a shop is never laid out while the first still exists.
-            foreach (Transform pick in rich.Values) if (!_laidOut.Exists(delegate(Transform t) { Transform held = t; return held != null && held.name == pick.name; })) take.Add(pick);
+            foreach (Transform pick in rich.Values) if (!_laidOut.Exists(delegate(Transform t) { return t != null && t.name == pick.name; })) take.Add(pick);
             foreach (Transform parent in take)
             {
                 _laidOut.Add(parent);
@@ -322,7 +322,7 @@ namespace Vittles
             // scores 1 + 2 = 3.
             foreach (string t in l.take) if (root.Find(t) != null) n++;
             foreach (FixedMove m in l.move) if (root.Find(m.spot) != null) n++;
-            foreach (FixedPut p in l.put) if (root.Find(p.@like) != null) n++;
+            foreach (FixedPut p in l.put) if (root.Find(p.like) != null) n++;
             return n;
         }
 
@@ -442,8 +442,7 @@ namespace Vittles
             // name. These names must match ShopItemSpawner's private fields.
             if (off)
             {
-                ShopItemSpawner spn = t.GetComponent<ShopItemSpawner>();
-                HarmonyLib.Traverse sp = HarmonyLib.Traverse.Create(spn);
+                Traverse sp = Traverse.Create(t.GetComponent<ShopItemSpawner>());
                 sp.Field("item").SetValue(null);
                 sp.Field("itemAvailableAtShop").SetValue(false);
                 sp.Field("timer").SetValue(0f);
@@ -477,8 +476,7 @@ namespace Vittles
                 if (held != null && !held.sold) { try { held.DestroyItem(); off = true; } catch (Exception) {} }
             if (off)
             {
-                ShopItemSpawner spn = t.GetComponent<ShopItemSpawner>();
-                HarmonyLib.Traverse sp = HarmonyLib.Traverse.Create(spn);
+                Traverse sp = Traverse.Create(t.GetComponent<ShopItemSpawner>());
                 sp.Field("item").SetValue(null);
                 sp.Field("itemAvailableAtShop").SetValue(false);
                 sp.Field("timer").SetValue(0f);
