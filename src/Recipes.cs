@@ -212,11 +212,11 @@ namespace Vittles
                 }
                 // This step has no flag and runs on every call. It changes only the exact old
                 // Salmagundi note, so after the first change it finds nothing.
-                List<Recipe> all58 = All;
-                bool re = false;
-                foreach (Recipe r in all58)
-                    if (r.name == "Salmagundi" && r.energy <= 0.001f && r.note == SalmagundiOld) { r.note = SalmagundiNote; re = true; }
-                if (re) Save();
+                List<Recipe> book = All;
+                bool renoted = false;
+                foreach (Recipe r in book)
+                    if (r.name == "Salmagundi" && r.energy <= 0.001f && r.note == SalmagundiOld) { r.note = SalmagundiNote; renoted = true; }
+                if (renoted) Save();
             }
             catch (Exception) { }
         }
