@@ -43,8 +43,8 @@ namespace Vittles {
         /// </summary>
         private static float _infoSize = -1f, _titleSize = -1f, _uniform = -1f;
 
-        private static Vector3 _titleWorld0;            // the title's centre, world, as the game set it
-        private static bool _titleCentred0;             // whether the game centred it
+        private static Vector3 _gameTitlePosition;      // the title's centre, world, as the game set it
+        private static bool _gameTitleCentred;          // whether the game centred it
         private static bool _columnSet;
         /// <summary>
         /// Failed measurements of the column; it gives up at five.
@@ -162,21 +162,21 @@ namespace Vittles {
             // At least one, so a book whose list buttons were not found still splits into pages of
             // one entry each.
             int per = Mathf.Max(1, _list.Count);
-            var fill = new List<List<int>>();
-            var rest = new List<int>();
+            var pages = new List<List<int>>();
+            var page = new List<int>();
             for (int i = 0; i < es.Count; i++) {
                 // The first recipe after a guide closes the page in hand, so the recipes open on a
-                // fresh page. The check on rest keeps an empty page out when the guides happened
+                // fresh page. The check on page keeps an empty page out when the guides happened
                 // to fill a page exactly. With 8 list buttons and the 21 entries before the
                 // recipes, the pages run 8, 8, 5, and the recipes start on page 4.
-                if (es[i].kind == Kind.Recipe && i > 0 && es[i - 1].kind != Kind.Recipe && rest.Count > 0) { fill.Add(rest); rest = new List<int>(); }
-                rest.Add(i);
-                if (rest.Count == per) { fill.Add(rest); rest = new List<int>(); }
+                if (es[i].kind == Kind.Recipe && i > 0 && es[i - 1].kind != Kind.Recipe && page.Count > 0) { pages.Add(page); page = new List<int>(); }
+                page.Add(i);
+                if (page.Count == per) { pages.Add(page); page = new List<int>(); }
             }
             // Entries always holds the provisions entry, so there is always at least one page and
             // pages[_listPage] can be read after the clamp.
-            if (rest.Count > 0) fill.Add(rest);
-            return fill;
+            if (page.Count > 0) pages.Add(page);
+            return pages;
         }
 
         private static void Pair(Transform a, Transform b, Dictionary<Transform, Transform> map) {
@@ -305,8 +305,8 @@ namespace Vittles {
                     TextAnchor ba = _title.anchor;
                     // The title's place and centring are taken before its anchor changes;
                     // CentreColumn finds the book's centre line from them.
-                    _titleWorld0 = _title.transform.position;
-                    _titleCentred0 = ba == TextAnchor.UpperCenter || ba == TextAnchor.MiddleCenter || ba == TextAnchor.LowerCenter;
+                    _gameTitlePosition = _title.transform.position;
+                    _gameTitleCentred = ba == TextAnchor.UpperCenter || ba == TextAnchor.MiddleCenter || ba == TextAnchor.LowerCenter;
                     TextAnchor a = _title.anchor;
                     if (a == TextAnchor.UpperCenter || a == TextAnchor.UpperRight) _title.anchor = TextAnchor.UpperLeft;
                     else if (a == TextAnchor.MiddleCenter || a == TextAnchor.MiddleRight) _title.anchor = TextAnchor.MiddleLeft;
@@ -321,19 +321,19 @@ namespace Vittles {
                 }
 
                 // Counts for the log line only.
-                int pages4 = 0, buttons3 = 0;
+                int hiddenTexts = 0, hiddenButtons = 0;
                 foreach (var t in pages.GetComponentsInChildren<TextMesh>(true)) {
                     if (text.Contains(t)) continue;
                     var rr = t.GetComponent<MeshRenderer>();
                     // Only the renderer goes off; the text's object stays active.
-                    if (rr != null && rr.enabled) { rr.enabled = false; pages4++; }
+                    if (rr != null && rr.enabled) { rr.enabled = false; hiddenTexts++; }
                 }
                 foreach (var c in clones) {
-                    if (c != null && !used.Contains(c)) { c.SetActive(false); buttons3++; }
+                    if (c != null && !used.Contains(c)) { c.SetActive(false); hiddenButtons++; }
                 }
-                var cond = To(gHighlight);
-                if (cond != null) cond.gameObject.SetActive(false);
-                VittlesPlugin.Log.LogInfo("Vittles: the Victualling Book made from a copy of the trading book - " + _list.Count + " list buttons, page arrows " + (pl != null && pr != null) + ", close " + (cl != null) + "; " + pages4 + " texts and " + buttons3 + " other buttons hidden.");
+                var highlight = To(gHighlight);
+                if (highlight != null) highlight.gameObject.SetActive(false);
+                VittlesPlugin.Log.LogInfo("Vittles: the Victualling Book made from a copy of the trading book - " + _list.Count + " list buttons, page arrows " + (pl != null && pr != null) + ", close " + (cl != null) + "; " + hiddenTexts + " texts and " + hiddenButtons + " other buttons hidden.");
                 return true;
             } catch (Exception e) {
                 VittlesPlugin.Log.LogWarning("Vittles: the Victualling Book could not be made from the trading book - " + e.Message + "\n" + e.StackTrace);
@@ -560,8 +560,8 @@ namespace Vittles {
                 // +1 when the page's x points to the screen's right; with no main camera it counts
                 // as +1.
                 float screen = cam == null || Vector3.Dot(pageRight, cam.transform.right) >= 0f ? 1f : -1f;
-                if (_titleCentred0) {
-                    Vector3 c = parent != null ? parent.InverseTransformPoint(_titleWorld0) : _titleWorld0;
+                if (_gameTitleCentred) {
+                    Vector3 c = parent != null ? parent.InverseTransformPoint(_gameTitlePosition) : _gameTitlePosition;
                     // For example, a title centre at 0 with a width of 4 gives x = -2. A line of
                     // the sample's width then sits centred on the game's title.
                     x = c.x - runs * width * 0.5f;
