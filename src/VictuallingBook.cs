@@ -302,12 +302,11 @@ namespace Vittles {
                 }
                 // the title on the words' left edge
                 if (_title != null && _info != null) {
-                    TextAnchor ba = _title.anchor;
+                    TextAnchor a = _title.anchor;
                     // The title's place and centring are taken before its anchor changes;
                     // CentreColumn finds the book's centre line from them.
                     _gameTitlePosition = _title.transform.position;
-                    _gameTitleCentred = ba == TextAnchor.UpperCenter || ba == TextAnchor.MiddleCenter || ba == TextAnchor.LowerCenter;
-                    TextAnchor a = _title.anchor;
+                    _gameTitleCentred = a == TextAnchor.UpperCenter || a == TextAnchor.MiddleCenter || a == TextAnchor.LowerCenter;
                     if (a == TextAnchor.UpperCenter || a == TextAnchor.UpperRight) _title.anchor = TextAnchor.UpperLeft;
                     else if (a == TextAnchor.MiddleCenter || a == TextAnchor.MiddleRight) _title.anchor = TextAnchor.MiddleLeft;
                     else if (a == TextAnchor.LowerCenter || a == TextAnchor.LowerRight) _title.anchor = TextAnchor.LowerLeft;
