@@ -871,7 +871,7 @@ namespace Vittles {
                         float had;
                         other.TryGetValue(dn, out had);
                         other[dn] = had + bottle.health;
-                        if (liquid != 22) food += bottle.health * 1.8f * 1.5f;
+                        if (liquid != Dry.Spices) food += bottle.health * Dry.UnitEnergy * 1.5f;
                     } else if (liquid == 1) {
                         water += bottle.health;
                         vessels++;
@@ -885,7 +885,7 @@ namespace Vittles {
                 }
                 var soup = it as ShipItemSoup;
                 if (soup != null) {
-                    if (soup.currentSalted >= 7700f) continue;
+                    if (soup.currentSalted >= SailwindProvisions.Provisions.GrogMark) continue;
                     if (soup.currentWater > 0f && soup.currentEnergy + soup.currentUncookedEnergy <= 0.01f) {
                         water += soup.currentWater;
                         vessels++;
@@ -1039,7 +1039,7 @@ namespace Vittles {
                 try {
                     GameObject[] dir = PrefabsDirectory.instance != null ? PrefabsDirectory.instance.directory : null;
                     if (dir != null) {
-                        for (int i = 0; i < dir.Length && i < 32000; i++) {
+                        for (int i = 0; i < dir.Length && i < VittlesPlugin.MAX_ITEMS; i++) {
                             GameObject go = dir[i];
                             ShipItemFood f = go != null ? go.GetComponent<ShipItemFood>() : null;
                             if (f == null || go.GetComponent<ShipItemCrate>() != null) continue;
