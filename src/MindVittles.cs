@@ -429,7 +429,7 @@ namespace Vittles
                 return false;
             }
             float food = pot.currentEnergy + pot.currentUncookedEnergy;
-            if (pot.currentSalted >= 7700f)
+            if (pot.currentSalted >= SailwindProvisions.Provisions.GrogMark)
             {
                 // The grog keeps the game's own words.
                 title = vessel + " of grog";
@@ -498,20 +498,20 @@ namespace Vittles
             ShipItemBottle b = bowl.Bottle;
             int liq = bowl.Liquid;
             title = "Bowl";
-            if (b == null || b.health <= 0f || (liq != 17 && liq != 18))
+            if (b == null || b.health <= 0f || (liq != VittlesPlugin.LiquidStirFry && liq != VittlesPlugin.LiquidSoup))
             {
                 lines.Add("Empty. Hold it and click a pot of soup, or a pan or pot of a dish, to serve into it.");
                 return false;
             }
             Dishes.Method m = BowlMethod(bowl);
             Dishes.Dish d = Dishes.Recognise(bowl, m);
-            title = d != null ? d.name : liq == 18 ? "Soup" : bowl.cold ? "Cold mix" : bowl.pie != 0 ? Cap(Pies.OwnWord(bowl)) : "Stir-fry";
-            lines.Add("Bowl, " + N(b.health) + " of " + N(b.GetCapacity()) + (liq == 18 ? " sips." : " bites."));
+            title = d != null ? d.name : liq == VittlesPlugin.LiquidSoup ? "Soup" : bowl.cold ? "Cold mix" : bowl.pie != 0 ? Cap(Pies.OwnWord(bowl)) : "Stir-fry";
+            lines.Add("Bowl, " + N(b.health) + " of " + N(b.GetCapacity()) + (liq == VittlesPlugin.LiquidSoup ? " sips." : " bites."));
             Contents(bowl, lines);
             float cure, raw;
-            if (liq == 17 && bowl.cold) lines.Add("A cold mix" + (CureOf(bowl, out cure, out raw) ? Dishes.CuringWords(cure) : "") + ".");
-            else if (liq == 17) lines.Add(bowl.look >= 2 ? "Burnt." : bowl.look == 0 ? "Raw." : "Cooked.");
-            bool preserved = liq == 17 && bowl.cold && Dishes.Preserver(bowl) != null;
+            if (liq == VittlesPlugin.LiquidStirFry && bowl.cold) lines.Add("A cold mix" + (CureOf(bowl, out cure, out raw) ? Dishes.CuringWords(cure) : "") + ".");
+            else if (liq == VittlesPlugin.LiquidStirFry) lines.Add(bowl.look >= 2 ? "Burnt." : bowl.look == 0 ? "Raw." : "Cooked.");
+            bool preserved = liq == VittlesPlugin.LiquidStirFry && bowl.cold && Dishes.Preserver(bowl) != null;
             Keeping(bowl.spoil, bowl.heat > Cooling.Hot, preserved ? Dishes.KeepsOf(bowl) : 1f, lines);
             Gives(bowl, lines);
             lines.AddRange(Dishes.Explain(bowl, m));
@@ -520,7 +520,7 @@ namespace Vittles
 
         private static Dishes.Method BowlMethod(BowlItem bowl)
         {
-            return bowl.Liquid == 18 ? Dishes.Method.Pot : bowl.cold ? Dishes.Method.Cold : bowl.pie != 0 ? Dishes.Method.Oven : Dishes.Method.Pan;
+            return bowl.Liquid == VittlesPlugin.LiquidSoup ? Dishes.Method.Pot : bowl.cold ? Dishes.Method.Cold : bowl.pie != 0 ? Dishes.Method.Oven : Dishes.Method.Pan;
         }
 
         // What went in and the drink in it.
@@ -589,11 +589,11 @@ namespace Vittles
             if (bowl != null)
             {
                 int liq = bowl.Liquid;
-                if (liq != 17 && liq != 18) return false;
+                if (liq != VittlesPlugin.LiquidStirFry && liq != VittlesPlugin.LiquidSoup) return false;
                 m = BowlMethod(bowl);
                 food = bowl.foodPerUnit; prot = bowl.protPerUnit; vit = bowl.vitPerUnit;
-                thirst = liq == 18 ? Liquids.GetLiquidHydration(18f) : -bowl.saltPerUnit;
-                unit = liq == 18 ? "sip" : "bite";
+                thirst = liq == VittlesPlugin.LiquidSoup ? Liquids.GetLiquidHydration(VittlesPlugin.LiquidSoup) : -bowl.saltPerUnit;
+                unit = liq == VittlesPlugin.LiquidSoup ? "sip" : "bite";
                 return true;
             }
             ShipItemSoup p = dish.GetComponent<ShipItemSoup>();
