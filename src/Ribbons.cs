@@ -205,10 +205,10 @@ namespace Vittles
                 Vector3 dir = Vector3.up * Mathf.Cos(beta) + tangent * Mathf.Sin(beta);
                 // Crisp ribbons swell in the middle: 0.85 of the width at the ends, 1.15 at the
                 // centre.
-                Vector3 half_ = dir * (W * 0.5f * (limp ? 1f : 0.85f + 0.3f * Mathf.Sin(t * 3.1416f)));
+                Vector3 half = dir * (W * 0.5f * (limp ? 1f : 0.85f + 0.3f * Mathf.Sin(t * 3.1416f)));
 
-                p[2 * i] = c + half_;
-                p[2 * i + 1] = c - half_;
+                p[2 * i] = c + half;
+                p[2 * i + 1] = c - half;
                 cen += c;
             }
 
@@ -273,16 +273,16 @@ namespace Vittles
             System.Random rnd = new System.Random(seed);
 
             // Cooked, burnt and rotten ribbons are limp; raw and brined stay crisp.
-            bool stirfry = look == Cooked || look == BurntLook || look == RottenLook;
+            bool limp = look == Cooked || look == BurntLook || look == RottenLook;
             // One buffer reused for every ribbon, sized for Seg, which matches Shape's default
             // segment count.
             Vector3[] q = new Vector3[2 * (Seg + 1)];
 
             for (int n = 0; n < count; n++)
             {
-                Vector3[] p = Shape(rnd, scale, stirfry);
+                Vector3[] p = Shape(rnd, scale, limp);
                 // Tilt in degrees: up to 14 each way for limp ribbons, 38 for crisp.
-                float range = stirfry ? 14f : 38f;
+                float range = limp ? 14f : 38f;
                 Quaternion spin = Quaternion.Euler((float)(rnd.NextDouble() * 2 - 1) * range, (float)rnd.NextDouble() * 360f,
                     (float)(rnd.NextDouble() * 2 - 1) * range);
 
@@ -307,7 +307,7 @@ namespace Vittles
                 float centre = floorY - low + 0.001f + lift * Mathf.Pow((float)rnd.NextDouble(), 0.55f);
                 // All random draws for a ribbon happen before the placement tries, which draw
                 // none. A ribbon that fails therefore does not shift the ones after it.
-                float vis = (float)rnd.NextDouble();
+                float u0 = (float)rnd.NextDouble();
 
                 Vector2 radial = new Vector2(Mathf.Cos(a), Mathf.Sin(a));
                 bool placed = false;
@@ -336,7 +336,7 @@ namespace Vittles
                     continue;
                 }
 
-                Emit(verts, uvs, tris, q, vis);
+                Emit(verts, uvs, tris, q, u0);
             }
 
             if (verts.Count == 0)
