@@ -681,9 +681,9 @@ namespace Vittles
                 int contents = bottle != null && bottle.health > 0.001f ? Mathf.RoundToInt(bottle.amount) : 0;
                 // Only a sack, never a bag, holding 19 is oatmeal. Grind turns it into 20, which
                 // this treats as flour.
-                if (!sack.bag && contents == 19)
+                if (!sack.bag && contents == Dry.Oatmeal)
                     return Grist.Oatmeal;
-                if (contents == 20)
+                if (contents == Dry.Flour)
                     why = "That is flour already.";
                 else if (contents == 0)
                     why = "Set the empty " + (sack.bag ? "bag" : "sack") + " down by the mill: it is filled when something is ground.";
@@ -769,21 +769,21 @@ namespace Vittles
                 case Grist.Oatmeal:
                     // Oatmeal is ground in place: the same sack is kept, which is why it is not
                     // destroyed below.
-                    it.amount = 20f;
+                    it.amount = Dry.Flour;
                     it.UpdateLookText();
                     said = "The oatmeal is ground into flour.";
                     break;
                 case Grist.Grain:
-                    said = Fill(beside, false, 19, 50f, 1) ? "A sack of oatmeal." : null;
+                    said = Fill(beside, false, Dry.Oatmeal, 50f, 1) ? "A sack of oatmeal." : null;
                     break;
                 case Grist.Rice:
-                    said = Fill(beside, false, 21, 50f, 1) ? "A sack of rice." : null;
+                    said = Fill(beside, false, Dry.Rice, 50f, 1) ? "A sack of rice." : null;
                     break;
                 case Grist.Spices:
-                    said = Fill(beside, true, 22, 10f, 2) ? "Two bags of spices." : null;
+                    said = Fill(beside, true, Dry.Spices, 10f, 2) ? "Two bags of spices." : null;
                     break;
                 default:
-                    said = Crates.Spawn(4, 12, beside, t.rotation) != null ? "A crate of coconuts to eat." : null;
+                    said = Crates.Spawn(VFoods.Coconut, 12, beside, t.rotation) != null ? "A crate of coconuts to eat." : null;
                     break;
             }
             if (said == null)
