@@ -78,7 +78,7 @@ namespace Vittles
                 m.Beam(new Vector3(s, -0.3f, q),                            // the legs pass below grade, so ground that dips away never shows a gap
                        new Vector3(s, Eave - 0.12f, q), PostW, PostW, Vector3.forward);
                 foreach (Vector2 d in new[] { new Vector2(1, 0), new Vector2(-1, 0), new Vector2(0, 1), new Vector2(0, -1) })
-                    m.Beam(new Vector3(s + d.x * 0.03f, OverSide, q + d.y * 0.03f), new Vector3(s + d.x * 0.36f, -0.09f, q + d.y * 0.36f), 0.06f, 0.07f, Vector3.up);
+                    m.Beam(new Vector3(s + d.x * 0.03f, 0.3f, q + d.y * 0.03f), new Vector3(s + d.x * 0.36f, -0.09f, q + d.y * 0.36f), 0.06f, 0.07f, Vector3.up);
                 // Front posts brace toward +z and back posts toward -z, so every brace leans
                 // inward along the tent.
                 float sp = q < 0f ? 1f : -1f;
@@ -129,7 +129,7 @@ namespace Vittles
             for (int k = 1; k <= 2; k++) cols.Add(E + 0.25f * k / 2f);
             // The depth scallops between 0.6 × 0.14 = 0.084 m and 0.14 m, repeating every 0.45 m
             // from z0.
-            float Drop(float z) => Valance * (0.6f + OverEnd * Mathf.Abs(Mathf.Sin(Mathf.PI * (z - z0) / 0.45f)));   // the valance's depth along the eaves
+            float Drop(float z) => Valance * (0.6f + 0.4f * Mathf.Abs(Mathf.Sin(Mathf.PI * (z - z0) / 0.45f)));   // the valance's depth along the eaves
             int ridgeRow = rows.Count - 1, rimCol = cols.Count - 1;
             foreach (float side in new[] { -1f, 1f })
             {
@@ -163,13 +163,12 @@ namespace Vittles
                     // Equals E + 0.25, the outermost course, so the valance hangs from the canvas
                     // rim at the height Rise gives there.
                     float ex = X + OverSide;
-                    System.Func<float, float> v = z => Drop(z);
                     var pb0 = new Vector3(side * ex, Rise(ex, a0), a0);
                     var pb1 = new Vector3(side * ex, Rise(ex, a1), a1);
-                    var pb2 = pb1 + Vector3.down * v(a1);
-                    var pb3 = pb0 + Vector3.down * v(a0);
+                    var pb2 = pb1 + Vector3.down * Drop(a1);
+                    var pb3 = pb0 + Vector3.down * Drop(a0);
                     cv.Quad2(pb0, pb1, pb2, pb3,
-                        new Vector2(a0 / 1.5f, 0f), new Vector2(a1 / 1.5f, 0f), new Vector2(a1 / 1.5f, v(a1) / 1.5f), new Vector2(a0 / 1.5f, v(a0) / 1.5f));
+                        new Vector2(a0 / 1.5f, 0f), new Vector2(a1 / 1.5f, 0f), new Vector2(a1 / 1.5f, Drop(a1) / 1.5f), new Vector2(a0 / 1.5f, Drop(a0) / 1.5f));
                 }
             }
             // The third slot stays null until the shadow piece is built below.
@@ -343,7 +342,6 @@ namespace Vittles
                 var e1 = new[] { b - hs - hu, b + hs - hu, b + hs + hu, b - hs + hu };
                 // U runs one unit per metre of length. Each side's V is offset 0.13, so the four
                 // faces show different strips of grain.
-                float litres = len;     // the grain runs the length of the beam
                 for (int i = 0; i < 4; i++)
                 {
                     int j = (i + 1) % 4;
@@ -352,7 +350,7 @@ namespace Vittles
                     Vector3 nrm = ((e0[i] + e0[j]) * .5f - a).normalized;
                     float v0 = i * 0.13f;
                     Face(e0[i], e0[j], e1[j], e1[i], nrm,
-                        new Vector2(0, v0), new Vector2(0, v0 + 0.1f), new Vector2(litres, v0 + 0.1f), new Vector2(litres, v0));
+                        new Vector2(0, v0), new Vector2(0, v0 + 0.1f), new Vector2(len, v0 + 0.1f), new Vector2(len, v0));
                 }
                 Face(e0[0], e0[1], e0[2], e0[3], -f, Vector2.zero, new Vector2(.1f, 0), new Vector2(.1f, .1f), new Vector2(0, .1f));
                 Face(e1[0], e1[1], e1[2], e1[3], f, Vector2.zero, new Vector2(.1f, 0), new Vector2(.1f, .1f), new Vector2(0, .1f));
