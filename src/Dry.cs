@@ -280,7 +280,7 @@ namespace Vittles
             pot.currentEnergy += dry * 0.25f;
             pot.currentUncookedEnergy += dry * 0.75f;
             // Each unit adds 0.2 protein.
-            pot.currentProtein += PinchEnergy * unit;
+            pot.currentProtein += 0.2f * unit;
             MindVittles.Record(pot, name, dry);
             Took(from, unit);
             Poured(pot);
@@ -376,7 +376,7 @@ namespace Vittles
             // gives 1 unit.
             if (unit * per > room) unit = Mathf.Max(0.5f, Mathf.Floor(room / per * 2f) / 2f);
             // Spices add no uncooked share and no protein.
-            sk.AddDry(Name(l), unit * per, l == Spices ? 0f : 0.75f, l == Spices ? 0f : PinchEnergy * unit);
+            sk.AddDry(Name(l), unit * per, l == Spices ? 0f : 0.75f, l == Spices ? 0f : 0.2f * unit);
             Took(from, unit);
             return true;
         }
@@ -384,30 +384,30 @@ namespace Vittles
         // scoop a dry good into a bowl that is empty or holds the same good
         internal static bool Scoop(BowlItem bowl, ShipItemBottle sack)
         {
-            var bowl2 = bowl != null ? bowl.Bottle : null;
-            if (bowl2 == null || sack == null || !bowl2.sold || !sack.sold) return true; // not bought
+            var bottle = bowl != null ? bowl.Bottle : null;
+            if (bottle == null || sack == null || !bottle.sold || !sack.sold) return true; // not bought
             if (!HoldsDry(sack))
             {
                 VittlesPlugin.Note(IsSack(sack) ? "That " + SackName(sack) + " is empty." : "Nothing there to scoop.");
                 return true;
             }
             var l = LiquidOf(sack);
-            var into = LiquidOf(bowl2);
+            var into = LiquidOf(bottle);
             // 0 means an empty bowl, which takes any dry good.
             if (into != 0 && into != l)
             {
                 // A bowl holding something other than a dry good is named by the game's liquid
                 // name.
-                VittlesPlugin.Note("That bowl holds " + (Name(into) ?? Liquids.GetLiquidName(bowl2.amount)) + ".");
+                VittlesPlugin.Note("That bowl holds " + (Name(into) ?? Liquids.GetLiquidName(bottle.amount)) + ".");
                 return true;
             }
             // The bowl fills up to its capacity, or to what the sack holds if that is less.
-            var unit = Mathf.Min(bowl2.GetCapacity() - bowl2.health, sack.health);
+            var unit = Mathf.Min(bottle.GetCapacity() - bottle.health, sack.health);
             if (unit < 0.5f) { VittlesPlugin.Note("That bowl is full."); return true; }
-            bowl2.amount = l;
-            bowl2.health += unit;
+            bottle.amount = l;
+            bottle.health += unit;
             Took(sack, unit);
-            try { bowl2.UpdateLookText(); bowl2.itemRigidbodyC.UpdateMass(); } catch (Exception) { }
+            try { bottle.UpdateLookText(); bottle.itemRigidbodyC.UpdateMass(); } catch (Exception) { }
             bowl.Refresh(true);
             try { UISoundPlayer.instance.PlayUISound(UISounds.placeItem, 0.6f, 0.8f); } catch (Exception) { }
             return true;
@@ -512,7 +512,7 @@ namespace Vittles
             // Rice balls are counted by energy (1.8 each) and by water (0.5 each), whichever gives
             // fewer.
             var balls = Mathf.Min(Mathf.FloorToInt((pot.currentEnergy + pot.currentUncookedEnergy) / UnitEnergy + 0.001f),
-                                  Mathf.FloorToInt(pot.currentWater / 0.5f + 0.001f));
+                                  Mathf.FloorToInt(pot.currentWater / RiceWater + 0.001f));
             if (RiceDoughPot(pot))
                 pot.description = "pot of cooked rice\n" + balls + (balls == 1 ? " ball" : " balls") + " - off the fire, an empty hand takes one";
             else
@@ -579,7 +579,7 @@ namespace Vittles
                 {
                     // With less than a ball's worth, the pot is picked up as usual.
                     if (Balls(pot) < 1) return true;
-                    var ball = VFoods.Spawn(0, pot.transform.position + Vector3.up * 0.25f, pot.transform.rotation);
+                    var ball = VFoods.Spawn(VFoods.Ball, pot.transform.position + Vector3.up * 0.25f, pot.transform.rotation);
                     if (ball == null) return true;
                     // Flour and water are taken only after the ball exists, so a failed spawn
                     // loses nothing.
@@ -603,12 +603,12 @@ namespace Vittles
                     if (cook != null && cook.GetCurrentCookTrigger() != null) return true;
                 }
                 // one ball of cooked rice off the mix, and its share of the water
-                var ball2 = VFoods.Spawn(3, pot.transform.position + Vector3.up * 0.25f, pot.transform.rotation);
-                if (ball2 == null) return true;
+                var riceBall = VFoods.Spawn(VFoods.RiceSmall, pot.transform.position + Vector3.up * 0.25f, pot.transform.rotation);
+                if (riceBall == null) return true;
                 try
                 {
-                    ball2.amount = 1f;
-                    var ballCook = ball2.GetComponent<CookableFood>();
+                    riceBall.amount = 1f;
+                    var ballCook = riceBall.GetComponent<CookableFood>();
                     if (ballCook != null) ballCook.UpdateMaterial();
                 }
                 catch (Exception) { }
@@ -627,7 +627,7 @@ namespace Vittles
                 // Each ball of rice takes half a unit of water.
                 pot.currentWater = Mathf.Max(0f, pot.currentWater - RiceWater);
                 Poured(pot);
-                VittlesPlugin.HandOver(__instance, ball2);
+                VittlesPlugin.HandOver(__instance, riceBall);
                 return false;
             }
             catch (Exception e) { VittlesPlugin.Log.LogWarning("Vittles (dough): " + e.Message); }
