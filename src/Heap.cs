@@ -54,7 +54,7 @@ namespace Vittles
             _datesTried = true;
             try
             {
-                var front = new List<Mesh>();
+                var meshes = new List<Mesh>();
                 List<Vector3> pv = null, pn = null;
                 List<Vector2> pu = null; List<int> pt = null;
                 // Closes the piece being read; before the first "d" there is none, so nothing is
@@ -62,10 +62,10 @@ namespace Vittles
                 Action flush = () =>
                 {
                     if (pv == null || pv.Count == 0) return;
-                    var m = new Mesh { name = "Vittles single date " + front.Count };
+                    var m = new Mesh { name = "Vittles single date " + meshes.Count };
                     m.SetVertices(pv); m.SetNormals(pn); m.SetUVs(0, pu); m.SetTriangles(pt, 0);
                     m.RecalculateBounds();
-                    front.Add(m);
+                    meshes.Add(m);
                 };
                 var inv = System.Globalization.CultureInfo.InvariantCulture;
                 using (var stream = typeof(Heap).Assembly.GetManifestResourceStream("Vittles.dates_single.txt"))
@@ -86,8 +86,8 @@ namespace Vittles
                 // The last piece has no "d" after it to close it.
                 flush();
                 // Null rather than empty, so callers fall back to the game's model.
-                _dates = front.Count > 0 ? front.ToArray() : null;
-                VittlesPlugin.Log.LogInfo("Vittles: " + front.Count + " single dates read (cut from the game's own date) - dates in a pan, pot or bowl show as these.");
+                _dates = meshes.Count > 0 ? meshes.ToArray() : null;
+                VittlesPlugin.Log.LogInfo("Vittles: " + meshes.Count + " single dates read (cut from the game's own date) - dates in a pan, pot or bowl show as these.");
             }
             catch (Exception ex)
             {
@@ -107,14 +107,14 @@ namespace Vittles
             {
                 // The key's range picks the farm, own-kind or directory table; directory index 0
                 // and any index out of range give no template.
-                var town = Slices.IsFarm(prefab)
+                var template = Slices.IsFarm(prefab)
                     ? SailwindProvisions.Provisions.FoodTemplate(prefab - Slices.FarmKey)
                     : Slices.IsV(prefab) ? VFoods.Template(prefab - Slices.VKey)
                     : PrefabsDirectory.instance != null && prefab > 0 && prefab < PrefabsDirectory.instance.directory.Length
                         ? PrefabsDirectory.instance.directory[prefab] : null;
-                var mf = town != null ? town.GetComponent<MeshFilter>() : null;
+                var mf = template != null ? template.GetComponent<MeshFilter>() : null;
                 // Scrambled egg has a model and materials of its own.
-                if (prefab == Slices.VKey + 8 && VFoods.ScrambledMesh != null)
+                if (prefab == Slices.VKey + VFoods.Egg && VFoods.ScrambledMesh != null)
                 {
                     var sm = VFoods.ScrambledMats();
                     // every = 2 draws half the pieces.
@@ -124,16 +124,16 @@ namespace Vittles
                     _looks[prefab] = look;
                     return look;
                 }
-                var mr = town != null ? town.GetComponent<MeshRenderer>() : null;
+                var mr = template != null ? template.GetComponent<MeshRenderer>() : null;
                 if (mf != null && mf.sharedMesh != null && mr != null)
                 {
                     look = new Look { mesh = mf.sharedMesh };
-                    var fp = town.GetComponent<ShipItemFood>();
+                    var fp = template.GetComponent<ShipItemFood>();
                     look.fresh = fp != null && !fp.ShowRaw();
                     var b = mf.sharedMesh.bounds.size;
                     // At least 0.005, so sizing by width / size never divides by zero.
                     look.size = Mathf.Max(0.005f, Mathf.Max(b.x, Mathf.Max(b.y, b.z)));
-                    var cook = town.GetComponent<CookableFood>();
+                    var cook = template.GetComponent<CookableFood>();
                     var raw = mr.sharedMaterial;
                     var cooked = cook != null ? FCooked.GetValue(cook) as Material : null;
                     var burnt = cook != null ? FBurnt.GetValue(cook) as Material : null;
@@ -145,12 +145,12 @@ namespace Vittles
                     look.mats[3] = spoiled ?? raw;
                     // This kind shows its cooked material even when raw, and is sized off the
                     // heap.
-                    if (prefab == Slices.VKey + 3) { look.scale = 0.55f; look.spread = 0.9f; look.mats[0] = look.mats[1]; }
+                    if (prefab == Slices.VKey + VFoods.RiceSmall) { look.scale = 0.55f; look.spread = 0.9f; look.mats[0] = look.mats[1]; }
                     else
                     {
                         // A slice goes in at its own size - but one larger than 6.5 cm across goes in
                         // as bits half of it across, at its own thickness.
-                        look.prefabScale = Mathf.Max(0.01f, Mathf.Abs(town.transform.localScale.x));
+                        look.prefabScale = Mathf.Max(0.01f, Mathf.Abs(template.transform.localScale.x));
                         // The smallest side of the bounds; ties go to x, then y.
                         look.thin = b.x <= b.y && b.x <= b.z ? 0 : b.y <= b.z ? 1 : 2;
                         look.thick = Mathf.Max(0.001f, b[look.thin]);
@@ -163,7 +163,7 @@ namespace Vittles
                         look.every = 3;
                         look.spread = 0.85f;
                         // Dates go in as the single pieces read from the embedded file.
-                        string nm = town.name ?? "";
+                        string nm = template.name ?? "";
                         // Only directory prefabs are matched by name, so farm and own kinds never
                         // become dates.
                         var pieces = !Slices.IsFarm(prefab) && !Slices.IsV(prefab)
@@ -180,10 +180,10 @@ namespace Vittles
                             look.own = 1f; look.every = 2;
                             own = look.size * look.prefabScale;
                             bits = false;
-                            VittlesPlugin.Log.LogInfo("Vittles (stir-fry look): '" + town.name + "' goes in as single dates off the stick (" + pieces.Length + " shapes), up to " + (own * 100f).ToString("F1") + " cm across, " + (look.thick * look.prefabScale * 100f).ToString("F1") + " cm thick.");
+                            VittlesPlugin.Log.LogInfo("Vittles (stir-fry look): '" + template.name + "' goes in as single dates off the stick (" + pieces.Length + " shapes), up to " + (own * 100f).ToString("F1") + " cm across, " + (look.thick * look.prefabScale * 100f).ToString("F1") + " cm thick.");
                         }
                         else
-                            VittlesPlugin.Log.LogInfo("Vittles (stir-fry look): '" + town.name + "' a slice " + (own * 100f).ToString("F1") + " cm across, " + (look.thick * look.prefabScale * 100f).ToString("F1") + " cm thick - " + (bits ? "goes in as bits half of it across, its own thickness" : "goes in whole") + ".");
+                            VittlesPlugin.Log.LogInfo("Vittles (stir-fry look): '" + template.name + "' a slice " + (own * 100f).ToString("F1") + " cm across, " + (look.thick * look.prefabScale * 100f).ToString("F1") + " cm thick - " + (bits ? "goes in as bits half of it across, its own thickness" : "goes in whole") + ".");
                     }
                 }
             }
