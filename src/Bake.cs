@@ -99,7 +99,7 @@ namespace Vittles
         {
             // Kind 0 takes 4 units, kind 1 takes 2, any other kind takes 1. Two halves fill a pan
             // (2 + 2 = 4). A ball fits only into an empty pan.
-            return kind == 0 ? 4f : kind == 1 ? 2f : 1f;
+            return kind == VFoods.Ball ? 4f : kind == VFoods.Half ? 2f : 1f;
         }
         private static float Room(bool sheet) { return 4f; }
 
@@ -159,7 +159,7 @@ namespace Vittles
                 // A slot's kind is cached only once it has read as non-null, so a slot that read
                 // null is read again on the next call.
                 if (_placeKinds.TryGetValue(id, out known)) return known;
-                UnityEngine.Component grSlot = ((UnityEngine.Component)tr).GetComponent("GRSlot");
+                UnityEngine.Component grSlot = tr.GetComponent("GRSlot");
                 if (grSlot == null) return null;
                 // The field is looked up again whenever the GRSlot type differs from the one it
                 // was taken from.
@@ -319,7 +319,7 @@ namespace Vittles
                     float p = l.progress;
                     // A bun at 1.5 gives Lerp(1, 2.2, 0.5) = 1.6. A loaf at 1.625 gives Lerp(0.75,
                     // 1.5, 0.5) = 1.125. Any non-bun below 1.5 gives 0.5.
-                    f.amount = kind == 3 ? Mathf.Lerp(1f, 2.2f, Mathf.InverseLerp(1f, 2f, p))
+                    f.amount = kind == VFoods.RiceSmall ? Mathf.Lerp(1f, 2.2f, Mathf.InverseLerp(1f, 2f, p))
                         : p < 1.5f ? 0.5f : p < 1.75f ? Mathf.Lerp(0.75f, 1.5f, Mathf.InverseLerp(1.5f, 1.75f, p)) : Mathf.Lerp(1.5f, 2.2f, Mathf.InverseLerp(1.75f, 2f, p));
                     VittlesPlugin.Log.LogInfo("Vittles (bake): '" + f.name + "' taken out at " + p.ToString("0.00", CultureInfo.InvariantCulture) + " (" + State(l) + ") -> look " + f.amount.ToString("0.00", CultureInfo.InvariantCulture) + ".");
                     FoodState fs = f.GetComponent<FoodState>();
@@ -376,22 +376,22 @@ namespace Vittles
             int item;
             switch (kind)
             {
-                case 0: item = salted ? 9 : -1; break;          // a ball: a loaf
-                case 1: item = salted ? 12 : 10; break;         // a half: a baguette
-                case 3: item = 13; break;                       // a small piece: a bun
+                case VFoods.Ball: item = salted ? VFoods.SaltedLoaf : -1; break;          // a ball: a loaf
+                case VFoods.Half: item = salted ? VFoods.SaltedBaguette : VFoods.Baguette; break;         // a half: a baguette
+                case VFoods.RiceSmall: item = VFoods.RiceCake; break;                       // a rice ball: a rice cake
                 // -2 and -1 are markers handled below, not item numbers.
-                default: item = salted ? -2 : 11; break;
+                default: item = salted ? -2 : VFoods.Bun; break;
             }
             if (item >= 0) return VFoods.Spawn(item, at, rot);
             if (item == -2)          // the provisions' food template, unsalted
             {
-                ShipItemFood rc = Spawned(Provisions.FoodTemplate(3), at, rot);
-                FoodState fs = rc != null ? rc.GetComponent<FoodState>() : null;
+                ShipItemFood biscuit = Spawned(Provisions.FoodTemplate(3), at, rot);
+                FoodState fs = biscuit != null ? biscuit.GetComponent<FoodState>() : null;
                 if (fs != null) fs.salted = 0f;
-                return rc;
+                return biscuit;
             }
             // The unsalted loaf: the game's own item, found through its donor.
-            int idx = VFoods.Donor(0);
+            int idx = VFoods.Donor(VFoods.Ball);
             // With no donor this returns null, so TakePiece leaves the piece in the pan.
             if (idx < 0) return null;
             return Spawned(PrefabsDirectory.instance.directory[idx], at, rot);
@@ -402,16 +402,16 @@ namespace Vittles
         {
             switch (kind)
             {
-                case 0:
-                    if (salted) return VFoods.Template(9);
-                    int idx = VFoods.Donor(0);
+                case VFoods.Ball:
+                    if (salted) return VFoods.Template(VFoods.SaltedLoaf);
+                    int idx = VFoods.Donor(VFoods.Ball);
                     // Unlike Product, this checks PrefabsDirectory.instance and returns null
                     // without it.
                     return idx >= 0 && PrefabsDirectory.instance != null ? PrefabsDirectory.instance.directory[idx] : null;
-                case 1: return VFoods.Template(salted ? 12 : 10);
-                case 3: return VFoods.Template(13);
+                case VFoods.Half: return VFoods.Template(salted ? VFoods.SaltedBaguette : VFoods.Baguette);
+                case VFoods.RiceSmall: return VFoods.Template(VFoods.RiceCake);
                 default:
-                    return salted ? Provisions.FoodTemplate(3) : VFoods.Template(11);
+                    return salted ? Provisions.FoodTemplate(3) : VFoods.Template(VFoods.Bun);
             }
         }
 
