@@ -24,7 +24,7 @@ namespace Vittles {
         private float _watchUntil = -1f; // after you let go: should it lie where you set it?
         private Transform _heap;
         private Transform _label;
-        private ShipItemBottle _bt;
+        private ShipItemBottle _bottle;
         private bool _wasHeld;
         private bool _haveSurface;
         private float _surfaceY;
@@ -40,15 +40,15 @@ namespace Vittles {
                 Guard();
                 if (Time.time < _nextLook) return;
                 _nextLook = Time.time + 0.4f;
-                var sv = GetComponent<ShipItemBottle>();
-                if (!sv || !sv.sold) return;
-                if (sv.health <= 0.001f) {
+                var b = GetComponent<ShipItemBottle>();
+                if (!b || !b.sold) return;
+                if (b.health <= 0.001f) {
                     // It must stay empty across polls for more than 1.5 s; at 0.4 s polls that is
                     // the fifth empty poll. Any refill in between clears the timer.
                     if (_emptySince < 0f) _emptySince = Time.time;
                     else if (Time.time - _emptySince > 1.5f) {
                         VittlesPlugin.Log.LogInfo("Vittles: an emptied " + (bag ? "spice bag" : "sack") + " is gone.");
-                        sv.DestroyItem();
+                        b.DestroyItem();
                     }
                     return;
                 }
@@ -56,19 +56,19 @@ namespace Vittles {
                 // Spice bags stop here, after the empty check: they keep one shape but still get
                 // the sinking guard.
                 if (bag) return;
-                int st = StateFor(sv);
-                if (st != _state) { Refresh(sv, st); return; }
+                int st = StateFor(b);
+                if (st != _state) { Refresh(b, st); return; }
                 // same shape - only recolour the contents if its kind has changed
                 if (_heap != null && _heap.gameObject.activeSelf) {
                     var hmr = _heap.GetComponent<MeshRenderer>();
                     // The rounded amount picks the material, which is assigned only when it
                     // differs.
-                    var dm = VittlesPlugin.DryMat(Mathf.RoundToInt(sv.amount));
+                    var dm = VittlesPlugin.DryMat(Mathf.RoundToInt(b.amount));
                     if (hmr != null && dm != null && hmr.sharedMaterial != dm) hmr.sharedMaterial = dm;
                 }
                 if (_label != null && _label.gameObject.activeSelf) {
                     var lmr = _label.GetComponent<MeshRenderer>();
-                    var lm = VittlesPlugin.StencilMat(Mathf.RoundToInt(sv.amount));
+                    var lm = VittlesPlugin.StencilMat(Mathf.RoundToInt(b.amount));
                     if (lmr != null && lm != null && lmr.sharedMaterial != lm) lmr.sharedMaterial = lm;
                 }
             } catch (Exception) { }
@@ -165,7 +165,7 @@ namespace Vittles {
         // --- sinking after being set down (robustness) ---
 
         private void Guard() {
-            var b = _bt != null ? _bt : (_bt = GetComponent<ShipItemBottle>());
+            var b = _bottle != null ? _bottle : (_bottle = GetComponent<ShipItemBottle>());
             if (!b || !b.sold) return;
             // Guard runs every frame, ahead of the 0.4 s poll, so no let-go is missed. Holding
             // clears the watch, and the next let-go starts a fresh one.
