@@ -15,7 +15,7 @@ namespace Vittles
     {
         public bool wok;
         public bool sheet;
-        public StoveCookTrigger pan;
+        public StoveCookTrigger grillSeat;
         public float overcook;
         private ShipItemSoup _soup;
         private CookableFoodSoup _cook;
@@ -168,8 +168,8 @@ namespace Vittles
         {
             get
             {
-                if (pan == null) return null;
-                var f = pan.currentFood;
+                if (grillSeat == null) return null;
+                var f = grillSeat.currentFood;
                 // A destroyed Unity object still compares equal to null, so this hands back a true
                 // null in its place.
                 return f != null ? f : null;
@@ -375,7 +375,7 @@ namespace Vittles
         // after loading, the grilled piece is found loose near the pan's own seat and put back on it
         private bool TryReseat()
         {
-            if (pan == null) return true;                     // nothing left to seat on: give up
+            if (grillSeat == null) return true;               // nothing left to seat on: give up
             CookableFood best = null;
             // Only loose food within 0.09 of the seat counts, and soups, food already in a cooker
             // and held food are passed over.
@@ -385,11 +385,11 @@ namespace Vittles
                 if (f == null || f is CookableFoodSoup || f.isInTrigger() || f.GetComponent<ShipItemFood>() == null) continue;
                 var det = f.GetComponent<ShipItem>();
                 if (det == null || !det.sold || det.held != null) continue;
-                float d = Vector3.Distance(f.transform.position, pan.transform.position);
+                float d = Vector3.Distance(f.transform.position, grillSeat.transform.position);
                 if (d < bd) { bd = d; best = f; }
             }
             if (best == null) return false;                   // not here yet: keep trying
-            best.InsertIntoCookTrigger(pan);
+            best.InsertIntoCookTrigger(grillSeat);
             Soup.UpdateLookText();
             return true;
         }
@@ -535,7 +535,7 @@ namespace Vittles
             if (Grilling != null) { VittlesPlugin.Note("There is a piece in the " + Pan + " already."); return false; }
             // The piece is taken out of any other cooker before it goes into this pan's own seat.
             if (cook.isInTrigger()) cook.TakeOutOfCooker();
-            cook.InsertIntoCookTrigger(pan);
+            cook.InsertIntoCookTrigger(grillSeat);
             p.UpdateLookText();
             // Only this route returns true. Every other outcome, including a slice joining the
             // mix, returns false.

@@ -408,7 +408,7 @@ namespace Vittles
             tr.smoking = false;
 
             SkilletItem sc = go.AddComponent<SkilletItem>();
-            sc.pan = tr;
+            sc.grillSeat = tr;
             sc.wok = wok;
             // The save number written with the item must match the slot Put uses, or a saved pan
             // loads as the wrong thing.
@@ -517,7 +517,7 @@ namespace Vittles
             StoveCookTrigger tr = grill.AddComponent<StoveCookTrigger>();
             tr.stove = null; tr.smoking = false;
             SkilletItem pc = go.AddComponent<SkilletItem>();
-            pc.pan = tr;
+            pc.grillSeat = tr;
             pc.sheet = true;
             go.AddComponent<BakingSheetItem>();
             go.GetComponent<SaveablePrefab>().prefabIndex = SheetIndex;
