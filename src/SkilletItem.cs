@@ -270,22 +270,22 @@ namespace Vittles
         // through the seat's own trigger - nearest seat first
         private void SnapToEye()
         {
-            var p1 = Soup; var cook = Cooker; var c = p1?.GetComponent<Collider>();
-            if (cook == null || p1 == null || !p1.sold || p1.held != null || cook.isInTrigger() ||
-                p1.GetCurrentInventorySlot() >= 0 || c == null) return;
+            var p = Soup; var cook = Cooker; var c = p?.GetComponent<Collider>();
+            if (cook == null || p == null || !p.sold || p.held != null || cook.isInTrigger() ||
+                p.GetCurrentInventorySlot() >= 0 || c == null) return;
             // free seats in reach, not on this pan itself
             var near = new List<KeyValuePair<float, StoveCookTrigger>>();
-            foreach (var h in Physics.OverlapSphere(p1.transform.position, 0.3f, ~0, QueryTriggerInteraction.Collide))
+            foreach (var h in Physics.OverlapSphere(p.transform.position, 0.3f, ~0, QueryTriggerInteraction.Collide))
             {
                 var st = h != null ? h.GetComponent<StoveCookTrigger>() : null;
                 if (st == null || st.stove == null || st.currentFood != null || st.stove.held != null ||
-                    st.stove.gameObject == p1.gameObject || !StoveSeats.Room(cook, st)) continue;
+                    st.stove.gameObject == p.gameObject || !StoveSeats.Room(cook, st)) continue;
                 try { if (Traverse.Create(st.stove).Field("smoker").GetValue<bool>()) continue; }   // smoking racks never take a pan
                 catch (Exception) { }
                 var pt = st.stove.transform;
                 // Both points are put in the stove's own frame, so lo.y is the height off the seat
                 // along the stove's up, and hx is the distance across it.
-                var lo = pt.InverseTransformPoint(p1.transform.position) - pt.InverseTransformPoint(st.transform.position);
+                var lo = pt.InverseTransformPoint(p.transform.position) - pt.InverseTransformPoint(st.transform.position);
                 float hx = new Vector2(lo.x, lo.z).magnitude;
                 if (Mathf.Abs(lo.y) > SnapLevel || hx >= SnapReach) continue;
                 near.Add(new KeyValuePair<float, StoveCookTrigger>(hx, st));
@@ -299,7 +299,7 @@ namespace Vittles
                 kv.Value.OnTriggerEnter(c);
                 // Pushing the held time back closes the snap window, so a berthed pan isn't tried
                 // again.
-                if (cook.isInTrigger()) { _heldAt = -999f; p1.UpdateLookText(); return; }
+                if (cook.isInTrigger()) { _heldAt = -999f; p.UpdateLookText(); return; }
             }
         }
 
@@ -383,8 +383,8 @@ namespace Vittles
             foreach (var f in UnityEngine.Object.FindObjectsOfType<CookableFood>())
             {
                 if (f == null || f is CookableFoodSoup || f.isInTrigger() || f.GetComponent<ShipItemFood>() == null) continue;
-                var det = f.GetComponent<ShipItem>();
-                if (det == null || !det.sold || det.held != null) continue;
+                var item = f.GetComponent<ShipItem>();
+                if (item == null || !item.sold || item.held != null) continue;
                 float d = Vector3.Distance(f.transform.position, grillSeat.transform.position);
                 if (d < bd) { bd = d; best = f; }
             }
@@ -493,17 +493,17 @@ namespace Vittles
             var p = Soup;
             if (!p.sold || !food.sold) return false;
             int pk = Slices.KeyOf(food);
-            int food0 = VFoods.KindOf(food.gameObject);
+            int kind = VFoods.KindOf(food.gameObject);
             if (sheet)
             {
-                if (VFoods.IsDough(food0)) { Bake.AddPiece(this, food, food0); return false; }
+                if (VFoods.IsDough(kind)) { Bake.AddPiece(this, food, kind); return false; }
                 VittlesPlugin.Note("The baking sheet is for dough: cut it on a table, set the pieces on, and bake them in an oven.");
                 return false;
             }
             // dough goes into an empty pan to bake
-            if (VFoods.IsDough(food0) && food0 != 3 && Energy <= 0.001f && Grilling == null)
+            if (VFoods.IsDough(kind) && kind != 3 && Energy <= 0.001f && Grilling == null)
             {
-                Bake.AddPiece(this, food, food0);
+                Bake.AddPiece(this, food, kind);
                 return false;
             }
             string fn = MindVittles.FoodName(food);
@@ -888,11 +888,11 @@ namespace Vittles
             // This is what the curing would still add, per serving. The raw share comes at the
             // cured multiplier, and the cooked share gets the gap between the cured and the
             // current multiplier.
-            float carryPro = kept ? (p.currentUncookedEnergy * cureMult + p.currentEnergy * Mathf.Max(0f, cureMult - mult)) * share * 1.5f / needed : 0f;
+            float rawPer = kept ? (p.currentUncookedEnergy * cureMult + p.currentEnergy * Mathf.Max(0f, cureMult - mult)) * share * 1.5f / needed : 0f;
             // Transfer takes the same share before the pan's own values are scaled, so the
             // character follows the food in proportion.
             MindVittles.Transfer(p, bowl, share, bowl.Liquid != 17); bowl.TakeStirFry(needed, energy, vitamins, prot, salt, rot, pHeat,
-                LookState(), kind0, kind1, kind2, cold, pie, kept ? cooked : 1f, carryPro);
+                LookState(), kind0, kind1, kind2, cold, pie, kept ? cooked : 1f, rawPer);
             // the pan keeps only what it didn't give out
             float keep = 1f - share;
             p.currentEnergy *= keep;
@@ -1070,17 +1070,17 @@ namespace Vittles
                 bool cold = !Heated;
                 // the same reading as the look (Dishes.Recognise)
                 var read = Dishes.Recognise(s, Method);
-                string pan = read != null ? read.name.ToLowerInvariant()
+                string dish = read != null ? read.name.ToLowerInvariant()
                     : cold ? "cold mix" : Method == Dishes.Method.Oven ? Pies.OwnWord(s) : "stir-fry";
                 if (read == null && cold)   // a cold mix that would be a dish once cooked is named after it
                 {
                     var src = Dishes.Recognise(s, Dishes.Method.Pan) ?? Dishes.Recognise(s, Dishes.Method.Oven);
-                    if (src != null) pan = "uncooked " + src.name.ToLowerInvariant();
+                    if (src != null) dish = "uncooked " + src.name.ToLowerInvariant();
                 }
-                string words = s.GetSpoiledPercentage() > 0.9f ? "rotten " + pan
-                    : burnt >= 0.99f ? "burnt " + pan
-                    : burnt > 0f ? "burning " + pan
-                    : cold || s.GetCurrentCookedPercentage() >= 0.99f ? pan : "raw " + pan;
+                string words = s.GetSpoiledPercentage() > 0.9f ? "rotten " + dish
+                    : burnt >= 0.99f ? "burnt " + dish
+                    : burnt > 0f ? "burning " + dish
+                    : cold || s.GetCurrentCookedPercentage() >= 0.99f ? dish : "raw " + dish;
                 if (cold) words += Dishes.CuringWords(s);
                 _desc = Pan + " of " + words + "\n" + Mathf.RoundToInt(e) + " / " + Mathf.RoundToInt(VittlesPlugin.Holds.Value) + Readout(null);
             }
@@ -1095,15 +1095,15 @@ namespace Vittles
             {
                 var p = Soup;
                 if (p == null) return "";
-                bool pan = Cooker != null && Cooker.GetCurrentCookTrigger() != null;   // on a stove seat
+                bool onSeat = Cooker != null && Cooker.GetCurrentCookTrigger() != null;   // on a stove seat
                 if (ld != null && ld.kinds.Count > 0)
-                    return pan ? CookReadout.Cooking(CookReadout.FromBake(ld.progress)) : "";
+                    return onSeat ? CookReadout.Cooking(CookReadout.FromBake(ld.progress)) : "";
                 var grill = Grilling;
                 if (grill != null)
                 {
                     var e = grill.GetComponent<ShipItemFood>();
                     var fsG = grill.GetComponent<FoodState>();
-                    return (pan && e != null ? CookReadout.Cooking(e.amount) : "")
+                    return (onSeat && e != null ? CookReadout.Cooking(e.amount) : "")
                         + (fsG != null ? CookReadout.Freshness(fsG.spoiled / 0.9f) : "");
                 }
                 float energy = Energy;
@@ -1114,7 +1114,7 @@ namespace Vittles
                 // and carries on by the overcook.
                 float burnOver = cooked < 0.99f ? cooked : 1f + (VittlesPlugin.Burns.Value ? CookReadout.FromOvercook(overcook / energy) : 0f);
                 // Freshness reads full spoilage at 0.9, the same mark LookState uses for rotten.
-                return (pan ? CookReadout.Cooking(burnOver) : "") + CookReadout.Freshness(p.GetSpoiledPercentage() / 0.9f);
+                return (onSeat ? CookReadout.Cooking(burnOver) : "") + CookReadout.Freshness(p.GetSpoiledPercentage() / 0.9f);
             }
             catch (Exception) { return ""; }
         }
