@@ -501,7 +501,7 @@ namespace Vittles
                 return false;
             }
             // dough goes into an empty pan to bake
-            if (VFoods.IsDough(kind) && kind != 3 && Energy <= 0.001f && Grilling == null)
+            if (VFoods.IsDough(kind) && kind != VFoods.RiceSmall && Energy <= 0.001f && Grilling == null)
             {
                 Bake.AddPiece(this, food, kind);
                 return false;
@@ -713,7 +713,7 @@ namespace Vittles
                 if (step > 0 && cf != null)
                 {
                     // Kind 3 shows its cooked material from the first bake step.
-                    string key = step == 3 ? "burntMaterial" : (step == 2 || ld.kinds[i] == 3 ? "cookedMaterial" : null);
+                    string key = step == 3 ? "burntMaterial" : (step == 2 || ld.kinds[i] == VFoods.RiceSmall ? "cookedMaterial" : null);
                     if (key != null) { var mm = Traverse.Create(cf).Field(key).GetValue<Material>(); if (mm != null) m = mm; }
                 }
                 var piece = new GameObject("dough");
@@ -742,13 +742,13 @@ namespace Vittles
             foreach (int kind in kinds)
             {
                 bool placed = false;
-                if (kind == 0)                                     // the ball: one at the centre
+                if (kind == VFoods.Ball)                           // the ball: one at the centre
                 {
                     if (!used[0, 0] && !used[0, 1] && !used[1, 0] && !used[1, 1])     // dead centre for a
                         { used[0, 0] = used[0, 1] = used[1, 0] = used[1, 1] = true;   // lone piece
                           spots.Add(new Vector3(0f, 90f, 0f)); placed = true; }
                 }
-                else if (kind == 1)                               // the half: side by side
+                else if (kind == VFoods.Half)                     // the half: side by side
                 {
                     for (int i = 0; i < 2 && !placed; i++)
                         if (!used[i, 0] && !used[i, 1])
@@ -855,7 +855,7 @@ namespace Vittles
                 VittlesPlugin.Note(Grilling != null ? "Click the " + Pan + " with an empty hand to take the piece out - a bowl is for stir-fry and soup." : "The " + Pan + " is empty.");
                 return;
             }
-            if (bowl.Liquid == 18) { VittlesPlugin.Note("That bowl holds soup."); return; }
+            if (bowl.Liquid == VittlesPlugin.LiquidSoup) { VittlesPlugin.Note("That bowl holds soup."); return; }
             // The 0.001 keeps a float just under a whole number, such as 2.9999, from losing a
             // serving.
             int cap = Mathf.FloorToInt(b.GetCapacity() - b.health + 0.001f);   // room left in the bowl, in servings
@@ -891,7 +891,7 @@ namespace Vittles
             float rawPer = kept ? (p.currentUncookedEnergy * cureMult + p.currentEnergy * Mathf.Max(0f, cureMult - mult)) * share * 1.5f / needed : 0f;
             // Transfer takes the same share before the pan's own values are scaled, so the
             // character follows the food in proportion.
-            MindVittles.Transfer(p, bowl, share, bowl.Liquid != 17); bowl.TakeStirFry(needed, energy, vitamins, prot, salt, rot, pHeat,
+            MindVittles.Transfer(p, bowl, share, bowl.Liquid != VittlesPlugin.LiquidStirFry); bowl.TakeStirFry(needed, energy, vitamins, prot, salt, rot, pHeat,
                 LookState(), kind0, kind1, kind2, cold, pie, kept ? cooked : 1f, rawPer);
             // the pan keeps only what it didn't give out
             float keep = 1f - share;
@@ -1050,7 +1050,7 @@ namespace Vittles
             if (loaded != null && loaded.kinds.Count > 0)
             {
                 int balls = 0, halves = 0, bits = 0, cookedRice = 0;
-                foreach (int k in loaded.kinds) { if (k == 0) balls++; else if (k == 1) halves++; else if (k == 3) cookedRice++; else bits++; }
+                foreach (int k in loaded.kinds) { if (k == VFoods.Ball) balls++; else if (k == VFoods.Half) halves++; else if (k == VFoods.RiceSmall) cookedRice++; else bits++; }
                 var parts = new List<string>();
                 if (balls > 0) parts.Add(balls + (balls == 1 ? " ball" : " balls"));
                 if (halves > 0) parts.Add(halves + (halves == 1 ? " half" : " halves"));
