@@ -73,14 +73,14 @@ namespace Vittles
             // The value is (actual + potential) energy of one egg, times n, times 0.9. At 10 per
             // egg, EggsWorth(2) gives 18. If the egg item can't be read it gives 0, and Match then
             // drops the bulk test.
-            try { var v = VFoods.Template(8).GetComponent<ShipItemFood>().GetActualAndPotentialEnergy(); return (v.x + v.y) * n * 0.9f; }
+            try { var v = VFoods.Template(VFoods.Egg).GetComponent<ShipItemFood>().GetActualAndPotentialEnergy(); return (v.x + v.y) * n * 0.9f; }
             catch (Exception) { return 0f; }                  // eggs without their item: not known
         };
 
         // the vessel's own food
         static float Total(Component vessel) { var s = vessel != null ? vessel.GetComponent<ShipItemSoup>() : null; return s != null ? s.currentEnergy + s.currentUncookedEnergy : 0f; }
         // thick: no water, or enough oatmeal for the water in it
-        static bool Thick(Component vessel) { var s = vessel != null ? vessel.GetComponent<ShipItemSoup>() : null; if (s == null || s.currentWater <= 0.001f) return true; float uo = 0f; foreach (var c in MindVittles.SharesOf(vessel)) if (c.Key == "oatmeal") uo += c.Value; return uo * (s.currentEnergy + s.currentUncookedEnergy) / 1.8f * 2f >= s.currentWater - 0.01f; }
+        static bool Thick(Component vessel) { var s = vessel != null ? vessel.GetComponent<ShipItemSoup>() : null; if (s == null || s.currentWater <= 0.001f) return true; float oats = 0f; foreach (var c in MindVittles.SharesOf(vessel)) if (c.Key == "oatmeal") oats += c.Value; return oats * (s.currentEnergy + s.currentUncookedEnergy) / 1.8f * 2f >= s.currentWater - 0.01f; }
         static bool HasCider(Component vessel)
         {
             var m = MindVittles.Drinks(vessel);
@@ -259,7 +259,7 @@ namespace Vittles
             float fish = ShareOf(sh, IsFish), lime = ShareOf(sh, f => f == "lime");
             // Lime must reach 1.5% and a tenth of the fish share, so fish at 0.5 needs lime at
             // 0.05.
-            return fish >= Present && lime >= Mathf.Max(Present, fish * NamedBonus);
+            return fish >= Present && lime >= Mathf.Max(Present, fish * 0.1f);
         }
 
         // the cure percentage words, nothing when the dish isn't curing under lime
