@@ -31,8 +31,8 @@ namespace Vittles
 
         // Lift on the Emerald & Holloway grill and the Aestrin plate,
         // and how far in towards the middle the Aestrin draws a pan.
-        private const float Emerald = -0.007f;
-        private const float Aestrin = 0.013f;
+        private const float EmeraldLift = -0.007f;
+        private const float AestrinLift = 0.013f;
         private const float AestrinIn = 0.03f;
 
         // How far back a pan sits on the Brodie's eyes.
@@ -115,7 +115,7 @@ namespace Vittles
                     return u * (Mathf.Abs(rel.x) > AlankhOuterFrom ? AlankhOuter : AlankhInner);
                 }
                 case Place.EmeraldGrill:
-                    return u * Emerald;
+                    return u * EmeraldLift;
                 case Place.AestrinPlate:
                 {
                     // Lifted, and drawn in towards the stove's middle.
@@ -127,7 +127,7 @@ namespace Vittles
                         ? s.TransformDirection(-new Vector3(rel.x, 0f, rel.z).normalized) * AestrinIn
                         : Vector3.zero;
                     // A place 0.4 to the stove's right is lifted 0.013 and drawn 0.03 to the left.
-                    return u * Aestrin + inward;
+                    return u * AestrinLift + inward;
                 }
                 default:
                     return Vector3.zero;
