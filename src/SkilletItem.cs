@@ -730,9 +730,9 @@ namespace Vittles
 
         // where each loose piece of dough sits (x, turn, z): a ball dead centre, halves side
         // by side, small pieces on a 2x2 grid; a piece with no room left goes to the centre
-        private System.Collections.Generic.List<Vector3> LoadSpots(System.Collections.Generic.List<int> kinds)
+        private List<Vector3> LoadSpots(List<int> kinds)
         {
-            var spots = new System.Collections.Generic.List<Vector3>();
+            var spots = new List<Vector3>();
             float smallRing = sheet ? 0.062f : 0.056f, smallY = sheet ? 0.064f : 0.056f;
             float pairSpan = sheet ? 0.045f : 0.035f;
             // The grid is [side, row]. A ball needs all four cells, a half takes one side's two

@@ -93,10 +93,10 @@ namespace Vittles
 
         // Where the pan's centre goes for this place, from the place's
         // own position.
-        internal static UnityEngine.Vector3 Shift(StoveCookTrigger ct, SkilletItem pan)
+        internal static Vector3 Shift(StoveCookTrigger ct, SkilletItem pan)
         {
             // With no stove there is no frame to shift in, so the pan keeps the game's place.
-            if (ct == null || ct.stove == null) return UnityEngine.Vector3.zero;
+            if (ct == null || ct.stove == null) return Vector3.zero;
             var s = ct.stove.transform;
             var u = ct.transform.up;
             var kind = PlaceOf(ct);
@@ -413,12 +413,12 @@ namespace Vittles
 
         // The flames shortened under each seated pan, and how many pans
         // are over each flame.
-        private static readonly System.Collections.Generic.Dictionary<int, System.Collections.Generic.List<int>> _byPan
-            = new System.Collections.Generic.Dictionary<int, System.Collections.Generic.List<int>>();
-        private static readonly System.Collections.Generic.Dictionary<int, int> _pansOver
-            = new System.Collections.Generic.Dictionary<int, int>();
-        private static readonly System.Collections.Generic.Dictionary<int, UnityEngine.ParticleSystem> _fires
-            = new System.Collections.Generic.Dictionary<int, UnityEngine.ParticleSystem>();
+        private static readonly Dictionary<int, List<int>> _byPan
+            = new Dictionary<int, List<int>>();
+        private static readonly Dictionary<int, int> _pansOver
+            = new Dictionary<int, int>();
+        private static readonly Dictionary<int, ParticleSystem> _fires
+            = new Dictionary<int, ParticleSystem>();
         /// <summary>
         /// Release divides by the same factor, so a lifetime multiplier of 1.0 goes to 0.5 and back
         /// to 1.0.
