@@ -18,7 +18,7 @@ namespace Vittles
         internal const float KrautHours = 72f;
 
         internal static GameObject Template;
-        private static readonly Dictionary<int, Content> _c = new Dictionary<int, Content>();
+        private static readonly Dictionary<int, Content> _contents = new Dictionary<int, Content>();
 
         private const string Key = "Vittles.jars";
 
@@ -187,19 +187,19 @@ namespace Vittles
         {
             Content c;
             // Returns null for a jar with no contents recorded. Callers treat that as empty.
-            return _c.TryGetValue(IdOf(jar), out c) ? c : null;
+            return _contents.TryGetValue(IdOf(jar), out c) ? c : null;
         }
 
         private static Content Get(Component jar)
         {
             int id = IdOf(jar);
             Content c;
-            if (!_c.TryGetValue(id, out c))
+            if (!_contents.TryGetValue(id, out c))
             {
                 c = new Content();
                 // A jar with no save id gets a fresh Content that is never stored, so changes to
                 // it are lost. Of returns null for such a jar.
-                if (id != 0) _c[id] = c;
+                if (id != 0) _contents[id] = c;
             }
             return c;
         }
@@ -213,7 +213,7 @@ namespace Vittles
         internal static void Forget(Component jar)
         {
             int id = IdOf(jar);
-            if (id != 0) _c.Remove(id);
+            if (id != 0) _contents.Remove(id);
             MindVittles.Clear(jar);
         }
 
@@ -221,7 +221,7 @@ namespace Vittles
         internal static void BeforeSave(HashSet<int> alive)
         {
             StringBuilder sb = new StringBuilder();
-            foreach (KeyValuePair<int, Content> kv in _c)
+            foreach (KeyValuePair<int, Content> kv in _contents)
             {
                 // With alive given, contents of jars no longer in the world are left out of the
                 // save. With null, all are written.
@@ -258,7 +258,7 @@ namespace Vittles
         {
             // Cleared even when there is no saved data, so contents from a previous game never
             // carry over.
-            _c.Clear();
+            _contents.Clear();
             string blob;
             if (GameState.modData == null || !GameState.modData.TryGetValue(Key, out blob)
                 || string.IsNullOrEmpty(blob))
@@ -280,7 +280,7 @@ namespace Vittles
                 // field, heat, is optional.
                 if (f.Length < 9) continue;
                 // The method is held to 0..4 and the heat to 0..1 whatever the save holds.
-                _c[id] = new Content
+                _contents[id] = new Content
                 {
                     food = P(f[0]), vit = P(f[1]), prot = P(f[2]), salt = P(f[3]), spoil = P(f[4]),
                     hours = P(f[5]), soup = f[6] == "1", sealedJar = f[7] == "1",
@@ -624,14 +624,14 @@ namespace Vittles
 
             if (jarH && !jarT)
             {
-                BowlItem bowlH = target.GetComponent<BowlItem>();
-                if (bowlH == null)
+                BowlItem bowl = target.GetComponent<BowlItem>();
+                if (bowl == null)
                 {
                     VittlesPlugin.Note("A jar is for food: fill it from a pot, a pan or a bowl.");
                     return true;
                 }
                 // The bowl's liquid: 17 a dish, 18 a soup.
-                int kind = bowlH.Liquid;
+                int kind = bowl.Liquid;
                 if (kind != 17 && kind != 18)
                 {
                     VittlesPlugin.Note("That bowl holds no dish.");
@@ -642,22 +642,22 @@ namespace Vittles
                 float units = Mathf.Min(target.health, Holds - Units(h));
                 if (units < 1f) { VittlesPlugin.Note("The jar is full."); return true; }
                 Dishes.Method m = kind == 18 ? Dishes.Method.Pot
-                    : (bowlH.cold ? Dishes.Method.Cold : Dishes.Method.Pan);
+                    : (bowl.cold ? Dishes.Method.Cold : Dishes.Method.Pan);
                 bool fresh = Units(h) <= 0f;
                 float cure0; float cRaw0;
-                MindVittles.CureOf(bowlH, out cure0, out cRaw0);
-                if (!Put(h, units, bowlH.foodPerUnit, bowlH.vitPerUnit,
-                    bowlH.protPerUnit, bowlH.saltPerUnit, bowlH.spoil, kind == 18, (int)m,
-                    bowlH.heat, cure0, cRaw0))
+                MindVittles.CureOf(bowl, out cure0, out cRaw0);
+                if (!Put(h, units, bowl.foodPerUnit, bowl.vitPerUnit,
+                    bowl.protPerUnit, bowl.saltPerUnit, bowl.spoil, kind == 18, (int)m,
+                    bowl.heat, cure0, cRaw0))
                 {
                     return true;
                 }
                 // The bowl's share poured out, guarded against dividing by a count under 1.
-                MindVittles.Transfer(bowlH, h, units / Mathf.Max(1f, target.health), fresh);
+                MindVittles.Transfer(bowl, h, units / Mathf.Max(1f, target.health), fresh);
                 target.health -= units;
                 if (target.health <= 0.001f) { target.health = 0f; target.amount = 0f; }
                 try { target.UpdateLookText(); } catch (Exception) { }
-                bowlH.Refresh(true);
+                bowl.Refresh(true);
                 return true;
             }
 
@@ -676,21 +676,21 @@ namespace Vittles
                     VittlesPlugin.Note("The jar is sealed. Open it first: hold it to your mouth.");
                     return true;
                 }
-                BowlItem bowlT = h.GetComponent<BowlItem>();
+                BowlItem bowl = h.GetComponent<BowlItem>();
                 // Anything but a bowl is served into only when the jar holds soup and the item
                 // takes soup.
-                if (bowlT == null
+                if (bowl == null
                     && (!jc.soup || !SoupMug.TakesSoup(h)))
                 {
                     VittlesPlugin.Note(jc.soup ? "Serve it into a bowl or a mug." : "Serve it into a bowl.");
                     return true;
                 }
-                if (bowlT != null)
+                if (bowl != null)
                 {
                     int want = jc.soup ? 18 : 17;
                     // A bowl must be empty (0) or hold the same kind: 18 for a soup, 17 for a
                     // dish.
-                    if (bowlT.Liquid != 0 && bowlT.Liquid != want)
+                    if (bowl.Liquid != 0 && bowl.Liquid != want)
                     {
                         VittlesPlugin.Note("That bowl holds another dish.");
                         return true;
@@ -699,24 +699,24 @@ namespace Vittles
                     // room for.
                     float served = Mathf.Floor(Mathf.Min(h.GetCapacity() - h.health, units));
                     if (served < 1f) { VittlesPlugin.Note("That bowl is full."); return true; }
-                    int[] kds = ColdPot.Kinds(target);
+                    int[] kinds = ColdPot.Kinds(target);
                     float cure0, cRaw0;
                     MindVittles.CureOf(target, out cure0, out cRaw0);
                     bool jarCold = jc.method == (int)Dishes.Method.Cold;
                     // The ingredients move before the bowl takes the food. Treating the transfer
                     // as fresh applies only when the bowl was empty.
-                    MindVittles.Transfer(target, bowlT, served / units,
-                        bowlT.Liquid == 0);
+                    MindVittles.Transfer(target, bowl, served / units,
+                        bowl.Liquid == 0);
                     if (jc.soup)
                     {
-                        bowlT.TakeSoupUnits(served, jc.food, jc.vit, jc.prot, jc.spoil, jc.heat);
+                        bowl.TakeSoupUnits(served, jc.food, jc.vit, jc.prot, jc.spoil, jc.heat);
                     }
                     else
                     {
-                        bowlT.TakeStirFry((int)served, jc.food, jc.vit, jc.prot, jc.salt, jc.spoil,
+                        bowl.TakeStirFry((int)served, jc.food, jc.vit, jc.prot, jc.salt, jc.spoil,
                             jc.heat,
                             jarCold && cure0 < 0.85f ? 0 : 1,
-                            kds[0], kds[1], kds[2],
+                            kinds[0], kinds[1], kinds[2],
                             jarCold, 0,
                             cure0, cRaw0);
                     }
@@ -785,14 +785,14 @@ namespace Vittles
             }
             // This is the time Age needs to carry spoil to 0.9 at full spoiling share. For
             // example, sealed with no preserver from spoil 0.3: 0.6 * 24 * 20 = 288.
-            float daysLeft = (0.9f - c.spoil) * 24f * SlowOf(c, Jars.JarKeeps(jar));
+            float hoursLeft = (0.9f - c.spoil) * 24f * SlowOf(c, Jars.JarKeeps(jar));
             // A preserver in the jar keeps a sealed dish longer.
             if (c.sealedJar && c.method != (int)Dishes.Method.Jar && Jars.JarKeeps(jar) > 1.01f)
             {
                 lines.Add("Its " + Dishes.Preserver(jar) + " keeps it longer while it is sealed.");
             }
             lines.Add(c.spoil > 0.9f ? "ROTTEN - it will do you harm."
-                : "Rotten in about " + TimeText.Span(Mathf.Max(1f, daysLeft))
+                : "Rotten in about " + TimeText.Span(Mathf.Max(1f, hoursLeft))
                   + (c.sealedJar ? " while it stays sealed." : "."));
             // The countdown shows only while sealed and short of 72 hours. After that the dish is
             // named as sauerkraut.
@@ -999,10 +999,10 @@ namespace Vittles
         // full measure, none at all nothing extra.
         internal static float JarKeeps(Component jar)
         {
-            string spice = Dishes.Preserver(jar);
+            string preserver = Dishes.Preserver(jar);
             // A preserver whose name contains "spice" gives 1.125. Any other preserver gives the
             // full 1.5. No preserver gives 1.
-            return spice != null ? (spice.Contains("spice") ? 1.125f : Jars.JarPreserved) : 1f;
+            return preserver != null ? (preserver.Contains("spice") ? 1.125f : Jars.JarPreserved) : 1f;
         }
     }
 }
