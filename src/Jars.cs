@@ -845,7 +845,7 @@ namespace Vittles
                 b.GetComponent<JarItem>().Refresh();
                 try
                 {
-                    UISoundPlayer.instance.PlayUISound(UISounds.wakeup, 0.6f, WaitGap);
+                    UISoundPlayer.instance.PlayUISound(UISounds.wakeup, 0.6f, 1.2f);
                 }
                 catch (Exception)
                 {
