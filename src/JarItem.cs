@@ -58,7 +58,7 @@ namespace Vittles
             }
             // Anything but an amount that rounds to 23 with health above 0.001 counts as empty, so
             // the contents, bits and wax all hide.
-            float n = _b.health > 0.001f && Mathf.RoundToInt(_b.amount) == 23 ? _b.health : 0f;
+            float n = _b.health > 0.001f && Mathf.RoundToInt(_b.amount) == Jars.Liquid ? _b.health : 0f;
             Jars.Content c = Jars.Of(this);
             bool seal = n > 0f && c != null && c.sealedJar;
             if (_wax != null && _wax.gameObject.activeSelf != seal) _wax.gameObject.SetActive(seal);
@@ -69,7 +69,7 @@ namespace Vittles
                 ShowBits(false);
                 return;
             }
-            float frac = Mathf.Clamp01(n / 3f);
+            float frac = Mathf.Clamp01(n / Jars.Holds);
             // Contents height runs from 0.12 at a trace to 0.80 at 3 or more; for example, n = 1.5
             // gives frac 0.5 and sy 0.46.
             float sy = 0.12f + 0.68f * frac;
@@ -82,9 +82,8 @@ namespace Vittles
             }
             ShowBits(false);
             if (!_in.gameObject.activeSelf) _in.gameObject.SetActive(true);
-            Jars.Content cc = Jars.Of(this);
             MeshRenderer rend = _in.GetComponent<MeshRenderer>();
-            Material want = cc != null && !cc.soup ? VittlesPlugin.DishInJar() : VittlesPlugin.SoupSurface;
+            Material want = c != null && !c.soup ? VittlesPlugin.DishInJar() : VittlesPlugin.SoupSurface;
             if (rend != null && want != null && rend.sharedMaterial != want) rend.sharedMaterial = want;
         }
 
@@ -105,13 +104,13 @@ namespace Vittles
                 if (liquid == null) return false;
                 bool rot = c.spoil > 0.9f;
                 bool cured = Jars.Brined(this, c);
-                int curing = cured ? 4 : c.method != 2 ? 1 : 0;
+                int ribbonLook = cured ? Ribbons.Brined : c.method != (int)Dishes.Method.Cold ? Ribbons.Cooked : Ribbons.Raw;
                 List<KeyValuePair<string, float>> foods = JarBits.Foods(this);
                 // Quarter-unit steps, so n = 1.5 gives 6, and the pile is rebuilt only when a step
                 // changes.
-                int times = Mathf.RoundToInt(n * 4f);
-                // Packs curing and method together; cured with method 3 gives 43.
-                string sig = JarBits.Sig(foods, times, c.soup, cured, rot, curing * 10 + c.method);
+                int steps = Mathf.RoundToInt(n * 4f);
+                // Packs the ribbon look and method together; cured with method 3 gives 43.
+                string sig = JarBits.Sig(foods, steps, c.soup, cured, rot, ribbonLook * 10 + c.method);
                 if (sig == _bitsSig && _bits != null) { ShowBits(true); return true; }
                 Bounds lb = liquid.bounds;
                 Vector3 lo = _in.localPosition;
@@ -119,9 +118,9 @@ namespace Vittles
                 float r = Mathf.Min(lb.extents.x, lb.extents.z) - 0.002f;
                 // These are the bottom and top heights of the scaled disc in jar space, which is
                 // why the bits sit at y 0.
-                float floor = lo.y + lb.min.y * sy, width = lo.y + lb.max.y * sy;
+                float floor = lo.y + lb.min.y * sy, top = lo.y + lb.max.y * sy;
                 Material[] mats;
-                Mesh m = JarBits.Build(foods, r, floor, width, c.soup, cured, rot, curing, c.method == 3, MindVittles.IdOf(this), out mats);
+                Mesh m = JarBits.Build(foods, r, floor, top, c.soup, cured, rot, ribbonLook, c.method == (int)Dishes.Method.Oven, MindVittles.IdOf(this), out mats);
                 if (m == null) return false;
                 if (_bits == null)
                 {
@@ -149,7 +148,7 @@ namespace Vittles
                     _toldBits = true;
                     int tris = 0;
                     for (int s = 0; s < m.subMeshCount; s++) tris += (int)m.GetIndexCount(s) / 3;
-                    VittlesPlugin.Log.LogInfo("Vittles (jars): a jar's dish is drawn as its bits - " + tris + " triangles, " + mats.Length + " paints, " + (r * 200f).ToString("F1") + " cm across, " + ((width - floor) * 100f).ToString("F1") + " cm deep.");
+                    VittlesPlugin.Log.LogInfo("Vittles (jars): a jar's dish is drawn as its bits - " + tris + " triangles, " + mats.Length + " paints, " + (r * 200f).ToString("F1") + " cm across, " + ((top - floor) * 100f).ToString("F1") + " cm deep.");
                 }
                 return true;
             }
@@ -184,14 +183,14 @@ namespace Vittles
             if (sb == null || !sb.sold) return;
             sb.lookText = "";
             Jars.Content c = Jars.Of(this);
-            if (sb.health <= 0.001f || c == null || Mathf.RoundToInt(sb.amount) != 23)
+            if (sb.health <= 0.001f || c == null || Mathf.RoundToInt(sb.amount) != Jars.Liquid)
             {
                 sb.description = "preserving jar";
                 return;
             }
             string things = DishWord(c);
-            float acidDone, iron;
-            string cured = !c.soup && MindVittles.CureOf(this, out acidDone, out iron) ? Dishes.CuringWords(acidDone) : "";
+            float cure, raw;
+            string cured = !c.soup && MindVittles.CureOf(this, out cure, out raw) ? Dishes.CuringWords(cure) : "";
             sb.description = "jar of " + (c.spoil > 0.9f ? "rotten " : "") + things + cured
                 + (c.sealedJar ? " (sealed)" : "") + "\n" + Mathf.RoundToInt(sb.health) + " / " + Mathf.RoundToInt(sb.GetCapacity())
                 + CookReadout.Freshness(c.spoil / 0.9f);
