@@ -607,7 +607,7 @@ namespace Vittles
             uv[0] = new Vector2(0.5f, 0.5f);
             for (int i = 0; i < 32; i++)
             {
-                float angle = i * 3.1415927f * 2f / 32f;
+                float angle = i * Mathf.PI * 2f / 32f;
                 vertices[i + 1] = new Vector3(Mathf.Cos(angle) * 0.5f, 0f, Mathf.Sin(angle) * 0.5f);
                 normals[i + 1] = Vector3.up;
                 uv[i + 1] = new Vector2(0.5f + Mathf.Cos(angle) * 0.5f, 0.5f + Mathf.Sin(angle) * 0.5f);
