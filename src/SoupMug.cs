@@ -220,10 +220,10 @@ namespace Vittles
                 {
                     // Rot blends in from spoil 0.9 to 1. At 0.95 a food value of 4 becomes -4, and
                     // vitamins and protein are halved. At 1 the food is -12.
-                    float spoilbyrot = Mathf.InverseLerp(0.9f, 1f, dish.spoil);
-                    food = Mathf.Lerp(food, -food * 3f, spoilbyrot);
-                    vit = Mathf.Lerp(vit, 0f, spoilbyrot);
-                    prot = Mathf.Lerp(prot, 0f, spoilbyrot);
+                    float rot = Mathf.InverseLerp(0.9f, 1f, dish.spoil);
+                    food = Mathf.Lerp(food, -food * 3f, rot);
+                    vit = Mathf.Lerp(vit, 0f, rot);
+                    prot = Mathf.Lerp(prot, 0f, rot);
                 }
                 // Each drink that lowers the level adds one unit's worth, whatever amount the sip
                 // took.
@@ -418,9 +418,9 @@ namespace Vittles
                 Material mat = null;
                 try //the game's own steam material, from prefab 157
                 {
-                    GameObject prefab = PrefabsDirectory.instance != null && PrefabsDirectory.instance.directory.Length > 157 ? PrefabsDirectory.instance.directory[157] : null;
-                    ParticleSystemRenderer gf = prefab != null ? prefab.GetComponent<ParticleSystemRenderer>() : null;
-                    if (gf != null) mat = gf.sharedMaterial;
+                    GameObject prefab = PrefabsDirectory.instance != null && PrefabsDirectory.instance.directory.Length > VittlesPlugin.BigPot ? PrefabsDirectory.instance.directory[VittlesPlugin.BigPot] : null;
+                    ParticleSystemRenderer potRenderer = prefab != null ? prefab.GetComponent<ParticleSystemRenderer>() : null;
+                    if (potRenderer != null) mat = potRenderer.sharedMaterial;
                 }
                 catch (Exception) { }
                 if (mat != null) sr.sharedMaterial = mat;
