@@ -149,9 +149,9 @@ namespace Vittles
                 if (drunk <= 0f) return;                                 // an empty mouthful moves nothing
                 // __state[1] is 0 for a drink, so the mix and food below count only when the pot
                 // is drunk, never when it is spilled.
-                bool spill = __state[1] < 0.5f;
+                bool drinking = __state[1] < 0.5f;
                 var mix = MindVittles.Drinks(__instance);                // the per-drink mix
-                if (mix != null && spill)
+                if (mix != null && drinking)
                 {
                     // Calculated on the liquids' own alcohol and hydration; hydration is counted
                     // relative to plain water.
@@ -174,7 +174,7 @@ namespace Vittles
                             * Mathf.Clamp01(tot / __state[0]) * drunk;
                 }
                 float share = __state[6];
-                if (spill && share > 0f && __instance.GetSpoiledPercentage() <= 0.9f)
+                if (drinking && share > 0f && __instance.GetSpoiledPercentage() <= 0.9f)
                 {
                     float portionShare = drunk / __state[0];
                     // Food is weighted 1.5 here, while vitamins and protein are not.
