@@ -77,12 +77,12 @@ namespace Vittles
             if (pot.currentWater > 0.0001f || pot.currentSalted >= 7700f || pot.GetComponent<SkilletItem>() != null) return false;
             if (!Slices.IsSlice(Slices.KeyOf(food))) return false;
             Vector2 pa = food.GetActualAndPotentialEnergy();
-            float er = pot.currentEnergy + pot.currentUncookedEnergy;
-            float pl = pa.x + pa.y;
+            float inPot = pot.currentEnergy + pot.currentUncookedEnergy;
+            float slice = pa.x + pa.y;
             // Room is six food per unit of capacity; with capacity 2 (room 12) and 10 food already
             // in, a slice worth 2.5 gives 12.5, above 12.01, and is refused.
-            float cap2 = pot.GetCapacity() * 6f;
-            if (er + pl > cap2 + 0.01f)
+            float room = pot.GetCapacity() * 6f;
+            if (inPot + slice > room + 0.01f)
             {
                 VittlesPlugin.Note("The pot is full.");
                 return true;
