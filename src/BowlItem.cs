@@ -100,7 +100,7 @@ namespace Vittles
                 int liq = Liquid;
                 // A bowl that now holds something else, or nothing, drops leftover food state
                 // once.
-                if (liq != 17 && liq != 18)
+                if (liq != VittlesPlugin.LiquidStirFry && liq != VittlesPlugin.LiquidSoup)
                 {
                     if (foodPerUnit != 0f || spoil != 0f || heat != 0f || k0 != 0)
                         Reset();
@@ -119,7 +119,7 @@ namespace Vittles
                     if (Time.time >= _nextPreserved)
                     {
                         _nextPreserved = Time.time + 1f;
-                        _preserved = cold && liq == 17 && Dishes.Preserver(this) != null;
+                        _preserved = cold && liq == VittlesPlugin.LiquidStirFry && Dishes.Preserver(this) != null;
                         _preservedBy = _preserved ? Dishes.KeepsOf(this) : 1f;
                     }
                     spoil = Mathf.Min(1f, spoil + dt / 24f * Cooling.SpoilShare(heat) / (_preserved ? Mathf.Max(1f, _preservedBy) : 1f));
@@ -127,7 +127,7 @@ namespace Vittles
                     // the thresholds Describe uses.
                     if (wasHot != heat > 0.3f || wasRotten != spoil > 0.9f)
                         bottle.UpdateLookText();
-                    if (cold && liq == 17)
+                    if (cold && liq == VittlesPlugin.LiquidStirFry)
                     {
                         float gained = MindVittles.CureOn(this, dt);
                         if (gained > 0f)
@@ -189,7 +189,7 @@ namespace Vittles
             // Only stir-fry or cold mix already in the bowl takes part in the mix. Values are
             // weighted by units: 2 units of food 4 plus 1 unit of food 10 gives (8 + 10) / 3 = 6
             // per unit.
-            float had = Liquid == 17 ? bottle.health : 0f;
+            float had = Liquid == VittlesPlugin.LiquidStirFry ? bottle.health : 0f;
             float total = had + n;
             float cure, raw;
             // With an empty bowl or no cure record, the food already there counts as fully cured
@@ -222,7 +222,7 @@ namespace Vittles
                 k2 = kind2;
             }
             // amount holds the liquid id and health holds the number of units.
-            bottle.amount = 17f;
+            bottle.amount = VittlesPlugin.LiquidStirFry;
             bottle.health = had + n;
             bottle.UpdateLookText();
             try { bottle.itemRigidbodyC.UpdateMass(); } catch (Exception) { }
@@ -241,12 +241,12 @@ namespace Vittles
                 TakeColdMix(pot);
                 return;
             }
-            if (Liquid == 17)
+            if (Liquid == VittlesPlugin.LiquidStirFry)
             {
                 VittlesPlugin.Note("That bowl holds stir-fry.");
                 return;
             }
-            if (pot.currentSalted >= 7700f)
+            if (pot.currentSalted >= SailwindProvisions.Provisions.GrogMark)
             {
                 VittlesPlugin.Note("That is a drink - a bowl is for soup and stir-fry. Use a mug.");
                 return;
@@ -298,8 +298,8 @@ namespace Vittles
             float hot = cookable != null ? Mathf.Clamp01(cookable.GetCurrentHeat()) : 0f;
             // Liquid is read before amount is set to 18 further down, so the last argument is true
             // only when the bowl did not already hold soup.
-            MindVittles.Transfer(pot, this, share, !(Liquid == 18));
-            float had = Liquid == 18 ? bottle.health : 0f;
+            MindVittles.Transfer(pot, this, share, !(Liquid == VittlesPlugin.LiquidSoup));
+            float had = Liquid == VittlesPlugin.LiquidSoup ? bottle.health : 0f;
             float total = had + units;
             foodPerUnit = (foodPerUnit * had + food * units) / total;
             vitPerUnit = (vitPerUnit * had + vit * units) / total;
@@ -329,7 +329,7 @@ namespace Vittles
                 MindVittles.Clear(pot);
                 MindVittles.ClearDrinks(pot);
             }
-            bottle.amount = 18f;
+            bottle.amount = VittlesPlugin.LiquidSoup;
             bottle.health = had + units;
             try
             {
@@ -346,7 +346,7 @@ namespace Vittles
         internal void TakeSoupUnits(float units, float food, float vit, float prot, float sp, float hot = 0f)
         {
             ShipItemBottle bottle = Bottle;
-            float had = Liquid == 18 ? bottle.health : 0f;
+            float had = Liquid == VittlesPlugin.LiquidSoup ? bottle.health : 0f;
             float total = had + units;
             foodPerUnit = (foodPerUnit * had + food * units) / total;
             vitPerUnit = (vitPerUnit * had + vit * units) / total;
@@ -356,7 +356,7 @@ namespace Vittles
             saltPerUnit = 0f;
             look = 0;
             cold = false;
-            bottle.amount = 18f;
+            bottle.amount = VittlesPlugin.LiquidSoup;
             bottle.health = total;
             try
             {
@@ -370,7 +370,7 @@ namespace Vittles
         private void TakeColdMix(ShipItemSoup pot)
         {
             ShipItemBottle bottle = Bottle;
-            if (Liquid == 18)
+            if (Liquid == VittlesPlugin.LiquidSoup)
             {
                 VittlesPlugin.Note("That bowl holds soup.");
                 return;
@@ -414,7 +414,7 @@ namespace Vittles
             float rawPer = curing ? (pot.currentUncookedEnergy * cureBonus + pot.currentEnergy * Mathf.Max(0f, cureBonus - bonus)) * share * 1.5f / units : 0f;
             // This must run before TakeStirFry. TakeStirFry sets amount to 17, and after that
             // Liquid == 17 would always be true here.
-            MindVittles.Transfer(pot, this, share, !(Liquid == 17));
+            MindVittles.Transfer(pot, this, share, !(Liquid == VittlesPlugin.LiquidStirFry));
             TakeStirFry(units, food, vit, prot, salt, sp, hot, cooked >= 0.85f ? 1 : 0, kinds[0], kinds[1], kinds[2], !warm, 0, curing ? cooked : 1f, rawPer);
             // The pot is scaled down only after the per-unit values above are worked out from its
             // full contents.
@@ -447,7 +447,7 @@ namespace Vittles
             float vit = vitPerUnit;
             float prot = protPerUnit;
             float water = 0f;
-            if (liq == 17)
+            if (liq == VittlesPlugin.LiquidStirFry)
             {
                 water = -saltPerUnit;
                 // Salt may not drain water to zero or below. Water then ends at the lower of its
@@ -461,7 +461,7 @@ namespace Vittles
                 // down to minus three times it. Example: spoil 0.95 gives rot 0.5 and food equal
                 // to -food.
                 float rot = Mathf.InverseLerp(0.9f, 1f, spoil);
-                if (liq == 17)
+                if (liq == VittlesPlugin.LiquidStirFry)
                     water += Mathf.Lerp(0f, -(foodPerUnit / 1.5f), rot);
                 food = Mathf.Lerp(food, -food * 3f, rot);
                 vit = Mathf.Lerp(vit, 0f, rot);
@@ -471,7 +471,7 @@ namespace Vittles
             PlayerNeeds.vitamins += vit;
             PlayerNeeds.protein += prot;
             PlayerNeeds.water += water;
-            if (liq == 17)
+            if (liq == VittlesPlugin.LiquidStirFry)
             {
                 try
                 {
@@ -499,7 +499,7 @@ namespace Vittles
                 return;
             bottle.lookText = "";
             int liq = Liquid;
-            if (liq == 17)
+            if (liq == VittlesPlugin.LiquidStirFry)
             {
                 Dishes.Dish dish = Dishes.Recognise(this, cold ? Dishes.Method.Cold : pie != 0 ? Dishes.Method.Oven : Dishes.Method.Pan);
                 string name = dish != null ? dish.name.ToLowerInvariant() : cold ? "cold mix" : pie != 0 ? Pies.OwnWord(this) : "stir-fry";
@@ -510,7 +510,7 @@ namespace Vittles
                 bottle.description = "bowl of " + (spoil > 0.9f ? "rotten " + name : look >= 2 ? "burnt " + name : look == 0 && !cold ? "raw " + name : name) + curing + "\n" + bottle.health.ToString() + " / " + bottle.GetCapacity().ToString();
                 return;
             }
-            if (liq == 18)
+            if (liq == VittlesPlugin.LiquidSoup)
             {
                 Dishes.Dish dish = Dishes.Recognise(this, Dishes.Method.Pot);
                 string name = dish != null ? dish.name.ToLowerInvariant() : "soup";
@@ -550,9 +550,9 @@ namespace Vittles
             float floor = baseY + Floor[Mathf.Clamp(kind, 0, 2)];
             float rim = baseY + Rim[Mathf.Clamp(kind, 0, 2)];
             float fill = Mathf.Clamp01(units / Mathf.Max(1f, bottle.GetCapacity()));
-            Pies.ShowInBowl(this, liq == 17 && units > 0 ? pie : 0, spoil > 0.9f ? 3 : look, fill, floor, rim, InnerR, ref _pie, ref _pieMesh, ref _pieSig);
+            Pies.ShowInBowl(this, liq == VittlesPlugin.LiquidStirFry && units > 0 ? pie : 0, spoil > 0.9f ? 3 : look, fill, floor, rim, InnerR, ref _pie, ref _pieMesh, ref _pieSig);
             // The heap is drawn only when there is no pie or the pie object was not made.
-            if (liq == 17 && units > 0 && (pie == 0 || _pie == null))
+            if (liq == VittlesPlugin.LiquidStirFry && units > 0 && (pie == 0 || _pie == null))
             {
                 int heapLook = spoil > 0.9f ? 3 : look;
                 Heap.Build(_heap, new int[] { k0, k1, k2 }, units * 8, heapLook, InnerR(floor + 0.012f) * 0.78f, (rim - floor) * (0.26f + 0.45f * fill), floor, InnerR, 0.021f, GetInstanceID(), 0f, !cold, this, units * Mathf.Max(0.5f, VittlesPlugin.BiteEnergy.Value));
@@ -563,7 +563,7 @@ namespace Vittles
                 Heap.Build(_heap, null, 0, 0, 0f, 0f, 0f, InnerR, 0f, 0, 0f, true, null, 0f);
             }
             bool dry = Dry.IsDry(liq);
-            if ((liq == 18 || dry) && units > 0)
+            if ((liq == VittlesPlugin.LiquidSoup || dry) && units > 0)
             {
                 if (_soup == null)
                 {
@@ -625,7 +625,7 @@ namespace Vittles
         internal void Save(SavePrefabData d)
         {
             int liq = Liquid;
-            if (liq == 17)
+            if (liq == VittlesPlugin.LiquidStirFry)
             {
                 d.extraValue0 = foodPerUnit;
                 d.extraValue1 = vitPerUnit;
@@ -641,7 +641,7 @@ namespace Vittles
                 d.extraValue4 = Pack.Encode(Mathf.RoundToInt(Mathf.Clamp01(spoil) * 63f), Slices.IdOf(k0), Slices.IdOf(k1), Slices.IdOf(k2));
                 return;
             }
-            if (liq == 18)
+            if (liq == VittlesPlugin.LiquidSoup)
             {
                 d.extraValue0 = foodPerUnit;
                 d.extraValue1 = vitPerUnit;
@@ -656,7 +656,7 @@ namespace Vittles
             // Same rule as Liquid: a bowl with no health counts as empty, whatever its amount
             // says.
             int liq = d.itemHealth > 0f ? Mathf.RoundToInt(d.itemAmount) : 0;
-            if (liq == 17)
+            if (liq == VittlesPlugin.LiquidStirFry)
             {
                 foodPerUnit = d.extraValue0;
                 vitPerUnit = d.extraValue1;
@@ -678,7 +678,7 @@ namespace Vittles
                 // Stir-fry heat has no save slot, so a loaded bowl of it starts cold.
                 heat = 0f;
             }
-            else if (liq == 18)
+            else if (liq == VittlesPlugin.LiquidSoup)
             {
                 foodPerUnit = d.extraValue0;
                 vitPerUnit = d.extraValue1;

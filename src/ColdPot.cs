@@ -64,7 +64,7 @@ namespace Vittles
             // skillet; it also needs more than 0.01 of food, cooked or raw, so an emptied pot
             // fails here.
             return p != null && p.currentWater <= 0.0001f && p.currentEnergy + p.currentUncookedEnergy > 0.01f
-                && p.currentSalted < 7700f && p.GetComponent<SkilletItem>() == null;
+                && p.currentSalted < SailwindProvisions.Provisions.GrogMark && p.GetComponent<SkilletItem>() == null;
         }
 
         // Slices put into a dry pot. They are finished foods going into a finished mix, and they
@@ -74,7 +74,7 @@ namespace Vittles
             // Returns false when the click is not handled here; true means it was dealt with,
             // including when the pot was full.
             if (pot == null || food == null || !pot.sold || !food.sold) return false;
-            if (pot.currentWater > 0.0001f || pot.currentSalted >= 7700f || pot.GetComponent<SkilletItem>() != null) return false;
+            if (pot.currentWater > 0.0001f || pot.currentSalted >= SailwindProvisions.Provisions.GrogMark || pot.GetComponent<SkilletItem>() != null) return false;
             if (!Slices.IsSlice(Slices.KeyOf(food))) return false;
             Vector2 pa = food.GetActualAndPotentialEnergy();
             float inPot = pot.currentEnergy + pot.currentUncookedEnergy;

@@ -129,7 +129,7 @@ namespace Vittles
             }
             var soup = vessel.GetComponent<ShipItemSoup>();
             // Salt counts only between 0.01 and 7700.
-            if (soup != null && soup.currentSalted > 0.01f && soup.currentSalted < 7700f) return "salt";
+            if (soup != null && soup.currentSalted > 0.01f && soup.currentSalted < SailwindProvisions.Provisions.GrogMark) return "salt";
             var bowl = vessel.GetComponent<BowlItem>();                  // salt shared into a bowl of food
             if (bowl != null && bowl.saltPerUnit > 0.01f) return "salt";
             var jarSalt = vessel.GetComponent<JarItem>() != null ? Jars.Of(vessel) : null; // the salt in a jar

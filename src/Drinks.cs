@@ -35,7 +35,7 @@ namespace Vittles
         private static bool PotTakes(ShipItemSoup pot)
         {
             return pot != null && pot.sold && pot.GetComponent<SkilletItem>() == null
-                && pot.currentSalted < 7700f;
+                && pot.currentSalted < Provisions.GrogMark;
         }
 
         // A full, open bottle of cooking drink at hand - not a bowl, and not provisions cargo.
@@ -51,7 +51,7 @@ namespace Vittles
         {
             if (!PotTakes(pot))
             {
-                VittlesPlugin.Note(pot != null && pot.currentSalted >= 7700f
+                VittlesPlugin.Note(pot != null && pot.currentSalted >= Provisions.GrogMark
                     ? "That pot holds grog: nothing else goes in. Tip it out first."
                     : "That does not take a drink.");
                 return;
@@ -127,7 +127,7 @@ namespace Vittles
             __state = null;
             try
             {
-                if (__instance == null || __instance.currentWater <= 0f || __instance.currentSalted >= 7700f
+                if (__instance == null || __instance.currentWater <= 0f || __instance.currentSalted >= Provisions.GrogMark
                     || __instance.GetComponent<SkilletItem>() != null) return;
                 float pct = __instance.GetCurrentCookedPercentage();
                 __state = new[] {

@@ -190,7 +190,7 @@ namespace Vittles
             var l = LiquidOf(from);
             var name = Name(l);
 
-            if (pot.currentSalted >= 7700f) { VittlesPlugin.Note("That pot holds a drink."); return true; }
+            if (pot.currentSalted >= SailwindProvisions.Provisions.GrogMark) { VittlesPlugin.Note("That pot holds a drink."); return true; }
 
             var foodE = pot.currentEnergy + pot.currentUncookedEnergy;
             var flour = FlourIn(pot);
@@ -682,7 +682,7 @@ namespace Vittles
             // Needs at least half a unit of water and a whole ball's worth of energy (1.8) to
             // count as a rice pot.
             if (pot == null || pot.GetComponent<SkilletItem>() != null || pot.currentWater < RiceWater - 0.001f
-                || pot.currentSalted >= 7700f) return false;
+                || pot.currentSalted >= SailwindProvisions.Provisions.GrogMark) return false;
             if (pot.currentEnergy + pot.currentUncookedEnergy < UnitEnergy - 0.01f) return false;
             // Any change to the mix records drops every cached answer.
             if (_onlyRiceVer != MindVittles.Version) { _onlyRice.Clear(); _onlyRiceVer = MindVittles.Version; }
@@ -699,7 +699,7 @@ namespace Vittles
         {
             if (pot == null || pot.GetComponent<SkilletItem>() != null) return 0;
             if (pot.currentWater <= 0.001f || pot.currentEnergy + pot.currentUncookedEnergy <= 0.01f
-                || pot.currentSalted >= 7700f) return 0;
+                || pot.currentSalted >= SailwindProvisions.Provisions.GrogMark) return 0;
             string name = null;
             foreach (var kv in MindVittles.SharesOf(pot))
             {

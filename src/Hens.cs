@@ -30,7 +30,7 @@ namespace Vittles
 
 		private const int PeasKind = 5;
 		private const int SeaBiscuitKind = 7;
-		private const int EggKind = 8;
+		private const int EggKind = VFoods.Egg;
 
 		private static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
 		/// <summary>

@@ -424,7 +424,7 @@ namespace Vittles
                 return true;
             }
             // A salted level of 7700 or more is taken as grog and refused.
-            if (pot.currentSalted >= 7700f)
+            if (pot.currentSalted >= SailwindProvisions.Provisions.GrogMark)
             {
                 VittlesPlugin.Note("A jar is for food - grog goes in bottles and barrels.");
                 return true;
@@ -453,7 +453,7 @@ namespace Vittles
                 float cook = pot.GetCurrentCookedPercentage();
                 float bf = Mathf.Lerp(1f, 1.25f, cook) + Dishes.Extra(pot, Dishes.Method.Pot, cook);
                 bool fresh = Units(jar) <= 0f;
-                float cured = pot.currentSalted < 7700f ? pot.currentSalted / pot.currentWater : 0f;
+                float cured = pot.currentSalted < SailwindProvisions.Provisions.GrogMark ? pot.currentSalted / pot.currentWater : 0f;
                 float heatP = stove != null ? Mathf.Clamp01(stove.GetCurrentHeat()) : 0f;
                 // Put runs before the pot is touched, so a refused mix leaves the pot as it was.
                 if (!Put(jar, units,
@@ -632,7 +632,7 @@ namespace Vittles
                 }
                 // The bowl's liquid: 17 a dish, 18 a soup.
                 int kind = bowl.Liquid;
-                if (kind != 17 && kind != 18)
+                if (kind != VittlesPlugin.LiquidStirFry && kind != VittlesPlugin.LiquidSoup)
                 {
                     VittlesPlugin.Note("That bowl holds no dish.");
                     return true;
@@ -641,13 +641,13 @@ namespace Vittles
                 // least one unit must fit.
                 float units = Mathf.Min(target.health, Holds - Units(h));
                 if (units < 1f) { VittlesPlugin.Note("The jar is full."); return true; }
-                Dishes.Method m = kind == 18 ? Dishes.Method.Pot
+                Dishes.Method m = kind == VittlesPlugin.LiquidSoup ? Dishes.Method.Pot
                     : (bowl.cold ? Dishes.Method.Cold : Dishes.Method.Pan);
                 bool fresh = Units(h) <= 0f;
                 float cure0; float cRaw0;
                 MindVittles.CureOf(bowl, out cure0, out cRaw0);
                 if (!Put(h, units, bowl.foodPerUnit, bowl.vitPerUnit,
-                    bowl.protPerUnit, bowl.saltPerUnit, bowl.spoil, kind == 18, (int)m,
+                    bowl.protPerUnit, bowl.saltPerUnit, bowl.spoil, kind == VittlesPlugin.LiquidSoup, (int)m,
                     bowl.heat, cure0, cRaw0))
                 {
                     return true;
@@ -687,7 +687,7 @@ namespace Vittles
                 }
                 if (bowl != null)
                 {
-                    int want = jc.soup ? 18 : 17;
+                    int want = jc.soup ? VittlesPlugin.LiquidSoup : VittlesPlugin.LiquidStirFry;
                     // A bowl must be empty (0) or hold the same kind: 18 for a soup, 17 for a
                     // dish.
                     if (bowl.Liquid != 0 && bowl.Liquid != want)

@@ -746,7 +746,7 @@ namespace Vittles
                 // stays refused and the time is refreshed. A longer pause clears the wait.
                 if (Jars.WaitRelease != null && Jars.WaitRelease == __instance)
                 {
-                    if (Time.time - Jars.WaitSeen <= 1.2f) { Jars.WaitSeen = Time.time; return false; }
+                    if (Time.time - Jars.WaitSeen <= Jars.WaitGap) { Jars.WaitSeen = Time.time; return false; }
                     Jars.WaitRelease = null;
                 }
                 // The next bite is allowed once the time set by AfterDrink has passed.

@@ -38,7 +38,7 @@ namespace Vittles
         {
             // Unsold pots, skillets and boilers keep whatever description they already have.
             if (pot == null || !pot.sold || pot.GetComponent<SkilletItem>() != null || pot.GetComponent("GRBoiler") != null) return;
-            if (pot.currentSalted >= 7700f || pot.currentWater <= 0.001f) return;
+            if (pot.currentSalted >= SailwindProvisions.Provisions.GrogMark || pot.currentWater <= 0.001f) return;
             if (Dry.IsDoughPot(pot) || Dry.RicePot(pot) || ColdPot.IsColdMix(pot)) return;
 
             float water = pot.currentWater;

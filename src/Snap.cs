@@ -36,7 +36,7 @@ namespace Vittles
         { p.currentWater = v[0]; p.currentEnergy = v[1]; p.currentUncookedEnergy = v[2]; p.currentSpoiled = v[3]; p.currentVitamins = v[4]; p.currentProtein = v[5]; p.currentSalted = v[6]; }
 
         private static bool Bad(ShipItemSoup p)
-        { return p != null && p.GetComponent<SkilletItem>() != null && (p.currentWater > 0.0001f || p.currentSalted >= 7700f); }
+        { return p != null && p.GetComponent<SkilletItem>() != null && (p.currentWater > 0.0001f || p.currentSalted >= SailwindProvisions.Provisions.GrogMark); }
 
         private static bool Bad(ShipItemBottle b)
         {

@@ -106,7 +106,7 @@ namespace Vittles
         private static int LiquidOf(float amount) { return Mathf.RoundToInt(amount); }
 
         internal static bool HasSoup(ShipItemSoup pot) { return pot != null && pot.GetComponent<SkilletItem>() == null && pot.currentWater > 0f
-            && pot.currentEnergy + pot.currentUncookedEnergy > 0f && pot.currentSalted < 7700f && !Dry.RiceDoughPot(pot); }
+            && pot.currentEnergy + pot.currentUncookedEnergy > 0f && pot.currentSalted < SailwindProvisions.Provisions.GrogMark && !Dry.RiceDoughPot(pot); }
         //ladle soup from the pot into the mug
         internal static void Fill(ShipItemSoup pot, ShipItemBottle mug)
         {
