@@ -32,7 +32,7 @@ namespace Vittles
                     // Casks are never nailed down: a sold cask that came nailed is freed.
                     crate.nailed = false;
                     VittlesPlugin.Log.LogInfo("Vittles: a " + crate.name
-                        + " nailed down came loose - casks are never nailed down (r744).");
+                        + " nailed down came loose - casks are never nailed down.");
                 }
             }
             catch (Exception) { }

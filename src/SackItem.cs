@@ -221,7 +221,7 @@ namespace Vittles {
             if (++_putBacks >= 3) _watchUntil = -1f;
             VittlesPlugin.Log.LogInfo("Vittles: a " + (bag ? "spice bag" : "sack of " + Dry.Name(Mathf.RoundToInt(b.amount)))
                 + " had " + (into ? "sunk " + (sunk * 100f).ToString("0") + " cm into" : "fallen through")
-                + " '" + (hitC != null ? hitC.name : "?") + "' where it was set down - put back on top of it (r911 guard).");
+                + " '" + (hitC != null ? hitC.name : "?") + "' where it was set down - put back on top of it.");
         }
 
         // World centre, top and lowest point (straight down) of the item's box collider.

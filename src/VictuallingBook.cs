@@ -584,7 +584,7 @@ namespace Vittles {
                     Vector3 tl = _title.transform.localPosition;
                     _title.transform.localPosition = new Vector3(ti.x, tl.y, tl.z);
                 }
-                VittlesPlugin.Log.LogInfo("Vittles: the book's right page - its column of words (" + width.ToString("F3") + " wide) set " + how + ", moved " + (x - x0).ToString("F3") + "; the dish's title on its left edge (r691).");
+                VittlesPlugin.Log.LogInfo("Vittles: the book's right page - its column of words (" + width.ToString("F3") + " wide) set " + how + ", moved " + (x - x0).ToString("F3") + "; the dish's title on its left edge.");
             } catch (Exception e) {
                 VittlesPlugin.Log.LogWarning("Vittles: the book's right page could not be centred - " + e.Message);
             }
